@@ -1,0 +1,7 @@
+namespace CloneDash.Common.Game;
+/// <summary>
+/// Hurt is the only data this event carries.
+/// </summary>
+public record struct PlayerDamagedGameEvent(
+	bool Hurt
+) : IGameEvent;

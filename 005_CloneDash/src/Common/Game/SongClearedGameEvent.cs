@@ -1,0 +1,6 @@
+/*
+ * Game event with no payload; its type alone carries the meaning.
+ */
+namespace CloneDash.Common.Game;
+
+public record struct SongClearedGameEvent : IGameEvent;

@@ -1,0 +1,18 @@
+/*
+ * Defines flashbang phases (start, high, end) and a screenspace effect event holding one phase.
+ */
+using System;
+
+namespace CloneDash.MD1_Compat.Game.Events;
+
+public enum FlashbangParam : sbyte
+{
+    Start,
+    High,
+    End,
+}
+
+public class FlashbangEffect : ScreenspaceEffectEvent<FlashbangScreenEffect> 
+{
+    public readonly FlashbangParam Type;    
+}

@@ -1,0 +1,13 @@
+/*
+ * Signed focus-line mode: zero is off, negative is black, positive is white.
+ */
+using CloneDash.Game.Scenes;
+
+namespace CloneDash.MD1_Compat.Game.Events;
+
+public enum FocusLineMode : sbyte
+{
+    Off = 0,
+    Black = -1,
+    White = 1,
+}

@@ -1,0 +1,11 @@
+/*
+ * Sepia toggle event that passes 1 when active and 0 otherwise, with an effect length of 0.4.
+ */
+using CloneDash.Game;
+
+namespace CloneDash.MD1_Compat.Game.Events;
+
+public class SepiaEffect(DashEventComponents components, bool active) : ScreenspaceEffectEvent<SepiaScreenEffect>(components, active ? 1 : 0)
+{
+    public override double? GetLengthOfEffect() => 0.4;
+}
