@@ -1,0 +1,98 @@
+/*
+ * Stand-in for the engine: builds the engine from its components (a DI container), and the engine
+ * that opens the window and runs the frame loop until the window closes.
+ */
+using Microsoft.Extensions.DependencyInjection;
+using Nucleus.Commands;
+using Nucleus.Common.Engine;
+using Nucleus.Engine;
+using Nucleus.Types;
+using Raylib_cs;
+
+namespace Nucleus.NewEngine;
+
+public class EngineBuilder(CommandLineParser commandLine)
+{
+	private readonly ServiceCollection services = [];
+
+	public EngineBuilder WithComponent<TService, TImplementation>() where TService : class where TImplementation : class, TService
+	{
+		services.AddSingleton<TService, TImplementation>();
+		return this;
+	}
+
+	/// <summary>The components every program gets.</summary>
+	public EngineBuilder WithStandardComponents()
+	{
+		services.AddSingleton(commandLine);
+		return this;
+	}
+
+	public Engine Build() => new(services.BuildServiceProvider(), commandLine);
+}
+
+public sealed class Engine : IEngineAPI, IServiceProvider, IDisposable
+{
+	private readonly ServiceProvider services;
+	private readonly CommandLineParser commandLine;
+	private StartupInfo startupInfo = new();
+
+	internal Engine(ServiceProvider services, CommandLineParser commandLine)
+	{
+		this.services = services;
+		this.commandLine = commandLine;
+	}
+
+	public object? GetService(Type serviceType) => services.GetService(serviceType);
+
+	public void SetStartupInfo(StartupInfo info) => startupInfo = info;
+
+	public void Run()
+	{
+		MainThread.Claim();
+		CommandLineGlobals.Set(commandLine);
+		EngineCore.RunStaticConstructors();
+
+		Raylib.SetConfigFlags(ConfigFlags.ResizableWindow);
+		Raylib.InitWindow(1600, 900, startupInfo.AppName);
+		Raylib.SetExitKey(KeyboardKey.Null);
+		Raylib.SetTargetFPS(60);
+		EngineCore.WindowOpen = true;
+
+		StartConsoleReader();
+		services.GetRequiredService<IGameDLL>().Init();
+		foreach (string line in commandLine.GetPlusCommands())
+			ConsoleSystem.Queue(line);
+
+		while (!Raylib.WindowShouldClose())
+		{
+			MainThread.RunQueued();
+			ConsoleSystem.RunQueued();
+			FrameState frameState = EngineCore.ReadFrameState();
+			Level? level = EngineCore.Level;
+			level?.Frame(frameState, Raylib.GetFrameTime());
+
+			Raylib.BeginDrawing();
+			Raylib.ClearBackground(Raylib_cs.Color.Black);
+			level?.RenderFrame(frameState);
+			Raylib.EndDrawing();
+		}
+
+		EngineCore.Level?.OnUnload();
+		EngineCore.WindowOpen = false;
+		Raylib.CloseWindow();
+	}
+
+	/// <summary>Reads typed console lines from standard input until it closes.</summary>
+	private static void StartConsoleReader()
+	{
+		Thread reader = new(() =>
+		{
+			while (Console.In.ReadLine() is { } line)
+				ConsoleSystem.Queue(line);
+		}) { IsBackground = true, Name = "Console input" };
+		reader.Start();
+	}
+
+	public void Dispose() => services.Dispose();
+}
