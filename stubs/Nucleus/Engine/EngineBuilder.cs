@@ -3,7 +3,9 @@
  * that opens the window and runs the frame loop until the window closes.
  */
 using Microsoft.Extensions.DependencyInjection;
+using Nucleus.Audio;
 using Nucleus.Commands;
+using Nucleus.Common;
 using Nucleus.Common.Engine;
 using Nucleus.Engine;
 using Nucleus.Types;
@@ -50,6 +52,7 @@ public sealed class Engine : IEngineAPI, IServiceProvider, IDisposable
 	public void Run()
 	{
 		MainThread.Claim();
+		StaticSequentialProfiler.MainThreadID = Environment.CurrentManagedThreadId;
 		CommandLineGlobals.Set(commandLine);
 		EngineCore.RunStaticConstructors();
 
@@ -58,6 +61,8 @@ public sealed class Engine : IEngineAPI, IServiceProvider, IDisposable
 		Raylib.SetExitKey(KeyboardKey.Null);
 		Raylib.SetTargetFPS(60);
 		EngineCore.WindowOpen = true;
+		Raylib.InitAudioDevice();
+		RaylibAudioSystem.DeviceOpen = Raylib.IsAudioDeviceReady();
 
 		StartConsoleReader();
 		services.GetRequiredService<IGameDLL>().Init();
@@ -68,6 +73,7 @@ public sealed class Engine : IEngineAPI, IServiceProvider, IDisposable
 		{
 			MainThread.RunQueued();
 			ConsoleSystem.RunQueued();
+			(CommonDependencies.audiosystem as RaylibAudioSystem)?.UpdateAutomatic();
 			FrameState frameState = EngineCore.ReadFrameState();
 			Level? level = EngineCore.Level;
 			level?.Frame(frameState, Raylib.GetFrameTime());
@@ -75,6 +81,12 @@ public sealed class Engine : IEngineAPI, IServiceProvider, IDisposable
 			Raylib.BeginDrawing();
 			Raylib.ClearBackground(Raylib_cs.Color.Black);
 			level?.RenderFrame(frameState);
+			if (PanicSystem.Interrupting is { } interrupt)
+			{
+				interrupt();
+				if (Raylib.GetKeyPressed() != 0)
+					PanicSystem.Dismiss();
+			}
 			Raylib.EndDrawing();
 		}
 

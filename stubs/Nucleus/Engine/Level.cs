@@ -15,6 +15,7 @@ public partial class Level
 {
 	public List<Entity> Entities { get; } = [];
 	public TimerManager Timers { get; } = new();
+	public Nucleus.ManagedMemory.ShaderManager Shaders { get; } = new();
 	public Element RootPanel { get; }
 
 	public double Realtime { get; private set; }

@@ -23,6 +23,11 @@ public class InputComponent : IRhythmGameThinker {
 	// Preallocated to avoid the garbage collector shenanigans.
 	private InputState state;
 
+	/// <summary>
+	/// This frame's input, read by the parts that act on it.
+	/// </summary>
+	public ref readonly InputState State => ref state;
+
 	private Level level;
 
 	public InputComponent (Level level) {

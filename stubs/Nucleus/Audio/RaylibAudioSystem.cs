@@ -1,0 +1,186 @@
+/*
+ * Stand-in for the engine: plays audio clips through Raylib music streams once the engine has
+ * opened the audio device. Without a device (headless runs, tests) a playback is a clock: its
+ * playhead moves by the current level's frame time times its pitch at each update, so timing
+ * behaves the same either way.
+ */
+using Nucleus.Common.Audio;
+using Raylib_cs;
+
+namespace Nucleus.Audio;
+
+public class RaylibAudioSystem : IAudioSystem
+{
+	private sealed class Playback
+	{
+		public required AudioClip Clip;
+		public AudioPlaybackSettings Settings;
+		public Music? Music;
+		public double Playhead;
+		public float Pitch = 1;
+		public bool Playing;
+		public bool Paused;
+		public bool Complete;
+	}
+
+	private readonly Dictionary<int, Playback> playbacks = [];
+	private int nextID = 1;
+
+	/// <summary>True once the engine has opened the audio device.</summary>
+	public static bool DeviceOpen { get; internal set; }
+
+	private Playback? Get(ref AudioPlaybackHandle handle) => playbacks.GetValueOrDefault(handle.ID);
+
+	public AudioPlaybackHandle CreatePlayback(IAudioClip clip, ref AudioPlaybackSettings settings)
+	{
+		Playback playback = new() { Clip = (AudioClip)clip, Settings = settings };
+		if (DeviceOpen)
+		{
+			Music music = Raylib.LoadMusicStream(playback.Clip.FilePath);
+			music.Looping = settings.Looping;
+			playback.Music = music;
+		}
+		int id = nextID++;
+		playbacks[id] = playback;
+		return new AudioPlaybackHandle(id);
+	}
+
+	public AudioPlaybackHandle CreatePlayback(IAudioClip clip, AudioPlaybackSettings settings) => CreatePlayback(clip, ref settings);
+
+	public AudioPlaybackHandle PlaySound(IAudioClip clip) => PlaySound(clip, AudioPlaybackSettings.Unaltered);
+
+	public AudioPlaybackHandle PlaySound(IAudioClip clip, AudioPlaybackSettings settings)
+	{
+		AudioPlaybackHandle handle = CreatePlayback(clip, ref settings);
+		PlaySound(ref handle);
+		return handle;
+	}
+
+	public void PlaySound(ref AudioPlaybackHandle handle)
+	{
+		if (Get(ref handle) is not { } playback)
+			return;
+		playback.Playing = true;
+		playback.Paused = false;
+		playback.Complete = false;
+		if (playback.Music is { } music)
+		{
+			Raylib.SetMusicVolume(music, (float)(playback.Clip.VolumeConVar?.GetDouble() ?? 1));
+			Raylib.PlayMusicStream(music);
+		}
+	}
+
+	public void PauseSound(ref AudioPlaybackHandle handle)
+	{
+		if (Get(ref handle) is not { } playback)
+			return;
+		playback.Paused = true;
+		if (playback.Music is { } music)
+			Raylib.PauseMusicStream(music);
+	}
+
+	public void ResumeSound(ref AudioPlaybackHandle handle)
+	{
+		if (Get(ref handle) is not { } playback)
+			return;
+		playback.Paused = false;
+		if (playback.Music is { } music)
+			Raylib.ResumeMusicStream(music);
+	}
+
+	public void RestartSound(ref AudioPlaybackHandle handle)
+	{
+		if (Get(ref handle) is not { } playback)
+			return;
+		playback.Playhead = 0;
+		if (playback.Music is { } music)
+			Raylib.StopMusicStream(music);
+		bool paused = playback.Paused;
+		PlaySound(ref handle);
+		if (paused)
+			PauseSound(ref handle);
+	}
+
+	public void DestroyPlayback(ref AudioPlaybackHandle handle)
+	{
+		if (playbacks.Remove(handle.ID, out Playback? playback) && playback.Music is { } music)
+			Raylib.UnloadMusicStream(music);
+		handle = AudioPlaybackHandle.Null;
+	}
+
+	public void UpdatePlayback(ref AudioPlaybackHandle handle)
+	{
+		if (Get(ref handle) is not { } playback || !playback.Playing || playback.Paused || playback.Complete)
+			return;
+		if (playback.Music is { } music)
+		{
+			Raylib.UpdateMusicStream(music);
+			playback.Playhead = Raylib.GetMusicTimePlayed(music);
+			playback.Complete = !playback.Settings.Looping && !Raylib.IsMusicStreamPlaying(music);
+		}
+		else
+		{
+			playback.Playhead += (EngineCore.Level?.RealtimeDelta ?? 0) * playback.Pitch;
+			if (playback.Playhead >= playback.Clip.Duration)
+			{
+				if (playback.Settings.Looping)
+					playback.Playhead %= Math.Max(playback.Clip.Duration, double.Epsilon);
+				else
+				{
+					playback.Playhead = playback.Clip.Duration;
+					playback.Complete = true;
+				}
+			}
+		}
+		if (playback.Complete && !playback.Settings.DoNotAutoDestroy)
+			DestroyPlayback(ref handle);
+	}
+
+	/// <summary>Updates the playbacks that their owners don't update themselves; once a frame.</summary>
+	public void UpdateAutomatic()
+	{
+		foreach (int id in playbacks.Where(p => !p.Value.Settings.ManuallyUpdate).Select(p => p.Key).ToArray())
+		{
+			AudioPlaybackHandle handle = new(id);
+			UpdatePlayback(ref handle);
+		}
+	}
+
+	public bool IsPlaybackHandleValid(ref AudioPlaybackHandle handle) => playbacks.ContainsKey(handle.ID);
+	public bool IsPlaybackComplete(ref AudioPlaybackHandle handle) => Get(ref handle)?.Complete ?? true;
+	public bool IsPlaybackPaused(ref AudioPlaybackHandle handle) => Get(ref handle)?.Paused ?? false;
+
+	public double GetPlaybackDuration(ref AudioPlaybackHandle handle) =>
+		Get(ref handle) is not { } playback ? 0 : playback.Music is { } music ? Raylib.GetMusicTimeLength(music) : playback.Clip.Duration;
+
+	public void GetSoundPlayhead(ref AudioPlaybackHandle handle, ref double playhead)
+	{
+		if (Get(ref handle) is { } playback)
+			playhead = playback.Playhead;
+	}
+
+	public void SetSoundPlayhead(ref AudioPlaybackHandle handle, double playhead)
+	{
+		if (Get(ref handle) is not { } playback)
+			return;
+		playback.Playhead = Math.Clamp(playhead, 0, GetPlaybackDuration(ref handle));
+		playback.Complete = false;
+		if (playback.Music is { } music)
+			Raylib.SeekMusicStream(music, (float)playback.Playhead);
+	}
+
+	public void SetSoundPitchControl(ref AudioPlaybackHandle handle, float pitch)
+	{
+		if (Get(ref handle) is not { } playback)
+			return;
+		playback.Pitch = pitch;
+		if (playback.Music is { } music)
+			Raylib.SetMusicPitch(music, pitch);
+	}
+
+	/// <summary>
+	/// Raylib hands no per-stream samples to managed code here, so no processor is attached and
+	/// callers go on without one.
+	/// </summary>
+	public bool AttachProcessor(ref AudioPlaybackHandle handle, Action<Span<float>, object?> processor, object? state) => false;
+}
