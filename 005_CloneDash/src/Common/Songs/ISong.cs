@@ -2,14 +2,30 @@
  * Songs and their charts, as the song store (ChartMod) and the gamemodes see them.
  */
 using CloneDash.Common.Compatibility;
+using CloneDash.Common.Data;
+using Nucleus.Common.Audio;
 
 namespace CloneDash.Common.Songs;
 
 public interface IChartSongProvider : ICloneDashModProvider<ISong>;
 
-public interface ISong : ICloneDashModDescriptor;
+public interface ISong : ICloneDashModDescriptor
+{
+    public SongMetadata FetchMetadata();
+}
 
 public interface ISongChart
 {
     public ISong GetSong();
+    public ChartMetadata FetchMetadata();
+    public ChartTiming GetTiming();
+    public IAudioClip GetAudioTrack();
+
+    /// <summary>What the chart's gamemode builds its level from; each gamemode casts it to its own type.</summary>
+    public object GetGamemodeData();
 }
+
+public sealed record SongMetadata(string Name);
+
+/// <summary>Difficulty is the level as the song's source shows it.</summary>
+public sealed record ChartMetadata(string Difficulty);

@@ -1,4 +1,4 @@
-namespace CloneDash.MuseDash1Compatibility.Core;
+namespace CloneDash.Compatibility.MuseDash.Core;
 [Nucleus.MarkForStaticConstruction]
 public class MD1ConversionStats()
 {
