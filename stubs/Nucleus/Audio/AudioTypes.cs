@@ -1,14 +1,7 @@
 /*
- * Stand-in for the engine: audio clips, playback handles and playback settings.
+ * Stand-in for the engine: playback handles and settings, and the audio system's contract.
  */
-using Nucleus.Commands;
-
 namespace Nucleus.Common.Audio;
-
-public interface IAudioClip
-{
-	void BindVolumeToConVar(ConVar convar);
-}
 
 public readonly record struct AudioPlaybackHandle(int ID)
 {

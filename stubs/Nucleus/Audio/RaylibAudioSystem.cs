@@ -13,7 +13,8 @@ public class RaylibAudioSystem : IAudioSystem
 {
 	private sealed class Playback
 	{
-		public required AudioClip Clip;
+		public required IAudioClip Clip;
+		public double Duration;
 		public AudioPlaybackSettings Settings;
 		public Music? Music;
 		public double Playhead;
@@ -33,10 +34,10 @@ public class RaylibAudioSystem : IAudioSystem
 
 	public AudioPlaybackHandle CreatePlayback(IAudioClip clip, ref AudioPlaybackSettings settings)
 	{
-		Playback playback = new() { Clip = (AudioClip)clip, Settings = settings };
+		Playback playback = new() { Clip = clip, Settings = settings, Duration = WavDuration(clip.Data.Span) };
 		if (DeviceOpen)
 		{
-			Music music = Raylib.LoadMusicStream(playback.Clip.FilePath);
+			Music music = Raylib.LoadMusicStreamFromMemory(clip.FileType, clip.Data.ToArray());
 			music.Looping = settings.Looping;
 			playback.Music = music;
 		}
@@ -121,13 +122,13 @@ public class RaylibAudioSystem : IAudioSystem
 		else
 		{
 			playback.Playhead += (EngineCore.Level?.RealtimeDelta ?? 0) * playback.Pitch;
-			if (playback.Playhead >= playback.Clip.Duration)
+			if (playback.Playhead >= playback.Duration)
 			{
 				if (playback.Settings.Looping)
-					playback.Playhead %= Math.Max(playback.Clip.Duration, double.Epsilon);
+					playback.Playhead %= Math.Max(playback.Duration, double.Epsilon);
 				else
 				{
-					playback.Playhead = playback.Clip.Duration;
+					playback.Playhead = playback.Duration;
 					playback.Complete = true;
 				}
 			}
@@ -151,7 +152,7 @@ public class RaylibAudioSystem : IAudioSystem
 	public bool IsPlaybackPaused(ref AudioPlaybackHandle handle) => Get(ref handle)?.Paused ?? false;
 
 	public double GetPlaybackDuration(ref AudioPlaybackHandle handle) =>
-		Get(ref handle) is not { } playback ? 0 : playback.Music is { } music ? Raylib.GetMusicTimeLength(music) : playback.Clip.Duration;
+		Get(ref handle) is not { } playback ? 0 : playback.Music is { } music ? Raylib.GetMusicTimeLength(music) : playback.Duration;
 
 	public void GetSoundPlayhead(ref AudioPlaybackHandle handle, ref double playhead)
 	{
@@ -176,6 +177,25 @@ public class RaylibAudioSystem : IAudioSystem
 		playback.Pitch = pitch;
 		if (playback.Music is { } music)
 			Raylib.SetMusicPitch(music, pitch);
+	}
+
+	/// <summary>Seconds of audio in RIFF/WAVE data: the data chunk's size over the byte rate; 0 for other data.</summary>
+	private static double WavDuration(ReadOnlySpan<byte> wav)
+	{
+		if (wav.Length < 12 || !wav[..4].SequenceEqual("RIFF"u8) || !wav[8..12].SequenceEqual("WAVE"u8))
+			return 0;
+		int byteRate = 0;
+		for (int at = 12; at + 8 <= wav.Length;)
+		{
+			ReadOnlySpan<byte> id = wav.Slice(at, 4);
+			int size = BitConverter.ToInt32(wav.Slice(at + 4, 4));
+			if (id.SequenceEqual("fmt "u8))
+				byteRate = BitConverter.ToInt32(wav.Slice(at + 16, 4));
+			else if (id.SequenceEqual("data"u8))
+				return byteRate > 0 ? (double)size / byteRate : 0;
+			at += 8 + size + (size & 1);
+		}
+		return 0;
 	}
 
 	/// <summary>
