@@ -31,6 +31,12 @@ public static class ConsoleSystem
 			return commands.GetValueOrDefault(name);
 	}
 
+	public static ConCommandBase[] GetAll()
+	{
+		lock (commands)
+			return [.. commands.Values.OrderBy(c => c.Name)];
+	}
+
 	/// <summary>Runs one console line now: "name args...", or several split by ';'.</summary>
 	public static void Exec(string line)
 	{

@@ -24,6 +24,7 @@ namespace Nucleus.Common.Graphics
 	public interface ITextureManager
 	{
 		IRenderTexture CreateRenderTexture(int width, int height, int channels, bool mipmaps, ImageFormat format = ImageFormat.R8G8B8A8);
+		ITexture LoadTextureFromFile(string path, bool flipY = false);
 	}
 
 	public partial class TextureManager : ITextureManager
