@@ -1,0 +1,122 @@
+/*
+ * More of MD1_SongChart: the chart as the Muse Dash 1 gamemode reads it. The stage's records are
+ * joined with their note configs and become enemies, events and scene changes.
+ */
+using CloneDash.Common.Songs;
+using CloneDash.Compatibility.MuseDash;
+
+namespace CloneDash.Common.Gamemodes.MuseDash.V1.Data;
+
+public partial class MD1_SongChart : ISongChart
+{
+	public const string SCENE_UID_PREFIX = "scene/musedash1/";
+
+	/// <summary>Health a heart gives.</summary>
+	public const int HEART_HEALTH = 40;
+
+	private MD1_GamemodeData? data;
+
+	public object GetGamemodeData() => data ??= BuildGamemodeData();
+
+	/// <summary>Seconds an enemy of note speed 1, 2 or 3 is on screen before its hit time.</summary>
+	private static double GetDt(int speed) => speed switch { 1 => 1.5, 3 => 0.75, _ => 1.0 };
+
+	private static EntityEnterDirection GetDirection(NoteConfigData note)
+		=> note.prefab_name.Contains("_up", StringComparison.Ordinal) ? EntityEnterDirection.Up
+		: note.prefab_name.Contains("_down", StringComparison.Ordinal) ? EntityEnterDirection.Down
+		: EntityEnterDirection.Normal;
+
+	private MD1_GamemodeData BuildGamemodeData()
+	{
+		StageInfo stage = GetStage();
+		MD1_GamemodeData result = new()
+		{
+			InitialScene = SCENE_UID_PREFIX + Song.Info.Scene,
+			StartOffset = (double)stage.delay,
+		};
+		result.TempoChanges.AddRange(GetTiming().TempoChanges);
+
+		foreach (MusicConfigData record in stage.musicDatas)
+		{
+			if (!MuseDash1Compatibility.Notes.TryGetValue(record.note_uid, out NoteConfigData? note))
+			{
+				Nucleus.Logs.Warn($"Muse Dash 1: {Song.BaseName}: no note config '{record.note_uid}'.");
+				continue;
+			}
+
+			double time = (double)record.time;
+			switch ((NoteType)note.type)
+			{
+				case NoteType.SceneChange:
+					result.SceneChanges.Add(new ChartSceneChange { SceneUID = SCENE_UID_PREFIX + note.scene, Time = time, Value = note.scene });
+					break;
+				case NoteType.Boss:
+					result.Events.Add(new MD1_SongChartEvent { Type = EventType.BossAction, Time = time, Length = (double)record.length, BossAction = note.boss_action });
+					break;
+				case NoteType.AutoOn or NoteType.AutoOff or NoteType.DisappearOn or NoteType.DisappearOff
+					or NoteType.DisappearBossOn or NoteType.DisappearBossOff or NoteType.SceneHideOn or NoteType.SceneHideOff:
+					result.Events.Add(new MD1_SongChartEvent { Type = GetEventType((NoteType)note.type), Time = time });
+					break;
+				default:
+					if (GetEntityType((NoteType)note.type) is MuseDash1EntityType type)
+						result.Entities.Add(CreateEntity(type, record, note));
+					break;
+			}
+		}
+		return result;
+	}
+
+	private static MuseDash1EntityType? GetEntityType(NoteType type) => type switch
+	{
+		NoteType.Monster => MuseDash1EntityType.SINGLE,
+		NoteType.Block => MuseDash1EntityType.Gear,
+		NoteType.Press => MuseDash1EntityType.SustainBeam,
+		NoteType.Hide => MuseDash1EntityType.Ghost,
+		NoteType.Hp => MuseDash1EntityType.HpBonus,
+		NoteType.Music => MuseDash1EntityType.ScoreBonus,
+		NoteType.Mul => MuseDash1EntityType.Masher,
+		_ => null
+	};
+
+	private static EventType GetEventType(NoteType type) => type switch
+	{
+		NoteType.AutoOn => EventType.AutoPlayOn,
+		NoteType.AutoOff => EventType.AutoPlayOff,
+		NoteType.DisappearOn => EventType.NotesHide,
+		NoteType.DisappearOff => EventType.NotesShow,
+		NoteType.DisappearBossOn => EventType.BossHide,
+		NoteType.DisappearBossOff => EventType.BossShow,
+		NoteType.SceneHideOn => EventType.BackgroundHide,
+		_ => EventType.BackgroundShow
+	};
+
+	private MD1_SongChartEntity CreateEntity(MuseDash1EntityType type, MusicConfigData record, NoteConfigData note)
+	{
+		double time = (double)record.time, dt = GetDt(note.speed);
+		return new MD1_SongChartEntity
+		{
+			Type = type,
+			Pathway = PathwaySet.Of(new PathwayId((byte)record.pathway)),
+			EnterDirection = GetDirection(note),
+			Layer = record.layer,
+			Blood = record.blood,
+			HitTime = time,
+			ShowTime = time - dt,
+			Length = (double)record.length,
+			Speed = note.speed,
+			Dt = dt,
+			Curve = record.curve,
+			LeftGreatRange = (double)note.left_great_range,
+			LeftPerfectRange = (double)note.left_perfect_range,
+			RightGreatRange = (double)note.right_great_range,
+			RightPerfectRange = (double)note.right_perfect_range,
+			Fever = note.fever,
+			Damage = note.damage,
+			Score = note.score,
+			Health = type == MuseDash1EntityType.HpBonus ? HEART_HEALTH : 0,
+			RelatedToBoss = note.boss_action is not ("" or "0"),
+			BossAction = note.boss_action,
+			DebuggingInfo = $"{Song.BaseName}#{record.id} {note.uid} ({note.des})",
+		};
+	}
+}
