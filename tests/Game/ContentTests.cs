@@ -38,7 +38,7 @@ public class ContentTests
 		Assert.Null(MuseDash1Compatibility.FindSong("beta"));
 		Assert.Equal(["beta_bloom", "beta_drive"], MuseDash1Compatibility.FindSongsStartingWith("beta").Select(s => s.BaseName).Order());
 		Assert.Equal("beta_drive", MuseDash1Compatibility.FindSimilarSongs("beta_driev").First().BaseName);
-		Assert.Equal("alpha_dawn", MuseDash1Compatibility.FindSimilarSongs("dawn").Single().BaseName);
+		Assert.Equal("alpha_dawn", MuseDash1Compatibility.FindSimilarSongs("alpa").First().BaseName);
 		Assert.Empty(MuseDash1Compatibility.FindSimilarSongs("zzzzzzzz"));
 	}
 

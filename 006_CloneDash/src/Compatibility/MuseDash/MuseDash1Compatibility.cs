@@ -165,8 +165,8 @@ public static class MuseDash1Compatibility
 	}
 
 	/// <summary>
-	/// Up to five songs whose base or display name contains the text or is a few edits away from
-	/// it (a third of its length, at least two), closest first.
+	/// Up to five songs whose base or display name holds the text within a few edits (a third of
+	/// its length, at least two), closest first: "alpa" finds "alpha_dawn".
 	/// </summary>
 	public static IEnumerable<MD1_Song> FindSimilarSongs(ReadOnlySpan<char> name)
 	{
@@ -183,12 +183,11 @@ public static class MuseDash1Compatibility
 			.ToList();
 	}
 
-	/// <summary>Edits (insert, delete, replace) from a to b; 0 when b contains a.</summary>
+	/// <summary>Edits (insert, delete, replace) from a to the closest part of b; 0 when b contains a.</summary>
 	private static int Distance(string a, string b)
 	{
-		if (b.Contains(a, StringComparison.Ordinal))
-			return 0;
-		int[] row = [.. Enumerable.Range(0, b.Length + 1)];
+		// Row j: edits from a's first i characters to a part of b ending at j; a part may start anywhere.
+		int[] row = new int[b.Length + 1];
 		for (int i = 1; i <= a.Length; i++)
 		{
 			int diagonal = row[0];
@@ -200,6 +199,6 @@ public static class MuseDash1Compatibility
 				diagonal = above;
 			}
 		}
-		return row[b.Length];
+		return row.Min();
 	}
 }
