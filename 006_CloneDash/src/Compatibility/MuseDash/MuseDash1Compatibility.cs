@@ -46,6 +46,8 @@ public static class MuseDash1Compatibility
 	public static string[]? StreamingFiles { get; private set; }
 
 	private static string? loadedPath;
+	/// <summary>The install that failed to load and why; it isn't read again until another is set.</summary>
+	private static (string Path, MD1CompatLayerInitResult Result)? failed;
 	private static readonly Lock initLock = new();
 
 	public static bool Initialized => Initialize() == MD1CompatLayerInitResult.OK;
@@ -55,14 +57,22 @@ public static class MuseDash1Compatibility
 		using (initLock.EnterScope())
 		{
 			if (!Steam.FindApp(INSTALL_DIR).IsOK(out string? path, out AppStatus status))
+			{
+				Unload();
 				return status == AppStatus.SteamNotInstalled ? MD1CompatLayerInitResult.SteamNotInstalled : MD1CompatLayerInitResult.MuseDashNotInstalled;
+			}
 			if (path == loadedPath)
 				return MD1CompatLayerInitResult.OK;
+			if (failed?.Path == path)
+				return failed.Value.Result;
 
 			Unload();
 			string streaming = Path.Combine(path, "MuseDash_Data", "StreamingAssets");
 			if (!Directory.Exists(streaming))
+			{
+				failed = (path, MD1CompatLayerInitResult.StreamingAssetsNotFound);
 				return MD1CompatLayerInitResult.StreamingAssetsNotFound;
+			}
 
 			AssetsManager assets = new();
 			try
@@ -75,6 +85,7 @@ public static class MuseDash1Compatibility
 			{
 				Logs.Error($"Muse Dash 1: can't read the install at '{path}': {e.Message}");
 				Unload();
+				failed = (path, MD1CompatLayerInitResult.ConfigsInvalid);
 				return MD1CompatLayerInitResult.ConfigsInvalid;
 			}
 
