@@ -46,6 +46,8 @@ public static class MuseDash1Compatibility
 	public static string[]? StreamingFiles { get; private set; }
 
 	private static string? loadedPath;
+	/// <summary>The install that failed to load and why; it isn't read again until another is set.</summary>
+	private static (string Path, MD1CompatLayerInitResult Result)? failed;
 	private static readonly Lock initLock = new();
 
 	public static bool Initialized => Initialize() == MD1CompatLayerInitResult.OK;
@@ -55,14 +57,22 @@ public static class MuseDash1Compatibility
 		using (initLock.EnterScope())
 		{
 			if (!Steam.FindApp(INSTALL_DIR).IsOK(out string? path, out AppStatus status))
+			{
+				Unload();
 				return status == AppStatus.SteamNotInstalled ? MD1CompatLayerInitResult.SteamNotInstalled : MD1CompatLayerInitResult.MuseDashNotInstalled;
+			}
 			if (path == loadedPath)
 				return MD1CompatLayerInitResult.OK;
+			if (failed?.Path == path)
+				return failed.Value.Result;
 
 			Unload();
 			string streaming = Path.Combine(path, "MuseDash_Data", "StreamingAssets");
 			if (!Directory.Exists(streaming))
+			{
+				failed = (path, MD1CompatLayerInitResult.StreamingAssetsNotFound);
 				return MD1CompatLayerInitResult.StreamingAssetsNotFound;
+			}
 
 			AssetsManager assets = new();
 			try
@@ -75,6 +85,7 @@ public static class MuseDash1Compatibility
 			{
 				Logs.Error($"Muse Dash 1: can't read the install at '{path}': {e.Message}");
 				Unload();
+				failed = (path, MD1CompatLayerInitResult.ConfigsInvalid);
 				return MD1CompatLayerInitResult.ConfigsInvalid;
 			}
 
@@ -165,8 +176,8 @@ public static class MuseDash1Compatibility
 	}
 
 	/// <summary>
-	/// Up to five songs whose base or display name contains the text or is a few edits away from
-	/// it (a third of its length, at least two), closest first.
+	/// Up to five songs whose base or display name holds the text within a few edits (a third of
+	/// its length, at least two), closest first: "alpa" finds "alpha_dawn".
 	/// </summary>
 	public static IEnumerable<MD1_Song> FindSimilarSongs(ReadOnlySpan<char> name)
 	{
@@ -183,12 +194,11 @@ public static class MuseDash1Compatibility
 			.ToList();
 	}
 
-	/// <summary>Edits (insert, delete, replace) from a to b; 0 when b contains a.</summary>
+	/// <summary>Edits (insert, delete, replace) from a to the closest part of b; 0 when b contains a.</summary>
 	private static int Distance(string a, string b)
 	{
-		if (b.Contains(a, StringComparison.Ordinal))
-			return 0;
-		int[] row = [.. Enumerable.Range(0, b.Length + 1)];
+		// Row j: edits from a's first i characters to a part of b ending at j; a part may start anywhere.
+		int[] row = new int[b.Length + 1];
 		for (int i = 1; i <= a.Length; i++)
 		{
 			int diagonal = row[0];
@@ -200,6 +210,6 @@ public static class MuseDash1Compatibility
 				diagonal = above;
 			}
 		}
-		return row[b.Length];
+		return row.Min();
 	}
 }
