@@ -25,7 +25,7 @@ public enum MD1CompatLayerInitResult
 	ConfigsInvalid,
 }
 
-public static class MuseDash1Compatibility
+public static partial class MuseDash1Compatibility
 {
 	public const string INSTALL_DIR = "Muse Dash";
 
