@@ -43,8 +43,8 @@ public sealed class GameEventManager
     /// </summary>
     public void Fire<T>(ref T ev) where T : struct, IGameEvent
     {
-        // The value is read but not used for output here.
-        gameevents_debug.GetBool();
+        if (gameevents_debug.GetBool())
+            Logs.Print($"[game event] {typeof(T).Name}: {ev}");
         GameEventManager.Channel<T> channel = this.GetChannel<T>(false);
         if (channel == null)
             return;

@@ -3,6 +3,7 @@
  */
 using CloneDash.Common.Compatibility;
 using CloneDash.Common.Data;
+using CloneDash.Common.Gamemodes;
 using Nucleus.Common.Audio;
 
 namespace CloneDash.Common.Songs;
@@ -20,6 +21,9 @@ public interface ISongChart
     public ChartMetadata FetchMetadata();
     public ChartTiming GetTiming();
     public IAudioClip GetAudioTrack();
+
+    /// <summary>The gamemode that plays the chart.</summary>
+    public IGamemodeDescriptor GetGamemode();
 
     /// <summary>What the chart's gamemode builds its level from; each gamemode casts it to its own type.</summary>
     public object GetGamemodeData();
