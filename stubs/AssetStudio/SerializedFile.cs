@@ -17,6 +17,7 @@ public sealed class SerializedFile
         ["TextAsset"] = () => new TextAsset(),
         ["AudioClip"] = () => new AudioClip(),
         ["Texture2D"] = () => new Texture2D(),
+        ["GameObject"] = () => new GameObject(),
     };
 
     /// <summary>

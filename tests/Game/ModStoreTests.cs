@@ -2,6 +2,8 @@
  * The mod-store framework: UID parsing, and a store listing the providers that discovery finds.
  */
 using CloneDash.Common.Compatibility;
+using CloneDash.Common.Gamemodes;
+using CloneDash.Common.Gamemodes.MuseDash.V1;
 using CloneDash.Elfins;
 using Nucleus.Commands;
 
@@ -45,5 +47,9 @@ public class TestElfinProvider() : ModProvider<IElfinDescriptor>("Test", "test")
 	private class TestElfin(ICloneDashModProvider provider) : SimpleModDescriptor("Helper", "helper", provider), IElfinDescriptor
 	{
 		public ReadOnlySpan<char> GetPerk() => "none";
+		public bool SilencesCharacter() => false;
+		public void ApplyQuirks(ref MuseDash1GameplayQuirks quirks) { }
+		public Type GetRuntimeType() => typeof(object);
+		public IGamemodeDescriptor GetGamemode() => null!;
 	}
 }

@@ -9,6 +9,7 @@ using CloneDash.Characters;
 using CloneDash.Common;
 using CloneDash.Common.Compatibility;
 using CloneDash.Common.Game;
+using CloneDash.Common.Gamemodes;
 using CloneDash.Common.Gamemodes.MuseDash.V1;
 using CloneDash.Compatibility.MuseDash;
 using CloneDash.Compatibility.Unity;

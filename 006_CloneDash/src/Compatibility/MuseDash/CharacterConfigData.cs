@@ -1,5 +1,6 @@
 /*
- * One record of the character config. A character's ID is its BGM name without "_bgm".
+ * One record of the character config. A character's ID is its BGM name without "_bgm"; the shows
+ * name the game objects of its models: the player in battle and the hologram beside it.
  */
 using Newtonsoft.Json;
 
@@ -9,4 +10,16 @@ public class CharacterConfigData
 {
 	[JsonProperty("bgm", Required = Required.Always)]
 	public string BGM;
+
+	[JsonProperty("characterName")]
+	public string CharacterName = "";
+
+	[JsonProperty("cosplayName")]
+	public string CosplayName = "";
+
+	[JsonProperty("battleShow")]
+	public string BattleShow = "";
+
+	[JsonProperty("battleSubShow")]
+	public string BattleSubShow = "";
 }
