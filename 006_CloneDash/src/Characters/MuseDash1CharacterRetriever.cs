@@ -18,7 +18,12 @@ public class MuseDash1CharacterRetriever : ModProvider<ICharacterDescriptor>, IC
     public static string GetID(CharacterConfigData cfd) => cfd.BGM.Replace("_bgm", "");
 
     /// <summary>
-    /// Unlike FindByID, this does not check Initialized first.
+    /// Loads the install on first use; the store skips the provider while there is none.
+    /// </summary>
+    public override bool IsEnabled() => MuseDash1Compatibility.Initialized;
+
+    /// <summary>
+    /// Unlike FindByID, this does not check Initialized first; the store asks IsEnabled.
     /// </summary>
     public override IEnumerable<string> GetAvailableIDs()
     {

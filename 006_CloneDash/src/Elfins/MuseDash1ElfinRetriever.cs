@@ -14,6 +14,11 @@ namespace CloneDash.Elfins {
         }
 
         public static string GetID(ElfinConfigData efd) => efd.Prefab;
+
+        /// <summary>
+        /// Loads the install on first use; the store skips the provider while there is none.
+        /// </summary>
+        public override bool IsEnabled() => MuseDash1Compatibility.Initialized;
         public override IEnumerable<string> GetAvailableIDs() { 
             foreach (var efd in MuseDash1Compatibility.Elfins) { 
                 if (efd.Hide) continue;

@@ -11,11 +11,9 @@ public class MuseDash1FeverProvider() : ModProvider<IMuseDash1FeverDescriptor>("
 {
     public const string BATTLE_FEVER = "battle_fever";
 
-    public override IEnumerable<string> GetAvailableIDs()
-    {
-        if (MuseDash1Compatibility.Initialized)
-            yield return BATTLE_FEVER;
-    }
+    public override bool IsEnabled() => MuseDash1Compatibility.Initialized;
+
+    public override IEnumerable<string> GetAvailableIDs() => [BATTLE_FEVER];
 
     public override IMuseDash1FeverDescriptor? FindByID(ReadOnlySpan<char> id)
         => MuseDash1Compatibility.Initialized && id.Equals(BATTLE_FEVER, StringComparison.Ordinal) ? new MuseDash1FeverDescriptor(BATTLE_FEVER, this) : null;
