@@ -96,6 +96,24 @@ public class MuseDash1ElfinComponent : IRhythmGameComponent, IRhythmGameThinker
         missToGreatLeft = Quirks.MissToGreat;
     }
 
+    /// <summary>
+    /// Puts back the quirks captured at load (undoing a hatch), the saves and the revive, and
+    /// hides the elfin, which restores its own model; it appears again as at the start.
+    /// </summary>
+    public void Reset()
+    {
+        Quirks = loadedQuirks;
+        missToGreatLeft = Quirks.MissToGreat;
+        hatchedForm = null;
+        linActive = false;
+        reviveUsed = false;
+        reviveTicksLeft = 0;
+        rhythmBuff = false;
+        rhythmCounter = 0;
+        emojiAt = double.MaxValue;
+        Elfin?.Hide();
+    }
+
     public void Think(FrameState frameState)
     {
         if (Elfin == null) return;
