@@ -6,7 +6,6 @@
 using CloneDash.Common.Data;
 using CloneDash.Common.Game;
 using CloneDash.Common.Gamemodes.MuseDash.V1.Data;
-using CloneDash.Common.Gamemodes.MuseDash.V1.Logic;
 using Nucleus;
 using Nucleus.Common.Graphics;
 

@@ -4,6 +4,7 @@
  */
 using CloneDash.Common.Songs;
 using CloneDash.Compatibility.MuseDash;
+using CloneDash.Game.Entities;
 
 namespace CloneDash.Common.Gamemodes.MuseDash.V1.Data;
 
@@ -58,8 +59,13 @@ public partial class MD1_SongChart : ISongChart
 					result.Events.Add(new MD1_SongChartEvent { Type = GetEventType((NoteType)note.type), Time = time });
 					break;
 				default:
-					if (GetEntityType((NoteType)note.type) is MuseDash1EntityType type)
-						result.Entities.Add(CreateEntity(type, record, note));
+					if (GetEntityType((NoteType)note.type) is not MuseDash1EntityType type)
+						break;
+					MD1_SongChartEntity entity = CreateEntity(type, record, note);
+					result.Entities.Add(entity);
+					// A masher the boss holds is mashed on the boss.
+					if (type == MuseDash1EntityType.Structure && entity.RelatedToBoss)
+						result.Events.Add(new MD1_SongChartEvent { Type = EventType.BossMasher, Time = time, Length = entity.Length, BossAction = note.boss_action });
 					break;
 			}
 		}
@@ -69,12 +75,12 @@ public partial class MD1_SongChart : ISongChart
 	private static MuseDash1EntityType? GetEntityType(NoteType type) => type switch
 	{
 		NoteType.Monster => MuseDash1EntityType.SINGLE,
-		NoteType.Block => MuseDash1EntityType.Gear,
-		NoteType.Press => MuseDash1EntityType.SustainBeam,
-		NoteType.Hide => MuseDash1EntityType.Ghost,
+		NoteType.Block => MuseDash1EntityType.Ground,
+		NoteType.Press => MuseDash1EntityType.Piano,
+		NoteType.Hide => MuseDash1EntityType.NOTE,
 		NoteType.Hp => MuseDash1EntityType.HpBonus,
 		NoteType.Music => MuseDash1EntityType.ScoreBonus,
-		NoteType.Mul => MuseDash1EntityType.Masher,
+		NoteType.Mul => MuseDash1EntityType.Structure,
 		_ => null
 	};
 
@@ -93,10 +99,14 @@ public partial class MD1_SongChart : ISongChart
 	private MD1_SongChartEntity CreateEntity(MuseDash1EntityType type, MusicConfigData record, NoteConfigData note)
 	{
 		double time = (double)record.time, dt = GetDt(note.speed);
+		bool boss = note.boss_action is not ("" or "0");
 		return new MD1_SongChartEntity
 		{
-			Type = type,
-			Pathway = PathwaySet.Of(new PathwayId((byte)record.pathway)),
+			// An enemy the boss throws or holds is of the boss's kind.
+			Type = boss && type == MuseDash1EntityType.SINGLE ? MuseDash1EntityType.EnemyAttack : type,
+			Variant = boss ? EntityVariant.Delayed : EntityVariant.Normal,
+			// The chart's lane 0 is the road, 1 the air.
+			Pathway = (record.pathway == 0 ? PathwayLayout.MuseDashBottom : PathwayLayout.MuseDashTop).AsSet,
 			EnterDirection = GetDirection(note),
 			Layer = record.layer,
 			Blood = record.blood,
@@ -114,7 +124,7 @@ public partial class MD1_SongChart : ISongChart
 			Damage = note.damage,
 			Score = note.score,
 			Health = type == MuseDash1EntityType.HpBonus ? HEART_HEALTH : 0,
-			RelatedToBoss = note.boss_action is not ("" or "0"),
+			RelatedToBoss = boss,
 			BossAction = note.boss_action,
 			DebuggingInfo = $"{Song.BaseName}#{record.id} {note.uid} ({note.des})",
 		};

@@ -2,6 +2,7 @@
  * One enemy of a loaded chart, as the chart component turns it into a DashEnemy: its kind, lane,
  * timing, look and rewards, from the chart's record and its note config.
  */
+using CloneDash.Game.Entities;
 
 namespace CloneDash.Common.Gamemodes.MuseDash.V1.Data;
 
@@ -10,7 +11,7 @@ public class MD1_SongChartEntity
 	public MuseDash1EntityType Type;
 	public PathwaySet Pathway;
 	public EntityEnterDirection EnterDirection = EntityEnterDirection.Normal;
-	public int Variant;
+	public EntityVariant Variant;
 	public int Layer;
 	public bool Flipped;
 	public bool Blood;
