@@ -2,12 +2,9 @@
  * Four positional record structs that implement IGameEvent, so each event is a value type compared
  * by its fields.
  */
-using CloneDash.Assets;
 using CloneDash.Game.Entities;
 using CloneDash.Common;
 using CloneDash.Common.Game;
-using CloneDash.Common.Game.Entities;
-using CloneDash.Common.Game.Road;
 using CloneDash.Common.Gamemodes.MuseDash;
 using Nucleus;
 using Nucleus.Common;

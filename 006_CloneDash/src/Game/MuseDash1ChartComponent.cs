@@ -124,18 +124,16 @@ public class MuseDash1ChartComponent : IRhythmGameComponent, IRhythmGameThinker 
           var sceneChange = new SceneChange(eventComponents, gameplayPos.GetSceneArrayIndex());
           Events.Add(sceneChange);
           ReadyToBuildEvents.Add(sceneChange);
-          EventManager.Add(sceneChange);
-          // Time is set after the event has been added to EventManager.
           sceneChange.Time = desc.Time;
+          EventManager.Add(sceneChange);
           sceneChanges.Add(sceneChange);
         }
       }
     }
 
-    // This entry always maps to scene 0. It is appended after the chart's changes and never
-    // sorted, so the backwards scan in GetSceneAtTime reaches it only when no chart change is due
-    // yet.
-    sceneChanges.Add(new SceneChange(eventComponents, 0));
+    // This entry always maps to scene 0. It goes first, so the backwards scan in GetSceneAtTime
+    // reaches it only when no chart change is due yet.
+    sceneChanges.Insert(0, new SceneChange(eventComponents, 0));
     using (StaticSequentialProfiler.StartStackFrame("Load Enemies")) {
       Boss.PreBuildVisuals();
       foreach (var posi in scenes.GetAllScenes())
@@ -268,7 +266,7 @@ public class MuseDash1ChartComponent : IRhythmGameComponent, IRhythmGameThinker 
       // Check for full combo
       if (Stats.CalculateFullCombo()) {
         Logs.Info("Full combo achieved.");
-        Hitsounds.Play(SceneSound.Skill);
+        Hitsounds.Play(SceneSound.FullCombo);
         events.Fire(new FullComboGameEvent());
       }
     }

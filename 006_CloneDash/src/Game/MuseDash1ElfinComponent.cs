@@ -88,6 +88,17 @@ public class MuseDash1ElfinComponent : IRhythmGameComponent, IRhythmGameThinker
 
     public void Prepare() => Elfin?.Prepare();
 
+    /// <summary>Restart and seek: the quirks as loaded, and every skill unused again.</summary>
+    public void Reset()
+    {
+        Quirks = loadedQuirks;
+        missToGreatLeft = Quirks.MissToGreat;
+        hatchedForm = null;
+        linActive = reviveUsed = rhythmBuff = false;
+        reviveTicksLeft = rhythmCounter = emoji = 0;
+        emojiAt = double.MaxValue;
+    }
+
     public void Load()
     {
         Elfin?.Initialize();

@@ -1,7 +1,9 @@
 using System;
 using CloneDash.Common.Game;
 using CloneDash.Common.Gamemodes.MuseDash.V1;
+using CloneDash.Common.Gamemodes.MuseDash;
 using Nucleus;
+using Nucleus.Types;
 
 namespace CloneDash.Game;
 
@@ -62,6 +64,14 @@ public class MuseDash1RulesComponent : IRhythmGameThinker {
 	}
 
 	public bool InFeverAt(double time) => Fever.IsActiveAt(time);
+
+	public RhythmGameThinkPhase Phase => RhythmGameThinkPhase.Judge;
+
+	/// <summary>With manual fever, the Fever action lets a full gauge loose.</summary>
+	public void Think(FrameState frameState) {
+		if (Fever.Manual && Input.State.ClickCount(MuseDashActions.Fever) > 0)
+			Fever.TryEnter();
+	}
 	
 	public void AddScore(int score, DashEnemy responsible = null) {
 		double fscore = score;

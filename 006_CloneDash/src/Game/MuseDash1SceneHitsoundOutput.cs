@@ -11,7 +11,7 @@ public class MuseDash1SceneHitsoundOutput(MuseDash1ScenesComponent scenes) : IHi
 	/// </summary>
 	public void Play(HitsoundCue cue, int hits) {
 		SceneSound sceneSound = default;
-		if(cue.TryGetEnum<SceneSound>(ref sceneSound) && scenes.HasActiveScene(out var scene))
+		if(cue.TryGetEnum<SceneSound>(out sceneSound) && scenes.HasActiveScene(out var scene))
 			scene.PlaySound(sceneSound, hits);
 	}
 }

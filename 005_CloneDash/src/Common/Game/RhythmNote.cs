@@ -91,6 +91,9 @@ public abstract class RhythmNote : Entity, IScrollable
 		Kill();
 	}
 
+	/// <summary>Ends the note with no other effect.</summary>
+	protected void Die() => Dead = true;
+
 	public void RewardPlayer()
 	{
 		if (DidRewardPlayer || !CanAffectPlayer())

@@ -1,0 +1,45 @@
+/*
+ * More of MuseDash1JudgeComponent: the presses of one lane this frame. While mashing every press
+ * goes to the masher; otherwise each press polls the lane, the character attacks, and a note in
+ * its great window is hit (perfect inside its perfect window), a sustain starting its hold.
+ */
+using CloneDash.Common.Gamemodes.MuseDash;
+using CloneDash.Game.Entities;
+using CloneDash.Game.Input;
+
+namespace CloneDash.Game;
+
+public partial class MuseDash1JudgeComponent
+{
+	private void HitLogic(PathwayId pathway) {
+		int clicks = Input.State.ClickCount(Pathways.Layout[pathway].Action);
+		for (int i = 0; i < clicks; i++) {
+			if (Mash.InMashState) {
+				Mash.SubmitMashHit();
+				continue;
+			}
+			if (!CanHit(pathway))
+				return;
+
+			PollResult result = Poll(new PollParams { Pathway = pathway, AmountOfTimesHit = i, HitsRemaining = clicks - i - 1 });
+			if (Pathways.Layout.IsAirSide(pathway))
+				Character.AttackAir(pathway, in result);
+			else
+				Character.AttackGround(pathway, result);
+			LastAttackPathway = pathway;
+			LastAttackTime = Conductor.Time;
+
+			if (result.HitEntity is not DashEnemy entity)
+				continue;
+			EnterHitState();
+			entity.WasHitPerfect = result.IsPerfect;
+			entity.JudgedTime = GetJudgedTime(entity);
+			entity.Hit(pathway, result.Precision);
+			if (entity is SustainBeam sustain)
+				Sustains.StartSustain(pathway, sustain);
+			if (!level.IsSeeking && !SuppressHitMessages)
+				events.Fire(new NoteHitGameEvent(entity, pathway, result.IsPerfect, result.Precision, Fever.InFever, result.EarlyLate));
+			ExitHitState();
+		}
+	}
+}
