@@ -55,7 +55,7 @@ public class MuseDash1BossComponent : IRhythmGameComponent, IRhythmGameThinker
 
 	public void Load()
 	{
-		var cues = new List<(double, DashEnemy?, string?, Cue)>();
+		var cues = new List<(double Time, DashEnemy? Note, string? Action, Cue Cue)>();
 		foreach (var note in chart.EnemyManager.GetAll()) {
 			if (IsBossAction(note.BossAction))
 				cues.Add((note.GetVisualHitTime() - note.Dt, note, note.BossAction, Cue.Action));

@@ -27,6 +27,9 @@ public interface ISongChart
 
     /// <summary>What the chart's gamemode builds its level from; each gamemode casts it to its own type.</summary>
     public object GetGamemodeData();
+
+    /// <summary>The chart's difficulty level as a number; 0 when it is none.</summary>
+    public int GetRatingNumber() => int.TryParse(FetchMetadata().Difficulty, out int rating) ? rating : 0;
 }
 
 public sealed record SongMetadata(string Name);

@@ -2,6 +2,8 @@
  * More of MD1_SongChart: the chart as the Muse Dash 1 gamemode reads it. The stage's records are
  * joined with their note configs and become enemies, events and scene changes.
  */
+using CloneDash.Common.Compatibility;
+using CloneDash.Common.Gamemodes;
 using CloneDash.Common.Songs;
 using CloneDash.Compatibility.MuseDash;
 using CloneDash.Game.Entities;
@@ -11,6 +13,7 @@ namespace CloneDash.Common.Gamemodes.MuseDash.V1.Data;
 public partial class MD1_SongChart : ISongChart
 {
 	public const string SCENE_UID_PREFIX = "scene/musedash1/";
+	public const string GAMEMODE_UID = "gamemode/musedash1/standard";
 
 	/// <summary>Health a heart gives.</summary>
 	public const int HEART_HEALTH = 40;
@@ -18,6 +21,8 @@ public partial class MD1_SongChart : ISongChart
 	private MD1_GamemodeData? data;
 
 	public object GetGamemodeData() => data ??= BuildGamemodeData();
+
+	public IGamemodeDescriptor GetGamemode() => ModStores.Get<GamemodeMod>().GetDescriptorByUID(GAMEMODE_UID);
 
 	/// <summary>Seconds an enemy of note speed 1, 2 or 3 is on screen before its hit time.</summary>
 	private static double GetDt(int speed) => speed switch { 1 => 1.5, 3 => 0.75, _ => 1.0 };
