@@ -11,6 +11,12 @@ public class FlashBangEffectColorChange : ScreenspaceEffectEvent<FlashbangScreen
     private DashEventComponents components;
     private FlashbangColor color;
 
+    public FlashBangEffectColorChange(DashEventComponents components, FlashbangColor color) : base(components, 0)
+    {
+        this.components = components;
+        this.color = color;
+    }
+
     public override void Activate()
     {
         components.Effects.Get<FlashbangScreenEffect>().SetFlashbangColor(color);

@@ -2,6 +2,7 @@
  * Defines flashbang phases (start, high, end) and a screenspace effect event holding one phase.
  */
 using System;
+using CloneDash.Game;
 
 namespace CloneDash.MD1_Compat.Game.Events;
 
@@ -15,4 +16,6 @@ public enum FlashbangParam : sbyte
 public class FlashbangEffect : ScreenspaceEffectEvent<FlashbangScreenEffect> 
 {
     public readonly FlashbangParam Type;    
+
+    public FlashbangEffect(DashEventComponents components, FlashbangParam type) : base(components, (sbyte)type) => Type = type;
 }

@@ -1,7 +1,6 @@
 /*
  * Signed focus-line mode: zero is off, negative is black, positive is white.
  */
-using CloneDash.Game.Scenes;
 
 namespace CloneDash.MD1_Compat.Game.Events;
 
