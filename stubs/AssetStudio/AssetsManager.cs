@@ -15,7 +15,27 @@ public sealed class AssetsManager
     public void LoadFolder(string folder)
     {
         foreach (string path in Directory.GetFiles(folder, "*.json").Order(StringComparer.Ordinal))
-            assetsFileList.Add(new SerializedFile(path));
+            assetsFileList.Add(new SerializedFile(path) { assetsManager = this });
+    }
+
+    /// <summary>
+    /// Pins the loaded bundles of those names that an asset needs (every bundle of the folder is
+    /// loaded up front here, so none has to be read); true when any was found.
+    /// </summary>
+    public bool LoadDependenciesContaining(ReadOnlySpan<char> assetName, HashSet<string> fileNames, HashSet<SerializedFile> pinned)
+    {
+        bool found = false;
+        foreach (SerializedFile file in assetsFileList)
+            if (fileNames.Contains(file.fileName))
+                found |= pinned.Add(file) || true;
+        return found;
+    }
+
+    /// <summary>Unpins a bundle: drops the data its assets have read.</summary>
+    public void Release(SerializedFile file)
+    {
+        foreach (Object asset in file.Objects)
+            asset.Unload();
     }
 
     /// <summary>The first asset of that type and name (compared exactly), or null.</summary>

@@ -5,10 +5,15 @@
  */
 namespace AssetStudio;
 
-public abstract class Object
+public abstract partial class Object
 {
     public string m_Name = "";
     public SerializedFile assetsFile = null!;
+    public long m_PathID;
+    public ClassIDType type;
+    /// <summary>Set when the asset came with its fields ("data"), as a type tree would.</summary>
+    public SerializedType? serializedType;
+    internal Newtonsoft.Json.Linq.JObject? fields;
 
     /// <summary>The data file, relative to the bundle's folder.</summary>
     internal string dataPath = "";
@@ -29,7 +34,23 @@ public sealed class AudioClip : Object
     public byte[] GetAudioData() => ReadData();
 }
 
-public sealed class Texture2D : Object
+public sealed class Texture2D : Texture
 {
+    public int m_Width, m_Height;
+    public TextureFormat m_TextureFormat;
+
     public byte[] GetImageData() => ReadData();
+
+    /// <summary>The image file's bytes (a PNG).</summary>
+    public ResourceReader image_data => new(ReadData);
+}
+
+public enum TextureFormat
+{
+    Alpha8 = 1,
+    RGB24 = 3,
+    RGBA32 = 4,
+    ARGB32 = 5,
+    DXT1 = 10,
+    DXT5 = 12,
 }

@@ -7,3 +7,6 @@ namespace Nucleus.Common.Filesystem { internal static class NamespaceMarker; }
 namespace Nucleus.Filesystem { internal static class NamespaceMarker; }
 namespace Nucleus.Util.Buffers { internal static class NamespaceMarker; }
 namespace Nucleus.Coroutine { internal static class NamespaceMarker; }
+namespace Nucleus.Diagnostics { internal static class NamespaceMarker; }
+namespace Nucleus.Interop { internal static class NamespaceMarker; }
+namespace Nucleus.Models { internal static class NamespaceMarker; }

@@ -8,17 +8,19 @@ namespace Nucleus.Common.Graphics;
 
 public interface ITexture : IDisposable
 {
-	float GetWidth();
+	int GetWidth();
 	int GetHeight();
 	uint GetTextureHandle();
 	bool IsValid();
+	bool HasPublicFlags(PublicTextureFlags flags) => false;
+	void SetWrap(TextureWrap wrap) { }
 }
 
 public class Texture(Texture2D texture) : ITexture
 {
 	public Texture2D Handle { get; } = texture;
 
-	public float GetWidth() => Handle.Width;
+	public int GetWidth() => Handle.Width;
 	public int GetHeight() => Handle.Height;
 	public uint GetTextureHandle() => Handle.Id;
 	public bool IsValid() => Handle.Id != 0;

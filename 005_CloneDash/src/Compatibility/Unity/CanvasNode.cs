@@ -3,6 +3,8 @@ using Nucleus.Models;
 using Nucleus.Particles;
 using System.Numerics;
 using System.Runtime.CompilerServices;
+using Vector3 = System.Numerics.Vector3;
+using Quaternion = System.Numerics.Quaternion;
 
 namespace CloneDash.Compatibility.Unity;
 

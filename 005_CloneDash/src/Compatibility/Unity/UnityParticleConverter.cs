@@ -8,6 +8,7 @@ using Nucleus.Common.Graphics;
 using Nucleus.Particles;
 using AssetStudio;
 using Matrix4x4 = System.Numerics.Matrix4x4;
+using Texture = AssetStudio.Texture;
 using Vector2 = System.Numerics.Vector2;
 using Vector3 = System.Numerics.Vector3;
 using Vector4 = System.Numerics.Vector4;

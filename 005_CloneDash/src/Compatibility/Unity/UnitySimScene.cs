@@ -314,7 +314,7 @@ public abstract class UnitySimScene
         Raylib_cs.Rlgl.Frustum(-top * aspect, top * aspect, -top, top, near, far);
         Raylib_cs.Rlgl.MatrixMode(Raylib_cs.MatrixMode.ModelView);
         Raylib_cs.Rlgl.LoadIdentity();
-        Raylib_cs.Rlgl.MultMatrixf(Raylib_cs.Raymath.MatrixToFloatV(Raylib_cs.Raymath.MatrixLookAt(eye, center, upVector)));
+        Raylib_cs.Rlgl.MultMatrixf(Raylib_cs.Raymath.MatrixLookAt(eye, center, upVector));
         Raylib_cs.Rlgl.EnableDepthTest();
         Raylib_cs.Rlgl.EnableDepthMask();
         Raylib_cs.Rlgl.DisableBackfaceCulling();
@@ -353,7 +353,7 @@ public abstract class UnitySimScene
         foreach (var batch in meshBatches)
         {
             var mesh = batch.Mesh;
-            Raylib_cs.Raylib.UnloadMesh(ref mesh);
+            Raylib_cs.Raylib.UnloadMesh(mesh);
         }
         meshBatches.Clear();
 
@@ -505,7 +505,7 @@ public abstract class UnitySimScene
     /// Registers the object in pathIdToObject before reading its components and children, so a path
     /// ID seen again returns the existing object, which keeps its first parent.
     /// </summary>
-    protected SceneObject? ImportGameObject(GameObject? unityGO, SceneTransform? parent)
+    protected SceneObject? ImportGameObject(GameObject? unityGO, SceneTransform? parent = null)
     {
         if (unityGO == null)
             return null;
