@@ -15,7 +15,7 @@ public static partial class MuseDash1Compatibility
 {
 	/// <summary>The serialized fields of the skeleton component of the named game object, or null.</summary>
 	internal static OrderedDictionary? FindSkeletonComponent(string name)
-		=> StreamingAssets?.FindAssetByName<GameObject>(name)?.ToType();
+		=> Initialized ? StreamingAssets?.FindAssetByName<GameObject>(name)?.ToType() : null;
 
 	/// <summary>Reads the skeleton of the named game object; a missing object or skeleton throws FileNotFoundException.</summary>
 	internal static ModelData LoadModelData(string name)

@@ -1,0 +1,68 @@
+/*
+ * Characters and elfins over the stand-in install: the character store, an elfin chosen from the
+ * console with its quirks and perk, and the model runtime playing a character's animations.
+ */
+using CloneDash.Characters;
+using CloneDash.Common.Compatibility.Valve;
+using CloneDash.Common.Gamemodes.MuseDash.V1;
+using CloneDash.Elfins;
+using Nucleus.Commands;
+using Nucleus.Models.Runtime;
+
+namespace Tests.Game;
+
+public class CharacterTests
+{
+	private static readonly string Library = Path.Combine(AppContext.BaseDirectory[..AppContext.BaseDirectory.IndexOf("/tests/")], "stubs", "SteamLibrary");
+
+	[Fact]
+	public void CharacterStoreListsTheInstallsCharacters()
+	{
+		Steam.steam_library.SetValue(Library);
+		Assert.Equal(["character/musedash1/bad_girl", "character/musedash1/bass_girl"], CharacterMod.Instance.GetAllDescriptorUIDs().Order());
+		ConsoleSystem.Exec("character character/musedash1/bass_girl");
+		Assert.Equal("Bassist Stand-in", CharacterMod.Instance.GetActive()?.GetName());
+	}
+
+	[Fact]
+	public void ElfinChosenFromTheConsoleAppliesItsQuirks()
+	{
+		Steam.steam_library.SetValue(Library);
+		Assert.DoesNotContain("elfin/musedash1/elfin_egg", ElfinMod.Instance.GetAllDescriptorUIDs());
+		ConsoleSystem.Exec("elfin elfin/musedash1/elfin_egg");
+		IElfinDescriptor egg = ElfinMod.Instance.GetActive()!;
+		MuseDash1GameplayQuirks quirks = default;
+		egg.ApplyQuirks(ref quirks);
+		Assert.True(quirks.NeonEgg);
+		Assert.False(egg.SilencesCharacter());
+		Assert.Equal("#elfin_egg_Skill", egg.GetPerk().ToString());
+
+		ConsoleSystem.Exec("elfin elfin/musedash1/elfin_robot");
+		quirks = default;
+		ElfinMod.Instance.GetActive()!.ApplyQuirks(ref quirks);
+		Assert.False(quirks.NeonEgg);
+		ConsoleSystem.Exec("elfin \"\"");
+	}
+
+	[Fact]
+	public void ModelPlaysAnimationsBetweenKeysThenQueuedOnes()
+	{
+		Steam.steam_library.SetValue(Library);
+		ModelInstance girl = MuseDash1CharacterDescriptor.PullModelDataFromGameObject(null!, "bass_girl_battle", false).Instantiate();
+		AnimationHandler animations = new();
+		animations.SetModel(girl);
+		animations.SetAnimation(0, "jump", false);
+		animations.AddAnimation(0, "idle", true, -1);
+
+		// Halfway to the key at 0.25 s, 200 above the setup height of 60.
+		animations.AddDeltaTime(0.125);
+		animations.Apply(girl);
+		Assert.Equal(160, girl.Bones[1].WorldY, 3);
+
+		// The jump ends at 0.5 s; 0.1 s into idle the body turns halfway to its 5 degree key.
+		animations.AddDeltaTime(0.475);
+		animations.Apply(girl);
+		Assert.Equal(60, girl.Bones[1].WorldY, 3);
+		Assert.Equal(2.5f, girl.Bones[1].Rotation, 3);
+	}
+}
