@@ -1,7 +1,7 @@
 /*
  * Reads the installed Muse Dash: finds it in the Steam library (steam_library), loads the
  * streaming-assets bundles, and from their config text assets the songs, notes, characters,
- * elfins (with their languages) and fail texts. Loading runs on first use, and again when the
+ * elfins (with their languages) and fail texts. Loading runs at start, and again when the
  * install found differs from the one loaded. Songs are looked up by base name: exact, by prefix,
  * or by similar spelling.
  */
@@ -25,9 +25,20 @@ public enum MD1CompatLayerInitResult
 	ConfigsInvalid,
 }
 
+[MarkForStaticConstruction]
 public static partial class MuseDash1Compatibility
 {
 	public const string INSTALL_DIR = "Muse Dash";
+
+	/// <summary>
+	/// The install is read at start, so the stores that list its content find it, and again when
+	/// the Steam library setting changes.
+	/// </summary>
+	static MuseDash1Compatibility()
+	{
+		Steam.steam_library.OnChange += (_, _, _) => Initialize();
+		Initialize();
+	}
 
 	/// <summary>Elfin texts of each language: the config "elfin_&lt;suffix&gt;" holds that culture's texts.</summary>
 	private static readonly (string Suffix, CultureInfo Culture)[] languages =
