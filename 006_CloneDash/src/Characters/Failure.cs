@@ -10,6 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
+using Vector3 = System.Numerics.Vector3;
+using Vector4 = System.Numerics.Vector4;
 using AssetStudio;
 using CloneDash.Common.Game;
 using CloneDash.Compatibility.MuseDash;

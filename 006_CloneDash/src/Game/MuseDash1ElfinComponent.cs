@@ -88,7 +88,8 @@ public class MuseDash1ElfinComponent : IRhythmGameComponent, IRhythmGameThinker
 
     public void Prepare() => Elfin?.Prepare();
 
-    /// <summary>Restart and seek: the quirks as loaded, and every skill unused again.</summary>
+    /// <summary>Restart and seek: the quirks as loaded, and every skill unused again; hiding the
+    /// elfin puts back the model a hatch swapped in, and it appears again as at the start.</summary>
     public void Reset()
     {
         Quirks = loadedQuirks;
@@ -97,6 +98,7 @@ public class MuseDash1ElfinComponent : IRhythmGameComponent, IRhythmGameThinker
         linActive = reviveUsed = rhythmBuff = false;
         reviveTicksLeft = rhythmCounter = emoji = 0;
         emojiAt = double.MaxValue;
+        Elfin?.Hide();
     }
 
     public void Load()
@@ -105,24 +107,6 @@ public class MuseDash1ElfinComponent : IRhythmGameComponent, IRhythmGameThinker
         // Captured when the level loads. MissToGreat sets how many misses can be saved this song.
         loadedQuirks = Quirks;
         missToGreatLeft = Quirks.MissToGreat;
-    }
-
-    /// <summary>
-    /// Puts back the quirks captured at load (undoing a hatch), the saves and the revive, and
-    /// hides the elfin, which restores its own model; it appears again as at the start.
-    /// </summary>
-    public void Reset()
-    {
-        Quirks = loadedQuirks;
-        missToGreatLeft = Quirks.MissToGreat;
-        hatchedForm = null;
-        linActive = false;
-        reviveUsed = false;
-        reviveTicksLeft = 0;
-        rhythmBuff = false;
-        rhythmCounter = 0;
-        emojiAt = double.MaxValue;
-        Elfin?.Hide();
     }
 
     public void Think(FrameState frameState)
