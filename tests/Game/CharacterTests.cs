@@ -4,8 +4,13 @@
  */
 using CloneDash.Characters;
 using CloneDash.Common.Compatibility.Valve;
+using CloneDash.Common.Game;
 using CloneDash.Common.Gamemodes.MuseDash.V1;
+using CloneDash.Common.Songs;
+using CloneDash.Compatibility.MuseDash;
 using CloneDash.Elfins;
+using Microsoft.Extensions.DependencyInjection;
+using Nucleus;
 using Nucleus.Commands;
 using Nucleus.Models.Runtime;
 
@@ -75,5 +80,38 @@ public class CharacterTests
 		animations.Apply(girl);
 		Assert.Equal(60, girl.Bones[1].WorldY, 3);
 		Assert.Equal(2.5f, girl.Bones[1].Rotation, 3);
+	}
+
+	[Fact]
+	public void CharacterSlotPlaysTheActiveCharacterInALevel()
+	{
+		Steam.steam_library.SetValue(Library);
+		ConsoleSystem.Exec("character character/musedash1/bad_girl");
+		RhythmGameLevel level = new CharacterGamemode().Load(MuseDash1Compatibility.FindSong("alpha_dawn")!.GetSheet(1)!, new RhythmGameLoadParameters());
+		EngineCore.LoadLevel(level);
+		IMuseDash1CharacterInstance character = level.Component<ContentSlot<IMuseDash1CharacterInstance>>().Value;
+		character.Initialize();
+		IMuseDash1CharacterIndividual player = character.GetPrimary();
+		ModelEntity[] figures = [.. level.Entities.OfType<ModelEntity>()];
+		Assert.Equal([false, true], figures.Select(figure => figure.Visible));
+
+		player.PlayAnimation(CharacterAnimationType.Jump);
+		for (int i = 0; i < 3; i++)
+			level.Frame(default, 0.1);
+		Assert.True(player.IsInAir());
+		Assert.True(figures[1].Model.Bones[1].WorldY > 60);
+		for (int i = 0; i < 3; i++)
+			level.Frame(default, 0.1);
+		Assert.False(player.IsInAir());
+		Assert.Equal(0.5, character.GetJumpDuration(), 3);
+	}
+
+	/// <summary>Holds only the character slot, filled as the Muse Dash 1 gamemode fills it.</summary>
+	private class CharacterGamemode() : RhythmGamemode(null!)
+	{
+		public override string GetName() => "Characters";
+		public override string GetID() => "characters";
+		protected override void Compose(RhythmGameLevel level, ServiceCollection parts, ISongChart chart)
+			=> parts.AddSlot<IMuseDash1CharacterInstance>(slot => slot.From(() => CharacterMod.Instance.GetActive()).Required());
 	}
 }
