@@ -9,6 +9,7 @@ using CloneDash.Common.Gamemodes.MuseDash.V1;
 using CloneDash.Common.Songs;
 using CloneDash.Compatibility.MuseDash;
 using CloneDash.Elfins;
+using CloneDash.MD1_Compat.Compatibility;
 using Microsoft.Extensions.DependencyInjection;
 using Nucleus;
 using Nucleus.Commands;
@@ -106,12 +107,24 @@ public class CharacterTests
 		Assert.Equal(0.5, character.GetJumpDuration(), 3);
 	}
 
-	/// <summary>Holds only the character slot, filled as the Muse Dash 1 gamemode fills it.</summary>
+	[Fact]
+	public void FeverSlotTakesTheFeverStoresDefault()
+	{
+		Steam.steam_library.SetValue(Library);
+		ConsoleSystem.Exec("character character/musedash1/bad_girl");
+		RhythmGameLevel level = new CharacterGamemode().Load(MuseDash1Compatibility.FindSong("alpha_dawn")!.GetSheet(1)!, new RhythmGameLoadParameters());
+		Assert.IsType<MuseDash1FeverRuntime>(level.Component<ContentSlot<IMuseDash1FeverRuntime>>().Value);
+	}
+
+	/// <summary>Holds the character and fever slots, filled as the Muse Dash 1 gamemode fills them.</summary>
 	private class CharacterGamemode() : RhythmGamemode(null!)
 	{
 		public override string GetName() => "Characters";
 		public override string GetID() => "characters";
 		protected override void Compose(RhythmGameLevel level, ServiceCollection parts, ISongChart chart)
-			=> parts.AddSlot<IMuseDash1CharacterInstance>(slot => slot.From(() => CharacterMod.Instance.GetActive()).Required());
+		{
+			parts.AddSlot<IMuseDash1CharacterInstance>(slot => slot.From(() => CharacterMod.Instance.GetActive()).Required());
+			parts.AddSlot<IMuseDash1FeverRuntime>(slot => slot.From(() => FeverMod.Instance.GetActive()));
+		}
 	}
 }
