@@ -38,6 +38,11 @@ public class MuseDash1CharacterDescriptor(CharacterConfigData configData, IClone
 
 	public Type GetRuntimeType() => typeof(MuseDash1CharacterInstance);
 
+	/// <summary>The figure of the failure screen, its scale and the animation it stands by with.</summary>
+	public ModelData GetFailModel(Level level) => PullModelDataFromGameObject(level, ConfigData.FailShow, true);
+	public float GetFailModelScale() => GetSkeletonScale(ConfigData.FailShow);
+	public string? GetFailStandby() => GetStartingAnimation(ConfigData.FailShow);
+
 	/// <summary>
 	/// Reads the skeletal model of the game object with that name; with uploadTextures its textures
 	/// are uploaded as well.

@@ -1,6 +1,7 @@
 /*
  * One record of the character config. A character's ID is its BGM name without "_bgm"; the shows
- * name the game objects of its models: the player in battle and the hologram beside it.
+ * name the game objects of its models: the player in battle, the hologram beside it, and the
+ * figure of the failure screen.
  */
 using Newtonsoft.Json;
 
@@ -22,4 +23,7 @@ public class CharacterConfigData
 
 	[JsonProperty("battleSubShow")]
 	public string BattleSubShow = "";
+
+	[JsonProperty("failShow")]
+	public string FailShow = "";
 }
