@@ -19,12 +19,16 @@ namespace Tests.Game;
 
 internal static class GameModules
 {
-	/// <summary>As the game's start does, loads the modules beside the tests before any store discovers providers.</summary>
+	/// <summary>
+	/// As the game's start does, loads the modules beside the tests before any store discovers
+	/// providers, and makes the marked classes' ConVars and commands.
+	/// </summary>
 	[System.Runtime.CompilerServices.ModuleInitializer]
 	internal static void Load()
 	{
 		foreach (string module in Directory.GetFiles(AppContext.BaseDirectory, "CloneDash.*.dll"))
 			System.Reflection.Assembly.LoadFrom(module);
+		EngineCore.RunStaticConstructors();
 	}
 }
 
@@ -116,7 +120,28 @@ public class CharacterTests
 		Assert.IsType<MuseDash1FeverRuntime>(level.Component<ContentSlot<IMuseDash1FeverRuntime>>().Value);
 	}
 
-	/// <summary>Holds the character and fever slots, filled as the Muse Dash 1 gamemode fills them.</summary>
+	[Fact]
+	public void ElfinSwapsModelUntilHidden()
+	{
+		Steam.steam_library.SetValue(Library);
+		ConsoleSystem.Exec("character character/musedash1/bad_girl; elfin elfin/musedash1/elfin_egg");
+		RhythmGameLevel level = new CharacterGamemode().Load(MuseDash1Compatibility.FindSong("alpha_dawn")!.GetSheet(1)!, new RhythmGameLoadParameters());
+		MuseDash1ElfinInstance elfin = level.Component<ContentSlot<MuseDash1ElfinInstance>>().Value;
+		ConsoleSystem.Exec("elfin \"\"");
+		elfin.Initialize();
+		ModelInstance egg = elfin.Model!.Model;
+		elfin.Appear();
+		Assert.True(elfin.Model.Visible);
+
+		Assert.False(elfin.SwapModel("elfin_missing"));
+		Assert.True(elfin.SwapModel("elfin_robot"));
+		Assert.NotSame(egg, elfin.Model.Model);
+		elfin.Hide();
+		Assert.Same(egg, elfin.Model.Model);
+		Assert.False(elfin.Model.Visible);
+	}
+
+	/// <summary>Holds the character, elfin and fever slots, filled as the Muse Dash 1 gamemode fills them.</summary>
 	private class CharacterGamemode() : RhythmGamemode(null!)
 	{
 		public override string GetName() => "Characters";
@@ -124,6 +149,7 @@ public class CharacterTests
 		protected override void Compose(RhythmGameLevel level, ServiceCollection parts, ISongChart chart)
 		{
 			parts.AddSlot<IMuseDash1CharacterInstance>(slot => slot.From(() => CharacterMod.Instance.GetActive()).Required());
+			parts.AddSlot<MuseDash1ElfinInstance>(slot => slot.From(() => ElfinMod.Instance.GetActive()));
 			parts.AddSlot<IMuseDash1FeverRuntime>(slot => slot.From(() => FeverMod.Instance.GetActive()));
 		}
 	}
