@@ -35,8 +35,6 @@ public partial class MuseDash1JudgeComponent
 			entity.WasHitPerfect = result.IsPerfect;
 			entity.JudgedTime = GetJudgedTime(entity);
 			entity.Hit(pathway, result.Precision);
-			if (entity is SustainBeam sustain)
-				Sustains.StartSustain(pathway, sustain);
 			if (!level.IsSeeking && !SuppressHitMessages)
 				events.Fire(new NoteHitGameEvent(entity, pathway, result.IsPerfect, result.Precision, Fever.InFever, result.EarlyLate));
 			ExitHitState();

@@ -91,8 +91,8 @@ public abstract class RhythmNote : Entity, IScrollable
 		Kill();
 	}
 
-	/// <summary>Ends the note with no other effect.</summary>
-	protected void Die() => Dead = true;
+	/// <summary>Ends the note as missed, with no other effect.</summary>
+	protected void Die() => Dead = Missed = true;
 
 	public void RewardPlayer()
 	{

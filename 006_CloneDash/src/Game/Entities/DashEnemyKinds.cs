@@ -17,6 +17,13 @@ public class DashBonusEntity : DashEnemy
 		=> Interactivity = EntityInteractivity.Free;
 
 	public override bool DeathAddsToCombo => false;
+
+	/// <summary>A collected bonus counts as perfect.</summary>
+	protected override void OnHit(PathwayId pathway)
+	{
+		WasHitPerfect = true;
+		base.OnHit(pathway);
+	}
 }
 
 public class Health(DashEnemyComponents components, MuseDash1EntityType type) : DashBonusEntity(components, type);

@@ -1,6 +1,6 @@
 /*
  * Plays the chart by itself when enabled: claims the gameplay input and, each frame, presses the
- * lane of every note whose hit time has come, mashes a masher every frame, and holds the lanes of
+ * lane of every note whose hit time has come, jumps over road obstacles, mashes a masher every frame, and holds the lanes of
  * the sustains it started until they end. Notes it has dealt with (or that a seek judged) are
  * marked passed so they are pressed only once.
  */
@@ -35,8 +35,14 @@ public class AutoPlayer(MuseDash1ChartComponent chart, Conductor conductor, Path
 				inputState.Click(action);
 				continue;
 			}
-			if (enemy.Dead || passed.Contains(enemy) || enemy.GetJudgementTimeUntilHit() > 0
-				|| enemy.Interactivity is not (EntityInteractivity.Press or EntityInteractivity.HoldCritEffect))
+			if (enemy.Dead || passed.Contains(enemy) || enemy.GetJudgementTimeUntilHit() > 0)
+				continue;
+			// A road obstacle is jumped over.
+			if (enemy.Interactivity == EntityInteractivity.Avoid && !pathways.Layout.IsAirSide(pathways.PrimaryPathway(enemy.Pathway))) {
+				inputState.Click(pathways.Layout[pathways.JumpPathway].Action);
+				passed.Add(enemy);
+			}
+			if (enemy.Interactivity is not (EntityInteractivity.Press or EntityInteractivity.HoldCritEffect))
 				continue;
 			inputState.Click(action);
 			passed.Add(enemy);

@@ -1,5 +1,5 @@
 /*
- * Which lanes hold a sustain now, and starting one when a sustain is hit.
+ * Which lanes hold a sustain now.
  */
 using CloneDash.Common.Gamemodes.MuseDash;
 using CloneDash.Game.Entities;
@@ -8,7 +8,6 @@ namespace CloneDash.Game.Logic;
 
 public interface ISustainManager
 {
-	void StartSustain(PathwayId pathway, SustainBeam sustain);
 	bool IsSustaining();
 	bool IsSustaining(PathwayId pathway);
 	bool IsSustaining(PathwaySet pathways);

@@ -1,6 +1,7 @@
 /*
- * Keeps a stack of held sustains per lane; the newest is the lane's active one. Each frame a
- * sustain whose end has come is released completed; one whose lane is let go of early (when the
+ * Keeps a stack of held sustains per lane; the newest is the lane's active one. Each frame the
+ * sustains hit since (by the judge or a seek) are pushed on their lanes, then a sustain whose end
+ * has come is released completed; one whose lane is let go of early (when the
  * rules need sustains held) is released uncompleted. Every start and release fires
  * SustainStateChangedGameEvent.
  */
@@ -11,14 +12,14 @@ using Nucleus.Types;
 
 namespace CloneDash.Game.Logic;
 
-public class StackBasedSustainManager(Conductor conductor, GameEventManager events, InputComponent input,
+public class StackBasedSustainManager(MuseDash1ChartComponent chart, Conductor conductor, GameEventManager events, InputComponent input,
 	PathwaysComponent pathways, MuseDash1RulesComponent rules) : ISustainManager, IRhythmGameComponent, IRhythmGameThinker
 {
 	private readonly Stack<SustainBeam>[] stacks = [.. Enumerable.Range(0, PathwayLayout.MAX_PATHWAYS).Select(_ => new Stack<SustainBeam>())];
 
 	public RhythmGameThinkPhase Phase => RhythmGameThinkPhase.Middle;
 
-	public void StartSustain(PathwayId pathway, SustainBeam sustain) {
+	private void StartSustain(PathwayId pathway, SustainBeam sustain) {
 		bool before = IsSustaining(pathway);
 		stacks[pathway.Index].Push(sustain);
 		events.Fire(new SustainStateChangedGameEvent(sustain, pathway, before, true, ActiveSustains(), false));
@@ -46,6 +47,10 @@ public class StackBasedSustainManager(Conductor conductor, GameEventManager even
 	}
 
 	public void Think(FrameState frameState) {
+		foreach (var enemy in chart.EnemyManager.GetLastVisible())
+			if (enemy is SustainBeam { HeldState: true } sustain && !stacks.Any(stack => stack.Contains(sustain)))
+				StartSustain(pathways.PrimaryPathway(sustain.Pathway), sustain);
+
 		double time = conductor.Time;
 		for (int i = 0; i < pathways.Layout.Count; i++) {
 			var pathway = pathways.Layout.PathwayAt(i);
