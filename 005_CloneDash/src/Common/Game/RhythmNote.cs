@@ -5,6 +5,7 @@
  */
 using CloneDash.Common.Gamemodes.MuseDash;
 using CloneDash.Game;
+using CloneDash.Settings;
 
 using Nucleus.Entities;
 
@@ -53,7 +54,7 @@ public abstract class RhythmNote : Entity, IScrollable
 
 	public void SetTimeRemap(TimeRemap? remap) => TimeRemap = remap;
 
-	public double GetJudgementHitTime() => HitTime;
+	public double GetJudgementHitTime() => HitTime + InputSettings.JudgementOffset;
 
 	/// <summary>Above 0 before the hit time, below 0 after it.</summary>
 	public double GetJudgementTimeUntilHit() => GetJudgementHitTime() - Conductor.Time;
