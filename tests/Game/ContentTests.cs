@@ -11,7 +11,7 @@ namespace Tests.Game;
 
 public class ContentTests
 {
-	private static readonly string Library = Path.Combine(FindRoot(), "stubs", "SteamLibrary");
+	internal static readonly string Library = Path.Combine(FindRoot(), "stubs", "SteamLibrary");
 
 	private static string FindRoot()
 	{

@@ -43,7 +43,7 @@ public class TimelineTests
 	[Fact]
 	public void ChartBecomesEnemiesAndEventsAtTheirTimes()
 	{
-		Steam.steam_library.SetValue(Path.Combine(ContentTestsRoot(), "stubs", "SteamLibrary"));
+		Steam.steam_library.SetValue(ContentTests.Library);
 		var data = (MD1_GamemodeData)MuseDash1Compatibility.FindSong("alpha_dawn")!.GetSheet(2)!.GetGamemodeData();
 
 		Assert.Equal(
@@ -53,25 +53,11 @@ public class TimelineTests
 			 (3.5, MuseDash1EntityType.ScoreBonus, PathwayLayout.MuseDashBottom)],
 			data.Entities.Select(e => (e.HitTime, e.Type, e.Pathway.First)));
 		var hold = data.Entities[4];
-		Assert.Equal((0.5, 2.5 - 1.0, 0.08), (hold.Length, hold.ShowTime, hold.LeftPerfectRange + hold.LeftGreatRange), new ToleranceComparer());
+		Assert.Equal((0.5, 1.5), (hold.Length, hold.ShowTime));
+		Assert.Equal(0.08, hold.LeftPerfectRange + hold.LeftGreatRange, 6);
 		Assert.Equal(MD1_SongChart.HEART_HEALTH, data.Entities[5].Health);
 		Assert.Equal((EventType.BossAction, 1.0, "in"), (data.Events.Single().Type, data.Events[0].Time, data.Events[0].BossAction));
 		Assert.Equal((2.25, "scene/musedash1/scene_02"), (data.SceneChanges.Single().Time, data.SceneChanges[0].SceneUID));
-	}
-
-	private static string ContentTestsRoot()
-	{
-		string dir = AppContext.BaseDirectory;
-		while (!File.Exists(Path.Combine(dir, "CloneDash.slnx")))
-			dir = Path.GetDirectoryName(dir)!;
-		return dir;
-	}
-
-	private sealed class ToleranceComparer : IEqualityComparer<(double, double, double)>
-	{
-		public bool Equals((double, double, double) a, (double, double, double) b)
-			=> Math.Abs(a.Item1 - b.Item1) + Math.Abs(a.Item2 - b.Item2) + Math.Abs(a.Item3 - b.Item3) < 1e-6;
-		public int GetHashCode((double, double, double) v) => 0;
 	}
 
 	[Theory]
