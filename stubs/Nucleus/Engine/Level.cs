@@ -79,7 +79,7 @@ public partial class Level
 		PreRender(frameState);
 		Render(frameState);
 		foreach (Entity entity in Entities)
-			if (entity.Visible)
+			if (entity.Visible && entity.RendersItself)
 				entity.Render(frameState);
 		PostRenderEntities(frameState);
 		Raylib.EndMode2D();

@@ -10,6 +10,8 @@ public partial class Entity
 {
 	public Level Level { get; internal set; } = null!;
 	public bool Visible { get; set; } = true;
+	/// <summary>False for an entity another part draws, which the level then leaves out.</summary>
+	public bool RendersItself { get; set; } = true;
 	public bool Removed { get; private set; }
 
 	public virtual void Initialize() { }

@@ -32,7 +32,6 @@ public partial class DashEnemy : RhythmNote, ITimeBasedChunkedEntry
 	public double Dt;
 	public int Speed;
 	public bool Flipped, Blood, RelatedToBoss;
-	public bool RendersItself = true;
 	public bool Interactive = true;
 	public int FeverGiven, DamageTaken, ScoreGiven, HealthGiven;
 	public string BossAction = "";

@@ -73,7 +73,7 @@ public class SustainBeam : DashEnemy
 	{
 		var pathway = Components.Pathways.PrimaryPathway(Pathway);
 		float normalized = GetNormalizedY(Conductor.Time) ?? Components.Pathways.Layout[pathway].NormalizedY;
-		return Components.Scenes.GetNormalizedPosition(normalized);
+		return Components.Scenes.GetNormalizedPosition(normalized).Y;
 	}
 
 	public override void OnReset() => HeldState = false;
