@@ -65,9 +65,8 @@ public class MuseDash1ChartComponent : IRhythmGameComponent, IRhythmGameThinker 
   public void ActivateEvent(DashEvent ev) {
     ActiveEvents.Add(ev);
     ev.Activate();
-    // The length is read and thrown away here, so this debug branch has no visible effect.
     if (md1_debugevents.GetBool() && !level.IsSeeking && ev.ShouldDebug())
-      _ = ev.Length;
+      Logs.Info($"Event {ev.GetType().Name} on at {Conductor.Time:0.000} (time {ev.Time:0.000}, length {ev.Length:0.000})");
   }
 
   public void DeactivateEvent(DashEvent ev) {
@@ -75,7 +74,7 @@ public class MuseDash1ChartComponent : IRhythmGameComponent, IRhythmGameThinker 
     _ = ActiveEvents.Remove(ev);
     ev.Deactivate();
     if (md1_debugevents.GetBool() && !level.IsSeeking && ev.ShouldDebug())
-      _ = ev.Length;
+      Logs.Info($"Event {ev.GetType().Name} off at {Conductor.Time:0.000}");
   }
 
   /// <summary>

@@ -1,7 +1,7 @@
 /*
  * The numbers and switches a Muse Dash 1 level plays by. A level starts from the defaults; the
- * character, then the elfin, then the player's mods change them before the rules read them. The
- * modifiers see a snapshot of the game as a value passes through them.
+ * character, then the elfin change them before the rules read them. The modifiers see a snapshot
+ * of the game as a value passes through them.
  */
 namespace CloneDash.Common.Gamemodes.MuseDash.V1;
 
