@@ -129,7 +129,7 @@ public class HealthComponent : IRhythmGameComponent
             DyingUsed = false;
         Value = Math.Clamp(Value + health, 0, Max);
         if (health > 0)
-            events.Fire(new PlayerHealedGameEvent(health));
+            events.Fire(new PlayerHealedGameEvent(Value));
     }
     /// <summary>
     /// Resets the HP and I-frames to its original value.
