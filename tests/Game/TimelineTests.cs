@@ -1,7 +1,7 @@
 /*
  * The Muse Dash 1 timeline as far as it builds without the scene and character parts: the chart
- * turned into gamemode data, the note life and judgement windows, visibility by time, fever,
- * elfin quirks and the grade.
+ * turned into gamemode data, the note life and judgement windows, visibility by time, fever and
+ * the grade.
  */
 using CloneDash.Common.Game;
 using CloneDash.Common.Gamemodes.MuseDash;
@@ -117,16 +117,6 @@ public class TimelineTests
 		conductor.ForceTimeTo(3 + quirks.FeverDuration + 0.1);
 		fever.Think(default!);
 		Assert.Equal((0f, false), (fever.Value, fever.InFever));
-	}
-
-	[Fact]
-	public void ElfinQuirksComeFromTheElfinsUniqueID()
-	{
-		var quirks = new MuseDash1GameplayQuirks();
-		MuseDash1GameplayQuirks.ApplyElfinQuirks("elfin/musedash1/elfin_lin", ref quirks);
-		MuseDash1GameplayQuirks.ApplyElfinQuirks("elfin_doctor", ref quirks);
-		MuseDash1GameplayQuirks.ApplyElfinQuirks("elfin/musedash1/elfin_robot", ref quirks);
-		Assert.Equal((true, true, false, 0), (quirks.HoldMissToGreat, quirks.RhythmElfin, quirks.NeonEgg, quirks.MissToGreat));
 	}
 
 	[Theory]

@@ -61,10 +61,10 @@ public struct MuseDash1GameplayQuirks()
 	/// elfins without a skill of play leave the quirks as they are.
 	/// </summary>
 	public static void ApplyElfinQuirks(ReadOnlySpan<char> uid, ref MuseDash1GameplayQuirks quirks) {
-		if (uid.StartsWith(ELFIN_UID_PREFIX))
-			uid = uid[ELFIN_UID_PREFIX.Length..];
+		if (!uid.StartsWith(ELFIN_UID_PREFIX))
+			return;
 
-		switch (uid) {
+		switch (uid[ELFIN_UID_PREFIX.Length..]) {
 			case "elfin_carrot_robot": quirks.MissToGreat = 5; break;
 			case "elfin_doctor": quirks.RhythmElfin = true; break;
 			case "elfin_egg": quirks.NeonEgg = true; break;
