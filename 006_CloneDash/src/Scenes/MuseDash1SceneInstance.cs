@@ -1,0 +1,114 @@
+/*
+ * One Muse Dash 1 scene in a level: the scene object of the install named by the scene's map name,
+ * imported as a simulated Unity scene. Its scene behaviours (scrolling parallax layers and their
+ * control, offset groups, equalizer bars, boss effects) come from the behaviours' script names and
+ * fields. It thinks with the level (animators, particles, scrolling) and draws as the background.
+ */
+using System.Collections.Specialized;
+using AssetStudio;
+using CloneDash.Common.Scenes;
+using CloneDash.Compatibility.MuseDash;
+using CloneDash.Compatibility.Unity;
+using Nucleus;
+
+namespace CloneDash.Scenes;
+
+public interface IMuseDash1SceneInstance
+{
+	ISceneDescriptor GetScene();
+	int GetSceneArrayIndex();
+	void SetSceneArrayIndex(int index);
+	void Initialize();
+	void Activate(IMuseDash1SceneInstance? previous);
+	void Deactivate(IMuseDash1SceneInstance? next);
+	void Think(double scrollSpeed);
+	void RenderBackground();
+}
+
+public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene) : UnitySimScene, IMuseDash1SceneInstance
+{
+	private int arrayIndex = -1;
+
+	public MuseDash1SceneInfo Info => scene.Info;
+	public SceneObject? Root => root;
+
+	public ISceneDescriptor GetScene() => scene;
+	public int GetSceneArrayIndex() => arrayIndex;
+	public void SetSceneArrayIndex(int index) => arrayIndex = index;
+
+	/// <summary>Imports the scene object and wakes its components; a scene without one stays empty.</summary>
+	public void Initialize()
+	{
+		if (root != null)
+			return;
+		root = ImportGameObject(MuseDash1Compatibility.StreamingAssets?.FindAssetByName<GameObject>(Info.MapName));
+		if (root == null)
+		{
+			Logs.Warn($"Muse Dash 1: the scene '{Info.MapName}' has no scene object.");
+			return;
+		}
+		foreach (SceneObject obj in allObjects.ToArray())
+			obj.Awake();
+		BuildRenderOrder();
+	}
+
+	public void Activate(IMuseDash1SceneInstance? previous)
+	{
+		if (root == null)
+			return;
+		root.Active = true;
+		BuildRenderOrder();
+	}
+
+	public void Deactivate(IMuseDash1SceneInstance? next)
+	{
+		if (root != null)
+			root.Active = false;
+	}
+
+	/// <summary>Advances the scene by the level's frame time; scrolling goes at scrollSpeed times its own speed.</summary>
+	public void Think(double scrollSpeed) => Update((float)(EngineCore.Level?.CurtimeDelta ?? 0), (float)scrollSpeed);
+
+	public void Update(float dt, float scrollSpeed)
+	{
+		RunThinkFuncs(dt);
+		foreach (SceneObject obj in allObjects)
+			foreach (SceneComponent component in obj.Components)
+				switch (component)
+				{
+					case MuseDash1SceneScrollableControl control:
+						control.SpeedMultiplier = scrollSpeed;
+						control.Update(dt);
+						break;
+					case MuseDash1BossActionEffect effect:
+						effect.Update(dt);
+						break;
+				}
+		foreach (SceneObject obj in allObjects)
+			obj.GetComponent<MuseDash1OffsetGroup>()?.Update();
+	}
+
+	public void RenderBackground()
+	{
+		foreach (SceneRenderer renderer in sortedRenderers)
+			renderer.Render(this);
+	}
+
+	protected override SceneComponent? CreateBehaviour(MonoBehaviour behaviour, string className)
+	{
+		OrderedDictionary data = behaviour.ToType();
+		float Float(string key, float fallback = 0) => data.Contains(key) ? Convert.ToSingle(data[key]) : fallback;
+		bool Bool(string key, bool fallback = false) => data.Contains(key) ? Convert.ToBoolean(data[key]) : fallback;
+		return className switch
+		{
+			"Scrollable" => new MuseDash1Scrollable(Float("scrollLength"), Float("anchor"), Float("angle"), Float("speedFactor", 1), Bool("isGroup"), Bool("enabled", true)),
+			"ScrollableGear" => new MuseDash1ScrollableGear(),
+			"SceneScrollableControl" => new MuseDash1SceneScrollableControl(Float("stepPerSecond")),
+			"OffsetGroup" => new MuseDash1OffsetGroup(Bool("ignoreZ")),
+			"GCClip" => new MuseDash1GCClip((int)Float("index"), Float("updateInterval"), Float("clipValue")),
+			"BossActionEffect" => new MuseDash1BossActionEffect(Convert.ToInt64(data["vfx"] ?? 0L), Convert.ToInt64(data["bomb"] ?? 0L)),
+			"MikuBossAnimator" => new MuseDash1MikuBossAnimator(),
+			_ => null,
+		};
+	}
+}

@@ -1,0 +1,53 @@
+/*
+ * Muse Dash 1 scenes from the stand-in install: the scene store resolves a chart's scene UID to
+ * its descriptor, and the scene instance imports the scene object with its behaviours and scrolls.
+ */
+using CloneDash.Common.Compatibility.Valve;
+using CloneDash.Common.Scenes;
+using CloneDash.Compatibility.Unity;
+using CloneDash.Scenes;
+
+namespace Tests.Game;
+
+public class SceneTests
+{
+	internal static readonly string Library = Path.Combine(FindRoot(), "stubs", "SteamLibrary");
+
+	private static string FindRoot()
+	{
+		string dir = AppContext.BaseDirectory;
+		while (!File.Exists(Path.Combine(dir, "CloneDash.slnx")))
+			dir = Path.GetDirectoryName(dir)!;
+		return dir;
+	}
+
+	[Fact]
+	public void SceneUIDResolvesThroughTheSceneStore()
+	{
+		Steam.steam_library.SetValue(Library);
+		var scene = (MuseDash1SceneDescriptor)SceneMod.Instance.GetDescriptorByUID("scene/musedash1/scene_02");
+		Assert.Equal(new MuseDash1SceneInfo("scene_02", 2, "Retrocity", "0201_boss"), scene.Info);
+		Assert.Equal(typeof(MuseDash1SceneInstance), scene.GetRuntimeType());
+		Assert.Null(SceneMod.Instance.GetDescriptorByUID("scene/musedash1/scene_99"));
+		Assert.Null(SceneMod.Instance.GetActive());
+	}
+
+	[Fact]
+	public void SceneImportsItsObjectsAndScrolls()
+	{
+		Steam.steam_library.SetValue(Library);
+		MuseDash1SceneInstance scene = new((MuseDash1SceneDescriptor)SceneMod.Instance.GetDescriptorByUID("scene/musedash1/scene_01"));
+		scene.Initialize();
+
+		SceneObject far = scene.Root!.Transform.Children.Single().Object;
+		// The scroll group put a copy of its layer a scroll length to each side.
+		Assert.Equal([0f, -20f, 20f], far.Transform.Children.Select(c => MathF.Round(c.LocalX)));
+		Assert.All(far.Transform.Children, c => Assert.NotNull(c.Object.GetComponent<SceneSpriteRenderer>()));
+
+		// 0.5 steps a second for 1 s over a 20-unit loop.
+		scene.Update(1, 1);
+		Assert.Equal(0.025f, far.GetComponent<MuseDash1Scrollable>()!.Progress, 5);
+		scene.Deactivate(null);
+		Assert.False(scene.Root.Active);
+	}
+}
