@@ -3,6 +3,7 @@
  */
 using CloneDash.Common.Compatibility;
 using CloneDash.Common.Data;
+using CloneDash.Common.Gamemodes;
 using Nucleus.Common.Audio;
 
 namespace CloneDash.Common.Songs;
@@ -21,8 +22,14 @@ public interface ISongChart
     public ChartTiming GetTiming();
     public IAudioClip GetAudioTrack();
 
+    /// <summary>The gamemode that plays the chart.</summary>
+    public IGamemodeDescriptor GetGamemode();
+
     /// <summary>What the chart's gamemode builds its level from; each gamemode casts it to its own type.</summary>
     public object GetGamemodeData();
+
+    /// <summary>The chart's difficulty level as a number; 0 when it is none.</summary>
+    public int GetRatingNumber() => int.TryParse(FetchMetadata().Difficulty, out int rating) ? rating : 0;
 }
 
 public sealed record SongMetadata(string Name);
