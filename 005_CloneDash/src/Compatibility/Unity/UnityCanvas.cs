@@ -225,7 +225,7 @@ public class UnityCanvas
 		// Rlgl keeps matrices transposed relative to System.Numerics
 		Rlgl.SetMatrixProjection(Matrix4x4.Transpose(lastProjection));
 		Rlgl.SetMatrixModelView(Matrix4x4.Identity);
-		Rlgl.MatrixMode(MatrixMode.MODELVIEW);
+		Rlgl.MatrixMode(MatrixMode.ModelView);
 		Rlgl.DisableBackfaceCulling();
 		// The stencil is cleared once per render; every layer relies on the pops undoing every
 		// push so the buffer returns to zero between layers.
@@ -759,7 +759,7 @@ public class UnityCanvas
 		}
 
 		Rlgl.SetTexture(texture?.GetTextureHandle() ?? 0);
-		Rlgl.Begin(DrawMode.QUADS);
+		Rlgl.Begin(DrawMode.Quads);
 		Rlgl.Color4f(color.X, color.Y, color.Z, color.W);
 
 		var rect = image.TextureRect;
