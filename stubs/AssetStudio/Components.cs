@@ -97,7 +97,9 @@ public abstract partial class Object
 	public OrderedDictionary ToType(HashSet<string>? only = null)
 	{
 		OrderedDictionary result = [];
-		foreach (JProperty property in fields?.Properties() ?? [])
+		// Without fields in the bundle, a game object's data file holds them.
+		JObject? source = fields ?? (this is GameObject && dataPath != "" ? JObject.Parse(System.Text.Encoding.UTF8.GetString(ReadData())) : null);
+		foreach (JProperty property in source?.Properties() ?? [])
 			if (only == null || only.Contains(property.Name))
 				result[property.Name] = Convert(property.Value);
 		return result;
