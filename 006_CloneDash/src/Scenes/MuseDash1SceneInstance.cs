@@ -2,14 +2,18 @@
  * One Muse Dash 1 scene in a level: the scene object of the install named by the scene's map name,
  * imported as a simulated Unity scene. Its scene behaviours (scrolling parallax layers and their
  * control, offset groups, equalizer bars, boss effects) come from the behaviours' script names and
- * fields. It thinks with the level (animators, particles, scrolling) and draws as the background.
+ * fields. It thinks with the level (animators, particles, scrolling), draws as the background and
+ * plays its sounds (the install's audio clips named by its sound names).
  */
 using System.Collections.Specialized;
 using AssetStudio;
 using CloneDash.Common.Scenes;
 using CloneDash.Compatibility.MuseDash;
 using CloneDash.Compatibility.Unity;
+using CloneDash.Settings;
 using Nucleus;
+using Nucleus.Common;
+using Nucleus.Common.Audio;
 
 namespace CloneDash.Scenes;
 
@@ -23,11 +27,26 @@ public interface IMuseDash1SceneInstance
 	void Deactivate(IMuseDash1SceneInstance? next);
 	void Think(double scrollSpeed);
 	void RenderBackground();
+	void PlaySound(SceneSound sound, int hits = 0);
+}
+
+/// <summary>The sounds a scene plays for the game's moments, as hitsound cues.</summary>
+public enum SceneSound
+{
+	BeatmapStart,
+	Fever,
+	Unpause,
+	FullCombo,
+	GetHpBonus,
+	GetScoreBonus,
 }
 
 public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene) : UnitySimScene, IMuseDash1SceneInstance
 {
 	private int arrayIndex = -1;
+	private readonly Dictionary<string, IAudioClip?> clips = [];
+
+	public MuseDash1SceneSounds Sounds = MuseDash1SceneSounds.Default;
 
 	public MuseDash1SceneInfo Info => scene.Info;
 	public SceneObject? Root => root;
@@ -92,6 +111,30 @@ public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene) : Un
 	{
 		foreach (SceneRenderer renderer in sortedRenderers)
 			renderer.Render(this);
+	}
+
+	/// <summary>Plays the scene's clip for a sound; a sound the install has no clip for stays silent.</summary>
+	public void PlaySound(SceneSound sound, int hits = 0)
+	{
+		string? name = sound switch
+		{
+			SceneSound.BeatmapStart => Sounds.Begin,
+			SceneSound.Fever => Sounds.Fever,
+			SceneSound.Unpause => Sounds.Unpause,
+			SceneSound.FullCombo => Sounds.FullCombo,
+			SceneSound.GetHpBonus => Sounds.Hp,
+			_ => Sounds.Score,
+		};
+		if (name == null)
+			return;
+		if (!clips.TryGetValue(name, out IAudioClip? clip))
+		{
+			AudioClip? asset = MuseDash1Compatibility.StreamingAssets?.FindAssetByName<AudioClip>(name);
+			clips[name] = clip = asset == null ? null : new MemoryAudioClip(".wav", asset.GetAudioData());
+			clip?.BindVolumeToConVar(AudioSettings.snd_hitvolume);
+		}
+		if (clip != null)
+			CommonDependencies.audiosystem.PlaySound(clip);
 	}
 
 	protected override SceneComponent? CreateBehaviour(MonoBehaviour behaviour, string className)

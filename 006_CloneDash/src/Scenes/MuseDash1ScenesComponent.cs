@@ -1,8 +1,6 @@
 using CloneDash.Common;
 using CloneDash.Common.Compatibility;
-using CloneDash.Common.Configuration;
 using CloneDash.Common.Game;
-using CloneDash.Common.Game.Events;
 using CloneDash.Common.Gamemodes.MuseDash;
 using CloneDash.Common.Gamemodes.MuseDash.V1.Data;
 using CloneDash.Common.Scenes;
