@@ -1,8 +1,10 @@
 /*
  * Muse Dash 1 scenes from the stand-in install: the scene store resolves a chart's scene UID to
- * its descriptor, and the scene instance imports the scene object with its behaviours and scrolls.
+ * its descriptor, and the scene instance imports the scene object with its behaviours, places the
+ * pathways between its road and air markers, and scrolls.
  */
 using CloneDash.Common.Compatibility.Valve;
+using CloneDash.Common.Gamemodes.MuseDash;
 using CloneDash.Common.Scenes;
 using CloneDash.Compatibility.Unity;
 using CloneDash.Scenes;
@@ -36,10 +38,13 @@ public class SceneTests
 	public void SceneImportsItsObjectsAndScrolls()
 	{
 		Steam.steam_library.SetValue(Library);
-		MuseDash1SceneInstance scene = new((MuseDash1SceneDescriptor)SceneMod.Instance.GetDescriptorByUID("scene/musedash1/scene_01"));
+		MuseDash1SceneInstance scene = new((MuseDash1SceneDescriptor)SceneMod.Instance.GetDescriptorByUID("scene/musedash1/scene_01"), new(PathwayLayout.MuseDash));
 		scene.Initialize();
+		Assert.Equal(new(-3, 1.28f), scene.GetPathwayPosition(PathwayLayout.MuseDashTop));
+		Assert.Equal(0.14f, scene.GetCenterPosition().Y, 5);
+		Assert.Equal(new(0, 2.28f), scene.GetPathwayRenderOffset(PathwayLayout.MuseDashTop));
 
-		SceneObject far = scene.Root!.Transform.Children.Single().Object;
+		SceneObject far = scene.Root!.Transform.Children.First(c => c.Object.Name == "far").Object;
 		// The scroll group put a copy of its layer a scroll length to each side.
 		Assert.Equal([0f, -20f, 20f], far.Transform.Children.Select(c => MathF.Round(c.LocalX)));
 		Assert.All(far.Transform.Children, c => Assert.NotNull(c.Object.GetComponent<SceneSpriteRenderer>()));

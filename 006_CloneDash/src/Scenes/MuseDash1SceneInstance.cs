@@ -2,11 +2,14 @@
  * One Muse Dash 1 scene in a level: the scene object of the install named by the scene's map name,
  * imported as a simulated Unity scene. Its scene behaviours (scrolling parallax layers and their
  * control, offset groups, equalizer bars, boss effects) come from the behaviours' script names and
- * fields. It thinks with the level (animators, particles, scrolling), draws as the background and
- * plays its sounds (the install's audio clips named by its sound names).
+ * fields. Its objects named "road" and "air" mark where the lowest and highest pathways meet the
+ * player; pathways between lie between them by their height. It thinks with the level (animators,
+ * particles, scrolling), draws as the background and plays its sounds (the install's audio clips
+ * named by its sound names).
  */
 using System.Collections.Specialized;
 using AssetStudio;
+using CloneDash.Common.Gamemodes.MuseDash;
 using CloneDash.Common.Scenes;
 using CloneDash.Compatibility.MuseDash;
 using CloneDash.Compatibility.Unity;
@@ -14,6 +17,7 @@ using CloneDash.Settings;
 using Nucleus;
 using Nucleus.Common;
 using Nucleus.Common.Audio;
+using Nucleus.Types;
 
 namespace CloneDash.Scenes;
 
@@ -28,6 +32,10 @@ public interface IMuseDash1SceneInstance
 	void Think(double scrollSpeed);
 	void RenderBackground();
 	void PlaySound(SceneSound sound, int hits = 0);
+	Vector2F GetCenterPosition();
+	Vector2F GetNormalizedPosition(float normalizedY);
+	Vector2F GetPathwayPosition(PathwayId pathway);
+	Vector2F GetPathwayRenderOffset(PathwayId pathway);
 }
 
 /// <summary>The sounds a scene plays for the game's moments, as hitsound cues.</summary>
@@ -41,9 +49,10 @@ public enum SceneSound
 	GetScoreBonus,
 }
 
-public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene) : UnitySimScene, IMuseDash1SceneInstance
+public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, PathwaysComponent pathways) : UnitySimScene, IMuseDash1SceneInstance
 {
 	private int arrayIndex = -1;
+	private Vector2F road, air;
 	private readonly Dictionary<string, IAudioClip?> clips = [];
 
 	public MuseDash1SceneSounds Sounds = MuseDash1SceneSounds.Default;
@@ -68,8 +77,29 @@ public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene) : Un
 		}
 		foreach (SceneObject obj in allObjects.ToArray())
 			obj.Awake();
+		road = Marker(PathwayLayout.ASSETS_ROAD);
+		air = Marker(PathwayLayout.ASSETS_AIR);
 		BuildRenderOrder();
 	}
+
+	private Vector2F Marker(string name)
+	{
+		SceneObject? marker = allObjects.Find(obj => obj.Name == name);
+		if (marker == null)
+			return default;
+		marker.Transform.GetWorldPosition(out float x, out float y, out _);
+		return new(x, y);
+	}
+
+	public Vector2F GetNormalizedPosition(float normalizedY) =>
+		new(float.Lerp(road.X, air.X, normalizedY), PathwayLayout.LerpY(normalizedY, road.Y, air.Y));
+
+	public Vector2F GetCenterPosition() => GetNormalizedPosition(pathways.Layout.CenterNormalizedY);
+
+	public Vector2F GetPathwayPosition(PathwayId pathway) => GetNormalizedPosition(pathways.Layout[pathway].NormalizedY);
+
+	/// <summary>How far a pathway lies from the road.</summary>
+	public Vector2F GetPathwayRenderOffset(PathwayId pathway) => GetPathwayPosition(pathway) - road;
 
 	public void Activate(IMuseDash1SceneInstance? previous)
 	{
