@@ -88,7 +88,8 @@ public class MuseDash1ElfinComponent : IRhythmGameComponent, IRhythmGameThinker
 
     public void Prepare() => Elfin?.Prepare();
 
-    /// <summary>Restart and seek: the quirks as loaded, and every skill unused again.</summary>
+    /// <summary>Restart and seek: the quirks as loaded, and every skill unused again; hiding the
+    /// elfin puts back the model a hatch swapped in, and it appears again as at the start.</summary>
     public void Reset()
     {
         Quirks = loadedQuirks;
@@ -97,6 +98,7 @@ public class MuseDash1ElfinComponent : IRhythmGameComponent, IRhythmGameThinker
         linActive = reviveUsed = rhythmBuff = false;
         reviveTicksLeft = rhythmCounter = emoji = 0;
         emojiAt = double.MaxValue;
+        Elfin?.Hide();
     }
 
     public void Load()
