@@ -71,6 +71,10 @@ public sealed class PPtr<T> where T : Object
 
 	public bool TryGet(out T result) => TryGet<T>(out result);
 
+	/// <summary>As TryGet(out T), with file IDs counted from the given file, or the pointer's own when null.</summary>
+	public bool TryGet(out T result, SerializedFile? file)
+		=> file is null ? TryGet(out result) : new PPtr<T>(m_FileID, m_PathID, file).TryGet(out result);
+
 	/// <summary>The asset pointed at, if it is loaded and of that type.</summary>
 	public bool TryGet<T2>(out T2 result) where T2 : Object
 	{
