@@ -1,6 +1,7 @@
 /*
- * Characters and elfins over the stand-in install: the character store, an elfin chosen from the
- * console with its quirks and perk, and the model runtime playing a character's animations.
+ * Characters, elfins and fevers over the stand-in install: the character store, an elfin chosen
+ * from the console with its quirks and perk, the model runtime playing a character's animations,
+ * and the level slots that the active character, elfin and fever fill.
  */
 using CloneDash.Characters;
 using CloneDash.Common.Compatibility.Valve;
