@@ -5,3 +5,5 @@
 namespace Nucleus.Scenes.SceneElements { internal static class NamespaceMarker; }
 namespace Nucleus.UI.Utility { internal static class NamespaceMarker; }
 namespace Nucleus.Enums { internal static class NamespaceMarker; }
+namespace Nucleus.Helper { internal static class NamespaceMarker; }
+namespace Nucleus.Common.Types.Abstractions { internal static class NamespaceMarker; }

@@ -18,6 +18,8 @@ using Math = System.Math;
 using CloneDash.Compatibility.Unity;
 using Nucleus.Common.Types.Abstractions;
 using PS = AssetStudio.ParticleSystem;
+using Color = Nucleus.Common.Types.Color;
+using Transform = AssetStudio.Transform;
 
 namespace CloneDash.Scenes;
 

@@ -5,7 +5,6 @@
 using CloneDash.Common.Compatibility;
 using CloneDash.Common.Game;
 using CloneDash.Game.Statistics;
-using CloneDash.Modules;
 using Microsoft.Extensions.DependencyInjection;
 using System.Dynamic;
 

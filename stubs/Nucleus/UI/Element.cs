@@ -84,6 +84,8 @@ public partial class Element : IValidatable
 	public bool IsVisible() => visible && !removed;
 
 	public void SetPaintBackgroundEnabled(bool enabled) => paintBackground = enabled;
+	/// <summary>Turns the border off (a size of 0) or back on (at least 1).</summary>
+	public void SetPaintBorderEnabled(bool enabled) => BorderSize = enabled ? Math.Max(BorderSize, 1) : 0;
 	public void SetBgColor(Color color) => bgColor = color;
 	public Color GetBgColor() => bgColor;
 	public Color GetFgColor() => fgColor;
