@@ -9,6 +9,7 @@ using Nucleus.Types;
 
 namespace CloneDash.Game;
 
+[Nucleus.MarkForStaticConstruction]
 public class MuseDash1AudioVisualizationComponent : IRhythmGameComponent, IRhythmGameThinker
 {
 	public static readonly ConVar md1_audiovis = new ConVar(

@@ -1,6 +1,6 @@
 using System.Numerics;
 using CloneDash.Common.Game;
-using Nucleus.NMath;
+using static Nucleus.NMath;
 using Nucleus.Types;
 using Raylib_cs;
 using static Nucleus.Common.CommonDependencies;

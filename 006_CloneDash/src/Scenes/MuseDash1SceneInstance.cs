@@ -10,6 +10,7 @@
 using System.Collections.Specialized;
 using AssetStudio;
 using CloneDash.Common.Gamemodes.MuseDash;
+using CloneDash.Common.Gamemodes.MuseDash.V1;
 using CloneDash.Common.Scenes;
 using CloneDash.Compatibility.MuseDash;
 using CloneDash.Compatibility.Unity;
@@ -36,17 +37,6 @@ public interface IMuseDash1SceneInstance
 	Vector2F GetNormalizedPosition(float normalizedY);
 	Vector2F GetPathwayPosition(PathwayId pathway);
 	Vector2F GetPathwayRenderOffset(PathwayId pathway);
-}
-
-/// <summary>The sounds a scene plays for the game's moments, as hitsound cues.</summary>
-public enum SceneSound
-{
-	BeatmapStart,
-	Fever,
-	Unpause,
-	FullCombo,
-	GetHpBonus,
-	GetScoreBonus,
 }
 
 public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, PathwaysComponent pathways) : UnitySimScene, IMuseDash1SceneInstance
