@@ -1,7 +1,7 @@
 /*
  * Muse Dash 1 scenes from the stand-in install: the scene store resolves a chart's scene UID to
  * its descriptor, and the scene instance imports the scene object with its behaviours, places the
- * pathways between its road and air markers, and scrolls.
+ * pathways between its road and air markers, scrolls and plays its animators.
  */
 using CloneDash.Common.Compatibility.Valve;
 using CloneDash.Common.Gamemodes.MuseDash;
@@ -52,6 +52,13 @@ public class SceneTests
 		// 0.5 steps a second for 1 s over a 20-unit loop.
 		scene.Update(1, 1);
 		Assert.Equal(0.025f, far.GetComponent<MuseDash1Scrollable>()!.Progress, 5);
+		// The sky's default state rises one unit and fades out over 2 s, then loops; the copies play too.
+		SceneObject sky = far.Transform.Children[0].Object;
+		Assert.Equal("drift", sky.GetComponent<SceneAnimator>()!.CurrentState);
+		Assert.Equal((0.5f, 0.5f), (sky.Transform.LocalY, sky.GetColor().W));
+		// 2.5 s wraps to 0.5 s, a quarter of the way along the flat-tangent (eased) keys.
+		scene.Update(1.5f, 1);
+		Assert.Equal(0.15625f, sky.Transform.LocalY, 5);
 		scene.Deactivate(null);
 		Assert.False(scene.Root.Active);
 	}

@@ -65,6 +65,9 @@ public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, Path
 			Logs.Warn($"Muse Dash 1: the scene '{Info.MapName}' has no scene object.");
 			return;
 		}
+		// Imported objects' animators are played from here; copies made while waking register their own.
+		foreach (SceneObject obj in allObjects)
+			animators.AddRange(obj.GetComponents<SceneAnimator>());
 		foreach (SceneObject obj in allObjects.ToArray())
 			obj.Awake();
 		road = Marker(PathwayLayout.ASSETS_ROAD);
