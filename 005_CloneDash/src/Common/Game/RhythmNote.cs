@@ -5,6 +5,7 @@
  */
 using CloneDash.Common.Gamemodes.MuseDash;
 using CloneDash.Game;
+using CloneDash.Settings;
 
 using Nucleus.Entities;
 
@@ -53,7 +54,7 @@ public abstract class RhythmNote : Entity, IScrollable
 
 	public void SetTimeRemap(TimeRemap? remap) => TimeRemap = remap;
 
-	public double GetJudgementHitTime() => HitTime;
+	public double GetJudgementHitTime() => HitTime + InputSettings.JudgementOffset;
 
 	/// <summary>Above 0 before the hit time, below 0 after it.</summary>
 	public double GetJudgementTimeUntilHit() => GetJudgementHitTime() - Conductor.Time;
@@ -91,8 +92,8 @@ public abstract class RhythmNote : Entity, IScrollable
 		Kill();
 	}
 
-	/// <summary>Ends the note with no other effect.</summary>
-	protected void Die() => Dead = true;
+	/// <summary>Ends the note as missed, with no other effect.</summary>
+	protected void Die() => Dead = Missed = true;
 
 	public void RewardPlayer()
 	{
