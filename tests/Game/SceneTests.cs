@@ -1,11 +1,13 @@
 /*
  * Muse Dash 1 scenes from the stand-in install: the scene store resolves a chart's scene UID to
  * its descriptor, and the scene instance imports the scene object with its behaviours, places the
- * pathways between its road and air markers, scrolls and plays its animators.
+ * pathways between its road and air markers, scrolls and plays its animators; a UI canvas from the
+ * install imports its nodes and plays its clips.
  */
 using CloneDash.Common.Compatibility.Valve;
 using CloneDash.Common.Gamemodes.MuseDash;
 using CloneDash.Common.Scenes;
+using CloneDash.Compatibility.MuseDash;
 using CloneDash.Compatibility.Unity;
 using CloneDash.Scenes;
 
@@ -61,5 +63,23 @@ public class SceneTests
 		Assert.Equal(0.15625f, sky.Transform.LocalY, 5);
 		scene.Deactivate(null);
 		Assert.False(scene.Root.Active);
+	}
+
+	[Fact]
+	public void CanvasImportsNodesAndPlaysClips()
+	{
+		Steam.steam_library.SetValue(Library);
+		Assert.True(MuseDash1Compatibility.Initialized);
+		UnityCanvas canvas = UnityCanvas.Import(MuseDash1Compatibility.StreamingAssets!.FindAssetByName<AssetStudio.GameObject>("PnlTest")!,
+			new("test", false, 60, 100, new(1920, 1080), 0.5f));
+
+		CanvasNode text = canvas.Find("Txt");
+		Assert.Equal(("FEVER", 30), (text.Text!.Text, text.Text.FontSize));
+		Assert.Equal(-20, text.AnchoredPosition.Y);
+
+		Assert.True(canvas.Play("", "SlideIn"));
+		Assert.Equal(-100, text.AnchoredPosition.X);
+		canvas.Update(0.5f);
+		Assert.Equal(-50, text.AnchoredPosition.X, 3);
 	}
 }
