@@ -10,6 +10,7 @@
 using System.Collections.Specialized;
 using AssetStudio;
 using CloneDash.Common.Gamemodes.MuseDash;
+using CloneDash.Common.Gamemodes.MuseDash.V1;
 using CloneDash.Common.Scenes;
 using CloneDash.Compatibility.MuseDash;
 using CloneDash.Compatibility.Unity;
@@ -38,17 +39,6 @@ public interface IMuseDash1SceneInstance
 	Vector2F GetPathwayRenderOffset(PathwayId pathway);
 }
 
-/// <summary>The sounds a scene plays for the game's moments, as hitsound cues.</summary>
-public enum SceneSound
-{
-	BeatmapStart,
-	Fever,
-	Unpause,
-	FullCombo,
-	GetHpBonus,
-	GetScoreBonus,
-}
-
 public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, PathwaysComponent pathways) : UnitySimScene, IMuseDash1SceneInstance
 {
 	private int arrayIndex = -1;
@@ -75,6 +65,9 @@ public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, Path
 			Logs.Warn($"Muse Dash 1: the scene '{Info.MapName}' has no scene object.");
 			return;
 		}
+		// Imported objects' animators are played from here; copies made while waking register their own.
+		foreach (SceneObject obj in allObjects)
+			animators.AddRange(obj.GetComponents<SceneAnimator>());
 		foreach (SceneObject obj in allObjects.ToArray())
 			obj.Awake();
 		road = Marker(PathwayLayout.ASSETS_ROAD);

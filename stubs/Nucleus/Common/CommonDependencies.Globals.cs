@@ -1,5 +1,5 @@
 /*
- * Stand-in for the engine: the frame's times, as the current level keeps them.
+ * Stand-in for the engine: the frame's shared values, read from the current level.
  */
 namespace Nucleus.Common;
 
@@ -10,6 +10,6 @@ public static partial class CommonDependencies
 
 public sealed class Globals
 {
-	/// <summary>The game time the current level's frame moved on by; 0 without a level.</summary>
+	/// <summary>The game time of the last frame in seconds (0 while paused or without a level).</summary>
 	public double CurTimeDelta => EngineCore.Level?.CurtimeDelta ?? 0;
 }
