@@ -17,7 +17,7 @@ public class SceneParticleTests
 	[Fact]
 	public void PrefabBurstLivesItsLifetimeAndIsReleased()
 	{
-		Steam.steam_library.SetValue(SceneTests.Library);
+		Steam.steam_library.SetValue(ContentTests.Library);
 		Assert.True(MuseDash1Compatibility.Initialized);
 		GameObject prefab = MuseDash1Compatibility.StreamingAssets!.FindAssetByName<GameObject>("girl_fx_atk_p")!;
 		MuseDash1ParticleEffect effect = MuseDash1ParticleEffect.Load(prefab, (material, texture) => { })!;

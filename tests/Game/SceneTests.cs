@@ -15,15 +15,7 @@ namespace Tests.Game;
 
 public class SceneTests
 {
-	internal static readonly string Library = Path.Combine(FindRoot(), "stubs", "SteamLibrary");
-
-	private static string FindRoot()
-	{
-		string dir = AppContext.BaseDirectory;
-		while (!File.Exists(Path.Combine(dir, "CloneDash.slnx")))
-			dir = Path.GetDirectoryName(dir)!;
-		return dir;
-	}
+	private static readonly string Library = ContentTests.Library;
 
 	[Fact]
 	public void SceneUIDResolvesThroughTheSceneStore()
