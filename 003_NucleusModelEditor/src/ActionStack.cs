@@ -16,8 +16,8 @@ public class ActionStack
     /// <summary>
     /// Finished actions, newest on top; Top, UndoCount and Undo read from here.
     /// </summary>
-    private UI.MaxStack<ActionStackData> DidActions =
-        new UI.MaxStack<ActionStackData>(256);
+    private Nucleus.UI.MaxStack<ActionStackData> DidActions =
+        new Nucleus.UI.MaxStack<ActionStackData>(256);
     /// <summary>
     /// Actions undone and not yet redone. Any newly flushed action empties this, so the redo
     /// history is lost once a fresh edit is recorded.

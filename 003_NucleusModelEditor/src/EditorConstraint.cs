@@ -50,7 +50,7 @@ namespace Nucleus.ModelEditor
         [JsonIgnore]
         public abstract Common.Types.Color DisplayColor { get; }
         internal abstract void Solve(bool animating);
-        protected abstract void BuildProperties(UI.Panel props);
+        protected abstract void BuildProperties(Nucleus.UI.Panel props);
         [JsonIgnore]
         public abstract string SingleName { get; }
         [JsonIgnore]
@@ -107,7 +107,7 @@ namespace Nucleus.ModelEditor
 
         // ── UI ──
 
-        public void BuildTopOperators(UI.Panel props, PreUIDeterminations determinations)
+        public void BuildTopOperators(Nucleus.UI.Panel props, PreUIDeterminations determinations)
         {
             PropertiesPanel.DeleteOperator(this, props, determinations);
             PropertiesPanel.RenameOperator(this, props, determinations);
@@ -116,9 +116,9 @@ namespace Nucleus.ModelEditor
         /// <summary>
         /// Adds type-specific operator buttons to the fixed row at the bottom of the model panel.
         /// </summary>
-        public virtual void BuildOperators(UI.Panel buttons, PreUIDeterminations determinations) { }
+        public virtual void BuildOperators(Nucleus.UI.Panel buttons, PreUIDeterminations determinations) { }
 
-        public void BuildProperties(UI.Panel props, PreUIDeterminations determinations)
+        public void BuildProperties(Nucleus.UI.Panel props, PreUIDeterminations determinations)
         {
             EditorFile file = ModelEditor.Active.File;
 

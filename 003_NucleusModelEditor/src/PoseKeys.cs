@@ -250,7 +250,7 @@ public static class PoseKeys
 		// this time holds an entry for this very event.
 		bool keyed = timeline is EventTimeline events
 			? events.Keys.TryFindKeyframe( time, out var keys ) && keys.Value != null && keys.Value.Any( x => x.Event == item )
-			: timeline != null && timeline.KeyframedAt( time ) != EditorKeyType.None;
+			: timeline != null && timeline.KeyframedAt( time ) != KeyframeState.NotKeyframed;
 
 		// A pending edit takes precedence over keyed or unkeyed.
 		if ( Changed( timeline, item, property, time ) ) return KeyframeState.PendingKeyframe;

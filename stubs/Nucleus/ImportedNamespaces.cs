@@ -7,3 +7,15 @@ namespace Nucleus.Common.Filesystem { internal static class NamespaceMarker; }
 namespace Nucleus.Filesystem { internal static class NamespaceMarker; }
 namespace Nucleus.Util.Buffers { internal static class NamespaceMarker; }
 namespace Nucleus.Coroutine { internal static class NamespaceMarker; }
+namespace Nucleus.Audio { internal static class NamespaceMarker; }
+namespace Nucleus.Common { internal static class NamespaceMarker; }
+namespace Nucleus.Common.Files { internal static class NamespaceMarker; }
+namespace Nucleus.Extensions { internal static class NamespaceMarker; }
+namespace Nucleus.Graphics { internal static class NamespaceMarker; }
+namespace Nucleus.Input { internal static class NamespaceMarker; }
+namespace Nucleus.UI.Groups { internal static class NamespaceMarker; }
+namespace Nucleus.UI.Layout { internal static class NamespaceMarker; }
+namespace Nucleus.UI.ScreenDrivers { internal static class NamespaceMarker; }
+namespace Nucleus.UI.Windows { internal static class NamespaceMarker; }
+namespace Nucleus.Common.Logging { internal static class NamespaceMarker; }
+namespace Nucleus.Rendering.UI { internal static class NamespaceMarker; }

@@ -29,11 +29,11 @@ internal static class ViewColors
     public const float TEXT_SIZE = 18f;
     public const float ICON_SIZE = 18f;
 
-    public static readonly Color Body = TabView.SWITCHER_ACTIVE;
+    public static Color Body = TabView.SWITCHER_ACTIVE;
     public static readonly Color TabInactive = TabView.SWITCHER_INACTIVE;
-    public static readonly Color Drop = new(225, 80, 10, 255);
-    public static readonly Color Text = new(225, 228, 232, 255);
-    public static readonly Color TextDim = new(140, 145, 155, 255);
+    public static Color Drop = new(225, 80, 10, 255);
+    public static Color Text = new(225, 228, 232, 255);
+    public static Color TextDim = new(140, 145, 155, 255);
 }
 
 /// <summary>A vertical or horizontal split of the window.</summary>
@@ -190,7 +190,7 @@ public class ViewSplitter : Panel
     {
         if (Active)
             EngineCore.SetMouseCursor(split.Vertical
-                ? MouseCursor.ResizeNS : MouseCursor.ResizeEW);
+                ? MouseCursor.ResizeNs : MouseCursor.ResizeEw);
     }
 
     public override void Paint(float width, float height)

@@ -58,12 +58,12 @@ namespace Nucleus.ModelEditor.UI
             float titleWidth = Graphics2D.GetTextSize(Dragging!.Name.AsSpan(), "Noto Sans", 18).X;
             // 10 left inset, 24 for the icon column when present, 12 right inset; a 60-wide title
             // with an icon gives 106.
-            float width = 10 + (Dragging.Icon != null ? 24 : 0) + titleWidth + 12;
+            float labelWidth = 10 + (Dragging.Icon != null ? 24 : 0) + titleWidth + 12;
 
             // Offset right and down so the label does not sit under the pointer.
             Vector2F start = Mouse + new Vector2F(14, rowHeight / 3);
             Graphics2D.SetDrawColor(ref ViewColors.Body);
-            Graphics2D.DrawRectangle(start.X, start.Y, width, rowHeight);
+            Graphics2D.DrawRectangle(start.X, start.Y, labelWidth, rowHeight);
 
             float x = start.X + 10;
             if (Dragging.Icon != null)

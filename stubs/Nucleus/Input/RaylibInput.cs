@@ -30,6 +30,10 @@ internal static class RaylibInput
 			if (Raylib.IsKeyDown((KeyboardKey)key)) state.Keyboard.Down.Add(key);
 			if (Raylib.IsKeyPressed((KeyboardKey)key)) state.Keyboard.Pressed.Add(key);
 		}
+		state.Keyboard.Typed = [];
+		for (int c = Raylib.GetCharPressed(); c != 0; c = Raylib.GetCharPressed())
+			state.Keyboard.Typed.Add((char)c);
+		state.Mouse.Scroll = Raylib.GetMouseWheelMoveV();
 		state.Mouse.MousePos = Raylib.GetMousePosition();
 		state.Mouse.MouseDelta = Raylib.GetMouseDelta();
 		state.Mouse.Down = [];

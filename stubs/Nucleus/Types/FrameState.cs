@@ -10,6 +10,8 @@ public struct KeyboardState
 {
 	public HashSet<ButtonCode> Down;
 	public HashSet<ButtonCode> Pressed;
+	/// <summary>The characters typed this frame.</summary>
+	public List<char> Typed;
 
 	public readonly bool IsKeyDown(ButtonCode key) => Down?.Contains(key) ?? false;
 	public readonly bool WasKeyPressed(ButtonCode key) => Pressed?.Contains(key) ?? false;
@@ -23,6 +25,7 @@ public struct MouseState
 {
 	public Vector2F MousePos;
 	public Vector2F MouseDelta;
+	public Vector2F Scroll;
 	public HashSet<ButtonCode> Down;
 	public HashSet<ButtonCode> Pressed;
 

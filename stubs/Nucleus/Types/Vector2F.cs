@@ -31,6 +31,7 @@ public struct Vector2F : IEquatable<Vector2F>
 	public static Vector2F operator *(Vector2F a, Vector2F b) => new(a.X * b.X, a.Y * b.Y);
 	public static Vector2F operator *(Vector2F a, float b) => new(a.X * b, a.Y * b);
 	public static Vector2F operator *(float b, Vector2F a) => new(a.X * b, a.Y * b);
+	public static Vector2F operator *(Vector2F a, double b) => new((float)(a.X * b), (float)(a.Y * b));
 	public static Vector2F operator /(Vector2F a, Vector2F b) => new(a.X / b.X, a.Y / b.Y);
 	public static Vector2F operator /(Vector2F a, float b) => new(a.X / b, a.Y / b);
 	public static bool operator ==(Vector2F a, Vector2F b) => a.X == b.X && a.Y == b.Y;

@@ -18,4 +18,8 @@ public static class ReflectionTools
 	public static TInterface[] InstantiateAllInheritorsOfInterface<TInterface>() where TInterface : class =>
 		[.. AllTypes().Where(t => typeof(TInterface).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters && t.GetConstructor(Type.EmptyTypes) != null)
 			.Select(t => (TInterface)Activator.CreateInstance(t)!)];
+
+	/// <summary>Every concrete class deriving from <paramref name="baseType"/>.</summary>
+	public static Type[] GetInheritorsOfAbstractType(Type baseType) =>
+		[.. AllTypes().Where(t => t.IsClass && !t.IsAbstract && baseType.IsAssignableFrom(t) && t != baseType)];
 }

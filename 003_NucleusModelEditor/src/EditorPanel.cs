@@ -1,0 +1,266 @@
+/*
+ * The viewport: shows the models' bones on a grid with a camera (pan with the right or middle
+ * button, zoom with the wheel, fit), hovers and selects them (click, ctrl-click, box), and hands
+ * presses and drags to the current tool (its own tool handling first, then its gizmo on the
+ * selection) or, while a modal operator runs, lets the user pick the operator's object.
+ */
+using Nucleus.Common.Input;
+using Nucleus.Core;
+using Nucleus.ModelEditor.UI;
+using Nucleus.Types;
+using Nucleus.UI;
+
+namespace Nucleus.ModelEditor;
+
+public class EditorPanel : View
+{
+	public override string Name { get; set; } = "Viewport";
+
+	public float CameraZoom { get; private set; } = 1;
+	private Vector2F pan;
+	public EditorTransformMode TransformMode { get; set; } = EditorTransformMode.LocalCoordinates;
+	public IEditorType? HoveredObject { get; private set; }
+	/// <summary>Per kind (bones, images, others): selectable, visible, names shown.</summary>
+	public ViewportOptionsGrid ViewportOptions { get; }
+
+	private DefaultOperator tool = new TranslateSelectionOperator();
+	public EditorDefaultOperator Tool { get; private set; } = EditorDefaultOperator.TranslateSelection;
+	public bool InTranslateMode => Tool == EditorDefaultOperator.TranslateSelection;
+	public bool InRotateMode => Tool == EditorDefaultOperator.RotateSelection;
+	public bool InScaleMode => Tool == EditorDefaultOperator.ScaleSelection;
+	public bool InShearMode => Tool == EditorDefaultOperator.ShearSelection;
+
+	private enum Press { None, Tool, Pending, Gizmo, Box, Pan }
+	private Press press;
+	private Vector2F pressAt, mouseNow;
+
+	public EditorPanel(Element parent) : base(parent)
+	{
+		SetVisible(true);
+		Clipping = true;
+		BackgroundColor = new(22, 24, 28);
+		var tools = new Panel(this) { Dock = Dock.Top, Size = new(0, 32) };
+		foreach (var (text, op) in new[] {
+			("Pose", EditorDefaultOperator.PoseBoneToTarget), ("Translate", EditorDefaultOperator.TranslateSelection),
+			("Rotate", EditorDefaultOperator.RotateSelection), ("Scale", EditorDefaultOperator.ScaleSelection),
+			("Shear", EditorDefaultOperator.ShearSelection), ("Create", EditorDefaultOperator.CreateNewBones) })
+		{
+			var button = new Button(tools, text) { Dock = Dock.Left, Size = new(90, 0) };
+			button.OnButtonClick += (_, _) => SetEditorOperator(op);
+			button.Thinking += b => ((Button)b).BorderColor = Tool == op ? new(120, 160, 255) : new(70, 74, 84);
+		}
+		new Button(tools, "Fit") { Dock = Dock.Right, Size = new(60, 0) }.OnButtonClick += (_, _) => FitToView();
+		ViewportOptions = new ViewportOptionsGrid(this) { Dock = Dock.None, Size = new(256, 104) };
+	}
+
+	public void SetEditorOperator(EditorDefaultOperator op)
+	{
+		Tool = op;
+		tool = op switch
+		{
+			EditorDefaultOperator.PoseBoneToTarget => new PoseBonesOperator(),
+			EditorDefaultOperator.RotateSelection => new RotateSelectionOperator(),
+			EditorDefaultOperator.ScaleSelection => new ScaleSelectionOperator(),
+			EditorDefaultOperator.ShearSelection => new ShearSelectionOperator(),
+			EditorDefaultOperator.CreateNewBones => new CreateNewBonesOperator(),
+			_ => new TranslateSelectionOperator(),
+		};
+	}
+
+	private Vector2F Center => RenderBounds.Size / 2 + pan;
+	/// <summary>Grid Y points up, screen Y down; screen points are the panel's own coordinates.</summary>
+	public Vector2F GridToScreen(Vector2F grid) => Center + new Vector2F(grid.X, -grid.Y) * CameraZoom;
+	public Vector2F ScreenToGrid(Vector2F screen)
+	{
+		Vector2F d = (screen - Center) / CameraZoom;
+		return new(d.X, -d.Y);
+	}
+
+	public static RectangleF ScreenBox(Vector2F a, Vector2F b)
+		=> RectangleF.XYWH(MathF.Min(a.X, b.X), MathF.Min(a.Y, b.Y), MathF.Abs(a.X - b.X), MathF.Abs(a.Y - b.Y));
+
+	/// <summary>Zooms by a factor about the mouse, keeping the point under it in place.</summary>
+	public void ZoomAt(float factor)
+	{
+		Vector2F mouse = IsHovered() ? GetMousePos() : RenderBounds.Size / 2;
+		Vector2F grid = ScreenToGrid(mouse);
+		CameraZoom = Math.Clamp(CameraZoom * factor, 0.05f, 40);
+		pan += mouse - GridToScreen(grid);
+	}
+
+	private IEnumerable<EditorBone> Bones => ViewportOptions.Visible[0] ? ModelEditor.Active.File.Models.SelectMany(m => m.GetAllBones()).Where(b => !b.Hidden) : [];
+	private static Vector2F Tip(EditorBone bone) => bone.WorldTransform.LocalToWorld(bone.Length, 0);
+
+	public void FitToView()
+	{
+		List<Vector2F> points = [.. Bones.SelectMany(b => new[] { b.GetWorldPosition(), Tip(b) })];
+		if (points.Count == 0 || RenderBounds.W <= 0) return;
+		float minX = points.Min(p => p.X), maxX = points.Max(p => p.X), minY = points.Min(p => p.Y), maxY = points.Max(p => p.Y);
+		CameraZoom = Math.Clamp(MathF.Min(RenderBounds.W / MathF.Max(maxX - minX + 200, 1), RenderBounds.H / MathF.Max(maxY - minY + 200, 1)), 0.05f, 40);
+		pan = Vector2F.Zero;
+		pan = RenderBounds.Size / 2 - GridToScreen(new((minX + maxX) / 2, (minY + maxY) / 2));
+	}
+
+	private static float SegmentDistance(Vector2F p, Vector2F a, Vector2F b)
+	{
+		Vector2F ab = b - a;
+		double len = Vector2F.Dot(ab, ab);
+		float t = len < 1e-6 ? 0 : Math.Clamp((float)(Vector2F.Dot(p - a, ab) / len), 0, 1);
+		return (p - (a + ab * t)).Length;
+	}
+
+	/// <summary>The bone under a screen point; the one drawn last wins.</summary>
+	private IEditorType? HoverTest(Vector2F screen)
+	{
+		Operator? op = ModelEditor.Active.File.ActiveOperator;
+		IEditorType? found = null;
+		foreach (EditorBone bone in Bones)
+		{
+			Vector2F origin = GridToScreen(bone.GetWorldPosition());
+			if (SegmentDistance(screen, origin, GridToScreen(Tip(bone))) > 7 && (screen - origin).Length > 9) continue;
+			if (op != null ? op.HoverTest(bone) : ViewportOptions.Selectable[0] && tool.IsSelectable(bone))
+				found = bone;
+		}
+		return found;
+	}
+
+	/// <summary>The bones whose origin lies in a screen box.</summary>
+	public IEnumerable<IEditorType> ItemsInBox(Vector2F start, Vector2F end)
+	{
+		RectangleF box = ScreenBox(start, end);
+		return [.. Bones.Where(b => box.ContainsPoint(GridToScreen(b.GetWorldPosition())) && tool.IsSelectable(b))];
+	}
+
+	protected override void OnThink()
+	{
+		ViewportOptions.Position = new(RenderBounds.W - ViewportOptions.Size.X - 4, RenderBounds.H - ViewportOptions.Size.Y - 4);
+		if (HoveredObject != null) HoveredObject.Hovered = false;
+		HoveredObject = IsHovered() && press == Press.None ? HoverTest(GetMousePos()) : press == Press.None ? null : HoveredObject;
+		if (HoveredObject != null) HoveredObject.Hovered = true;
+	}
+
+	protected override bool MouseClick(FrameState state, ButtonCode button)
+	{
+		ModelEditor editor = ModelEditor.Active;
+		pressAt = mouseNow = GetMousePos();
+		if (button != ButtonCode.MouseLeft)
+		{
+			press = Press.Pan;
+			return true;
+		}
+		if (editor.File.ActiveOperator is { } op)
+		{
+			IEditorType? picked = HoverTest(pressAt);
+			op.Clicked(editor, ScreenToGrid(pressAt));
+			if (picked != null || op.AcceptsEmptyClick)
+			{
+				op.Selected(editor, picked);
+				op.Deactivate(true);
+				editor.File.ActiveOperator = null;
+			}
+			press = Press.None;
+			return true;
+		}
+		press = tool.ToolClick(this, pressAt, state.Keyboard.ControlDown) ? Press.Tool : Press.Pending;
+		if (press == Press.Pending && editor.LastSelectedObject?.DeferTransformationsTo() is { } selected)
+			tool.GizmoClicked(this, selected, pressAt);
+		return true;
+	}
+
+	protected override bool MouseDrag(Element self, FrameState state, Vector2F delta)
+	{
+		Vector2F previous = mouseNow;
+		mouseNow = GetMousePos();
+		ModelEditor editor = ModelEditor.Active;
+		switch (press)
+		{
+			case Press.Pan:
+				pan += mouseNow - previous;
+				break;
+			case Press.Tool:
+				tool.ToolDrag(this, pressAt, mouseNow);
+				break;
+			case Press.Pending when (mouseNow - pressAt).Length > 3:
+				press = tool.GizmoStartDragging(this, pressAt, editor.LastSelectedObject, HoveredObject) ? Press.Gizmo : Press.Box;
+				if (press == Press.Gizmo) tool.GizmoDrag(this, pressAt, mouseNow, editor.SelectedObjects);
+				break;
+			case Press.Gizmo:
+				tool.GizmoDrag(this, pressAt, mouseNow, editor.SelectedObjects);
+				break;
+		}
+		return true;
+	}
+
+	protected override bool MouseRelease(Element self, FrameState state, ButtonCode button)
+	{
+		ModelEditor editor = ModelEditor.Active;
+		bool dragged = (mouseNow - pressAt).Length > 3;
+		switch (press)
+		{
+			case Press.Tool:
+				tool.ToolRelease(this, pressAt, mouseNow, dragged);
+				break;
+			case Press.Gizmo when editor.LastSelectedObject is { } target:
+				tool.GizmoEndDragging(this, mouseNow, target);
+				break;
+			case Press.Box:
+				if (!state.Keyboard.ControlDown) editor.UnselectAllObjects();
+				editor.SelectObjects([.. ItemsInBox(pressAt, mouseNow)]);
+				break;
+			case Press.Pending when HoveredObject is { } hovered:
+				editor.SelectObject(hovered, state.Keyboard.ControlDown);
+				break;
+			case Press.Pending:
+				editor.UnselectAllObjects();
+				break;
+		}
+		press = Press.None;
+		return true;
+	}
+
+	protected override bool MouseScroll(Element self, FrameState state, Vector2F delta)
+	{
+		ZoomAt(MathF.Pow(1.15f, delta.Y));
+		return true;
+	}
+
+	public override void Paint(float width, float height)
+	{
+		Vector2F origin = GridToScreen(Vector2F.Zero);
+		Graphics2D.SetDrawColor(60, 64, 72);
+		Graphics2D.DrawLine(0, origin.Y, width, origin.Y);
+		Graphics2D.DrawLine(origin.X, 0, origin.X, height);
+
+		foreach (EditorBone bone in Bones)
+		{
+			Vector2F at = GridToScreen(bone.GetWorldPosition()), tip = GridToScreen(Tip(bone));
+			Common.Types.Color color = bone.Selected ? new(120, 190, 255) : bone.Hovered ? new(255, 255, 255) : bone.Color;
+			Graphics2D.SetDrawColor(color);
+			if (bone.Length > 0)
+			{
+				Vector2F along = tip - at, side = new Vector2F(-along.Y, along.X) / MathF.Max(along.Length, 1) * MathF.Min(6, along.Length / 5);
+				Graphics2D.DrawTriangle(at + side, tip, at - side);
+				Graphics2D.DrawTriangle(at - side, tip, at + side);
+			}
+			Graphics2D.DrawRing(at, 5, 8);
+			if (bone.Selected || bone.Hovered || ViewportOptions.ShowNames[0])
+				Graphics2D.DrawText(at.X + 10, at.Y - 10, bone.Name, Font, 16, Anchor.BottomLeft);
+		}
+
+		if (ModelEditor.Active.LastSelectedObject?.DeferTransformationsTo() is { } selected && press != Press.Box && ModelEditor.Active.File.ActiveOperator == null)
+			tool.GizmoRender(this, selected);
+		tool.PaintOverlay(this, width, height);
+		if ((press == Press.Box ? ScreenBox(pressAt, mouseNow) : tool.SelectionBox) is { } box)
+		{
+			Graphics2D.SetDrawColor(120, 160, 255, 60);
+			Graphics2D.DrawRectangle(box);
+			Graphics2D.SetDrawColor(120, 160, 255, 200);
+			Graphics2D.DrawRectangleOutline(box);
+		}
+		if (ModelEditor.Active.File.ActiveOperator is { } op)
+		{
+			Graphics2D.SetDrawColor(255, 220, 120);
+			Graphics2D.DrawText(10, height - 10, $"{op.Name}: pick a target (Esc cancels)", Font, 18, Anchor.BottomLeft);
+		}
+	}
+}

@@ -1,0 +1,115 @@
+/*
+ * Attachments shaped by vertices (meshes, paths): their placement on the bone, their outline
+ * vertices, optional weights that bind vertices to bones, and the vertices selected for editing.
+ * Also a mesh (an image on triangles, with inner points) and one vertex and one bone's weights.
+ */
+using Newtonsoft.Json;
+using Nucleus.UI;
+
+namespace Nucleus.ModelEditor;
+
+public abstract class EditorVertexAttachment : EditorAttachment
+{
+	public Vector2F Position { get; set; }
+	public float Rotation { get; set; }
+	public Vector2F Scale { get; set; } = new(1, 1);
+	public Color Color { get; set; } = Color.White;
+	public List<EditorVertex> ShapeEdges { get; set; } = [];
+	public List<EditorVertex>? SourceTriangles { get; set; }
+	public List<EditorWeights> Weights { get; set; } = [];
+
+	[JsonIgnore] public HashSet<EditorVertex> SelectedVertices { get; } = [];
+
+	public virtual IEnumerable<EditorVertex> GetVertices() => ShapeEdges;
+
+	/// <summary>The attachment whose deform keys move this one's vertices.</summary>
+	[JsonIgnore] public virtual EditorVertexAttachment DeformAttachment => this;
+
+	/// <summary>Drops what is derived from the vertices; this base derives nothing.</summary>
+	public virtual void Invalidate() { }
+
+	/// <summary>Offsets an animation's deform keys add to unweighted vertices, and to weighted ones per bone.</summary>
+	[JsonIgnore] public Dictionary<EditorVertex, Vector2F>? CurrentDeform { get; set; }
+	[JsonIgnore] public Dictionary<(EditorVertex, EditorBone), Vector2F>? CurrentBoneDeform { get; set; }
+
+	/// <summary>The attachment's transform in the world, as of the last <see cref="SetupWorldTransform"/>.</summary>
+	[JsonIgnore] public Transformation WorldTransform { get; private set; }
+
+	public void SetupWorldTransform()
+		=> WorldTransform = Transformation.CalculateWorldTransformation(Position, Rotation, Scale, Vector2F.Zero, TransformMode.Normal, Slot.Bone.WorldTransform);
+
+	/// <summary>A vertex in the world: through the attachment's transform, or, when weighted, as the
+	/// weighted sum of its bound position on each bone; deform offsets included.</summary>
+	public Vector2F CalculateVertexWorldPosition(Transformation transform, EditorVertex vertex)
+	{
+		Vector2F world = Vector2F.Zero;
+		bool weighted = false;
+		foreach (EditorWeights weights in Weights)
+		{
+			int index = weights.Vertices.IndexOf(vertex);
+			if (index < 0) continue;
+			weighted = true;
+			Vector2F local = weights.Positions[index];
+			if (CurrentBoneDeform?.TryGetValue((vertex, weights.Bone), out Vector2F offset) == true) local += offset;
+			world += weights.Bone.WorldTransform.LocalToWorld(local) * weights.Weights[index];
+		}
+		if (weighted) return world;
+		Vector2F own = new(vertex.X, vertex.Y);
+		if (CurrentDeform?.TryGetValue(vertex, out Vector2F deform) == true) own += deform;
+		return transform.LocalToWorld(own);
+	}
+}
+
+public class EditorMeshAttachment : EditorVertexAttachment
+{
+	public string? Path { get; set; }
+	public List<EditorVertex> SteinerPoints { get; set; } = [];
+	/// <summary>The mesh this one shares its geometry with, if linked.</summary>
+	public EditorMeshAttachment? LinkedParent { get; set; }
+	public bool InheritDeform { get; set; } = true;
+	[JsonIgnore] public override EditorVertexAttachment DeformAttachment => LinkedParent != null && InheritDeform ? LinkedParent : this;
+	public override string SingleName => "mesh";
+	public override string PluralName => "meshes";
+	public override IEnumerable<EditorVertex> GetVertices() => ShapeEdges.Concat(SteinerPoints);
+}
+
+public class EditorVertex : IEditorType
+{
+	public EditorVertexAttachment Attachment { get; set; } = null!;
+	public float X { get; set; }
+	public float Y { get; set; }
+	public float U { get; set; }
+	public float V { get; set; }
+	/// <summary>The vertices this one shares a fixed edge with.</summary>
+	public HashSet<EditorVertex> ConstrainedHashSet { get; set; } = [];
+
+	[JsonIgnore] public bool Hovered { get; set; }
+	[JsonIgnore] public bool Selected { get; set; }
+	[JsonIgnore] public bool Hidden { get; set; }
+
+	public string SingleName => "vertex";
+	public string PluralName => "vertices";
+	public string GetName() => $"{Attachment.Name} vertex {Attachment.GetVertices().ToList().IndexOf(this)}";
+	public EditorModel GetModel() => Attachment.GetModel();
+	public bool CanHide() => false;
+	public bool CanRename() => false;
+	public bool IsNameTaken(string name) => false;
+	public EditorResult Rename(string newName) => EditorResult.NotApplicable;
+	public void BuildOperators(Panel buttons, PreUIDeterminations determinations) { }
+}
+
+public class EditorWeights
+{
+	public EditorBone Bone { get; set; } = null!;
+	public List<EditorVertex> Vertices { get; set; } = [];
+	public List<float> Weights { get; set; } = [];
+	public List<Vector2F> Positions { get; set; } = [];
+	public bool Locked { get; set; }
+
+	/// <summary>The vertex's weight on this bone, 0 if it has none.</summary>
+	public float TryGetVertexWeight(EditorVertex vertex)
+	{
+		int index = Vertices.IndexOf(vertex);
+		return index < 0 ? 0 : Weights[index];
+	}
+}
