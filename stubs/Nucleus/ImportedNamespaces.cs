@@ -9,4 +9,13 @@ namespace Nucleus.Util.Buffers { internal static class NamespaceMarker; }
 namespace Nucleus.Coroutine { internal static class NamespaceMarker; }
 namespace Nucleus.Diagnostics { internal static class NamespaceMarker; }
 namespace Nucleus.Interop { internal static class NamespaceMarker; }
-namespace Nucleus.Models { internal static class NamespaceMarker; }
+namespace Nucleus.Common.Files { internal static class NamespaceMarker; }
+namespace Nucleus.Extensions { internal static class NamespaceMarker; }
+namespace Nucleus.Graphics { internal static class NamespaceMarker; }
+namespace Nucleus.Input { internal static class NamespaceMarker; }
+namespace Nucleus.UI.Groups { internal static class NamespaceMarker; }
+namespace Nucleus.UI.Layout { internal static class NamespaceMarker; }
+namespace Nucleus.UI.ScreenDrivers { internal static class NamespaceMarker; }
+namespace Nucleus.UI.Windows { internal static class NamespaceMarker; }
+namespace Nucleus.Common.Logging { internal static class NamespaceMarker; }
+namespace Nucleus.Rendering.UI { internal static class NamespaceMarker; }

@@ -1,65 +1,98 @@
 /*
- * Stand-in for the engine: immediate 2D drawing, a thin layer over Raylib with a current draw
- * colour and a drawing offset (the UI paints each element at its own origin). Font names are
- * accepted and drawn with Raylib's default font; text size is measured from its metrics.
+ * Stand-in for the engine: 2D drawing, thin calls into Raylib. Draws relative to an offset (the UI
+ * sets it to the element being painted) in the current draw colour. Text size is measured by
+ * Raylib's default font when a window is open, else estimated, so layout works headless.
  */
+using System.Numerics;
 using Nucleus.Types;
 using Raylib_cs;
+using Color = Nucleus.Common.Types.Color;
 
 namespace Nucleus.Core;
 
 public static partial class Graphics2D
 {
-	private static Raylib_cs.Color drawColor = Raylib_cs.Color.White;
-
-	/// <summary>Added to every position drawn.</summary>
 	public static Vector2F Offset { get; set; }
+	private static Color drawColor = Color.White;
 
-	public static void SetDrawColor(int r, int g, int b, int a = 255) => drawColor = new Raylib_cs.Color(r, g, b, a);
-	public static void SetDrawColor(Common.Types.Color color) => drawColor = color;
-	public static void SetDrawColor(ref Common.Types.Color color) => drawColor = color;
+	private static bool On => EngineCore.WindowOpen;
+	private static Vector2 At(float x, float y) => new(x + Offset.X, y + Offset.Y);
 
-	public static void DrawRectangle(float x, float y, float width, float height) =>
-		Raylib.DrawRectangleRec(new Rectangle(x + Offset.X, y + Offset.Y, width, height), drawColor);
+	public static void SetDrawColor(Color color) => drawColor = color;
+	public static void SetDrawColor(ref Color color) => drawColor = color;
+	public static void SetDrawColor(Color color, int alpha) => drawColor = new(color.R, color.G, color.B, alpha);
+	public static void SetDrawColor(ref Color color, int alpha) => drawColor = new(color.R, color.G, color.B, alpha);
+	public static void SetDrawColor(int r, int g, int b, int a = 255) => drawColor = new(r, g, b, a);
 
-	public static void DrawRectangle(Vector2F position, Vector2F size) => DrawRectangle(position.X, position.Y, size.X, size.Y);
+	/// <summary>Draws the current texture stretched over a rectangle, tinted by the draw colour.</summary>
+	public static void DrawTexturedRectangle(Vector2F pos, Vector2F size) => DrawTexturedRectangle(pos.X, pos.Y, size.X, size.Y);
 
-	public static void DrawRectangleOutline(float x, float y, float width, float height, float thickness = 1) =>
-		Raylib.DrawRectangleLinesEx(new Rectangle(x + Offset.X, y + Offset.Y, width, height), thickness, drawColor);
-
-	public static Vector2F GetTextSize(ReadOnlySpan<char> text, ReadOnlySpan<char> font, float size)
+	public static void DrawRectangle(float x, float y, float w, float h)
 	{
-		if (!EngineCore.WindowOpen)
-			return new(text.Length * size * 0.5f, size);
-		return Raylib.MeasureTextEx(Raylib.GetFontDefault(), text.ToString(), size, size / 10);
+		if (On) Raylib.DrawRectangleV(At(x, y), new(w, h), drawColor);
+	}
+	public static void DrawRectangle(Vector2F pos, Vector2F size) => DrawRectangle(pos.X, pos.Y, size.X, size.Y);
+	public static void DrawRectangle(RectangleF r) => DrawRectangle(r.X, r.Y, r.W, r.H);
+
+	public static void DrawRectangleOutline(float x, float y, float w, float h, float thickness = 1)
+	{
+		if (On) Raylib.DrawRectangleLinesEx(new Rectangle(At(x, y), new(w, h)), thickness, drawColor);
+	}
+	public static void DrawRectangleOutline(RectangleF r, float thickness = 1) => DrawRectangleOutline(r.X, r.Y, r.W, r.H, thickness);
+
+	public static void DrawLine(float x1, float y1, float x2, float y2, float thickness = 1)
+	{
+		if (On) Raylib.DrawLineEx(At(x1, y1), At(x2, y2), thickness, drawColor);
+	}
+	public static void DrawLine(Vector2F a, Vector2F b, float thickness = 1) => DrawLine(a.X, a.Y, b.X, b.Y, thickness);
+
+	public static void DrawCircle(Vector2F center, float radius)
+	{
+		if (On) Raylib.DrawCircleV(At(center.X, center.Y), radius, drawColor);
 	}
 
-	public static void DrawText(int x, int y, string text, string font, int size = 14) => DrawText(x, y, text, font, size, TextAlignment.Near, TextAlignment.Near);
-
-	/// <summary>Draws text aligned around a point.</summary>
-	public static void DrawText(float x, float y, ReadOnlySpan<char> text, ReadOnlySpan<char> font, float size, TextAlignment horizontal, TextAlignment vertical)
+	public static void DrawRing(Vector2F center, float innerRadius, float outerRadius, float startAngle = 0, float endAngle = 360, int segments = 32)
 	{
-		Vector2F measured = GetTextSize(text, font, size);
-		float ax = horizontal switch { TextAlignment.Middle => measured.X / 2, TextAlignment.Far => measured.X, _ => 0 };
-		float ay = vertical switch { TextAlignment.Middle => measured.Y / 2, TextAlignment.Far => measured.Y, _ => 0 };
-		Raylib.DrawTextEx(Raylib.GetFontDefault(), text.ToString(), new(x - ax + Offset.X, y - ay + Offset.Y), size, size / 10, drawColor);
+		if (On) Raylib.DrawRing(At(center.X, center.Y), innerRadius, outerRadius, startAngle, endAngle, segments, drawColor);
 	}
 
-	/// <summary>Draws text placed by an anchor on a point (Center centres it on the point).</summary>
-	public static void DrawText(Vector2F position, ReadOnlySpan<char> text, ReadOnlySpan<char> font, float size, Anchor anchor) =>
-		DrawText(position.X, position.Y, text, font, size, Horizontal(anchor), Vertical(anchor));
-
-	internal static TextAlignment Horizontal(Anchor anchor) => anchor switch
+	public static void DrawTriangle(Vector2F a, Vector2F b, Vector2F c)
 	{
-		Anchor.Top or Anchor.Center or Anchor.Bottom => TextAlignment.Middle,
-		Anchor.TopRight or Anchor.Right or Anchor.BottomRight => TextAlignment.Far,
-		_ => TextAlignment.Near,
-	};
+		if (On) Raylib.DrawTriangle(At(a.X, a.Y), At(b.X, b.Y), At(c.X, c.Y), drawColor);
+	}
 
-	internal static TextAlignment Vertical(Anchor anchor) => anchor switch
+	private static Vector2 Measure(string text, float size)
+		=> On ? Raylib.MeasureTextEx(Raylib.GetFontDefault(), text, size, size / 10) : new(text.Length * size * 0.55f, size);
+
+	public static Vector2F GetTextSize(ReadOnlySpan<char> text, ReadOnlySpan<char> font, float size) => Measure(text.ToString(), size);
+	public static Vector2F GetTextSize(string text, string font, float size) => Measure(text, size);
+
+	/// <summary>Draws text with its <paramref name="anchor"/> point at (x, y); returns its size.</summary>
+	public static Vector2F DrawText(float x, float y, ReadOnlySpan<char> text, ReadOnlySpan<char> font, float size, Anchor anchor = Anchor.TopLeft)
 	{
-		Anchor.Left or Anchor.Center or Anchor.Right => TextAlignment.Middle,
-		Anchor.BottomLeft or Anchor.Bottom or Anchor.BottomRight => TextAlignment.Far,
-		_ => TextAlignment.Near,
-	};
+		string s = text.ToString();
+		Vector2 measured = Measure(s, size);
+		int column = (int)anchor % 3, row = (int)anchor / 3;
+		Vector2 at = At(x - measured.X * column / 2, y - measured.Y * row / 2);
+		if (On) Raylib.DrawTextEx(Raylib.GetFontDefault(), s, new(MathF.Round(at.X), MathF.Round(at.Y)), size, size / 10, drawColor);
+		return measured;
+	}
+	public static Vector2F DrawText(float x, float y, string text, string font, float size, Anchor anchor = Anchor.TopLeft) => DrawText(x, y, text.AsSpan(), font.AsSpan(), size, anchor);
+	public static Vector2F DrawText(Vector2F pos, ReadOnlySpan<char> text, ReadOnlySpan<char> font, float size, Anchor anchor = Anchor.TopLeft) => DrawText(pos.X, pos.Y, text, font, size, anchor);
+
+	public static Vector2F DrawText(int x, int y, string text, string font) => DrawText(x, y, text.AsSpan(), font.AsSpan(), 14);
+
+	/// <summary>Draws text aligned around a point by its horizontal and vertical alignment.</summary>
+	public static Vector2F DrawText(float x, float y, ReadOnlySpan<char> text, ReadOnlySpan<char> font, float size, TextAlignment horizontal, TextAlignment vertical) =>
+		DrawText(x, y, text, font, size, (Anchor)((int)vertical * 3 + (int)horizontal));
+
+	/// <summary>Limits drawing to a rectangle (relative to the offset) until <see cref="ScissorReset"/>.</summary>
+	public static void ScissorRect(RectangleF r)
+	{
+		if (On) Raylib.BeginScissorMode((int)(r.X + Offset.X), (int)(r.Y + Offset.Y), (int)r.W, (int)r.H);
+	}
+	public static void ScissorReset()
+	{
+		if (On) Raylib.EndScissorMode();
+	}
 }

@@ -64,14 +64,3 @@ namespace Nucleus.Engine
 			GetSet(set).Bind(RegisterAction(command.TrimStart('+')), button);
 	}
 }
-
-namespace Nucleus
-{
-	/// <summary>Something that can stop being usable, such as a removed UI element.</summary>
-	public interface IValidatable
-	{
-		bool IsValid();
-
-		public static bool IsValid<T>(ref T? item) where T : IValidatable => item is not null && item.IsValid();
-	}
-}

@@ -6,6 +6,8 @@ namespace Nucleus;
 
 public static partial class NMath
 {
+	public static float ToDegrees(float radians) => radians * 180 / MathF.PI;
+
 	/// <summary>Maps value from [inMin, inMax] to [outMin, outMax], clamping the input and the output unless told not to.</summary>
 	public static double Remap(double value, double inMin, double inMax, double outMin, double outMax, bool clampInput = true, bool clampOutput = true)
 	{
