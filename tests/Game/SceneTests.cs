@@ -40,7 +40,7 @@ public class SceneTests
 	public void SceneImportsItsObjectsAndScrolls()
 	{
 		Steam.steam_library.SetValue(Library);
-		MuseDash1SceneInstance scene = new((MuseDash1SceneDescriptor)SceneMod.Instance.GetDescriptorByUID("scene/musedash1/scene_01"), new(PathwayLayout.MuseDash));
+		MuseDash1SceneInstance scene = new((MuseDash1SceneDescriptor)SceneMod.Instance.GetDescriptorByUID("scene/musedash1/scene_01"), new(PathwayLayout.MuseDash), null!);
 		scene.Initialize();
 		Assert.Equal(new(-3, 1.28f), scene.GetPathwayPosition(PathwayLayout.MuseDashTop));
 		Assert.Equal(0.14f, scene.GetCenterPosition().Y, 5);

@@ -11,6 +11,10 @@ using System.Collections.Specialized;
 using AssetStudio;
 using CloneDash.Common.Gamemodes.MuseDash;
 using CloneDash.Common.Gamemodes.MuseDash.V1;
+using CloneDash.Common.Gamemodes.MuseDash.V1.Data;
+using CloneDash.Common.Game;
+using CloneDash.Game;
+using CloneDash.Game.Entities;
 using CloneDash.Common.Scenes;
 using CloneDash.Compatibility.MuseDash;
 using CloneDash.Compatibility.Unity;
@@ -37,9 +41,17 @@ public interface IMuseDash1SceneInstance
 	Vector2F GetNormalizedPosition(float normalizedY);
 	Vector2F GetPathwayPosition(PathwayId pathway);
 	Vector2F GetPathwayRenderOffset(PathwayId pathway);
+	void Prepare(MD1_GamemodeData data);
+	void PrepareParticleEffects(PathwayLayout layout);
+	MuseDash1ParticleEffect? GetEnemyHitEffect(EntityVariant variant, PathwayId pathway);
+	MuseDash1ParticleEffect? GetPressEffect(PathwayId pathway, bool top);
+	bool BeginPathwayHueShift(PathwayId pathway);
+	void EndPathwayHueShift();
+	void OnPressStateChange(bool pressing, bool before);
+	IMuseDash1SceneUI CreateUI();
 }
 
-public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, PathwaysComponent pathways) : UnitySimScene, IMuseDash1SceneInstance
+public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, PathwaysComponent pathways, RhythmGameLevel level) : UnitySimScene, IMuseDash1SceneInstance
 {
 	private int arrayIndex = -1;
 	private Vector2F road, air;
@@ -148,16 +160,22 @@ public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, Path
 			SceneSound.GetHpBonus => Sounds.Hp,
 			_ => Sounds.Score,
 		};
+		if (Clip(name) is IAudioClip clip)
+			CommonDependencies.audiosystem.PlaySound(clip);
+	}
+
+	/// <summary>The install's clip of that name, read once; null for no name or no clip.</summary>
+	private IAudioClip? Clip(string? name)
+	{
 		if (name == null)
-			return;
+			return null;
 		if (!clips.TryGetValue(name, out IAudioClip? clip))
 		{
 			AudioClip? asset = MuseDash1Compatibility.StreamingAssets?.FindAssetByName<AudioClip>(name);
 			clips[name] = clip = asset == null ? null : new MemoryAudioClip(".wav", asset.GetAudioData());
 			clip?.BindVolumeToConVar(AudioSettings.snd_hitvolume);
 		}
-		if (clip != null)
-			CommonDependencies.audiosystem.PlaySound(clip);
+		return clip;
 	}
 
 	protected override SceneComponent? CreateBehaviour(MonoBehaviour behaviour, string className)

@@ -20,6 +20,15 @@ namespace Nucleus
 			tokens.AddRange(new Common.Commands.TokenizedCommand(commandLine).Arguments());
 		}
 
+		public bool CheckParm(string name, ref ParmInfo info)
+		{
+			ParmInfo? found = null;
+			if (!CheckParm(name, ref found))
+				return false;
+			info = found.Value;
+			return true;
+		}
+
 		public bool CheckParm(string name, ref ParmInfo? info)
 		{
 			int index = tokens.FindIndex(t => t.Equals(name, StringComparison.OrdinalIgnoreCase));

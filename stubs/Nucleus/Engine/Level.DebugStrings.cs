@@ -9,4 +9,5 @@ public partial class Level
 	public readonly Dictionary<string, string> DebugStrings = [];
 
 	public void AddDebugString(string key, object? value) => DebugStrings[key] = value?.ToString() ?? "";
+	public void AddDebugString(string key, ReadOnlySpan<char> value) => DebugStrings[key] = value.ToString();
 }

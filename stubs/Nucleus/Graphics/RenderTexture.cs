@@ -79,6 +79,7 @@ namespace Nucleus.ManagedMemory
 		void Deactivate();
 		void SetUniform(string name, float value);
 		void SetUniform(string name, Vector2 value);
+		void SetTexture(string name, ITexture texture);
 	}
 
 	public class Shader(Raylib_cs.Shader shader) : IShader
@@ -87,6 +88,8 @@ namespace Nucleus.ManagedMemory
 		public void Deactivate() => Raylib.EndShaderMode();
 		public void SetUniform(string name, float value) => Raylib.SetShaderValue(shader, Raylib.GetShaderLocation(shader, name), value, ShaderUniformDataType.Float);
 		public void SetUniform(string name, Vector2 value) => Raylib.SetShaderValue(shader, Raylib.GetShaderLocation(shader, name), value, ShaderUniformDataType.Vec2);
+		public void SetTexture(string name, ITexture texture) =>
+			Raylib.SetShaderValueTexture(shader, Raylib.GetShaderLocation(shader, name), new Texture2D { Id = texture.GetTextureHandle(), Width = texture.GetWidth(), Height = texture.GetHeight(), Mipmaps = 1, Format = PixelFormat.UncompressedR8G8B8A8 });
 	}
 
 	/// <summary>A level's shaders, loaded from the folder a path ID names (beside the program).</summary>

@@ -14,6 +14,8 @@ public interface ITexture : IDisposable
 	bool IsValid();
 	bool HasPublicFlags(PublicTextureFlags flags) => false;
 	void SetWrap(TextureWrap wrap) { }
+	/// <summary>Makes sure the texture is on the GPU; the stand-in's textures always are.</summary>
+	void Download() { }
 }
 
 public class Texture(Texture2D texture) : ITexture

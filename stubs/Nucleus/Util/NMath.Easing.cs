@@ -26,6 +26,9 @@ public static partial class NMath
 			? (1 - Math.Sqrt(1 - Math.Pow(2 * x, 2))) / 2
 			: (Math.Sqrt(1 - Math.Pow(-2 * x + 2, 2)) + 1) / 2;
 		public static double InExpo(double x) => x <= 0 ? 0 : Math.Pow(2, 10 * Math.Min(x, 1) - 10);
+		public static float InExpo(float x) => (float)InExpo((double)x);
+		public static float InCirc(float x) => (float)InCirc((double)x);
+		public static float OutQuad(float x) => 1 - (1 - Math.Clamp(x, 0, 1)) * (1 - Math.Clamp(x, 0, 1));
 		public static double OutElastic(double x) => x <= 0 ? 0 : x >= 1 ? 1
 			: Math.Pow(2, -10 * x) * Math.Sin((x * 10 - 0.75) * (2 * Math.PI / 3)) + 1;
 	}

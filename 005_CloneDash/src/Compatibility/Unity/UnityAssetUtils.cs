@@ -1,6 +1,7 @@
 /*
  * Turns Unity assets into engine resources: a Texture2D (a PNG in the stand-in format) into a GPU
- * texture. Without a window a texture is blank.
+ * texture, at once or decoded first into a CPU image and uploaded later. Without a window a texture
+ * is blank and an image empty.
  */
 using AssetStudio;
 using Nucleus;
@@ -20,6 +21,18 @@ public static class UnityAssetUtils
 		Raylib_cs.Image image = Raylib.LoadImageFromMemory(".png", data);
 		Raylib_cs.Texture2D handle = Raylib.LoadTextureFromImage(image);
 		Raylib.UnloadImage(image);
+		return new Nucleus.Common.Graphics.Texture(handle);
+	}
+
+	public static Nucleus.Common.Images.Image ToRaylib(this AssetStudio.Texture2D texture) =>
+		EngineCore.WindowOpen ? new(Raylib.LoadImageFromMemory(".png", texture.GetImageData())) : default;
+
+	public static ITexture UploadTexture(Nucleus.Common.Images.Image image)
+	{
+		if (!EngineCore.WindowOpen || image.Handle.Width == 0)
+			return new Nucleus.Common.Graphics.Texture(default);
+		Raylib_cs.Texture2D handle = Raylib.LoadTextureFromImage(image.Handle);
+		Raylib.UnloadImage(image.Handle);
 		return new Nucleus.Common.Graphics.Texture(handle);
 	}
 }

@@ -9,10 +9,12 @@ using CloneDash.Common.Gamemodes.MuseDash;
 using CloneDash.Common.Gamemodes.MuseDash.V1;
 using CloneDash.Game.Entities;
 using CloneDash.Settings;
+using Nucleus;
+using Nucleus.Types;
 
 namespace CloneDash.Game;
 
-public partial class DashEnemy : RhythmNote, ITimeBasedChunkedEntry
+public partial class DashEnemy : RhythmNote, ITimeBasedChunkedEntry, IValidatable
 {
 	/// <summary>How long an enemy stays on screen past its hit time and length.</summary>
 	public const double VISIBLE_AFTER_HIT = 1;
@@ -38,6 +40,11 @@ public partial class DashEnemy : RhythmNote, ITimeBasedChunkedEntry
 	public string DebuggingInfo = "";
 	/// <summary>Enemies at the same hit time on the other side, filled once the chart has loaded.</summary>
 	public readonly List<DashEnemy> SameTimeNotes = [];
+	/// <summary>Where the scene places the enemy: at its lane, or mirrored there once killed.</summary>
+	public Vector2F Position;
+
+	/// <summary>An enemy removed from the level is no longer valid.</summary>
+	public bool IsValid() => !Removed;
 
 	/// <summary>Enemies the boss sends come with a warning.</summary>
 	public bool Warns => Variant is EntityVariant.Delayed or EntityVariant.DelayedSuper;

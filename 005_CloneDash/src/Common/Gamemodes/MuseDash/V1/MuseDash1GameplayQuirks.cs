@@ -82,4 +82,10 @@ public struct MuseDash1GameplayQuirks()
 				break;
 		}
 	}
+
+	/// <summary>
+	/// Applies the player's gameplay mods over the character's and elfin's quirks. The game names no
+	/// mods, so the quirks stay as they are.
+	/// </summary>
+	public static void ApplyMods(ref MuseDash1GameplayQuirks quirks) { }
 }
