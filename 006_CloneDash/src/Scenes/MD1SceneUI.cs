@@ -83,7 +83,7 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 	public Vector2F GetComboTextScale() => ComboTextClips.Sample(comboState, (float)(Time - comboTime));
 
 	public virtual void SetupComboNumber() =>
-		ComboNumber = new(0, double.PositiveInfinity, new(0, -146f), 0, new(1, 1), "0", FONT, Color.White, null) { BorderSize = 4 };
+		ComboNumber = new(0, double.PositiveInfinity, new(0, -40f), 0, new(1, 1), "0", FONT, Color.White, null) { BorderSize = 4 };
 
 	public virtual void SetupScoreNumber() =>
 		ScoreNumber = new(0, double.PositiveInfinity, ScoreNumberPosition, 0, new(1, 1), "0", FONT, Color.White, null) { BorderSize = 4 };
@@ -112,7 +112,7 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 		if (combo <= 0)
 			return;
 		Graphics2D.SetDrawColor(0, 0, 0, 110);
-		Graphics2D.DrawRectangle(-170, 90, 340, 120);
+		Graphics2D.DrawRectangle(-170, -100, 340, 180);
 	}
 
 	public virtual void RenderComboForeground()
@@ -122,7 +122,7 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 		ComboNumber.Scale = GetComboTextScale();
 		ComboNumber.Render(Time, StyledTextShader);
 		Graphics2D.SetDrawColor(ScoreLabelColor);
-		Graphics2D.DrawText(0, 210, "COMBO", FONT, 36, TextAlignment.Center, TextAlignment.Center);
+		Graphics2D.DrawText(0, 50, "COMBO", FONT, 36, TextAlignment.Center, TextAlignment.Center);
 	}
 
 	public void Initialize()
@@ -201,12 +201,13 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 		if (ScoreNumber != null)
 		{
 			ScoreNumber.StartPosition = new(ScoreNumberPosition.X * unit + ScoreNumber.ImageSize.X * ScoreNumberScale * unit / 2, ScoreNumberPosition.Y * unit);
+			ScoreNumber.Scale = new(1, 1);
 			ScoreNumber.StartScale = new(ScoreNumberScale * unit, ScoreNumberScale * unit);
 			ScoreNumber.Render(Time, ScoreNumberShader);
 		}
 
 		// Combo in the middle of the left half.
-		Graphics2D.Offset = new(offset.X + width * 0.25f, offset.Y);
+		Graphics2D.Offset = new(offset.X + width * 0.25f, offset.Y + height * 0.4f);
 		RenderComboBackground();
 		RenderComboForeground();
 		Graphics2D.Offset = offset;
@@ -263,7 +264,7 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 	}
 
 	private string[] ResultLines() => victory is { } stats
-		? [$"CLEAR  {stats.Grade}", $"Score {stats.Score}   Max combo {stats.MaxCombo}   Accuracy {stats.Accuracy:P2}",
+		? [$"CLEAR  {stats.Grade}", $"Score {stats.Score}   Max combo {stats.MaxCombo}   Accuracy {stats.Accuracy.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}%",
 			$"Perfect {stats.Perfects}   Great {stats.Greats}   Pass {stats.Passes}   Miss {stats.Misses}", $"Early {stats.Earlys}   Late {stats.Lates}"]
 		: ["FAILED", $"Score {score}"];
 

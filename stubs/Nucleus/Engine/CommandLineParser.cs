@@ -49,7 +49,8 @@ namespace Nucleus
 				List<string> line = [tokens[i][1..]];
 				while (i + 1 < tokens.Count && !tokens[i + 1].StartsWith('+') && !tokens[i + 1].StartsWith('-'))
 					line.Add(tokens[++i]);
-				yield return string.Join(' ', line.Select(a => a.Contains(' ') ? $"\"{a}\"" : a));
+				// A quoted "+command args" is a whole line; later arguments with spaces stay one argument.
+				yield return string.Join(' ', line.Select((a, n) => n > 0 && a.Contains(' ') ? $"\"{a}\"" : a));
 			}
 		}
 	}

@@ -1,0 +1,60 @@
+/*
+ * A Muse Dash 1 level as md1level opens it: the real gamemode builds it from a stand-in song's chart
+ * through the level transitions, and it plays under a driven clock, with autoplay to a clear and
+ * without input to a failure by health.
+ */
+using CloneDash;
+using CloneDash.Common.Compatibility.Valve;
+using CloneDash.Common.Game;
+using CloneDash.Compatibility.MuseDash;
+using CloneDash.Game;
+using CloneDash.Game.Statistics;
+using Nucleus;
+using Nucleus.Commands;
+
+namespace Tests.Game;
+
+public class Md1LevelTests
+{
+	private static RhythmGameLevel Open(int difficulty, bool autoplay)
+	{
+		Steam.steam_library.SetValue(ContentTests.Library);
+		ConsoleSystem.Exec("character character/musedash1/bad_girl");
+		LevelTransitions.LoadSongChart("", MuseDash1Compatibility.FindSong("alpha_dawn")!.GetSheet(difficulty)!,
+			new RhythmGameLoadParameters().Set("Autoplay", autoplay));
+		return (RhythmGameLevel)EngineCore.Level!;
+	}
+
+	[Fact]
+	public void AutoplayClearsTheChartWithAllPerfects()
+	{
+		RhythmGameLevel level = Open(2, autoplay: true);
+		int clears = 0, fullCombos = 0;
+		level.Component<GameEventManager>().Listen((ref SongClearedGameEvent e) => clears++);
+		level.Component<GameEventManager>().Listen((ref FullComboGameEvent e) => fullCombos++);
+		level.Frame(default, 0.05);
+		Assert.Equal([0.5, 0.5, 1.25, 1.5, 2.5, 3.25, 3.5], level.Entities.OfType<DashEnemy>().Select(e => e.HitTime));
+
+		for (int i = 0; i < 120; i++)
+			level.Frame(default, 0.05);
+		StatisticsData stats = level.Component<StatisticsData>();
+		Assert.Equal((1, 1), (clears, fullCombos));
+		Assert.True(level.Component<MusicComponent>().IsComplete);
+		Assert.Equal((4, 0, 0, StatisticsGrade.SSS), (stats.Perfects, stats.Greats, stats.Misses, stats.Grade));
+		Assert.True(level.Component<MuseDash1HudComponent>().UI!.ShowingVictoryScreen());
+	}
+
+	[Fact]
+	public void WithoutInputTheLevelFailsByHealth()
+	{
+		RhythmGameLevel level = Open(3, autoplay: false);
+		int deaths = 0;
+		level.Component<GameEventManager>().Listen((ref PlayerDeathGameEvent e) => deaths++);
+		for (int i = 0; i < 100; i++)
+			level.Frame(default, 0.05);
+		Assert.Equal(1, deaths);
+		Assert.True(level.Component<MuseDash1RulesComponent>().IsDead());
+		Assert.True(level.Component<MuseDash1HudComponent>().UI!.ShowingFailureScreen());
+		Assert.Equal(4, level.Component<StatisticsData>().Misses);
+	}
+}
