@@ -48,13 +48,16 @@ public class Md1LevelTests
 	public void WithoutInputTheLevelFailsByHealth()
 	{
 		RhythmGameLevel level = Open(3, autoplay: false);
-		int deaths = 0;
+		int deaths = 0, fails = 0, clears = 0;
 		level.Component<GameEventManager>().Listen((ref PlayerDeathGameEvent e) => deaths++);
-		for (int i = 0; i < 100; i++)
+		level.Component<GameEventManager>().Listen((ref SongFailedGameEvent e) => fails++);
+		level.Component<GameEventManager>().Listen((ref SongClearedGameEvent e) => clears++);
+		// The second big enemy kills at 2 s; the level fails 5 s later.
+		for (int i = 0; i < 150; i++)
 			level.Frame(default, 0.05);
-		Assert.Equal(1, deaths);
+		Assert.Equal((1, 1, 0), (deaths, fails, clears));
 		Assert.True(level.Component<MuseDash1RulesComponent>().IsDead());
 		Assert.True(level.Component<MuseDash1HudComponent>().UI!.ShowingFailureScreen());
-		Assert.Equal(4, level.Component<StatisticsData>().Misses);
+		Assert.Equal(3, level.Component<StatisticsData>().Misses);
 	}
 }

@@ -7,7 +7,7 @@ using static Nucleus.Common.CommonDependencies;
 
 namespace CloneDash.Game;
 
-public class MuseDash1CameraRig : ICameraRig
+public class MuseDash1CameraRig : ICameraRig, IRhythmGameComponent, IRhythmGameThinker
 {
 	/// <summary>
 	/// Eased tween: from and to are endpoints, current is the sampled value, time runs 0 to

@@ -347,7 +347,7 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 		{
 			PathwayId pathway = left.First;
 			Vector2F at = Scene.GetPathwayPosition(pathway);
-			texts.Add(new(Time, 0.5, new(at.X, at.Y - 0.8f), 0, new(0.6f, 0.6f), text, FONT, color, UITextAnimationFns.UpwardFadeout) { Worldspace = true, BorderSize = 3 });
+			texts.Add(new(Time, 0.5, new(at.X, -at.Y - 0.8f), 0, new(0.6f, 0.6f), text, FONT, color, UITextAnimationFns.UpwardFadeout) { Worldspace = true, BorderSize = 3 });
 		}
 	}
 
@@ -372,9 +372,11 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 			Logs.Print(line);
 	}
 
+	/// <summary>The song stops with the failure, so the level fails rather than clears.</summary>
 	public void OpenFailure()
 	{
 		failed = true;
+		Game.Component<MusicComponent>().Pause();
 		foreach (string line in ResultLines())
 			Logs.Print(line);
 	}

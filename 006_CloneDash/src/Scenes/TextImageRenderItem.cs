@@ -61,6 +61,8 @@ public class TextImageRenderItem(double startTime, double length, Vector2F posit
 		if (!EngineCore.WindowOpen)
 			return;
 		image.Begin();
+		// The text is drawn in the image's own pixels, whatever camera the HUD is drawn through.
+		Rlgl.LoadIdentity();
 		Raylib.ClearBackground(new Raylib_cs.Color(0, 0, 0, 0));
 		Vector2F offset = Graphics2D.Offset;
 		Graphics2D.Offset = default;

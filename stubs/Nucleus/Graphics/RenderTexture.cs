@@ -1,7 +1,7 @@
 /*
  * Stand-in for the engine: offscreen render targets and fragment shaders over Raylib. Without a
  * window nothing is created on the GPU: such a render texture only keeps its size, and shaders are
- * not loaded.
+ * not loaded. A render texture keeps the 2D camera in use while drawn into.
  */
 using System.Numerics;
 using Nucleus.Common.Graphics;
@@ -56,7 +56,16 @@ namespace Nucleus.ManagedMemory
 		public float GetHeight() => height;
 		public uint GetTextureHandle() => target.Texture.Id;
 
-		public void Begin() { if (target.Id != 0) Raylib.BeginTextureMode(target); }
+		/// <summary>Drawing goes into the texture, still through the 2D camera in use, if any.</summary>
+		public void Begin()
+		{
+			if (target.Id == 0)
+				return;
+			Matrix4x4 view = Rlgl.GetMatrixModelview();
+			Raylib.BeginTextureMode(target);
+			Rlgl.MultMatrixf(view);
+		}
+
 		public void End() { if (target.Id != 0) Raylib.EndTextureMode(); }
 
 		/// <summary>Draws the texture into a rectangle; a negative height flips it, as render targets are upside down.</summary>

@@ -25,7 +25,12 @@ public partial class DashEnemy
 		if (scene.GetScene() is MuseDash1SceneDescriptor descriptor
 			&& GetModelName(descriptor.Info) is string name
 			&& DashEnemyVisuals.LoadModel(Level, name) is ModelData data)
-			visuals[scene.GetSceneArrayIndex()] = new(data.Instantiate());
+		{
+			ModelInstance model = data.Instantiate();
+			float scale = MuseDash1CharacterDescriptor.GetSkeletonScale(name);
+			model.Scale = new(scale, scale);
+			visuals[scene.GetSceneArrayIndex()] = new(model);
+		}
 	}
 
 	/// <summary>The scene's asset for this kind of enemy; null for kinds without one.</summary>
@@ -52,7 +57,8 @@ public partial class DashEnemy
 		Vector2F at = Components.Scenes.GetPathwayPosition(Components.Pathways.PrimaryPathway(Pathway));
 		double now = Conductor.Time, hit = GetVisualHitTime();
 		double distance = TimeRemap?.Distance(hit, now) ?? hit - now;
-		model.Position = new(at.X + (float)(distance * Components.Scroll.GetScrollSpeed(this)), at.Y);
+		// Scene Y points up and the world's down, as for the player's figure.
+		model.Position = new(at.X + (float)(distance * Components.Scroll.GetScrollSpeed(this)), -at.Y);
 		model.Render(true);
 	}
 }
