@@ -347,7 +347,7 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 		{
 			PathwayId pathway = left.First;
 			Vector2F at = Scene.GetPathwayPosition(pathway);
-			texts.Add(new(Time, 0.5, new(at.X, -at.Y - 0.8f), 0, new(0.6f, 0.6f), text, FONT, color, UITextAnimationFns.UpwardFadeout) { Worldspace = true, BorderSize = 3 });
+			texts.Add(new(Time, 0.5, at, 0, new(0.6f, 0.6f), text, FONT, color, UITextAnimationFns.UpwardFadeout) { Worldspace = true, BorderSize = 3 });
 		}
 	}
 

@@ -2,7 +2,8 @@
  * A piece of HUD text drawn as an image: the text is rendered once (with its border) into a render
  * texture at FontResolution pixels a line, again only when the text, font or border change, and
  * that image is drawn each frame at its start position plus its animated position, scaled, turned
- * and tinted (screen-space text moved by the 2D drawing offset). An animation function may drive Position, Scale and Color from the time. A shader,
+ * and tinted (screen-space text moved by the 2D drawing offset, world-space text in scene units with
+ * Y up). An animation function may drive Position, Scale and Color from the time. A shader,
  * when given, gets the darken, desaturate, split and glow values as uniforms.
  */
 using System.Numerics;
@@ -94,9 +95,12 @@ public class TextImageRenderItem(double startTime, double length, Vector2F posit
 
 		float pixels = Worldspace ? 1f / FontResolution : 1f;
 		Vector2 size = new(image.GetWidth() * pixels * StartScale.X * Scale.X, image.GetHeight() * pixels * StartScale.Y * Scale.Y);
-		// Screen-space text moves with the 2D drawing offset, as the rest of the HUD does.
+		// Screen-space text moves with the 2D drawing offset, as the rest of the HUD does; world-space
+		// text is placed in scene units, whose Y points up.
 		Vector2F offset = Worldspace ? default : Graphics2D.Offset;
 		Vector2 center = new(offset.X + StartPosition.X + Position.X, offset.Y + StartPosition.Y + Position.Y);
+		if (Worldspace)
+			center.Y = -center.Y;
 		if (shader != null)
 		{
 			shader.SetUniform("darken", DarkenAmount);
