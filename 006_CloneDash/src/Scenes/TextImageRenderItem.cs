@@ -2,7 +2,8 @@
  * A piece of HUD text drawn as an image: the text is rendered once (with its border) into a render
  * texture at FontResolution pixels a line, again only when the text, font or border change, and
  * that image is drawn each frame at its start position plus its animated position, scaled, turned
- * and tinted. An animation function may drive Position, Scale and Color from the time. A shader,
+ * and tinted (screen-space text moved by the 2D drawing offset, world-space text in scene units with
+ * Y up). An animation function may drive Position, Scale and Color from the time. A shader,
  * when given, gets the darken, desaturate, split and glow values as uniforms.
  */
 using System.Numerics;
@@ -61,6 +62,8 @@ public class TextImageRenderItem(double startTime, double length, Vector2F posit
 		if (!EngineCore.WindowOpen)
 			return;
 		image.Begin();
+		// The text is drawn in the image's own pixels, whatever camera the HUD is drawn through.
+		Rlgl.LoadIdentity();
 		Raylib.ClearBackground(new Raylib_cs.Color(0, 0, 0, 0));
 		Vector2F offset = Graphics2D.Offset;
 		Graphics2D.Offset = default;
@@ -92,7 +95,12 @@ public class TextImageRenderItem(double startTime, double length, Vector2F posit
 
 		float pixels = Worldspace ? 1f / FontResolution : 1f;
 		Vector2 size = new(image.GetWidth() * pixels * StartScale.X * Scale.X, image.GetHeight() * pixels * StartScale.Y * Scale.Y);
-		Vector2 center = new(StartPosition.X + Position.X, StartPosition.Y + Position.Y);
+		// Screen-space text moves with the 2D drawing offset, as the rest of the HUD does; world-space
+		// text is placed in scene units, whose Y points up.
+		Vector2F offset = Worldspace ? default : Graphics2D.Offset;
+		Vector2 center = new(offset.X + StartPosition.X + Position.X, offset.Y + StartPosition.Y + Position.Y);
+		if (Worldspace)
+			center.Y = -center.Y;
 		if (shader != null)
 		{
 			shader.SetUniform("darken", DarkenAmount);

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the engine: offscreen render targets and fragment shaders over Raylib. Without a
  * window nothing is created on the GPU: such a render texture only keeps its size, and shaders are
- * not loaded.
+ * not loaded. A render texture keeps the 2D camera in use while drawn into.
  */
 using System.Numerics;
 using Nucleus.Common.Graphics;
@@ -57,7 +57,16 @@ namespace Nucleus.ManagedMemory
 		public float GetHeight() => height;
 		public uint GetTextureHandle() => target.Texture.Id;
 
-		public void Begin() { if (target.Id != 0) Raylib.BeginTextureMode(target); }
+		/// <summary>Drawing goes into the texture, still through the 2D camera in use, if any.</summary>
+		public void Begin()
+		{
+			if (target.Id == 0)
+				return;
+			Matrix4x4 view = Rlgl.GetMatrixModelview();
+			Raylib.BeginTextureMode(target);
+			Rlgl.MultMatrixf(view);
+		}
+
 		public void End() { if (target.Id != 0) Raylib.EndTextureMode(); }
 
 		/// <summary>Draws the texture into a rectangle; a negative height flips it, as render targets are upside down.</summary>
@@ -80,6 +89,7 @@ namespace Nucleus.ManagedMemory
 		void Deactivate();
 		void SetUniform(string name, float value);
 		void SetUniform(string name, Vector2 value);
+		void SetTexture(string name, ITexture texture);
 	}
 
 	public class Shader(Raylib_cs.Shader shader) : IShader
@@ -88,6 +98,8 @@ namespace Nucleus.ManagedMemory
 		public void Deactivate() => Raylib.EndShaderMode();
 		public void SetUniform(string name, float value) => Raylib.SetShaderValue(shader, Raylib.GetShaderLocation(shader, name), value, ShaderUniformDataType.Float);
 		public void SetUniform(string name, Vector2 value) => Raylib.SetShaderValue(shader, Raylib.GetShaderLocation(shader, name), value, ShaderUniformDataType.Vec2);
+		public void SetTexture(string name, ITexture texture) =>
+			Raylib.SetShaderValueTexture(shader, Raylib.GetShaderLocation(shader, name), new Texture2D { Id = texture.GetTextureHandle(), Width = texture.GetWidth(), Height = texture.GetHeight(), Mipmaps = 1, Format = PixelFormat.UncompressedR8G8B8A8 });
 	}
 
 	/// <summary>A level's shaders, loaded from the folder a path ID names (beside the program).</summary>
