@@ -1,7 +1,7 @@
 /*
  * A Muse Dash 1 level as md1level opens it: the real gamemode builds it from a stand-in song's chart
  * through the level transitions, and it plays under a driven clock, with autoplay to a clear and
- * without input to a failure by health.
+ * without input to a failure by health; a seek judges what it skips.
  */
 using CloneDash;
 using CloneDash.Common.Compatibility.Valve;
@@ -59,5 +59,16 @@ public class Md1LevelTests
 		Assert.True(level.Component<MuseDash1RulesComponent>().IsDead());
 		Assert.True(level.Component<MuseDash1HudComponent>().UI!.ShowingFailureScreen());
 		Assert.Equal(3, level.Component<StatisticsData>().Misses);
+	}
+
+	[Fact]
+	public void SeekJudgesTheEnemiesBeforeIt()
+	{
+		RhythmGameLevel level = Open(2, autoplay: false);
+		level.Frame(default, 0.05);
+		ConsoleSystem.Exec("musicseek 2");
+		Assert.Equal(2, level.Component<Conductor>().Time, 3);
+		Assert.All(level.Entities.OfType<DashEnemy>(), e => Assert.Equal(e.HitTime < 2, e.Dead));
+		Assert.Equal((0, 250f), (level.Component<StatisticsData>().Misses, level.Component<HealthComponent>().Value));
 	}
 }
