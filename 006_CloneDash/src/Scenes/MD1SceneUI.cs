@@ -1,6 +1,6 @@
 /*
  * The base scene HUD: score label and number, combo number with its in/standby/out motion and
- * grade, health and fever bars, pop-up hit, health and score texts over the pathways, the battle
+ * grade, health and fever bars, the pause button, pop-up hit, health and score texts over the pathways, the battle
  * texts (ready-go, full combo, resume countdown), fever tips, the multi-hit counter, hurt flash and
  * warning, and the result shown when the song is cleared or failed (also printed to the console).
  * Variants override the asset loading and combo/score drawing hooks.
@@ -213,6 +213,7 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 		Graphics2D.Offset = offset;
 
 		RenderBars(width, height, unit);
+		RenderPauseButton(width, unit);
 		Graphics2D.Offset = new(offset.X + width / 2, offset.Y + height - 80 * unit);
 		feverTips.Render();
 		Graphics2D.Offset = offset;
@@ -251,6 +252,17 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 		Graphics2D.DrawRectangle(x, y + 40 * unit, barWidth * Math.Clamp(feverFill, 0, 1), barHeight);
 		Graphics2D.SetDrawColor(255, 255, 255);
 		Graphics2D.DrawText(x + barWidth + 12 * unit, y + barHeight / 2, $"{MathF.Ceiling(health)}/{maxHealth}", FONT, 28 * unit, TextAlignment.Near, TextAlignment.Center);
+	}
+
+	/// <summary>Two bars at the top right, over the clickable pause area.</summary>
+	private void RenderPauseButton(float width, float unit)
+	{
+		float size = 96 * unit;
+		if (pauseButton != null)
+			(pauseButton.Position, pauseButton.Size) = (new(width - size - 20 * unit, 20 * unit), new(size, size));
+		Graphics2D.SetDrawColor(255, 255, 255, (int)(255 * MuseDash1HudAnimations.PAUSE_ALPHA));
+		Graphics2D.DrawRectangle(width - size + 4 * unit, 40 * unit, 16 * unit, size - 40 * unit);
+		Graphics2D.DrawRectangle(width - size + 36 * unit, 40 * unit, 16 * unit, size - 40 * unit);
 	}
 
 	private void RenderResult(float width, float height, float unit)
