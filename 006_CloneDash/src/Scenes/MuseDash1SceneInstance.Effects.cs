@@ -1,7 +1,7 @@
 /*
  * More of the scene instance: what it does for the level around it. Before play it reads the
  * sounds the level will play; holding a press plays its press sound; a pathway's particles are
- * tinted with the pathway's colour; and it builds the HUD its scene uses (the Groove Coaster scene
+ * tinted with the pathway's colour (through the render blend); and it builds the HUD its scene uses (the Groove Coaster scene
  * its own). The stand-in scenes carry no hit or press effects of their own, so none are given.
  */
 using CloneDash.Common.Gamemodes.MuseDash;

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the engine's particle system: one running system. It emits, moves and ages its
  * particles each Simulate step, starts its children after their delays, and draws the particles
- * as textured quads through rlgl. A manager holds many collections, steps them, drops finished
+ * as textured quads through rlgl, tinted by the render blend in use. A manager holds many collections, steps them, drops finished
  * ones and draws them by sort order ("hue") between optional layer callbacks.
  */
 using System.Numerics;
@@ -173,7 +173,8 @@ public class ParticleCollection
 			int frame = (int)p.Frame;
 			float u0 = material.TextureOffset.X + frame % material.SheetColumns * cellW;
 			float v0 = material.TextureOffset.Y + (p.Row + frame / material.SheetColumns) % material.SheetRows * cellH;
-			Vector4 c = p.Color * material.Color;
+			Nucleus.Common.Types.Color blend = Nucleus.Models.Runtime.Model4System.RenderBlend;
+			Vector4 c = p.Color * material.Color * new Vector4(blend.R, blend.G, blend.B, blend.A) / 255f;
 			Rlgl.Color4f(c.X, c.Y, c.Z, c.W);
 			Vector2 o = new(center.X, center.Y);
 			Rlgl.TexCoord2f(u0, v0); Rlgl.Vertex2f(o.X - right.X - up.X, o.Y - right.Y - up.Y);
