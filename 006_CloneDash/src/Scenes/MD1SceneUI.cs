@@ -155,7 +155,7 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 		multiHitTip.Hide();
 		multiHitCombo.Hide();
 		comboState = MuseDash1ComboTextState.None;
-		hurtTime = warningTime = double.NegativeInfinity;
+		hurtTime = hpAddTime = warningTime = double.NegativeInfinity;
 		victory = null;
 		failed = false;
 	}
@@ -276,7 +276,7 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 	}
 
 	private string[] ResultLines() => victory is { } stats
-		? [$"CLEAR  {stats.Grade}", $"Score {stats.Score}   Max combo {stats.MaxCombo}   Accuracy {stats.Accuracy.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}%",
+		? [$"CLEAR  {stats.Grade}{(allPerfect ? "  ALL PERFECT" : fullCombo ? "  FULL COMBO" : "")}", $"Score {stats.Score}   Max combo {stats.MaxCombo}   Accuracy {stats.Accuracy.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}%",
 			$"Perfect {stats.Perfects}   Great {stats.Greats}   Pass {stats.Passes}   Miss {stats.Misses}", $"Early {stats.Earlys}   Late {stats.Lates}"]
 		: ["FAILED", $"Score {score}"];
 
