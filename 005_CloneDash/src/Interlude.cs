@@ -1,8 +1,12 @@
 /*
- * The loading screen shown while a level loads. Loading runs on the main thread, so each Spin
- * draws one frame of it, keeping the window alive; SpinUntilComplete spins until a task finishes.
+ * The loading screen shown while a level loads: the art of an interlude from the interlude store,
+ * picked at random, under the loading texts. Loading runs on the main thread, so each Spin draws
+ * one frame of it, keeping the window alive; SpinUntilComplete spins until a task finishes.
  */
+using CloneDash.Common.Interludes;
+
 using Nucleus;
+using Nucleus.Common.Graphics;
 
 using Raylib_cs;
 
@@ -12,6 +16,7 @@ public static class Interlude
 {
 	private static string? title;
 	private static string? subtitle;
+	private static ITexture? art;
 
 	public static bool Active { get; private set; }
 
@@ -20,6 +25,9 @@ public static class Interlude
 		Interlude.title = title;
 		subtitle = null;
 		Active = true;
+		IInterludeDescriptor[] interludes = [.. InterludeMod.Instance.GetAllDescriptors()];
+		if (interludes.Length > 0 && interludes[Random.Shared.Next(interludes.Length)] is { } interlude && interlude.LoadImage() is { } image)
+			art = interlude.CreateTexture(image);
 		Spin(null, null);
 	}
 
@@ -33,6 +41,8 @@ public static class Interlude
 		Raylib.BeginDrawing();
 		Raylib.ClearBackground(Raylib_cs.Color.Black);
 		int h = Raylib.GetScreenHeight();
+		if (art is Nucleus.Common.Graphics.Texture { Handle: var handle } && art.IsValid())
+			Raylib.DrawTexturePro(handle, new(0, 0, handle.Width, handle.Height), new(0, 0, Raylib.GetScreenWidth(), h), System.Numerics.Vector2.Zero, 0, Raylib_cs.Color.White);
 		Raylib.DrawText(title ?? "", 40, h - 110, 32, Raylib_cs.Color.White);
 		Raylib.DrawText(subtitle ?? "", 40, h - 66, 20, Raylib_cs.Color.LightGray);
 		Raylib.EndDrawing();
@@ -47,5 +57,10 @@ public static class Interlude
 		}
 	}
 
-	public static void End() => Active = false;
+	public static void End()
+	{
+		Active = false;
+		art?.Dispose();
+		art = null;
+	}
 }

@@ -26,6 +26,7 @@ namespace Nucleus.Common.Graphics
 		IRenderTexture CreateRenderTexture(int width, int height, int channels, bool mipmaps, ImageFormat format = ImageFormat.R8G8B8A8);
 		ITexture LoadTextureFromFile(string path, bool flipY = false);
 		ITexture LoadTextureFromFile(ReadOnlySpan<char> path) => LoadTextureFromFile(path.ToString());
+		ITexture CreateTexture(Nucleus.Common.Images.Image image, bool mipmaps = false);
 	}
 
 	public partial class TextureManager : ITextureManager

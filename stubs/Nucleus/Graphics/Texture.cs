@@ -13,7 +13,9 @@ public interface ITexture : IDisposable
 	uint GetTextureHandle();
 	bool IsValid();
 	bool HasPublicFlags(PublicTextureFlags flags) => false;
+	void AddPublicFlags(PublicTextureFlags flags) { }
 	void SetWrap(TextureWrap wrap) { }
+	void SetFilter(TextureFilter filter) { }
 	/// <summary>Makes sure the texture is on the GPU; the stand-in's textures always are.</summary>
 	void Download() { }
 }
@@ -21,6 +23,16 @@ public interface ITexture : IDisposable
 public class Texture(Texture2D texture) : ITexture
 {
 	public Texture2D Handle { get; } = texture;
+	private PublicTextureFlags flags;
+
+	public bool HasPublicFlags(PublicTextureFlags wanted) => (flags & wanted) == wanted;
+	public void AddPublicFlags(PublicTextureFlags added) => flags |= added;
+
+	public void SetFilter(TextureFilter filter)
+	{
+		if (Handle.Id != 0)
+			Raylib.SetTextureFilter(Handle, filter switch { TextureFilter.Bilinear => Raylib_cs.TextureFilter.Bilinear, TextureFilter.Trilinear => Raylib_cs.TextureFilter.Trilinear, _ => Raylib_cs.TextureFilter.Point });
+	}
 
 	public int GetWidth() => Handle.Width;
 	public int GetHeight() => Handle.Height;
@@ -36,6 +48,14 @@ public class Texture(Texture2D texture) : ITexture
 
 public partial class TextureManager
 {
+	/// <summary>Uploads a CPU image; an empty image, or no window, gives a blank texture.</summary>
+	public ITexture CreateTexture(Nucleus.Common.Images.Image image, bool mipmaps = false)
+	{
+		if (!EngineCore.WindowOpen || image.Handle.Width == 0)
+			return new Texture(default);
+		return new Texture(Raylib.LoadTextureFromImage(image.Handle));
+	}
+
 	/// <summary>Loads an image file beside the program.</summary>
 	public ITexture LoadTextureFromFile(string path, bool flipY = false)
 	{

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the engine: texture flags that the loaders set and the drawing code reads, and how
- * a texture wraps at its edges.
+ * a texture wraps at its edges and is filtered.
  */
 namespace Nucleus.Common.Graphics;
 
@@ -19,4 +19,11 @@ public enum TextureWrap
 	Clamp,
 	Repeat,
 	Stretch,
+}
+
+public enum TextureFilter
+{
+	Point,
+	Bilinear,
+	Trilinear,
 }
