@@ -393,6 +393,7 @@ public class ViewHost : Panel
                 while (at < layout.Length && (char.IsLetterOrDigit(layout[at]) || layout[at] == '_')) at++;
 
                 var id = layout[start..at];
+                if (at == start && at < layout.Length && layout[at] is not (',' or ']')) at++;
                 var active = false;
                 var minimized = false;
                 // Markers may appear in any order and repeat, e.g. "a~*" and "a*~" parse alike.

@@ -1,0 +1,173 @@
+/*
+ * The model editor, headless: the real level joins EditorFile, the action stack and the tools'
+ * edits; saving, loading, autosave, recent files and the layout store go through the editor's own
+ * code. One class, so the tests share the single active editor in turn.
+ */
+using Newtonsoft.Json;
+using Nucleus;
+using Nucleus.Core;
+using Nucleus.ModelEditor;
+using Nucleus.Types;
+
+namespace Tests.Editor;
+
+public class EditorTests
+{
+	private readonly ModelEditor editor = new();
+	private EditorFile File => editor.File;
+	private EditorModel Model => File.Models[0];
+
+	public EditorTests()
+	{
+		EngineCore.RunStaticConstructors();
+		EngineCore.LoadLevel(editor);
+	}
+
+	private EditorBone NewBone(EditorBone parent)
+	{
+		EditorBone bone = File.AddBone(Model, parent).ResultOrThrow;
+		editor.Actions.Flush();
+		return bone;
+	}
+
+	private static void Near(Vector2F expected, Vector2F actual)
+	{
+		Assert.Equal(expected.X, actual.X, 3);
+		Assert.Equal(expected.Y, actual.Y, 3);
+	}
+
+	[Fact]
+	public void BoneIsCreatedMovedRotatedScaledAndEachStepUndoes()
+	{
+		EditorBone bone = NewBone(Model.Root);
+		File.MoveItemWorldspace(bone, new(10, 5));
+		editor.Actions.Flush();
+		File.RotateItem(bone, 30);
+		editor.Actions.Flush();
+		editor.SelectObject(bone);
+		File.SetSelectedScale(_ => new(2, 3));
+		editor.Actions.Flush();
+		Assert.Equal((10f, 5f, 30f, 2f, 3f), (bone.SetupPositionX, bone.SetupPositionY, bone.SetupRotation, bone.SetupScaleX, bone.SetupScaleY));
+
+		editor.Actions.Undo();
+		Assert.Equal((1f, 1f), (bone.ScaleX, bone.ScaleY));
+		editor.Actions.Undo();
+		Assert.Equal(0f, bone.Rotation);
+		editor.Actions.Undo();
+		Near(Vector2F.Zero, bone.GetWorldPosition());
+		editor.Actions.Undo();
+		Assert.DoesNotContain(bone, Model.GetAllBones());
+
+		for (int i = 0; i < 4; i++) editor.Actions.Redo();
+		Assert.Contains(bone, Model.GetAllBones());
+		Assert.Equal((10f, 5f, 30f, 2f, 3f), (bone.PositionX, bone.PositionY, bone.Rotation, bone.ScaleX, bone.ScaleY));
+	}
+
+	[Fact]
+	public void SetParentKeepsTheWorldPlace()
+	{
+		EditorBone arm = NewBone(Model.Root), hand = NewBone(Model.Root);
+		File.MoveItemWorldspace(arm, new(10, 0));
+		File.RotateItem(arm, 90);
+		File.MoveItemWorldspace(hand, new(10, 10));
+		editor.Actions.Flush();
+
+		editor.SelectObject(hand);
+		var op = new Nucleus.ModelEditor.UI.Operators.SetParentOperator();
+		op.Activate(PropertiesPanel.Determine(editor.SelectedObjects));
+		Assert.True(op.HoverTest(arm));
+		Assert.False(op.HoverTest(hand));
+		op.Selected(editor, arm);
+
+		Assert.Equal(arm, hand.Parent);
+		Near(new(10, 10), hand.GetWorldPosition());
+		Near(new(10, 0), hand.SetupPosition);
+		Assert.Equal(-90f, hand.SetupRotation, 3);
+		editor.Actions.Flush();
+		editor.Actions.Undo();
+		Assert.Equal(Model.Root, hand.Parent);
+		Near(new(10, 10), hand.GetWorldPosition());
+	}
+
+	[Fact]
+	public void SaveAndLoadRoundTripBonesSlotsSkinsAndKeys()
+	{
+		EditorBone bone = NewBone(Model.Root);
+		File.MoveItemWorldspace(bone, new(4, 2));
+		EditorSlot slot = File.AddSlot(Model, bone).ResultOrThrow;
+		File.AddSkin(Model, "red");
+		var timeline = new TranslateTimeline { Bone = bone };
+		timeline.InsertKeyframe(0.5, new(7, 8));
+		Model.Animations.Add(new EditorAnimation { Name = "walk", Model = Model, Timelines = [timeline] });
+
+		string path = Path.Combine(Path.GetTempPath(), $"editor-{Guid.NewGuid():N}.nm4src");
+		editor.SaveTo(path);
+		Assert.False(editor.HasUnsavedChanges);
+		Assert.True(editor.OpenFile(path));
+		System.IO.File.Delete(path);
+
+		EditorModel model = editor.File.Models.Single();
+		EditorBone loaded = model.Root.Children.Single();
+		Assert.Equal((bone.Name, loaded.Model, 4f, 2f), (loaded.Name, model, loaded.PositionX, loaded.PositionY));
+		Assert.Same(loaded, model.Slots.Single().Bone);
+		Assert.Equal(slot.Name, loaded.Slots.Single().Name);
+		Assert.Equal("red", model.Skins.Single().Name);
+		var keys = (TranslateTimeline)model.Animations.Single().Timelines.Single();
+		Assert.Same(loaded, keys.Bone);
+		Assert.Equal(8f, keys.CurveY.DetermineValueAtTime(0.5));
+		Assert.Equal(path, ModelEditor_RecentFiles.GetRecentFiles()[0].Path);
+	}
+
+	[Fact]
+	public void TheBinderRefusesTypesOutsideItsWhitelist()
+	{
+		string json = File.Serialize().Replace("\"Animations\": []",
+			"\"Animations\": [{ \"Name\": \"a\", \"Timelines\": [{ \"$type\": \"System.IO.FileInfo, System.Private.CoreLib\" }] }]");
+		Assert.Contains("FileInfo", json);
+		Assert.Throws<JsonSerializationException>(() => EditorFile.Deserialize(json));
+	}
+
+	[Fact]
+	public void AutosaveWritesAfterIdleAndRecoveryRestoresIt()
+	{
+		foreach (var old in Autosave.FindLeftovers()) System.IO.File.Delete(old.AutosavePath);
+		EditorBone bone = NewBone(Model.Root);
+		editor.Autosave.Think(100, mouseHeld: false);
+		Assert.Empty(Autosave.FindLeftovers());
+		editor.Autosave.Think(103, mouseHeld: false);
+		for (int i = 0; i < 100 && Autosave.FindLeftovers().Count == 0; i++) Thread.Sleep(20);
+		Autosave.Leftover leftover = Assert.Single(Autosave.FindLeftovers());
+
+		editor.NewFile();
+		editor.Recover(leftover);
+		Assert.Equal(bone.Name, editor.File.Models[0].Root.Children.Single().Name);
+		Assert.True(editor.HasUnsavedChanges);
+		editor.Autosave.Delete(null);
+		Assert.Empty(Autosave.FindLeftovers());
+	}
+
+	[Fact]
+	public void RecentFilesAreCappedByTheConVar()
+	{
+		ModelEditor_RecentFiles.modeleditor_maxrecentfiles.SetValue(3);
+		try
+		{
+			foreach (string name in new[] { "a", "b", "c", "d", "b" })
+				ModelEditor_RecentFiles.PushRecentFile(name);
+			Assert.Equal(["b", "d", "c"], ModelEditor_RecentFiles.GetRecentFiles().Select(x => x.Path));
+		}
+		finally
+		{
+			ModelEditor_RecentFiles.modeleditor_maxrecentfiles.SetValue(24);
+		}
+	}
+
+	[Fact]
+	public void ACorruptStoredLayoutFallsBackToTheDefault()
+	{
+		Host.SetDataStore("modeleditor_layout_setup", "[viewport,#]");
+		var fresh = new ModelEditor();
+		EngineCore.LoadLevel(fresh);
+		Assert.Equal("h0.7([viewport],[outliner*])", fresh.Host.Serialize(fresh.Host.ActiveRoot));
+	}
+}
