@@ -406,4 +406,53 @@ public class EditorFile
 		path.Lengths.Clear();
 		path.Invalidate();
 	}
+
+	/// <summary>Every animation folder of a model: those made empty and every folder an animation's path runs through.</summary>
+	public IEnumerable<string> AnimationFolderPaths(EditorModel model)
+	{
+		HashSet<string> paths = [.. model.AnimationFolders];
+		foreach (EditorAnimation animation in model.Animations)
+			for (string folder = AnimationFolder.Parent(animation.Name); folder.Length > 0; folder = AnimationFolder.Parent(folder))
+				paths.Add(folder);
+		return paths;
+	}
+
+	public EditorReturnResult<EditorAnimation> AddAnimation(EditorModel model, string path)
+	{
+		if (string.IsNullOrWhiteSpace(AnimationFolder.Leaf(path)))
+			return new(null!, "The name can't be empty.");
+		if (model.Animations.Any(x => x.Name == path))
+			return new(null!, $"An animation named '{path}' already exists.");
+		EditorAnimation animation = new() { Name = path, Model = model };
+		Record("New animation", () => model.Animations.Add(animation), () => { model.Animations.Remove(animation); ModelEditor.Active?.UnselectObject(animation); });
+		return animation;
+	}
+
+	public EditorResult AddAnimationFolder(EditorModel model, string path)
+	{
+		if (string.IsNullOrWhiteSpace(AnimationFolder.Leaf(path)))
+			return new EditorResult("The name can't be empty.");
+		if (AnimationFolderPaths(model).Contains(path))
+			return new EditorResult($"A folder named '{path}' already exists.");
+		Record("New folder", () => model.AnimationFolders.Add(path), () => model.AnimationFolders.Remove(path));
+		return EditorResult.OK;
+	}
+
+	/// <summary>Renames a folder, moving the animations and folders inside it along.</summary>
+	public EditorResult RenameAnimationFolder(EditorModel model, string path, string name)
+	{
+		string renamed = AnimationFolder.Join(AnimationFolder.Parent(path), name);
+		if (string.IsNullOrWhiteSpace(name) || name.Contains('/'))
+			return new EditorResult("The name can't be empty or hold '/'.");
+		if (AnimationFolderPaths(model).Contains(renamed))
+			return new EditorResult($"A folder named '{renamed}' already exists.");
+		string Move(string p, string from, string to) => p == from ? to : p.StartsWith(from + "/") ? to + p[from.Length..] : p;
+		void Rename(string from, string to)
+		{
+			foreach (EditorAnimation animation in model.Animations) animation.Name = Move(animation.Name, from, to);
+			for (int i = 0; i < model.AnimationFolders.Count; i++) model.AnimationFolders[i] = Move(model.AnimationFolders[i], from, to);
+		}
+		Record("Rename folder", () => Rename(path, renamed), () => Rename(renamed, path));
+		return EditorResult.OK;
+	}
 }

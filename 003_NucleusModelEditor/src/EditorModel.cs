@@ -17,7 +17,9 @@ public class EditorModel : IEditorType
 	public List<EditorIkConstraint> IkConstraints { get; set; } = [];
 	public List<EditorTransformConstraint> TransformConstraints { get; set; } = [];
 	public List<EditorPathConstraint> PathConstraints { get; set; } = [];
+	/// <summary>Animations are named by "/"-paths; folders made before any animation is in them are kept here.</summary>
 	public List<EditorAnimation> Animations { get; set; } = [];
+	public List<string> AnimationFolders { get; set; } = [];
 	public bool Export { get; set; } = true;
 
 	[JsonIgnore] public EditorSkin? ActiveSkin { get; set; }

@@ -53,6 +53,7 @@ public class ModelEditor : Level
 		mode.OnButtonClick += (_, _) => SetAnimationMode(!AnimationMode);
 
 		Host = new ViewHost(RootPanel) { Dock = Dock.Fill };
+		new ViewsBar(top, Host) { Dock = Dock.Left, Size = new(180, 0) };
 		Editor = new EditorPanel(Host);
 		Host.SetViewport(Editor);
 		Outliner = Host.Register("outliner", new OutlinerAndProperties(Host), "models/outliner.png", ButtonCode.O, true, true);
@@ -171,6 +172,11 @@ public class ModelEditor : Level
 		selected.Remove(item);
 		selected.Add(item);
 		item.Selected = true;
+		if (item is EditorAnimation animation)
+		{
+			animation.Model.ActiveAnimation = animation;
+			QueueAnimationUpdate();
+		}
 	}
 
 	public void SelectObjects(params IEditorType[] items)

@@ -1,7 +1,7 @@
 /*
- * The outliner: each model's bone tree with the slots on each bone, and its list of skins, as
- * indented rows. A click selects the row's object (ctrl adds it), or picks it for a running
- * operator. Rebuilt when the file or its history changes.
+ * The outliner: each model's bone tree with the slots on each bone, its skins and its animations
+ * (in their folders), as indented rows. A click selects the row's object (ctrl adds it), or picks
+ * it for a running operator. Rebuilt when the file or its history changes.
  */
 using Nucleus.Common.Input;
 using Nucleus.Types;
@@ -83,6 +83,18 @@ public class OutlinerPanel : Panel, IContainsOutlinerNodes
 			depth = 2;
 			foreach (EditorSkin skin in model.Skins)
 				Add(skin);
+			depth = 1;
+			Add(new AnimationsList { Model = model });
+			foreach (string folder in file.AnimationFolderPaths(model).Order())
+			{
+				depth = 2 + folder.Count(c => c == '/');
+				Add(new AnimationFolder { Model = model, Path = folder });
+			}
+			foreach (EditorAnimation animation in model.Animations.OrderBy(x => x.Name))
+			{
+				depth = 2 + animation.Name.Count(c => c == '/');
+				Add(animation, AnimationFolder.Leaf(animation.Name));
+			}
 		}
 	}
 

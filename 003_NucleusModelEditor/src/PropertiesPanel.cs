@@ -188,4 +188,6 @@ public class PropertiesPanel : Panel
 			else
 				ModelEditor.Active.SelectObject(created.Result);
 		});
+
+	public static void NewAnimationDialog(EditorFile file, AnimationsList list) => AnimationFolder.NewAnimationDialog(list.Model, "");
 }

@@ -170,4 +170,18 @@ public class EditorTests
 		EngineCore.LoadLevel(fresh);
 		Assert.Equal("h0.7([viewport],[outliner*])", fresh.Host.Serialize(fresh.Host.ActiveRoot));
 	}
+
+	[Fact]
+	public void RenamingAnAnimationFolderMovesItsAnimations()
+	{
+		Assert.True(File.AddAnimationFolder(Model, "walks").Succeeded);
+		EditorAnimation run = File.AddAnimation(Model, "walks/run").ResultOrThrow;
+		Assert.True(File.AddAnimation(Model, "walks/run").Failed);
+		Assert.True(new AnimationFolder { Model = Model, Path = "walks" }.Rename("moves").Succeeded);
+		Assert.Equal("moves/run", run.Name);
+		Assert.Equal(["moves"], File.AnimationFolderPaths(Model));
+		editor.Actions.Flush();
+		editor.Actions.Undo();
+		Assert.Equal("walks/run", run.Name);
+	}
 }

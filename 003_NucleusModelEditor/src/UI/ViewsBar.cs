@@ -151,6 +151,7 @@ public partial class ViewsBar : Panel
     private class MinimizeAllBox : Button
     {
         private readonly ViewHost host;
+        public MinimizeAllBox(Element parent, ViewHost host) : base(parent) => this.host = host;
         public override void PaintBorder(float width, float height) { }
         public override void PaintBackground(float width, float height)
         {
