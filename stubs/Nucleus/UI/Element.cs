@@ -50,6 +50,8 @@ public partial class Element
 	public readonly struct ChildSnapshot(Element[] children) : IDisposable
 	{
 		public IEnumerator<Element> GetEnumerator() => ((IEnumerable<Element>)children).GetEnumerator();
+		public int Length => children.Length;
+		public Element this[int index] => children[index];
 		public void Dispose() { }
 	}
 	public void ClearChildren()

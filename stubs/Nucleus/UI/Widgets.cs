@@ -67,12 +67,16 @@ public class Button : Panel
 		if (AutoSize) Size = new(Graphics2D.GetTextSize(base.Text, Font, TextSize).X + 16, Size.Y);
 	}
 
-	/// <summary>A colour between the normal one and the hovered or pressed one.</summary>
+	/// <summary>The colour as shown under the mouse: when hovered or pressed, turned by X degrees of hue
+	/// and its saturation, value and alpha multiplied by Y, Z and W.</summary>
 	public static Color MixColorBasedOnMouseState(Element element, Color normal, System.Numerics.Vector4 hovered, System.Numerics.Vector4 depressed)
 	{
 		if (!element.IsHovered() && !element.IsDepressed()) return normal;
 		System.Numerics.Vector4 hsv = element.IsDepressed() ? depressed : hovered;
-		return normal.Adjust(hsv.X, hsv.Y, hsv.Z);
+		float grey = (normal.R + normal.G + normal.B) / 3f;
+		float Channel(byte c) => Math.Clamp((grey + (c - grey) * hsv.Y) * hsv.Z, 0, 255);
+		Color scaled = new(Channel(normal.R), Channel(normal.G), Channel(normal.B), Math.Clamp(normal.A * hsv.W, 0, 255));
+		return hsv.X == 0 ? scaled : scaled.Adjust(hsv.X);
 	}
 
 	public Color GetBgColor()
@@ -172,6 +176,13 @@ public class Checkbox : Button
 		}
 	}
 
+	/// <summary>The box shows the ConVar and sets it when toggled.</summary>
+	public void BindToConVar(Commands.ConVar convar)
+	{
+		Checked = convar.GetBool();
+		OnCheckedChanged += box => convar.SetValue(box.Checked ? 1 : 0);
+	}
+
 	protected override void Clicked(FrameState state, ButtonCode button)
 	{
 		Checked = !Checked;
@@ -241,6 +252,35 @@ public class NumSlider : Panel
 		Graphics2D.SetDrawColor(TextColor);
 		string text = IsKeyboardFocused() && typed != null ? typed + "|" : Prefix + value.ToString("F" + Digits) + Suffix;
 		Graphics2D.DrawText(width / 2, height / 2, text, Font, TextSize, Anchor.Center);
+	}
+}
+
+public enum FlexChildrenResizingMode { ShareEqual, PreferProportions }
+
+/// <summary>Lays its children out in a row (or column), sharing its length equally or in
+/// proportion to their sizes; each child's DockMargin insets it in its cell.</summary>
+public class FlexPanel : Panel
+{
+	public Axis Direction { get; set; } = Axis.X;
+	public FlexChildrenResizingMode ChildrenResizingMode { get; set; }
+
+	public FlexPanel(Element parent) : base(parent) { }
+
+	protected override void PerformLayout(float width, float height)
+	{
+		Element[] cells = [.. Children.Where(x => x.Visible)];
+		bool x = Direction == Axis.X;
+		float length = x ? width : height, total = cells.Sum(c => x ? c.Size.X : c.Size.Y), at = 0;
+		foreach (Element cell in cells)
+		{
+			float share = ChildrenResizingMode == FlexChildrenResizingMode.PreferProportions && total > 0
+				? length * (x ? cell.Size.X : cell.Size.Y) / total : length / cells.Length;
+			RectangleF m = cell.DockMargin;
+			cell.Dock = Dock.None;
+			cell.Position = x ? new(at + m.X, m.Y) : new(m.X, at + m.Y);
+			cell.Size = x ? new(share - m.X - m.W, height - m.Y - m.H) : new(width - m.X - m.W, share - m.Y - m.H);
+			at += share;
+		}
 	}
 }
 
