@@ -182,11 +182,12 @@ public class EditorFile
 		ModelEditor.Active?.QueueAnimationUpdate();
 	}
 
-	/// <summary>After a transform changed outside the edit methods (undo, tools): the world transforms below it follow.</summary>
+	/// <summary>After a transform changed: the world transforms below it follow, and the pose is updated.</summary>
 	public void NotifyTransformed(IEditorType item)
 	{
 		if (item.DeferTransformationsTo() is EditorBone bone)
 			bone.InvalidateTransform();
+		ModelEditor.Active?.QueueAnimationUpdate();
 	}
 
 	/// <summary>Moves an object so its origin lands on a world position.</summary>

@@ -212,7 +212,8 @@ public class ModelEditor : Level
 
 	public void QueueAnimationUpdate() => animationUpdateQueued = true;
 
-	/// <summary>Puts the models in their setup pose and, in animate mode, applies the active animation at the playhead.</summary>
+	/// <summary>Puts the models in their setup pose, in animate mode applies the active animation at the
+	/// playhead, and solves the constraints.</summary>
 	private void UpdateAnimation()
 	{
 		animationUpdateQueued = false;
@@ -221,6 +222,7 @@ public class ModelEditor : Level
 			model.ResetToSetupPose();
 			if (AnimationMode && model.ActiveAnimation is { } animation)
 				animation.Apply(File.Timeline.GetPlayhead());
+			model.UpdateConstraints();
 		}
 	}
 

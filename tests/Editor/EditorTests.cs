@@ -184,4 +184,16 @@ public class EditorTests
 		editor.Actions.Undo();
 		Assert.Equal("walks/run", run.Name);
 	}
+
+	[Fact]
+	public void AnIkConstraintTurnsItsBoneToTheTargetEachFrame()
+	{
+		EditorBone arm = NewBone(Model.Root), target = NewBone(Model.Root);
+		File.SetProperty(arm, "length", 10f, () => arm.Length, x => arm.Length = x);
+		File.MoveItemWorldspace(target, new(0, 10));
+		File.AddConstraint(new EditorIkConstraint { Model = Model, Name = "ik", Bones = [arm], Target = target });
+		editor.Think(default);
+		Assert.Equal(90f, arm.Rotation, 2);
+		Assert.Equal(0f, arm.SetupRotation);
+	}
 }
