@@ -84,10 +84,10 @@ public partial class Element
 	public bool PaintBorderEnabled { get; set; }
 	public bool MouseInputEnabled { get; set; } = true;
 	public bool KeyboardInputEnabled { get; set; }
-	public bool Removed { get; private set; }
+	public bool IsRemoved { get; private set; }
 
 	public event Action<Element>? Thinking;
-	public event Action<Element>? OnRemoved;
+	public event Action<Element>? Removed;
 
 	/// <summary>The root of the tree, which the editor's views ask for input events and bounds.</summary>
 	public Element UI
@@ -110,6 +110,7 @@ public partial class Element
 	public void SetMouseInputEnabled(bool enabled) => MouseInputEnabled = enabled;
 	public void SetTextAlignment(Anchor anchor) => TextAlignment = anchor;
 	public void SetTooltipText(string text) => TooltipText = text;
+	/// <summary>The tree is laid out every frame, so there is nothing to mark.</summary>
 	public void InvalidateLayout() { }
 
 	public Vector2F GetGlobalPosition() => RenderBounds.Pos;
@@ -125,12 +126,12 @@ public partial class Element
 	/// <summary>Detaches the element; it and its children stop thinking and painting.</summary>
 	public void Remove()
 	{
-		if (Removed) return;
-		Removed = true;
+		if (IsRemoved) return;
+		IsRemoved = true;
 		foreach (Element child in Children.ToArray())
 			child.Remove();
 		OnRemoval();
-		OnRemoved?.Invoke(this);
+		Removed?.Invoke(this);
 		parent?.Children.Remove(this);
 		if (ui.Focused == this) ui.Focused = null;
 		if (ui.Depressed == this) ui.Depressed = null;
@@ -236,7 +237,7 @@ public partial class Element
 	/// <summary>The topmost element under a point, children before their parent.</summary>
 	private Element? HitTest(Vector2F point)
 	{
-		if (!Visible || Removed) return null;
+		if (!Visible || IsRemoved) return null;
 		bool inside = RenderBounds.ContainsPoint(point);
 		if (Clipping && !inside) return null;
 		for (int i = Children.Count - 1; i >= 0; i--)
@@ -267,7 +268,7 @@ public partial class Element
 		OnThink();
 		Thinking?.Invoke(this);
 		foreach (Element child in Children.ToArray())
-			if (!child.Removed)
+			if (!child.IsRemoved)
 				child.ThinkRecursive(frameState);
 	}
 
@@ -281,7 +282,7 @@ public partial class Element
 			if (!state.Mouse.Clicked(button)) continue;
 			foreach (Menu menu in Children.OfType<Menu>().Where(m => m.Visible && !m.RenderBounds.ContainsPoint(ui.Mouse)).ToArray())
 				menu.Close();
-			if (ui.Hovered is not { Removed: false } target) continue;
+			if (ui.Hovered is not { IsRemoved: false } target) continue;
 			ui.Depressed = target;
 			ui.DepressedButton = button;
 			ui.Focused = target.KeyboardInputEnabled ? target : null;
@@ -303,7 +304,7 @@ public partial class Element
 		if (state.Mouse.Scroll != Vector2F.Zero)
 			for (Element? e = ui.Hovered; e != null && e != this; e = e.parent)
 				if (e.MouseScroll(e, state, state.Mouse.Scroll)) break;
-		if (ui.Focused is { Removed: false } focused)
+		if (ui.Focused is { IsRemoved: false } focused)
 		{
 			foreach (ButtonCode key in state.Keyboard.Pressed ?? [])
 				focused.KeyPressed(state, key);
@@ -314,7 +315,7 @@ public partial class Element
 
 	internal void PaintRecursive()
 	{
-		if (!Visible || Removed) return;
+		if (!Visible || IsRemoved) return;
 		RectangleF b = RenderBounds;
 		Graphics2D.Offset = b.Pos;
 		PaintBackground(b.W, b.H);
