@@ -1,7 +1,7 @@
 /*
- * Attachments shaped by vertices (meshes, paths): their placement on the bone, their outline
- * vertices, optional weights that bind vertices to bones, and the vertices selected for editing.
- * Also a mesh (an image on triangles, with inner points) and one vertex and one bone's weights.
+ * Attachments shaped by vertices (meshes, paths): their outline vertices, optional weights that
+ * bind vertices to bones, and the vertices selected for editing. Also a mesh (an image on
+ * triangles, with inner points) and one vertex and one bone's weights.
  */
 using Newtonsoft.Json;
 using Nucleus.UI;
@@ -10,10 +10,6 @@ namespace Nucleus.ModelEditor;
 
 public abstract class EditorVertexAttachment : EditorAttachment
 {
-	public Vector2F Position { get; set; }
-	public float Rotation { get; set; }
-	public Vector2F Scale { get; set; } = new(1, 1);
-	public Color Color { get; set; } = Color.White;
 	public List<EditorVertex> ShapeEdges { get; set; } = [];
 	public List<EditorVertex>? SourceTriangles { get; set; }
 	public List<EditorWeights> Weights { get; set; } = [];
@@ -31,12 +27,6 @@ public abstract class EditorVertexAttachment : EditorAttachment
 	/// <summary>Offsets an animation's deform keys add to unweighted vertices, and to weighted ones per bone.</summary>
 	[JsonIgnore] public Dictionary<EditorVertex, Vector2F>? CurrentDeform { get; set; }
 	[JsonIgnore] public Dictionary<(EditorVertex, EditorBone), Vector2F>? CurrentBoneDeform { get; set; }
-
-	/// <summary>The attachment's transform in the world, as of the last <see cref="SetupWorldTransform"/>.</summary>
-	[JsonIgnore] public Transformation WorldTransform { get; private set; }
-
-	public void SetupWorldTransform()
-		=> WorldTransform = Transformation.CalculateWorldTransformation(Position, Rotation, Scale, Vector2F.Zero, TransformMode.Normal, Slot.Bone.WorldTransform);
 
 	/// <summary>A vertex in the world: through the attachment's transform, or, when weighted, as the
 	/// weighted sum of its bound position on each bone; deform offsets included.</summary>

@@ -24,7 +24,7 @@ namespace Nucleus.ModelEditor
 
         public Vector2F GetSetupValue()
         {
-            return Bone.Shear;
+            return Bone.SetupShear;
         }
 
         public Vector2F GetValue()

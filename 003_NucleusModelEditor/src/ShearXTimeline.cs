@@ -20,7 +20,7 @@ namespace Nucleus.ModelEditor
 
         public float GetSetupValue()
         {
-            return Bone.ShearX;
+            return Bone.SetupShearX;
         }
 
         public float GetValue()

@@ -20,7 +20,7 @@ namespace Nucleus.ModelEditor
 
         public float GetSetupValue()
         {
-            return Bone.ShearY;
+            return Bone.SetupShearY;
         }
 
         public float GetValue()
