@@ -129,6 +129,8 @@ public class EditorBone : IEditorType, IConstraintBone
 		PropertiesPanel.NewMenu(buttons, [
 			new("Bone", () => ModelEditor.Active.SelectObject(ModelEditor.Active.File.AddBone(Model, this).ResultOrThrow)),
 			new("Slot", () => ModelEditor.Active.SelectObject(ModelEditor.Active.File.AddSlot(Model, this).ResultOrThrow)),
+			new("IK Constraint", () => PropertiesPanel.StartOperator(new UI.Operators.NewConstraintOperator { Kind = UI.Operators.NewConstraintKind.IK })),
+			new("Transform Constraint", () => PropertiesPanel.StartOperator(new UI.Operators.NewConstraintOperator { Kind = UI.Operators.NewConstraintKind.Transform })),
 		]);
 		PropertiesPanel.OperatorButton<UI.Operators.SetParentOperator>(buttons, "Set Parent", "models/setparent.png");
 	}

@@ -9,6 +9,7 @@ using Nucleus.Core;
 using Nucleus.ModelEditor.UI;
 using Nucleus.Types;
 using Nucleus.UI;
+using Raylib_cs;
 
 namespace Nucleus.ModelEditor;
 
@@ -247,6 +248,8 @@ public class EditorPanel : View
 				Graphics2D.DrawText(at.X + 10, at.Y - 10, bone.Name, Font, 16, Anchor.BottomLeft);
 		}
 
+		RenderModels();
+
 		if (ModelEditor.Active.LastSelectedObject?.DeferTransformationsTo() is { } selected && press != Press.Box && ModelEditor.Active.File.ActiveOperator == null)
 			tool.GizmoRender(this, selected);
 		tool.PaintOverlay(this, width, height);
@@ -262,5 +265,30 @@ public class EditorPanel : View
 			Graphics2D.SetDrawColor(255, 220, 120);
 			Graphics2D.DrawText(10, height - 10, $"{op.Name}: pick a target (Esc cancels)", Font, 18, Anchor.BottomLeft);
 		}
+	}
+
+	/// <summary>Draws the attachments in draw order and the constraints in grid space (Y up, scaled by the zoom).</summary>
+	private void RenderModels()
+	{
+		if (!EngineCore.WindowOpen) return;
+		Vector2F origin = RenderBounds.Pos + GridToScreen(Vector2F.Zero);
+		Rlgl.DrawRenderBatchActive();
+		Rlgl.PushMatrix();
+		Rlgl.Translatef(origin.X, origin.Y, 0);
+		Rlgl.Scalef(CameraZoom, -CameraZoom, 1);
+		foreach (EditorModel model in ModelEditor.Active.File.Models)
+		{
+			foreach (EditorSlot slot in model.DrawOrder)
+				if (slot.Bone.IsActive && !slot.Hidden && slot.GetActiveAttachment() is { Hidden: false } attachment)
+				{
+					attachment.SetupWorldTransform();
+					attachment.Render();
+				}
+			foreach (EditorConstraint constraint in model.GetAllConstraints())
+				if (!constraint.Hidden)
+					constraint.RenderViewport();
+		}
+		Rlgl.DrawRenderBatchActive();
+		Rlgl.PopMatrix();
 	}
 }

@@ -124,20 +124,22 @@ public class PropertiesPanel : Panel
 	public static Button OperatorButton<TOp>(Panel buttons, string text, string? icon) where TOp : Operator, new()
 	{
 		var button = new Button(buttons, text) { Dock = Dock.Left, Size = new(110, 0) };
-		button.OnButtonClick += (_, _) =>
-		{
-			ModelEditor editor = ModelEditor.Active;
-			var op = new TOp();
-			if (!op.CanActivate(out string? reason))
-			{
-				EditorDialogs.ConfirmAction(op.Name, reason, false);
-				return;
-			}
-			editor.File.ActiveOperator?.Deactivate(false);
-			editor.File.ActiveOperator = op;
-			op.Activate(Determine(editor.SelectedObjects));
-		};
+		button.OnButtonClick += (_, _) => StartOperator(new TOp());
 		return button;
+	}
+
+	/// <summary>Starts a modal operator on the selection, or says why it can't start.</summary>
+	public static void StartOperator(Operator op)
+	{
+		ModelEditor editor = ModelEditor.Active;
+		if (!op.CanActivate(out string? reason))
+		{
+			EditorDialogs.ConfirmAction(op.Name, reason, false);
+			return;
+		}
+		editor.File.ActiveOperator?.Deactivate(false);
+		editor.File.ActiveOperator = op;
+		op.Activate(Determine(editor.SelectedObjects));
 	}
 
 	public static void DeleteOperator(IEditorType item, Panel props, PreUIDeterminations determinations)
@@ -173,9 +175,9 @@ public class PropertiesPanel : Panel
 		button.OnButtonClick += (_, _) =>
 		{
 			var menu = new Menu(EngineCore.Level!.RootPanel);
-			foreach (NewItemAction item in items)
-				menu.AddItem(new Nucleus.ModelEditor.UI.ViewMenuRow(item.Text, null, null, false, item.Action));
-			Nucleus.ModelEditor.UI.ViewMenuRow.Open(menu, button.GetGlobalPosition() + new Vector2F(0, button.GetRenderBounds().H), false);
+			List<Nucleus.ModelEditor.UI.ViewMenuRow> rows = [.. items.Select(item => new Nucleus.ModelEditor.UI.ViewMenuRow(item.Text, null, null, false, item.Action))];
+			rows.ForEach(menu.AddItem);
+			Nucleus.ModelEditor.UI.ViewMenuRow.Open(menu, button.GetGlobalPosition() + new Vector2F(0, button.GetRenderBounds().H), false, rows);
 		};
 	}
 

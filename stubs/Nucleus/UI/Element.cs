@@ -318,9 +318,9 @@ public partial class Element
 		if (!Visible || IsRemoved) return;
 		RectangleF b = RenderBounds;
 		Graphics2D.Offset = b.Pos;
+		if (Clipping) Graphics2D.ScissorRect(new(0, 0, b.W, b.H));
 		PaintBackground(b.W, b.H);
 		Paint(b.W, b.H);
-		if (Clipping) Graphics2D.ScissorRect(new(0, 0, b.W, b.H));
 		foreach (Element child in Children.ToArray())
 			child.PaintRecursive();
 		if (Clipping) Graphics2D.ScissorReset();
