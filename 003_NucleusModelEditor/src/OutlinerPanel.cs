@@ -1,7 +1,8 @@
 /*
- * The outliner: each model's bone tree with the slots on each bone, its skins and its animations
- * (in their folders), as indented rows. A click selects the row's object (ctrl adds it), or picks
- * it for a running operator. Rebuilt when the file or its history changes.
+ * The outliner: each model's bone tree with the slots on each bone, its constraints and events,
+ * its skins and its animations (in their folders), as indented rows. A click selects the row's
+ * object (ctrl adds it), or picks it for a running operator. Rebuilt when the file or its history
+ * changes.
  */
 using Nucleus.Common.Input;
 using Nucleus.Types;
@@ -79,6 +80,10 @@ public class OutlinerPanel : Panel, IContainsOutlinerNodes
 			depth = 1;
 			AddBone(model.Root);
 			depth = 1;
+			foreach (EditorConstraint constraint in model.GetAllConstraints().OrderBy(c => c.Order))
+				Add(constraint);
+			foreach (EditorEvent e in model.Events)
+				Add(e);
 			Add(new SkinsList { Model = model });
 			depth = 2;
 			foreach (EditorSkin skin in model.Skins)
