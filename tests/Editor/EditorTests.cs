@@ -196,4 +196,30 @@ public class EditorTests
 		Assert.Equal(90f, arm.Rotation, 2);
 		Assert.Equal(0f, arm.SetupRotation);
 	}
+
+	[Fact]
+	public void RemovingABoneTakesItsChildrenAndSlotsAndUndoBringsThemBack()
+	{
+		EditorBone arm = NewBone(Model.Root), hand = NewBone(arm);
+		EditorSlot slot = File.AddSlot(Model, hand).ResultOrThrow;
+		editor.Actions.Flush();
+		Assert.False(Model.Root.Remove().Succeeded);
+		Assert.True(arm.Remove().Succeeded);
+		Assert.Equal([Model.Root], Model.GetAllBones());
+		Assert.Empty(Model.Slots);
+		editor.Actions.Flush();
+		editor.Actions.Undo();
+		Assert.Equal([Model.Root, arm, hand], Model.GetAllBones());
+		Assert.Equal([slot], Model.Slots);
+	}
+
+	[Fact]
+	public void ARenameToATakenNameIsRefused()
+	{
+		EditorBone a = NewBone(Model.Root), b = NewBone(Model.Root);
+		EditorResult result = b.Rename(a.Name);
+		Assert.False(result.Succeeded);
+		Assert.NotNull(result.Reason);
+		Assert.NotEqual(a.Name, b.Name);
+	}
 }
