@@ -7,8 +7,8 @@ namespace Nucleus.Common.Filesystem { internal static class NamespaceMarker; }
 namespace Nucleus.Filesystem { internal static class NamespaceMarker; }
 namespace Nucleus.Util.Buffers { internal static class NamespaceMarker; }
 namespace Nucleus.Coroutine { internal static class NamespaceMarker; }
-namespace Nucleus.Audio { internal static class NamespaceMarker; }
-namespace Nucleus.Common { internal static class NamespaceMarker; }
+namespace Nucleus.Diagnostics { internal static class NamespaceMarker; }
+namespace Nucleus.Interop { internal static class NamespaceMarker; }
 namespace Nucleus.Common.Files { internal static class NamespaceMarker; }
 namespace Nucleus.Extensions { internal static class NamespaceMarker; }
 namespace Nucleus.Graphics { internal static class NamespaceMarker; }

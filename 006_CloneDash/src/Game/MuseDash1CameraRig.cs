@@ -1,13 +1,13 @@
 using System.Numerics;
 using CloneDash.Common.Game;
-using Nucleus.NMath;
+using static Nucleus.NMath;
 using Nucleus.Types;
 using Raylib_cs;
 using static Nucleus.Common.CommonDependencies;
 
 namespace CloneDash.Game;
 
-public class MuseDash1CameraRig : ICameraRig
+public class MuseDash1CameraRig : ICameraRig, IRhythmGameComponent, IRhythmGameThinker
 {
 	/// <summary>
 	/// Eased tween: from and to are endpoints, current is the sampled value, time runs 0 to

@@ -65,9 +65,8 @@ public class MuseDash1ChartComponent : IRhythmGameComponent, IRhythmGameThinker 
   public void ActivateEvent(DashEvent ev) {
     ActiveEvents.Add(ev);
     ev.Activate();
-    // The length is read and thrown away here, so this debug branch has no visible effect.
     if (md1_debugevents.GetBool() && !level.IsSeeking && ev.ShouldDebug())
-      _ = ev.Length;
+      Logs.Info($"Event {ev.GetType().Name} on at {Conductor.Time:0.000} (time {ev.Time:0.000}, length {ev.Length:0.000})");
   }
 
   public void DeactivateEvent(DashEvent ev) {
@@ -75,7 +74,7 @@ public class MuseDash1ChartComponent : IRhythmGameComponent, IRhythmGameThinker 
     _ = ActiveEvents.Remove(ev);
     ev.Deactivate();
     if (md1_debugevents.GetBool() && !level.IsSeeking && ev.ShouldDebug())
-      _ = ev.Length;
+      Logs.Info($"Event {ev.GetType().Name} off at {Conductor.Time:0.000}");
   }
 
   /// <summary>
@@ -124,18 +123,16 @@ public class MuseDash1ChartComponent : IRhythmGameComponent, IRhythmGameThinker 
           var sceneChange = new SceneChange(eventComponents, gameplayPos.GetSceneArrayIndex());
           Events.Add(sceneChange);
           ReadyToBuildEvents.Add(sceneChange);
-          EventManager.Add(sceneChange);
-          // Time is set after the event has been added to EventManager.
           sceneChange.Time = desc.Time;
+          EventManager.Add(sceneChange);
           sceneChanges.Add(sceneChange);
         }
       }
     }
 
-    // This entry always maps to scene 0. It is appended after the chart's changes and never
-    // sorted, so the backwards scan in GetSceneAtTime reaches it only when no chart change is due
-    // yet.
-    sceneChanges.Add(new SceneChange(eventComponents, 0));
+    // This entry always maps to scene 0. It goes first, so the backwards scan in GetSceneAtTime
+    // reaches it only when no chart change is due yet.
+    sceneChanges.Insert(0, new SceneChange(eventComponents, 0));
     using (StaticSequentialProfiler.StartStackFrame("Load Enemies")) {
       Boss.PreBuildVisuals();
       foreach (var posi in scenes.GetAllScenes())
@@ -268,7 +265,7 @@ public class MuseDash1ChartComponent : IRhythmGameComponent, IRhythmGameThinker 
       // Check for full combo
       if (Stats.CalculateFullCombo()) {
         Logs.Info("Full combo achieved.");
-        Hitsounds.Play(SceneSound.Skill);
+        Hitsounds.Play(SceneSound.FullCombo);
         events.Fire(new FullComboGameEvent());
       }
     }

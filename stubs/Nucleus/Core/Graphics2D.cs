@@ -24,15 +24,8 @@ public static partial class Graphics2D
 	public static void SetDrawColor(ref Color color, int alpha) => drawColor = new(color.R, color.G, color.B, alpha);
 	public static void SetDrawColor(int r, int g, int b, int a = 255) => drawColor = new(r, g, b, a);
 
-	private static Nucleus.Common.Graphics.ITexture? texture;
-	public static void SetTexture(Nucleus.Common.Graphics.ITexture? tex) => texture = tex;
-
 	/// <summary>Draws the current texture stretched over a rectangle, tinted by the draw colour.</summary>
-	public static void DrawTexturedRectangle(Vector2F pos, Vector2F size)
-	{
-		if (!On || texture is not Nucleus.Common.Graphics.FileTexture { Texture: { } t }) return;
-		Raylib.DrawTexturePro(t, new Rectangle(0, 0, t.Width, t.Height), new Rectangle(At(pos.X, pos.Y), size.ToNumerics()), Vector2.Zero, 0, drawColor);
-	}
+	public static void DrawTexturedRectangle(Vector2F pos, Vector2F size) => DrawTexturedRectangle(pos.X, pos.Y, size.X, size.Y);
 
 	public static void DrawRectangle(float x, float y, float w, float h)
 	{
@@ -86,6 +79,12 @@ public static partial class Graphics2D
 	}
 	public static Vector2F DrawText(float x, float y, string text, string font, float size, Anchor anchor = Anchor.TopLeft) => DrawText(x, y, text.AsSpan(), font.AsSpan(), size, anchor);
 	public static Vector2F DrawText(Vector2F pos, ReadOnlySpan<char> text, ReadOnlySpan<char> font, float size, Anchor anchor = Anchor.TopLeft) => DrawText(pos.X, pos.Y, text, font, size, anchor);
+
+	public static Vector2F DrawText(int x, int y, string text, string font) => DrawText(x, y, text.AsSpan(), font.AsSpan(), 14);
+
+	/// <summary>Draws text aligned around a point by its horizontal and vertical alignment.</summary>
+	public static Vector2F DrawText(float x, float y, ReadOnlySpan<char> text, ReadOnlySpan<char> font, float size, TextAlignment horizontal, TextAlignment vertical) =>
+		DrawText(x, y, text, font, size, (Anchor)((int)vertical * 3 + (int)horizontal));
 
 	/// <summary>Limits drawing to a rectangle (relative to the offset) until <see cref="ScissorReset"/>.</summary>
 	public static void ScissorRect(RectangleF r)

@@ -15,6 +15,7 @@ public partial class Level
 {
 	public List<Entity> Entities { get; } = [];
 	public TimerManager Timers { get; } = new();
+	public Nucleus.ManagedMemory.ShaderManager Shaders { get; } = new();
 	public Element RootPanel { get; }
 
 	public double Realtime { get; private set; }
@@ -78,7 +79,7 @@ public partial class Level
 		PreRender(frameState);
 		Render(frameState);
 		foreach (Entity entity in Entities)
-			if (entity.Visible)
+			if (entity.Visible && entity.RendersItself)
 				entity.Render(frameState);
 		PostRenderEntities(frameState);
 		Raylib.EndMode2D();

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the engine: an element of the UI tree that a level owns. Each frame the root lays
  * the tree out (docked children take their edge of the parent in order, Fill takes the rest,
- * undocked ones sit at Position), routes the mouse to the topmost element under it and keys to
+ * undocked ones are placed by anchor and origin), routes the mouse to the topmost element under it and keys to
  * the focused one, runs OnThink, and paints parents before children, each in its own coordinates.
  */
 using Nucleus.Common.Input;
@@ -230,7 +230,7 @@ public partial class Element
 				child.Layout(new(inner.X + m.X, inner.Y + m.Y, inner.W - m.X - m.W, inner.H - m.Y - m.H));
 			}
 			else if (child.Dock == Dock.None)
-				child.Layout(new(bounds.X + child.Position.X, bounds.Y + child.Position.Y, child.Size.X, child.Size.Y));
+				child.Layout(child.Placed(bounds));
 		}
 	}
 

@@ -3,6 +3,7 @@
  * windows with a title bar, text boxes, checkboxes, number sliders, popup menus — and the bounded
  * stack the editor's history uses.
  */
+using Nucleus.Common.Graphics;
 using Nucleus.Common.Input;
 using Nucleus.Core;
 using Nucleus.Types;
@@ -255,35 +256,6 @@ public class NumSlider : Panel
 	}
 }
 
-public enum FlexChildrenResizingMode { ShareEqual, PreferProportions }
-
-/// <summary>Lays its children out in a row (or column), sharing its length equally or in
-/// proportion to their sizes; each child's DockMargin insets it in its cell.</summary>
-public class FlexPanel : Panel
-{
-	public Axis Direction { get; set; } = Axis.X;
-	public FlexChildrenResizingMode ChildrenResizingMode { get; set; }
-
-	public FlexPanel(Element parent) : base(parent) { }
-
-	protected override void PerformLayout(float width, float height)
-	{
-		Element[] cells = [.. Children.Where(x => x.Visible)];
-		bool x = Direction == Axis.X;
-		float length = x ? width : height, total = cells.Sum(c => x ? c.Size.X : c.Size.Y), at = 0;
-		foreach (Element cell in cells)
-		{
-			float share = ChildrenResizingMode == FlexChildrenResizingMode.PreferProportions && total > 0
-				? length * (x ? cell.Size.X : cell.Size.Y) / total : length / cells.Length;
-			RectangleF m = cell.DockMargin;
-			cell.Dock = Dock.None;
-			cell.Position = x ? new(at + m.X, m.Y) : new(m.X, at + m.Y);
-			cell.Size = x ? new(share - m.X - m.W, height - m.Y - m.H) : new(width - m.X - m.W, share - m.Y - m.H);
-			at += share;
-		}
-	}
-}
-
 public interface IMenuItem
 {
 	void Construct(Menu menu);
@@ -335,4 +307,88 @@ public class MaxStack<T>(int capacity)
 
 	public T Peek() => items.Last!.Value;
 	public void Clear() => items.Clear();
+}
+
+public enum ImageOrientation
+{
+	OriginalSize,
+	Center,
+	Cover,
+}
+
+public class Image(Element? parent) : Element(parent)
+{
+	public ITexture? Texture { get; set; }
+	public ImageOrientation ImageOrientation { get; set; }
+	public Vector2F ImagePadding { get; set; }
+
+	public override void Paint(float width, float height)
+	{
+		if (Texture is not Common.Graphics.Texture { } texture || !texture.IsValid())
+			return;
+		Vector2F p = ImagePadding;
+		Raylib_cs.Raylib.DrawTexturePro(texture.Handle, new(0, 0, texture.GetWidth(), texture.GetHeight()),
+			new(Graphics2D.Offset.X + p.X, Graphics2D.Offset.Y + p.Y, width - 2 * p.X, height - 2 * p.Y), System.Numerics.Vector2.Zero, 0, Raylib_cs.Color.White);
+	}
+}
+
+public enum FlexChildrenResizingMode
+{
+	ShareEqual,
+	PreferProportions,
+}
+
+/// <summary>Lays its children in a row or column inside its padding, sharing its length equally or
+/// in proportion to their sizes; each child's DockMargin insets it in its cell.</summary>
+public class FlexPanel(Element? parent) : Panel(parent)
+{
+	public Axis Direction { get; set; } = Axis.Horizontal;
+	public FlexChildrenResizingMode ChildrenResizingMode { get; set; }
+
+	protected override void PerformLayout(float width, float height)
+	{
+		RectangleF pad = DockPadding;
+		Element[] shown = [.. Children.Where(c => c.Visible)];
+		if (shown.Length == 0)
+			return;
+		bool vertical = Direction == Axis.Vertical;
+		float length = vertical ? height - pad.Top - pad.Bottom : width - pad.Left - pad.Right;
+		float across = vertical ? width - pad.Left - pad.Right : height - pad.Top - pad.Bottom;
+		float total = shown.Sum(c => vertical ? c.Size.Y : c.Size.X), at = 0;
+		foreach (Element cell in shown)
+		{
+			float share = ChildrenResizingMode == FlexChildrenResizingMode.PreferProportions && total > 0
+				? length * (vertical ? cell.Size.Y : cell.Size.X) / total : length / shown.Length;
+			RectangleF m = cell.DockMargin;
+			cell.Dock = Dock.None;
+			cell.Position = vertical ? new(pad.Left + m.X, pad.Top + at + m.Y) : new(pad.Left + at + m.X, pad.Top + m.Y);
+			cell.Size = vertical ? new(across - m.X - m.W, share - m.Y - m.H) : new(share - m.X - m.W, across - m.Y - m.H);
+			at += share;
+		}
+	}
+}
+
+/// <summary>A window's title bar with minimize, maximize and close buttons.</summary>
+public class Titlebar : Panel
+{
+	public Button MinimizeButton { get; }
+	public Button MaximizeButton { get; }
+	public Button CloseButton { get; }
+
+	public Titlebar(Element? parent) : base(parent)
+	{
+		Size = new(Size.X, 28);
+		CloseButton = new Button(this) { Dock = Dock.Right, Size = new(28, 28), Text = "X" };
+		MaximizeButton = new Button(this) { Dock = Dock.Right, Size = new(28, 28), Text = "+" };
+		MinimizeButton = new Button(this) { Dock = Dock.Right, Size = new(28, 28), Text = "_" };
+	}
+
+	public void SetText(string text) => Text = text;
+
+	public override void Paint(float width, float height)
+	{
+		base.Paint(width, height);
+		Graphics2D.SetDrawColor(TextColor);
+		Graphics2D.DrawText(new Vector2F(8, height / 2), Text, Font, TextSize, Anchor.Left);
+	}
 }
