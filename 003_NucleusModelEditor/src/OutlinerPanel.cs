@@ -1,7 +1,8 @@
 /*
- * The outliner: each model's bone tree with the slots on each bone, and its list of skins, as
- * indented rows. A click selects the row's object (ctrl adds it), or picks it for a running
- * operator. Rebuilt when the file or its history changes.
+ * The outliner: each model's bone tree with the slots on each bone, its constraints and events,
+ * its skins and its animations (in their folders), as indented rows. A click selects the row's
+ * object (ctrl adds it), or picks it for a running operator. Rebuilt when the file or its history
+ * changes.
  */
 using Nucleus.Common.Input;
 using Nucleus.Types;
@@ -79,10 +80,26 @@ public class OutlinerPanel : Panel, IContainsOutlinerNodes
 			depth = 1;
 			AddBone(model.Root);
 			depth = 1;
+			foreach (EditorConstraint constraint in model.GetAllConstraints().OrderBy(c => c.Order))
+				Add(constraint);
+			foreach (EditorEvent e in model.Events)
+				Add(e);
 			Add(new SkinsList { Model = model });
 			depth = 2;
 			foreach (EditorSkin skin in model.Skins)
 				Add(skin);
+			depth = 1;
+			Add(new AnimationsList { Model = model });
+			foreach (string folder in file.AnimationFolderPaths(model).Order())
+			{
+				depth = 2 + folder.Count(c => c == '/');
+				Add(new AnimationFolder { Model = model, Path = folder });
+			}
+			foreach (EditorAnimation animation in model.Animations.OrderBy(x => x.Name))
+			{
+				depth = 2 + animation.Name.Count(c => c == '/');
+				Add(animation, AnimationFolder.Leaf(animation.Name));
+			}
 		}
 	}
 

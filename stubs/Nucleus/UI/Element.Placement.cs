@@ -15,7 +15,7 @@ public partial class Element : IValidatable
 	/// <summary>Size is a fraction of the parent's size.</summary>
 	public bool DynamicallySized { get; set; }
 
-	public bool IsValid() => !Removed;
+	public bool IsValid() => !IsRemoved;
 	public Color GetFgColor() => TextColor;
 
 	/// <summary>Position is taken from the parent's anchor point to the element's origin point.</summary>

@@ -68,12 +68,16 @@ public class Button : Panel
 		if (AutoSize) Size = new(Graphics2D.GetTextSize(base.Text, Font, TextSize).X + 16, Size.Y);
 	}
 
-	/// <summary>A colour between the normal one and the hovered or pressed one.</summary>
+	/// <summary>The colour as shown under the mouse: when hovered or pressed, turned by X degrees of hue
+	/// and its saturation, value and alpha multiplied by Y, Z and W.</summary>
 	public static Color MixColorBasedOnMouseState(Element element, Color normal, System.Numerics.Vector4 hovered, System.Numerics.Vector4 depressed)
 	{
 		if (!element.IsHovered() && !element.IsDepressed()) return normal;
 		System.Numerics.Vector4 hsv = element.IsDepressed() ? depressed : hovered;
-		return normal.Adjust(hsv.X, hsv.Y, hsv.Z);
+		float grey = (normal.R + normal.G + normal.B) / 3f;
+		float Channel(byte c) => Math.Clamp((grey + (c - grey) * hsv.Y) * hsv.Z, 0, 255);
+		Color scaled = new(Channel(normal.R), Channel(normal.G), Channel(normal.B), Math.Clamp(normal.A * hsv.W, 0, 255));
+		return hsv.X == 0 ? scaled : scaled.Adjust(hsv.X);
 	}
 
 	public Color GetBgColor()
@@ -171,6 +175,13 @@ public class Checkbox : Button
 			isChecked = value;
 			OnCheckedChanged?.Invoke(this);
 		}
+	}
+
+	/// <summary>The box shows the ConVar and sets it when toggled.</summary>
+	public void BindToConVar(Commands.ConVar convar)
+	{
+		Checked = convar.GetBool();
+		OnCheckedChanged += box => convar.SetValue(box.Checked ? 1 : 0);
 	}
 
 	protected override void Clicked(FrameState state, ButtonCode button)
@@ -327,7 +338,8 @@ public enum FlexChildrenResizingMode
 	PreferProportions,
 }
 
-/// <summary>Lays its children in a row or column, sharing its length between them.</summary>
+/// <summary>Lays its children in a row or column inside its padding, sharing its length equally or
+/// in proportion to their sizes; each child's DockMargin insets it in its cell.</summary>
 public class FlexPanel(Element? parent) : Panel(parent)
 {
 	public Axis Direction { get; set; } = Axis.Horizontal;
@@ -336,15 +348,22 @@ public class FlexPanel(Element? parent) : Panel(parent)
 	protected override void PerformLayout(float width, float height)
 	{
 		RectangleF pad = DockPadding;
-		Element[] shown = [.. Children.Where(c => c.IsVisible())];
+		Element[] shown = [.. Children.Where(c => c.Visible)];
 		if (shown.Length == 0)
 			return;
 		bool vertical = Direction == Axis.Vertical;
-		float length = (vertical ? height - pad.Top - pad.Bottom : width - pad.Left - pad.Right) / shown.Length;
-		for (int i = 0; i < shown.Length; i++)
+		float length = vertical ? height - pad.Top - pad.Bottom : width - pad.Left - pad.Right;
+		float across = vertical ? width - pad.Left - pad.Right : height - pad.Top - pad.Bottom;
+		float total = shown.Sum(c => vertical ? c.Size.Y : c.Size.X), at = 0;
+		foreach (Element cell in shown)
 		{
-			shown[i].Position = vertical ? new(pad.Left, pad.Top + i * length) : new(pad.Left + i * length, pad.Top);
-			shown[i].Size = vertical ? new(width - pad.Left - pad.Right, length) : new(length, height - pad.Top - pad.Bottom);
+			float share = ChildrenResizingMode == FlexChildrenResizingMode.PreferProportions && total > 0
+				? length * (vertical ? cell.Size.Y : cell.Size.X) / total : length / shown.Length;
+			RectangleF m = cell.DockMargin;
+			cell.Dock = Dock.None;
+			cell.Position = vertical ? new(pad.Left + m.X, pad.Top + at + m.Y) : new(pad.Left + at + m.X, pad.Top + m.Y);
+			cell.Size = vertical ? new(across - m.X - m.W, share - m.Y - m.H) : new(share - m.X - m.W, across - m.Y - m.H);
+			at += share;
 		}
 	}
 }
