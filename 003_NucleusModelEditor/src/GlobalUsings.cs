@@ -1,5 +1,6 @@
 /*
- * Namespaces the editor's files use without importing them.
+ * Namespaces the editor's files use without importing them, and one they import that holds no
+ * type yet.
  */
 global using Nucleus.Common.Types;
 global using Nucleus.Models;
@@ -7,3 +8,5 @@ global using Nucleus.Types;
 global using Nucleus.UI;
 global using Nucleus.Common;
 global using Nucleus.Common.Input;
+
+namespace Nucleus.ModelEditor.Files { internal static class NamespaceMarker; }

@@ -1,6 +1,7 @@
 /*
  * The editor's level: the one level the editor runs, holding the open file, its history and
- * autosave, the selection, and its views (the viewport, the outliner with the properties) in a
+ * autosave, the selection, and its views (the viewport, the outliner with the properties, and in
+ * animate mode the dope sheet and the graph editor) in a
  * layout per mode (setup, animate). Its top bar holds the file operations and the mode switch.
  */
 using Nucleus.Common.Input;
@@ -23,6 +24,8 @@ public class ModelEditor : Level
 	public EditorPanel Editor { get; private set; } = null!;
 	public ViewHost Host { get; private set; } = null!;
 	public OutlinerAndProperties Outliner { get; private set; } = null!;
+	public DopesheetView Dopesheet { get; private set; } = null!;
+	public GraphView Graph { get; private set; } = null!;
 
 	private int savedVersion;
 	private bool animationUpdateQueued;
@@ -57,8 +60,10 @@ public class ModelEditor : Level
 		Editor = new EditorPanel(Host);
 		Host.SetViewport(Editor);
 		Outliner = Host.Register("outliner", new OutlinerAndProperties(Host), "models/outliner.png", ButtonCode.O, true, true);
+		Dopesheet = Host.Register("dopesheet", new DopesheetView(Host), "models/dopesheet.png", ButtonCode.D, false, true, Dock.Bottom);
+		Graph = Host.Register("graph", new GraphView(Host), "models/graph.png", ButtonCode.G, false, true, Dock.Bottom);
 		Host.AddMode("setup", "h0.7([viewport],[outliner*])");
-		Host.AddMode("animate", "h0.7([viewport],[outliner*])");
+		Host.AddMode("animate", "v0.65(h0.7([viewport],[outliner*]),[dopesheet*,graph])");
 		Host.Load();
 		Autosave.OfferRecovery(RootPanel);
 	}

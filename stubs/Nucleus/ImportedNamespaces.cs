@@ -19,3 +19,5 @@ namespace Nucleus.UI.ScreenDrivers { internal static class NamespaceMarker; }
 namespace Nucleus.UI.Windows { internal static class NamespaceMarker; }
 namespace Nucleus.Common.Logging { internal static class NamespaceMarker; }
 namespace Nucleus.Rendering.UI { internal static class NamespaceMarker; }
+namespace Nucleus.Data { internal static class NamespaceMarker; }
+namespace Nucleus.Core.Events { internal static class NamespaceMarker; }

@@ -34,7 +34,7 @@ public class GraphView : BaseTimelineView
 		ZoomAxes,
 	}
 
-	private class CurvePanel(GraphView owner) : Panel
+	private class CurvePanel(GraphView owner) : Panel(owner)
 	{
 		public override void Paint(float width, float height) { owner.PaintCurves(width, height); }
 		protected override bool MouseClick(FrameState state, Common.Input.ButtonCode button) { return owner.CurvePress(button, GetMousePos(), state); }
@@ -58,7 +58,7 @@ public class GraphView : BaseTimelineView
 		}
 	}
 
-	private class NamesPanel(GraphView owner, Panel parent) : Panel
+	private class NamesPanel(GraphView owner, Panel parent) : Panel(parent)
 	{
 		public override void Paint(float width, float height) { owner.PaintNames(width, height); }
 		protected override bool MouseClick(FrameState state, Common.Input.ButtonCode button) { return owner.NamesPress(button, GetMousePos(), state); }
@@ -741,7 +741,7 @@ public class GraphView : BaseTimelineView
 		var animation = ModelEditor.Active.File.ActiveAnimation;
 		if (animation == null) return;
 		float endX = TimeToX(animation.CalculateMaxTime());
-		Graphics2D.SetDrawColor(ref DopesheetView.END_COLOR);
+		Graphics2D.SetDrawColor(DopesheetView.END_COLOR);
 		Graphics2D.DrawLine(endX, 0, endX, height);
 	}
 
@@ -1284,7 +1284,7 @@ public class GraphView : BaseTimelineView
 	private void PaintNames(float width, float height)
 	{
 		RefreshCurves(); // Dots must match the curves
-		DopesheetView.PaintRowNames(Rows, ScrollOffset, width - DOT_SPACE, height);
+		DopesheetView.PaintRowNames(Rows, ScrollOffset, width - DOT_SPACE, height, 0);
 
 		var shown = Rows.Shown;
 		for (int i = Math.Max(0, (int)(ScrollOffset / ROW_HEIGHT)); i < shown.Count; i++)

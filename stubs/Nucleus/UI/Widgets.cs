@@ -392,3 +392,19 @@ public class Titlebar : Panel
 		Graphics2D.DrawText(new Vector2F(8, height / 2), Text, Font, TextSize, Anchor.Left);
 	}
 }
+
+/// <summary>A checkbox drawn as a button with its text, lit while checked.</summary>
+public class CheckboxButton(Element parent) : Checkbox(parent)
+{
+	public override void PaintBackground(float width, float height)
+	{
+		Graphics2D.SetDrawColor(Checked ? new Color(60, 100, 150) : GetBgColor());
+		Graphics2D.DrawRectangle(0, 0, width, height);
+	}
+
+	public override void Paint(float width, float height)
+	{
+		Graphics2D.SetDrawColor(TextColor);
+		Graphics2D.DrawText(width / 2, height / 2, Text, Font, TextSize, Anchor.Center);
+	}
+}
