@@ -6,7 +6,10 @@
 using Newtonsoft.Json;
 using Nucleus;
 using Nucleus.Core;
+using Nucleus.Common.Input;
 using Nucleus.ModelEditor;
+using Nucleus.ModelEditor.UI;
+using Nucleus.Models;
 using Nucleus.Types;
 
 namespace Tests.Editor;
@@ -221,5 +224,63 @@ public class EditorTests
 		Assert.False(result.Succeeded);
 		Assert.NotNull(result.Reason);
 		Assert.NotEqual(a.Name, b.Name);
+	}
+
+	private void Frame(Vector2F mouse = default, bool down = false, bool pressed = false, Vector2F delta = default) =>
+		editor.Frame(new FrameState { WindowWidth = 1600, WindowHeight = 900, Mouse = new MouseState { MousePos = mouse, MouseDelta = delta, Down = down ? [ButtonCode.MouseLeft] : [], Pressed = pressed ? [ButtonCode.MouseLeft] : [] } }, 0.05);
+
+	/// <summary>Presses at from, drags to to in two moves, releases, and lets the history flush.</summary>
+	private void Drag(Vector2F from, Vector2F to)
+	{
+		Frame(from, true, true);
+		Frame((from + to) / 2, true, false, (to - from) / 2);
+		Frame(to, true, false, (to - from) / 2);
+		Frame(to);
+		Frame(to);
+	}
+
+	/// <summary>A bone with rotation keys 0 at 0 s and 90 at 1 s in a new animation, shown in a view of animate mode.</summary>
+	private RotationTimeline KeyedRotation(string view)
+	{
+		EditorBone bone = NewBone(Model.Root);
+		editor.SelectObject(File.AddAnimation(Model, "walk").ResultOrThrow);
+		editor.SetAnimationMode(true);
+		editor.Host.Open(view);
+		File.PoseEdited(bone, KeyframeProperty.Bone_Rotation);
+		File.Timeline.SetFrame(30);
+		bone.Rotation = 90;
+		File.PoseEdited(bone, KeyframeProperty.Bone_Rotation);
+		editor.Actions.Flush();
+		Frame();
+		return File.ActiveAnimation!.Timelines.OfType<RotationTimeline>().Single();
+	}
+
+	[Fact]
+	public void AKeyDraggedInTheDopeSheetMovesAndUndoPutsItBack()
+	{
+		RotationTimeline timeline = KeyedRotation("dopesheet");
+		TimelineRow row = editor.Dopesheet.ShownRows.First(r => r.Timeline == timeline);
+		Vector2F key = editor.Dopesheet.KeyScreenPosition(row, 1);
+		Drag(key, key - new Vector2F((float)(10 * editor.Dopesheet.Zoom), 0));
+		Assert.Equal(20 / 30.0, timeline.Curve.Keyframes[1].Time, 4);
+		editor.Actions.Undo();
+		Assert.Equal(1, timeline.Curve.Keyframes[1].Time, 4);
+	}
+
+	[Fact]
+	public void DraggingAHandleInTheGraphEditorReshapesTheCurve()
+	{
+		RotationTimeline timeline = KeyedRotation("graph");
+		GraphView graph = editor.Graph;
+		KeyframeRef<float> first = timeline.Curve.RefAt(0);
+		Vector2F key = graph.KeyScreenPosition(first);
+		Frame(key, true, true);
+		Frame(key);
+		graph.Rows.ApplyPreset(AnimationRows.HandlePreset.Flat);
+		float before = timeline.Curve.DetermineValueAtTime(0.5);
+		KeyframeHandle<float> handle = first.RightHandle!.Value;
+		Vector2F at = key + new Vector2F((float)((handle.Time - first.Time) * 30 * graph.Zoom), 0);
+		Drag(at, at - new Vector2F(0, 80));
+		Assert.True(timeline.Curve.DetermineValueAtTime(0.5) > before + 1);
 	}
 }
