@@ -661,10 +661,11 @@ public class ViewMenuButton : Button
             return;
 
         Menu menu = new(UI!);
-        menu.AddItem(new ViewMenuRow("Minimize", null, "Right click", false, () => host.Minimize(view)));
-        menu.AddItem(new ViewMenuRow("Close", null, "Double click", false, () => host.Close(view)));
+        ViewMenuRow[] rows = [new ViewMenuRow("Minimize", null, "Right click", false, () => host.Minimize(view)),
+            new ViewMenuRow("Close", null, "Double click", false, () => host.Close(view))];
+        foreach (ViewMenuRow row in rows) menu.AddItem(row);
 
         ViewMenuRow.Open(menu,
-            GetGlobalPosition() + new Vector2F(GetRenderBounds().W, GetRenderBounds().H), true, null);
+            GetGlobalPosition() + new Vector2F(GetRenderBounds().W, GetRenderBounds().H), true, rows);
     }
 }
