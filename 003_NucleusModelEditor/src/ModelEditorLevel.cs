@@ -1,8 +1,9 @@
 /*
  * The editor's level: the one level the editor runs, holding the open file, its history and
  * autosave, the selection, and its views (the viewport, the outliner with the properties, and in
- * animate mode the dope sheet and the graph editor) in a
- * layout per mode (setup, animate). Its top bar holds the file operations and the mode switch.
+ * animate mode the dope sheet and the graph editor) in a layout per mode (setup, animate). Its top
+ * bar holds the file operations and the mode switch; the key shortcuts go to the file, and in
+ * animate mode to the last clicked animation view.
  */
 using Nucleus.Common.Input;
 using Nucleus.Engine;
@@ -241,6 +242,16 @@ public class ModelEditor : Level
 			else if (keys.WasKeyPressed(ButtonCode.S)) { if (keys.ShiftDown) SaveAs(); else Save(); }
 			else if (keys.WasKeyPressed(ButtonCode.O)) Confirm(OpenDialog);
 			else if (keys.WasKeyPressed(ButtonCode.N)) Confirm(NewFile);
+		}
+		// The dope sheet or the graph editor, whichever was clicked last, takes the key shortcuts.
+		if (AnimationMode && RootPanel.GetKeyboardFocusedElement() is not Textbox and not NumSlider && (Dopesheet.Focused || Graph.Focused))
+		{
+			AnimationRows rows = Dopesheet.Focused ? Dopesheet.Rows : Graph.Rows;
+			if (keys.WasKeyPressed(ButtonCode.Delete)) rows.DeleteSelected();
+			else if (keys.ControlDown && keys.WasKeyPressed(ButtonCode.C)) rows.CopySelected();
+			else if (keys.ControlDown && keys.WasKeyPressed(ButtonCode.X)) rows.CutSelected();
+			else if (keys.ControlDown && keys.WasKeyPressed(ButtonCode.V)) rows.Paste();
+			else if (keys.ControlDown && keys.WasKeyPressed(ButtonCode.A)) { if (Dopesheet.Focused) Dopesheet.SelectAllKeys(); else Graph.SelectAllKeys(); }
 		}
 		if (keys.WasKeyPressed(ButtonCode.Escape) && File.ActiveOperator is { } op)
 		{

@@ -226,8 +226,9 @@ public class EditorTests
 		Assert.NotEqual(a.Name, b.Name);
 	}
 
-	private void Frame(Vector2F mouse = default, bool down = false, bool pressed = false, Vector2F delta = default) =>
-		editor.Frame(new FrameState { WindowWidth = 1600, WindowHeight = 900, Mouse = new MouseState { MousePos = mouse, MouseDelta = delta, Down = down ? [ButtonCode.MouseLeft] : [], Pressed = pressed ? [ButtonCode.MouseLeft] : [] } }, 0.05);
+	private void Frame(Vector2F mouse = default, bool down = false, bool pressed = false, Vector2F delta = default, ButtonCode? ctrlKey = null) =>
+		editor.Frame(new FrameState { WindowWidth = 1600, WindowHeight = 900, Mouse = new MouseState { MousePos = mouse, MouseDelta = delta, Down = down ? [ButtonCode.MouseLeft] : [], Pressed = pressed ? [ButtonCode.MouseLeft] : [] },
+			Keyboard = new KeyboardState { Down = ctrlKey is { } k ? [ButtonCode.LeftControl, k] : [], Pressed = ctrlKey is { } p ? [p] : [] } }, 0.05);
 
 	/// <summary>Presses at from, drags to to in two moves, releases, and lets the history flush.</summary>
 	private void Drag(Vector2F from, Vector2F to)
@@ -282,5 +283,19 @@ public class EditorTests
 		Vector2F at = key + new Vector2F((float)((handle.Time - first.Time) * 30 * graph.Zoom), 0);
 		Drag(at, at - new Vector2F(0, 80));
 		Assert.True(timeline.Curve.DetermineValueAtTime(0.5) > before + 1);
+	}
+
+	[Fact]
+	public void CtrlCAndCtrlVInTheDopeSheetCopyAKeyToThePlayhead()
+	{
+		RotationTimeline timeline = KeyedRotation("dopesheet");
+		Vector2F key = editor.Dopesheet.KeyScreenPosition(editor.Dopesheet.ShownRows.First(r => r.Timeline == timeline), 1);
+		Frame(key, true, true);
+		Frame(key);
+		Frame(ctrlKey: ButtonCode.C);
+		File.Timeline.SetFrame(60);
+		Frame(ctrlKey: ButtonCode.V);
+		Assert.Equal([0.0, 1, 2], timeline.Curve.Keyframes.Select(k => Math.Round(k.Time, 4)));
+		Assert.Equal(90f, timeline.Curve.Keyframes[2].Value);
 	}
 }

@@ -212,11 +212,14 @@ public class FCurve<T> : IFCurve
 		Recompute();
 	}
 
+	/// <summary>Adds a copy of a key at a time, beside any key already there (the editor settles overlaps).</summary>
 	public IKeyframe DuplicateKeyframe(IKeyframe key, double time)
 	{
 		Keyframe<T> copy = Own(key).Copy();
 		copy.Time = time;
-		return AddKeyframeRef(copy);
+		int at = Keyframes.FindIndex(k => k.Time > time);
+		Keyframes.Insert(at < 0 ? Keyframes.Count : at, copy);
+		return new KeyframeRef<T>(copy);
 	}
 
 	public void RemoveKeyframe(IKeyframe key) => Keyframes.Remove(Own(key));
