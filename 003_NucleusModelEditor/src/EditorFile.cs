@@ -15,6 +15,7 @@ public class EditorFile
 	public List<EditorModel> Models { get; set; } = [];
 	[JsonIgnore] public string? DiskPath { get; set; }
 	[JsonIgnore] public Operator? ActiveOperator { get; set; }
+	public UI.ExportSettings Export { get; set; } = new();
 	[JsonIgnore] public TimelineManager Timeline { get; } = new();
 	[JsonIgnore] public EditorAnimation? ActiveAnimation => Models.Select(x => x.ActiveAnimation).FirstOrDefault(x => x != null);
 

@@ -46,6 +46,7 @@ public class ModelEditor : Level
 		recent.OnButtonClick += (_, _) => RecentMenu(recent);
 		Add("Save", Save);
 		Add("Save As...", SaveAs);
+		Add("Export...", () => ExportDialog.Show(this));
 		Add("Undo", Actions.Undo);
 		Add("Redo", Actions.Redo);
 		Button mode = new(top, "Setup") { Dock = Dock.Right, Size = new(110, 0) };

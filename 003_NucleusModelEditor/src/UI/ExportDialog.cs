@@ -42,7 +42,7 @@ public static class ExportDialog
         Panel bar = new Panel(win) { Dock = Dock.Bottom, Size = new(0, BAR_HEIGHT), DockPadding = RectangleF.TLRB(8) };
         bar.SetPaintBackgroundEnabled(false);
         bar.SetPaintBorderEnabled(false);
-        return bar.NewFlex();
+        return ToolRows.NewFlex(bar);
     }
 
     public static void Show(ModelEditor editor)
@@ -95,21 +95,21 @@ public static class ExportDialog
             var baseBg = btn.GetBgColor();
             // Re-evaluated on every think, so the highlight follows the selected type however it
             // changed.
-            btn.Thinking += _ => btn.SetBgColor(settings.Type == type ? baseBg.Adjust(0, 0.5, 2.4, true) : baseBg);
+            btn.Thinking += _ => btn.SetBgColor(settings.Type == type ? baseBg.Adjust(0, 0.5f, 2.4f, true) : baseBg);
             btn.OnButtonClick += (_, code) => settings.Type = type;
         }
 
         // Output folder
         var folderRow = form.AddRow("Output folder", 0);
         Button folderBrowse = new Button(folderRow.Content) { Dock = Dock.Right, Size = new(ROW_HEIGHT, 0), DockMargin = RectangleF.TLRB(0, GAP, 0, 0), Text = "...".AsSpan() };
-        Textbox folder = new Textbox(folderRow.Content) { Dock = Dock.Fill, Text = (settings.OutputFolder ?? "").AsSpan() };
+        Textbox folder = new Textbox(folderRow.Content) { Dock = Dock.Fill, Text = settings.OutputFolder ?? "" };
         folder.SetTextAlignment(Anchor.Left);
         // Typed paths go straight into the settings and are not checked until Run.
         folder.OnTextChanged += (_, _, text) => settings.OutputFolder = text;
         folderBrowse.OnButtonClick += (_, code) =>
         {
             var res = Platform.SelectFolderDialog("Output folder", settings.OutputFolder ?? System.AppContext.BaseDirectory);
-            if (!res.Cancelled) folder.Text = (settings.OutputFolder = res.Result).AsSpan();
+            if (!res.Cancelled) folder.Text = settings.OutputFolder = res.Result;
         };
 
         // Extension label, updates with the type toggle
@@ -135,7 +135,7 @@ public static class ExportDialog
         });
         // The pack settings button only takes clicks while packing is enabled.
         packSettings.Thinking += _ => packSettings.SetMouseInputEnabled(settings.Pack);
-        atlas.SpaceCells();
+        ToolRows.SpaceCells(atlas);
 
         if (rows.Count > 0)
         {
@@ -172,7 +172,7 @@ public static class ExportDialog
             }
         });
         ToolRows.AddButton(bar, "Cancel", Open.Remove);
-        bar.SpaceCells();
+        ToolRows.SpaceCells(bar);
     }
 
     /// <summary>

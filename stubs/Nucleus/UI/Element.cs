@@ -243,8 +243,12 @@ public partial class Element
 		for (int i = Children.Count - 1; i >= 0; i--)
 			if (Children[i].HitTest(point) is { } hit)
 				return hit;
-		return inside && MouseInputEnabled ? this : null;
+		return inside && MouseInputEnabled ? mouseTarget ?? this : null;
 	}
+
+	private Element? mouseTarget;
+	/// <summary>Hovers and clicks on this element go to the target instead.</summary>
+	public void PassMouseTo(Element target) => (mouseTarget, MouseInputEnabled) = (target, true);
 
 	private static readonly ButtonCode[] mouseButtons = [ButtonCode.MouseLeft, ButtonCode.MouseRight, ButtonCode.MouseMiddle];
 

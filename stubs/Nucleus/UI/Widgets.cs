@@ -33,6 +33,7 @@ public class Label : Element
 	}
 
 	public float GetRenderTextSize() => Graphics2D.GetTextSize(Text, Font, TextSize).X;
+	public new ReadOnlySpan<char> Text { get => base.Text; set => base.Text = value.ToString(); }
 }
 
 public class Button : Panel
@@ -100,7 +101,7 @@ public class Window : Panel
 	public Element Titlebar { get; }
 	private readonly Button close;
 	public bool Resizable { get; set; }
-	public string Title { get => Titlebar.Text; set => Titlebar.Text = value; }
+	public ReadOnlySpan<char> Title { get => Titlebar.Text; set => Titlebar.Text = value.ToString(); }
 
 	public Window(Element parent) : base(parent)
 	{
@@ -111,6 +112,9 @@ public class Window : Panel
 		close.OnButtonClick += (_, _) => Remove();
 		MakePopup();
 	}
+
+	/// <summary>The title bar holds no buttons but the close button.</summary>
+	public void HideNonCloseButtons() { }
 
 	private class WindowTitlebar(Window window) : Panel(window)
 	{
