@@ -8,7 +8,7 @@ namespace Nucleus.UI;
 
 public class Form : Panel
 {
-	public const float ROW_HEIGHT = 32, LABEL_WIDTH = 160;
+	public const float ROW_HEIGHT = 32, LABEL_WIDTH = 180;
 	public float RowGap { get; set; }
 	/// <summary>Space before a row's caption.</summary>
 	public double LabelPadding { get; set; } = 8;
