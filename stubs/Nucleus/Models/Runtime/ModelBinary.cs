@@ -1,7 +1,8 @@
 /*
  * Stand-in for the engine's model writers: ModelBinary writes a ModelData in the binary skeleton
  * layout that ModelBinaryReader reads (bones, slots, skins of region attachments, animations with
- * bone, slot and draw order timelines); ModelRefJSON writes the same data as JSON.
+ * bone, slot and draw order timelines); ModelRefJSON writes the same data as JSON, each shared
+ * object once and referred to after.
  */
 using System.Buffers.Binary;
 using System.Text;
@@ -23,7 +24,11 @@ public abstract class ModelWriter
 public class ModelRefJSON : ModelWriter
 {
 	public override void SaveModelToFile(string path, ModelData data)
-		=> File.WriteAllText(path, JsonConvert.SerializeObject(data, Formatting.Indented));
+		=> File.WriteAllText(path, JsonConvert.SerializeObject(data, new JsonSerializerSettings
+		{
+			Formatting = Formatting.Indented,
+			PreserveReferencesHandling = PreserveReferencesHandling.Objects,
+		}));
 }
 
 public class ModelBinary : ModelWriter
