@@ -13,12 +13,9 @@ public static class UnbeatableWhiteLabelActions
 {
 	public const string SET = "unbeatable";
 
-	public static readonly InputAction Low = new(SET, UnbeatableWhiteLabelPathways.Low.ToActionName());
-	/// <summary>
-	/// Mid uses the shared PathwayId, not one from UnbeatableWhiteLabelPathways.
-	/// </summary>
-	public static readonly InputAction Mid = new(SET, PathwayId.Mid.ToActionName());
-	public static readonly InputAction Top = new(SET, UnbeatableWhiteLabelPathways.Top.ToActionName());
+	public static readonly InputAction Low = InputAction.Register($"{SET}/{UnbeatableWhiteLabelPathways.Low.ToActionName()}");
+	public static readonly InputAction Mid = InputAction.Register($"{SET}/{UnbeatableWhiteLabelPathways.Mid.ToActionName()}");
+	public static readonly InputAction Top = InputAction.Register($"{SET}/{UnbeatableWhiteLabelPathways.Top.ToActionName()}");
 
 	public static KeyBindSet Binds => Key.GetSet(SET);
 }

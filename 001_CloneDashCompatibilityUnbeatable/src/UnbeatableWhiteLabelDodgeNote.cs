@@ -34,7 +34,7 @@ public class UnbeatableWhiteLabelDodgeNote : UnbeatableWhiteLabelNote
         {
             if (IsPast)
                 return;
-            CountMiss(Judged(wasMissed: true));
+            CountMiss(Judged(miss: true));
             Destroyed = true;
             return;
         }

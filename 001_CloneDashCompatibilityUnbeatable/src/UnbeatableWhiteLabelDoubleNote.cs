@@ -93,10 +93,7 @@ public class UnbeatableWhiteLabelDoubleNote(NoteInfo info, UnbeatableWhiteLabelN
 		{
 			Hit();
 
-			var judgement = Judged(false);
-
-			judgement.TierOverride = 1;
-			judgement.BonusOverride = 0;
+			var judgement = Judged(false) with { TierOverride = 1, BonusOverride = 0 };
 
 			CountHit(judgement, InitialPathway);
 		}

@@ -6,6 +6,7 @@ using Common.Gamemodes.MuseDash;
 using Game;
 using Settings;
 using Unbeatable.Internal;
+using Nucleus.Types;
 
 /// <summary>
 /// Handles controlling judgements on hit.
@@ -75,6 +76,7 @@ public partial class UnbeatableWhiteLabelJudgeComponent(
         // Stored in chart position, not real time, unlike LastJudgementTime.
         this.LastMissTime = this.Position;
         note.DamagePlayer();
+        note.PunishPlayer();
     }
 
     /// <summary>

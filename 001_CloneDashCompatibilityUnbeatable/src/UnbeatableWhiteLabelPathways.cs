@@ -14,7 +14,8 @@ public static class UnbeatableWhiteLabelPathways
     public const float PLAYER_REST_X = 0.9f;
     public const float TARGET_X = 1.9f;
     public const float HEIGHT_OFFSET = 3f;
-    public static readonly PathwayLayout Layout = new PathwayLayout
+    private static PathwayLayout? layout;
+    public static PathwayLayout Layout => layout ??= new PathwayLayout
     (
         new PathwayDefinition("Top"  , UnbeatableWhiteLabelActions.Top, 1f  , [], new Color(255, 140, 170, 255)),
         new PathwayDefinition("Mid"  , UnbeatableWhiteLabelActions.Mid, 0.5f, [], new Color(255, 210, 120, 255)),
@@ -46,4 +47,10 @@ public static class UnbeatableWhiteLabelPathways
 
         return pathway;
     }
+}
+
+public static class UnbeatableWhiteLabelPathwayExtensions
+{
+    /// <summary>The lane's action name: "top", "mid" or "low".</summary>
+    public static string ToActionName(this PathwayId pathway) => pathway.Index switch { 0 => "top", 1 => "mid", _ => "low" };
 }

@@ -15,6 +15,8 @@ using CloneDash.Common.Game;
 using CloneDash.Compatibility.Unity;
 using CloneDash.Game;
 using Material = AssetStudio.Material;
+using Vector3 = System.Numerics.Vector3;
+using Quaternion = System.Numerics.Quaternion;
 
 namespace CloneDash.Compatibility.UnbeatableWhiteLabel;
 

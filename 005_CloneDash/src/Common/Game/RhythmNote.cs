@@ -8,6 +8,7 @@ using CloneDash.Game;
 using CloneDash.Settings;
 
 using Nucleus.Entities;
+using Nucleus.Types;
 
 namespace CloneDash.Common.Game;
 
@@ -135,4 +136,16 @@ public abstract class RhythmNote : Entity, IScrollable
 	protected abstract void OnKill();
 	protected abstract void OnPunishment();
 	protected abstract void OnRewardPlayer();
+
+	/// <summary>Ends the note with no effect, as a seek past it does.</summary>
+	public void SoftKill() => Dead = true;
+
+	/// <summary>Whether the note is drawn; its x is where it scrolls to now.</summary>
+	public virtual bool VisTest(float gamewidth, float gameheight, float xPosition) => true;
+
+	/// <summary>Where the note sits at its hit time.</summary>
+	protected virtual Vector2F GetAnchorPosition() => default;
+
+	/// <summary>The note's x at its hit time plus the offset in seconds, scrolling at ScrollSpeed.</summary>
+	public double XPosFromTimeOffset(float offset = 0) => GetAnchorPosition().X + (HitTime + offset - Conductor.Time) * ScrollSpeed;
 }

@@ -128,6 +128,9 @@ public class SceneAnimator : SceneComponent
 		Time = 0;
 	}
 
+	/// <summary>Goes back to the default state from its beginning.</summary>
+	public void Rebind() => (CurrentState, Time) = (null, 0);
+
 	public float GetStateLength(string state) => States.TryGetValue(state, out DecodedClip? clip) ? clip.StopTime : 0;
 
 	/// <summary>Advances the current state (the default one at first) and applies its curves to the objects.</summary>

@@ -90,6 +90,12 @@ public class SceneTransform(SceneObject obj)
 	public Quaternion LocalRotation = Quaternion.Identity;
 	public float LocalScaleX = 1, LocalScaleY = 1, LocalScaleZ = 1;
 
+	/// <summary>The local rotation's components, one at a time.</summary>
+	public float LocalRotationX { get => LocalRotation.X; set => LocalRotation.X = value; }
+	public float LocalRotationY { get => LocalRotation.Y; set => LocalRotation.Y = value; }
+	public float LocalRotationZ { get => LocalRotation.Z; set => LocalRotation.Z = value; }
+	public float LocalRotationW { get => LocalRotation.W; set => LocalRotation.W = value; }
+
 	public void ReadFrom(AssetStudio.Transform transform)
 	{
 		(LocalX, LocalY, LocalZ) = (transform.m_LocalPosition.X, transform.m_LocalPosition.Y, transform.m_LocalPosition.Z);

@@ -24,3 +24,9 @@ public sealed class MemoryAudioClip(string fileType, ReadOnlyMemory<byte> data) 
 
 	public void BindVolumeToConVar(ConVar convar) => VolumeConVar = convar;
 }
+
+public static class AudioClipExtensions
+{
+	/// <summary>A clip is valid when there is one and it holds data.</summary>
+	public static bool IsValid(this IAudioClip? clip) => clip != null && !clip.Data.IsEmpty;
+}
