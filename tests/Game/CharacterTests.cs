@@ -41,7 +41,7 @@ public class CharacterTests
 	public void CharacterStoreListsTheInstallsCharacters()
 	{
 		Steam.steam_library.SetValue(Library);
-		Assert.Equal(["character/musedash1/bad_girl", "character/musedash1/bass_girl"], CharacterMod.Instance.GetAllDescriptorUIDs().Order());
+		Assert.Equal(["character/musedash1/bad_girl", "character/musedash1/bass_girl", "character/unbeatable_whitelabel/beat"], CharacterMod.Instance.GetAllDescriptorUIDs().Order());
 		ConsoleSystem.Exec("character character/musedash1/bass_girl");
 		Assert.Equal("Bassist Stand-in", CharacterMod.Instance.GetActive()?.GetName());
 	}
