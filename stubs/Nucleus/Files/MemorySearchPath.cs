@@ -1,6 +1,7 @@
 /*
  * Stand-in for the engine: a search path whose files live in memory, and the file system's search
- * paths by path ID (a file written to a memory path can be found by its name under that ID).
+ * paths by path ID (a file written to a memory path can be found by its name under that ID); text
+ * files under a path ID on disk live in the folder of that name in the engine's root.
  */
 namespace Nucleus.Files;
 
@@ -42,6 +43,20 @@ public class MemorySearchPath
 
 public class FileSystem
 {
+	/// <summary>A file's text under a path ID (the folder of that name in the engine's root); null where it is missing.</summary>
+	public string? ReadAllText(string pathID, string file)
+	{
+		string path = System.IO.Path.Combine(EnginePaths.Root, pathID, file);
+		return File.Exists(path) ? File.ReadAllText(path) : null;
+	}
+
+	public void WriteAllText(string pathID, string file, string text)
+	{
+		string path = System.IO.Path.Combine(EnginePaths.Root, pathID, file);
+		Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+		File.WriteAllText(path, text);
+	}
+
 	private readonly Dictionary<string, List<MemorySearchPath>> searchPaths = [];
 
 	public void AddSearchPath(ReadOnlySpan<char> pathID, MemorySearchPath path, SearchPathAdd add)
