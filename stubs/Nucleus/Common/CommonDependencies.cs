@@ -34,4 +34,5 @@ public sealed class Localizer
 			return strings.TryGetValue((key, CultureInfo.CurrentUICulture.Name), out string? value)
 				|| strings.TryGetValue((key, "en"), out value) ? value : key;
 	}
+	public string Find(ReadOnlySpan<char> key) => Find(key.ToString());
 }

@@ -48,7 +48,9 @@ public class Button : Panel
 		BackgroundColor = new(48, 52, 62);
 	}
 
-	public new ReadOnlySpan<char> Text { get => base.Text; set => base.Text = value.ToString(); }
+	public new ReadOnlySpan<char> Text { get => base.Text; set { base.Text = value.ToString(); TextChanged(value); } }
+	/// <summary>Called after the button's text is set.</summary>
+	protected virtual void TextChanged(ReadOnlySpan<char> text) { }
 	public new ReadOnlySpan<char> TooltipText { get => base.TooltipText; set => base.TooltipText = value.ToString(); }
 
 	public void SetAutoSize(bool autoSize) => AutoSize = autoSize;
