@@ -44,7 +44,8 @@ public class EditorPanel : View
 		foreach (var (text, op) in new[] {
 			("Pose", EditorDefaultOperator.PoseBoneToTarget), ("Translate", EditorDefaultOperator.TranslateSelection),
 			("Rotate", EditorDefaultOperator.RotateSelection), ("Scale", EditorDefaultOperator.ScaleSelection),
-			("Shear", EditorDefaultOperator.ShearSelection), ("Create", EditorDefaultOperator.CreateNewBones) })
+			("Shear", EditorDefaultOperator.ShearSelection), ("Create", EditorDefaultOperator.CreateNewBones),
+			("Weights", EditorDefaultOperator.ChangeMeshWeights) })
 		{
 			var button = new Button(tools, text) { Dock = Dock.Left, Size = new(90, 0) };
 			button.OnButtonClick += (_, _) => SetEditorOperator(op);
@@ -64,6 +65,7 @@ public class EditorPanel : View
 			EditorDefaultOperator.ScaleSelection => new ScaleSelectionOperator(),
 			EditorDefaultOperator.ShearSelection => new ShearSelectionOperator(),
 			EditorDefaultOperator.CreateNewBones => new CreateNewBonesOperator(),
+			EditorDefaultOperator.ChangeMeshWeights => new VertexWeightOperator(),
 			_ => new TranslateSelectionOperator(),
 		};
 	}

@@ -21,8 +21,20 @@ public abstract class EditorVertexAttachment : EditorAttachment
 	/// <summary>The attachment whose deform keys move this one's vertices.</summary>
 	[JsonIgnore] public virtual EditorVertexAttachment DeformAttachment => this;
 
-	/// <summary>Drops what is derived from the vertices; this base derives nothing.</summary>
-	public virtual void Invalidate() { }
+	/// <summary>Drops what is derived from the vertices: the triangles, both computed and imported.</summary>
+	public virtual void Invalidate()
+	{
+		triangles = null;
+		SourceTriangles = null;
+	}
+
+	[JsonIgnore] private List<EditorVertex>? triangles;
+	/// <summary>The mesh's triangles as vertex triples: the imported ones, else the hull's triangulation.</summary>
+	[JsonIgnore] public IList<EditorVertex> Triangles => SourceTriangles ?? (triangles ??= MeshTriangulation.Triangulate(ShapeEdges, GetVertices()));
+	public void RefreshDelaunator() => triangles = null;
+
+	/// <summary>The colour a bone's weights are drawn in: hues spread by the bone's place in the list.</summary>
+	public Color WeightColor(EditorWeights weights) => new Color(230, 70, 70).Adjust(Weights.IndexOf(weights) * 137.5f % 360);
 
 	/// <summary>Offsets an animation's deform keys add to unweighted vertices, and to weighted ones per bone.</summary>
 	[JsonIgnore] public Dictionary<EditorVertex, Vector2F>? CurrentDeform { get; set; }
@@ -72,6 +84,8 @@ public class EditorVertex : IEditorType
 	public float V { get; set; }
 	/// <summary>The vertices this one shares a fixed edge with.</summary>
 	public HashSet<EditorVertex> ConstrainedHashSet { get; set; } = [];
+	[JsonIgnore] public bool HasConstrainedEdges => ConstrainedHashSet.Count > 0;
+	[JsonIgnore] public IEnumerable<EditorVertex> ConstrainedVertices => ConstrainedHashSet;
 
 	[JsonIgnore] public bool Hovered { get; set; }
 	[JsonIgnore] public bool Selected { get; set; }
@@ -102,4 +116,36 @@ public class EditorWeights
 		int index = Vertices.IndexOf(vertex);
 		return index < 0 ? 0 : Weights[index];
 	}
+
+	public bool TryGetVertexPosition(EditorVertex vertex, out Vector2F position) => TryGetVertexInfo(vertex, out _, out position);
+
+	public bool TryGetVertexInfo(EditorVertex vertex, out float weight, out Vector2F position)
+	{
+		int index = Vertices.IndexOf(vertex);
+		weight = index < 0 ? 0 : Weights[index];
+		position = index < 0 ? Vector2F.Zero : Positions[index];
+		return index >= 0;
+	}
+
+	public void SetVertexWeight(EditorVertex vertex, float weight) => Weights[Entry(vertex)] = weight;
+	public void SetVertexPos(EditorVertex vertex, Vector2F position) => Positions[Entry(vertex)] = position;
+
+	/// <summary>The vertex's index, adding it with no weight at the origin if missing.</summary>
+	private int Entry(EditorVertex vertex)
+	{
+		int index = Vertices.IndexOf(vertex);
+		if (index >= 0) return index;
+		Vertices.Add(vertex);
+		Weights.Add(0);
+		Positions.Add(Vector2F.Zero);
+		return Vertices.Count - 1;
+	}
+}
+
+/// <summary>A clipping polygon: the slots from its own up to the end slot are drawn clipped by it.</summary>
+public class EditorClippingAttachment : EditorVertexAttachment
+{
+	public EditorSlot? EndSlot { get; set; }
+	public override string SingleName => "clipping";
+	public override string PluralName => "clippings";
 }

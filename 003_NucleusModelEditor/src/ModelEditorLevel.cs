@@ -27,6 +27,7 @@ public class ModelEditor : Level
 	public OutlinerAndProperties Outliner { get; private set; } = null!;
 	public DopesheetView Dopesheet { get; private set; } = null!;
 	public GraphView Graph { get; private set; } = null!;
+	public WeightsPanel Weights { get; private set; } = null!;
 
 	private int savedVersion;
 	private bool animationUpdateQueued;
@@ -64,6 +65,7 @@ public class ModelEditor : Level
 		Outliner = Host.Register("outliner", new OutlinerAndProperties(Host), "models/outliner.png", ButtonCode.O, true, true);
 		Dopesheet = Host.Register("dopesheet", new DopesheetView(Host), "models/dopesheet.png", ButtonCode.D, false, true, Dock.Bottom);
 		Graph = Host.Register("graph", new GraphView(Host), "models/graph.png", ButtonCode.G, false, true, Dock.Bottom);
+		Weights = Host.Register("weights", new WeightsPanel(Host), "models/weights.png", ButtonCode.W, true, true);
 		Host.AddMode("setup", "h0.7([viewport],[outliner*])");
 		Host.AddMode("animate", "v0.65(h0.7([viewport],[outliner*]),[dopesheet*,graph])");
 		Host.Load();

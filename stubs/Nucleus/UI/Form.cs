@@ -11,7 +11,7 @@ public class Form : Panel
 	public const float ROW_HEIGHT = 32, LABEL_WIDTH = 180;
 	public float RowGap { get; set; }
 	/// <summary>Space before a row's caption.</summary>
-	public double LabelPadding { get; set; } = 8;
+	public float LabelPadding { get; set; } = 8;
 
 	public Form(Element parent) : base(parent)
 	{

@@ -34,6 +34,16 @@ public class Label : Element
 
 	public float GetRenderTextSize() => Graphics2D.GetTextSize(Text, Font, TextSize).X;
 	public new ReadOnlySpan<char> Text { get => base.Text; set => base.Text = value.ToString(); }
+	/// <summary>Space between the label's left/top edge and its text.</summary>
+	public Vector2F TextPadding { get; private set; }
+	public void SetTextPadding(Vector2F padding) => TextPadding = padding;
+
+	public override void Paint(float width, float height)
+	{
+		if (TextPadding == Vector2F.Zero) { base.Paint(width, height); return; }
+		Graphics2D.SetDrawColor(TextColor);
+		Graphics2D.DrawText(TextPadding.X, height / 2 + TextPadding.Y, base.Text, Font, TextSize, TextAlignment);
+	}
 }
 
 public class Button : Panel

@@ -18,6 +18,7 @@ public static partial class NMath
 	}
 
 	public static double Lerp(double from, double to, double t) => from + (to - from) * t;
+	public static float Lerp(float from, float to, float t) => from + (to - from) * t;
 
 	public static partial class Ease
 	{
