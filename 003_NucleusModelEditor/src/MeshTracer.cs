@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using Nucleus.Common.Images;
+using Image = Nucleus.Common.Images.Image;
 using Nucleus.Types;
 
 namespace Nucleus.ModelEditor;
