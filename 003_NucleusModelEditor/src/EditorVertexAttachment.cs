@@ -18,6 +18,11 @@ public abstract class EditorVertexAttachment : EditorAttachment
 
 	public virtual IEnumerable<EditorVertex> GetVertices() => ShapeEdges;
 
+	/// <summary>The attachment whose vertices this one's setup geometry is.</summary>
+	[JsonIgnore] public virtual EditorVertexAttachment GeometrySource => this;
+	public EditorVertex? VertexAt(int index) => index < 0 ? null : GetVertices().ElementAtOrDefault(index);
+	public int IndexOfVertex(EditorVertex vertex) => GetVertices().ToList().IndexOf(vertex);
+
 	/// <summary>The attachment whose deform keys move this one's vertices.</summary>
 	[JsonIgnore] public virtual EditorVertexAttachment DeformAttachment => this;
 
@@ -70,6 +75,7 @@ public class EditorMeshAttachment : EditorVertexAttachment
 	public EditorMeshAttachment? LinkedParent { get; set; }
 	public bool InheritDeform { get; set; } = true;
 	[JsonIgnore] public override EditorVertexAttachment DeformAttachment => LinkedParent != null && InheritDeform ? LinkedParent : this;
+	[JsonIgnore] public override EditorVertexAttachment GeometrySource => LinkedParent ?? this;
 	public override string SingleName => "mesh";
 	public override string PluralName => "meshes";
 	public override IEnumerable<EditorVertex> GetVertices() => ShapeEdges.Concat(SteinerPoints);

@@ -172,6 +172,8 @@ public class ModelEditor : Level
 
 	public IEnumerable<IEditorType> SelectedObjects => selected;
 	public int SelectedObjectsCount => selected.Count;
+	/// <summary>Pose edits key only in animate mode with an animation open.</summary>
+	public bool CanInsertKeyframes() => AnimationMode && File.ActiveAnimation != null;
 	public IEditorType? LastSelectedObject => selected.Count > 0 ? selected[^1] : null;
 	public bool IsObjectSelected(IEditorType item) => selected.Contains(item);
 
