@@ -30,6 +30,16 @@ public class Form : Panel
 		return control;
 	}
 
+	/// <summary>Docked to the top, the form is as tall as its visible rows.</summary>
+	protected override void PerformLayout(float width, float height)
+	{
+		if (Dock != Dock.Top) return;
+		float content = DockPadding.Y + DockPadding.H;
+		foreach (Element child in Children)
+			if (child.Visible && child.Dock == Dock.Top) content += child.Size.Y + child.DockMargin.Y + child.DockMargin.H;
+		Size = new(Size.X, content);
+	}
+
 	public void AddSection(string title)
 		=> new Label(this, title) { Dock = Dock.Top, Size = new(0, ROW_HEIGHT), DockMargin = RectangleF.TLRB(0, 0, 0, RowGap) };
 }
