@@ -345,7 +345,7 @@ public class VertexWeightOperator : DefaultOperator
                 foreach (var weights in panel.SelectedBones)
                 {
                     var start = weights.TryGetVertexWeight(vertex);
-                    adjusted[weights] = NMath.Lerp(falloff, start, strength);
+                    adjusted[weights] = NMath.Lerp(start, strength, falloff);
                 }
             }
             else
