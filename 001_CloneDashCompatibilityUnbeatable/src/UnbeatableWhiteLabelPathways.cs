@@ -48,9 +48,3 @@ public static class UnbeatableWhiteLabelPathways
         return pathway;
     }
 }
-
-public static class UnbeatableWhiteLabelPathwayExtensions
-{
-    /// <summary>The lane's action name: "top", "mid" or "low".</summary>
-    public static string ToActionName(this PathwayId pathway) => pathway.Index switch { 0 => "top", 1 => "mid", _ => "low" };
-}

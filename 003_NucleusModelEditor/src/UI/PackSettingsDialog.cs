@@ -151,7 +151,7 @@ public static class PackSettingsDialog
 	/// The selector only knows the value passed at build time, unlike the other controls which take
 	/// a getter.
 	/// </summary>
-	private static void Dropdown<T>(Form form, string label, T value, Action<T> set) where T : struct, Enum =>
+	private static void Dropdown<T>(Form form, string label, T value, Action<T> set) where T : Enum =>
 		form.Add<DropdownSelector<T>>(label,
 			r => DropdownSelector<T>.FromEnum<T>(r, value)).OnSelectionChanged += (_, _, v) => set(v);
 }

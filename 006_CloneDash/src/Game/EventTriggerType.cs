@@ -7,4 +7,5 @@ public enum EventTriggerType
 {
     AtTimeMinusLength,
     AtTime,
+    TO = AtTimeMinusLength,
 }

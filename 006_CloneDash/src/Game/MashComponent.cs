@@ -41,8 +41,6 @@ public class MashComponent(
 
     public void ExitMashState(bool success)
     {
-        if (!InMashState)
-            return;
         _events.Fire(new MashEndGameEvent(MashingEntity!, success));
         InMashState = false;
         MashingEntity = null;

@@ -265,7 +265,7 @@ public class MuseDash1ChartComponent : IRhythmGameComponent, IRhythmGameThinker 
       // Check for full combo
       if (Stats.CalculateFullCombo()) {
         Logs.Info("Full combo achieved.");
-        Hitsounds.Play(SceneSound.FullCombo);
+        Hitsounds.Play(SceneSound.Skill);
         events.Fire(new FullComboGameEvent());
       }
     }

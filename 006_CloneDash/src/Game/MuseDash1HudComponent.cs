@@ -217,7 +217,7 @@ public class MuseDash1HudComponent : IRhythmGameComponent, IRhythmGameEntityPost
 
     private void EnterFever(ref FeverStartGameEvent ev) {
         UI?.UpdateInFever(Fever.TimeLeft, ev.Duration);
-        UI?.PlayFeverTips(Fever.Manual ? MuseDash1FeverTipsClip.Start : MuseDash1FeverTipsClip.End);
+        UI?.PlayFeverTips(Fever.Manual ? MuseDash1FeverTipsClip.Start : MuseDash1FeverTipsClip.Auto);
     }
 
     private void PlayHpAdd(ref PlayerHealedGameEvent ev) {

@@ -43,8 +43,8 @@ public class MuseDash1SeekComponent(
 
 		foreach(DashEvent e in Chart.Events)
 			switch(e.TriggerType) {
-				case EventTriggerType.AtTimeMinusLength:
-					// For these events Time marks the end, so activation happens Length earlier.
+				case EventTriggerType.TO:
+					// For TO events Time marks the end, so activation happens Length earlier.
 					Conductor.ForceTimeTo(e.Time - e.Length);
 					if(e.Time - e.Length < time)
 						Chart.ActivateEvent(e);

@@ -10,6 +10,7 @@ public enum MuseDash1FeverTipsClip
 {
     Start,
     End,
+    Auto,
     Failed,
     Light
 }

@@ -9,6 +9,7 @@ public enum SceneSound
 	Fever,
 	Unpause,
 	FullCombo,
+	Skill = FullCombo,
 	GetHpBonus,
 	GetScoreBonus,
 }

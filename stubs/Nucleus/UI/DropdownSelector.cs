@@ -22,8 +22,8 @@ public class DropdownSelector<T> : Button
 		Text = this.name(selected);
 	}
 
-	public static DropdownSelector<TEnum> FromEnum<TEnum>(Element parent, TEnum value) where TEnum : struct, Enum
-		=> new(parent, Enum.GetValues<TEnum>().Distinct(), value);
+	public static DropdownSelector<TEnum> FromEnum<TEnum>(Element parent, TEnum value) where TEnum : Enum
+		=> new(parent, Enum.GetValues(typeof(TEnum)).Cast<TEnum>().Distinct(), value);
 
 	public void Select(T value)
 	{
