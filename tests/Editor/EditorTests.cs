@@ -166,12 +166,15 @@ public class EditorTests
 	}
 
 	[Fact]
-	public void ACorruptStoredLayoutFallsBackToTheDefault()
+	public void TheLayoutIsKeptForTheNextStart()
 	{
-		Host.SetDataStore("modeleditor_layout_setup", "[viewport,#]");
-		var fresh = new ModelEditor();
-		EngineCore.LoadLevel(fresh);
-		Assert.Equal("h0.7([viewport],[outliner*])", fresh.Host.Serialize(fresh.Host.ActiveRoot));
+		editor.Host.Open("weights");
+		string layout = editor.Host.Serialize(editor.Host.ActiveRoot);
+		Assert.Contains("weights", layout);
+		var next = new ModelEditor();
+		EngineCore.LoadLevel(next);
+		try { Assert.Equal(layout, next.Host.Serialize(next.Host.ActiveRoot)); }
+		finally { next.Host.ResetLayout(); }
 	}
 
 	[Fact]

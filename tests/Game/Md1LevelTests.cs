@@ -1,12 +1,10 @@
 /*
  * A Muse Dash 1 level as md1level opens it: the real gamemode builds it from a stand-in song's chart
  * through the level transitions, and it plays under a driven clock, with autoplay to a clear and
- * without input to a failure by health; a seek judges what it skips.
+ * without input to a failure by health; a seek judges what it skips and stops at the song's end.
  */
-using CloneDash;
 using CloneDash.Common.Compatibility.Valve;
 using CloneDash.Common.Game;
-using CloneDash.Compatibility.MuseDash;
 using CloneDash.Game;
 using CloneDash.Game.Statistics;
 using Nucleus;
@@ -16,12 +14,10 @@ namespace Tests.Game;
 
 public class Md1LevelTests
 {
-	private static RhythmGameLevel Open(int difficulty, bool autoplay)
+	internal static RhythmGameLevel Open(int difficulty, bool autoplay)
 	{
 		Steam.steam_library.SetValue(ContentTests.Library);
-		ConsoleSystem.Exec("character character/musedash1/bad_girl");
-		LevelTransitions.LoadSongChart("", MuseDash1Compatibility.FindSong("alpha_dawn")!.GetSheet(difficulty)!,
-			new RhythmGameLoadParameters().Set("Autoplay", autoplay));
+		ConsoleSystem.Exec($"character character/musedash1/bad_girl; md1level alpha_dawn {difficulty} {(autoplay ? 1 : 0)}");
 		return (RhythmGameLevel)EngineCore.Level!;
 	}
 
@@ -70,5 +66,8 @@ public class Md1LevelTests
 		Assert.Equal(2, level.Component<Conductor>().Time, 3);
 		Assert.All(level.Entities.OfType<DashEnemy>(), e => Assert.Equal(e.HitTime < 2, e.Dead));
 		Assert.Equal((0, 250f), (level.Component<StatisticsData>().Misses, level.Component<HealthComponent>().Value));
+		// A seek past the end stops at the song's length.
+		ConsoleSystem.Exec("musicseek 60");
+		Assert.Equal(4, level.Component<Conductor>().Time, 3);
 	}
 }

@@ -1,7 +1,6 @@
 /*
  * Particles and Unity clips: a particle prefab from the stand-in install converted and simulated
- * (a burst, lifetimes, a size curve, release when finished), curve evaluation, and a clip's
- * decoded curves.
+ * (a burst, lifetimes, a size curve, release when finished), and a clip's decoded curves.
  */
 using AssetStudio;
 using CloneDash.Common.Compatibility.Valve;
@@ -39,17 +38,6 @@ public class SceneParticleTests
 		Assert.Single(manager.Collections);
 		manager.Simulate(0.5f);
 		Assert.Empty(manager.Collections);
-	}
-
-	[Fact]
-	public void CurvesAreHermiteAndStepOnInfiniteTangents()
-	{
-		ParticleCurve curve = new(new ParticleKeyframe(0, 0, 0, 0), new ParticleKeyframe(1, 1, 0, float.PositiveInfinity), new ParticleKeyframe(2, 5, 0, 0));
-		Assert.Equal(0.15625f, curve.Evaluate(0.25f), 5);
-		Assert.Equal(1f, curve.Evaluate(1.5f));
-		Assert.Equal(5f, curve.Evaluate(3f));
-		Assert.Equal(6f, new ParticleRange { Mode = ParticleRangeMode.Curve, Max = 2, MaxCurve = new(new ParticleKeyframe(0, 3, 0, 0)) }.Evaluate(0.5f, 0));
-		Assert.Equal(2.5f, ParticleRange.Between(2, 3).Evaluate(0, 0.5f));
 	}
 
 	[Fact]

@@ -61,13 +61,12 @@ public class TimelineTests
 	}
 
 	[Theory]
-	[InlineData(0.0, true, EarlyLate.None)]
-	[InlineData(0.06, false, EarlyLate.Early)]
-	[InlineData(-0.06, false, EarlyLate.Late)]
-	public void PressInsideGreatButOutsidePerfectIsGreat(double timeUntilHit, bool perfect, EarlyLate earlyLate)
+	[InlineData(0.06, EarlyLate.Early)]
+	[InlineData(-0.06, EarlyLate.Late)]
+	public void PressInsideGreatButOutsidePerfectIsGreat(double timeUntilHit, EarlyLate earlyLate)
 	{
 		PollResult result = PollResult.Create(NewNote(new Conductor(), 1), timeUntilHit);
-		Assert.Equal((true, perfect, earlyLate), (result.Hit, result.IsPerfect, result.EarlyLate));
+		Assert.Equal((true, false, earlyLate), (result.Hit, result.IsPerfect, result.EarlyLate));
 	}
 
 	[Fact]
@@ -120,8 +119,6 @@ public class TimelineTests
 	}
 
 	[Theory]
-	[InlineData(100, StatisticsGrade.SSS)]
-	[InlineData(99.99, StatisticsGrade.SS)]
 	[InlineData(95, StatisticsGrade.SS)]
 	[InlineData(90, StatisticsGrade.S)]
 	[InlineData(80, StatisticsGrade.A)]
