@@ -3,20 +3,22 @@ namespace CloneDash.Compatibility.UnbeatableWhiteLabel;
 using Common.Game;
 using Nucleus.Core;
 using Nucleus.Types;
+using Nucleus.UI;
 using Colors = Nucleus.Common.Types.Color;
 
 /// <summary>
 /// Draws the in-play HUD (score, accuracy, combo, health bar, fading last judgement) or, once the
-/// level is cleared or failed, only the results panel.
+/// level is cleared or failed, only the results panel, with Continue under it back to the main menu.
 /// </summary>
 public class UnbeatableWhiteLabelHudComponent(
     ComboComponent combo,
+    GameEventManager events,
     HealthComponent health,
     UnbeatableWhiteLabelJudgeComponent judge,
     RhythmGameLevel level,
     ResultComponent results,
     UnbeatableWhiteLabelNoteRules rules,
-    UnbeatableWhiteLabelScoreComponent score) : IRhythmGamePostRenderer
+    UnbeatableWhiteLabelScoreComponent score) : IRhythmGamePostRenderer, IRhythmGameComponent
 {
     private ComboComponent combo = combo;
     private HealthComponent health = health;
@@ -32,6 +34,33 @@ public class UnbeatableWhiteLabelHudComponent(
     private static readonly Colors HealthColor = new(255, 73, 114, 255);
     private const double JUDGEMENT_DISPLAY_TIME = 0.6;
     private static readonly Colors TextColor = new(245, 245, 245, 255);
+    private Button? continueButton;
+
+    public void Load()
+    {
+        events.Listen((ref SongClearedGameEvent _) => ShowContinue());
+        events.Listen((ref SongFailedGameEvent _) => ShowContinue());
+    }
+
+    /// <summary>
+    /// A restart takes Continue away with the results.
+    /// </summary>
+    public void Reset()
+    {
+        continueButton?.Remove();
+        continueButton = null;
+    }
+
+    private void ShowContinue()
+    {
+        if (continueButton != null)
+            return;
+        continueButton = new Button(level.RootPanel, "Continue")
+        {
+            Anchor = Anchor.Bottom, Origin = Anchor.Bottom, Position = new(0, -24), Size = new(240, 48)
+        };
+        continueButton.OnButtonClick += (_, _) => CloneDash.LevelTransitions.LoadMainMenu();
+    }
 
     public void PostRender(FrameState frameState)
     {

@@ -40,6 +40,8 @@ public class UnbeatableWhiteLabelSong : ModDescriptor, ISong
 
 	public UnbeatableWhiteLabelSongChart? GetChart(string difficulty)
 		=> Beatmaps.TryGetValue(difficulty, out string? asset) ? new(this, difficulty, asset) : null;
+
+	public IEnumerable<ISongChart> GetCharts() => Beatmaps.Select(beatmap => new UnbeatableWhiteLabelSongChart(this, beatmap.Key, beatmap.Value));
 }
 
 public class UnbeatableWhiteLabelSongChart(UnbeatableWhiteLabelSong song, string difficulty, string asset) : ISongChart

@@ -22,6 +22,11 @@ public interface ICharacterDescriptor : ICloneDashModDescriptor, IContentSource
 	/// Changes the rules of a Muse Dash 1 level played with this character.
 	/// </summary>
 	public void ApplyQuirks(ref MuseDash1GameplayQuirks quirks);
+
+	/// <summary>
+	/// The character as the main menu shows it; null when it has none.
+	/// </summary>
+	public ICharacterMainMenuInstance? CreateMainMenu();
 }
 
 /// <summary>

@@ -26,6 +26,9 @@ public interface IElfinDescriptor : ICloneDashModDescriptor, IContentSource
     public bool SilencesCharacter();
 
     public void ApplyQuirks(ref MuseDash1GameplayQuirks quirks);
+
+    /// <summary>The elfin as the main menu shows it; none by default.</summary>
+    public IElfinMainMenuInstance? CreateMainMenu() => null;
 }
 
 public interface IElfinMainMenuInstance : IDisposable

@@ -38,6 +38,9 @@ public class MuseDash1CharacterDescriptor(CharacterConfigData configData, IClone
 
 	public Type GetRuntimeType() => typeof(MuseDash1CharacterInstance);
 
+	/// <summary>Muse Dash 1 characters have no main-menu instance.</summary>
+	public ICharacterMainMenuInstance? CreateMainMenu() => null;
+
 	/// <summary>The figure of the failure screen, its scale and the animation it stands by with.</summary>
 	public ModelData GetFailModel(Level level) => PullModelDataFromGameObject(level, ConfigData.FailShow, true);
 	public float GetFailModelScale() => GetSkeletonScale(ConfigData.FailShow);

@@ -13,6 +13,9 @@ public interface IChartSongProvider : ICloneDashModProvider<ISong>;
 public interface ISong : ICloneDashModDescriptor
 {
     public SongMetadata FetchMetadata();
+
+    /// <summary>The song's charts, as the main menu offers them; none by default.</summary>
+    public IEnumerable<ISongChart> GetCharts() => [];
 }
 
 public interface ISongChart

@@ -31,4 +31,11 @@ public class MD1_Song : ModDescriptor, ISong
 	/// <summary>The chart of difficulty 1..5, or null when the song has none.</summary>
 	public MD1_SongChart? GetSheet(int difficulty)
 		=> Info.GetLevel(difficulty) is string level ? new MD1_SongChart(this, difficulty, level) : null;
+
+	public IEnumerable<ISongChart> GetCharts()
+	{
+		for (int difficulty = 1; difficulty <= 5; difficulty++)
+			if (GetSheet(difficulty) is MD1_SongChart chart)
+				yield return chart;
+	}
 }
