@@ -27,8 +27,8 @@ public interface IElfinDescriptor : ICloneDashModDescriptor, IContentSource
 
     public void ApplyQuirks(ref MuseDash1GameplayQuirks quirks);
 
-    /// <summary>The elfin as the main menu shows it; none by default.</summary>
-    public IElfinMainMenuInstance? CreateMainMenu() => null;
+    /// <summary>The elfin as the main menu shows it.</summary>
+    public IElfinMainMenuInstance? CreateMainMenu();
 }
 
 public interface IElfinMainMenuInstance : IDisposable

@@ -14,8 +14,8 @@ public interface ISong : ICloneDashModDescriptor
 {
     public SongMetadata FetchMetadata();
 
-    /// <summary>The song's charts, as the main menu offers them; none by default.</summary>
-    public IEnumerable<ISongChart> GetCharts() => [];
+    /// <summary>The song's charts, as the main menu offers them.</summary>
+    public IEnumerable<ISongChart> GetCharts();
 }
 
 public interface ISongChart
