@@ -43,6 +43,7 @@ internal class Program : IGameDLL
 
 	public void Init()
 	{
+		Common.Settings.FavoritesSystem.LoadFavorites();
 		LevelTransitions.LoadMainMenu();
 	}
 }

@@ -19,7 +19,7 @@ public abstract partial class Object
     internal string dataPath = "";
     private byte[]? data;
 
-    protected byte[] ReadData() => data ??= File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(assetsFile.fullName)!, dataPath));
+    protected byte[] ReadData() => data ??= System.IO.File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(assetsFile.fullName)!, dataPath));
 
     internal void Unload() => data = null;
 }

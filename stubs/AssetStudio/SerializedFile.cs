@@ -52,7 +52,7 @@ public sealed class SerializedFile
         JObject root;
         try
         {
-            root = JObject.Parse(File.ReadAllText(path));
+            root = JObject.Parse(System.IO.File.ReadAllText(path));
         }
         catch (Newtonsoft.Json.JsonException e)
         {
@@ -95,3 +95,6 @@ public sealed class SerializedFile
         }
     }
 }
+
+/// <summary>A name that a file imports as an alias and uses nothing of.</summary>
+public abstract class File;

@@ -7,3 +7,5 @@ namespace Nucleus.UI.Utility { internal static class NamespaceMarker; }
 namespace Nucleus.Enums { internal static class NamespaceMarker; }
 namespace Nucleus.Helper { internal static class NamespaceMarker; }
 namespace Nucleus.Common.Types.Abstractions { internal static class NamespaceMarker; }
+namespace Nucleus.Compatibility.AssetStudio { internal static class NamespaceMarker; }
+namespace Nucleus.Maths.Font { internal static class NamespaceMarker; }

@@ -22,6 +22,12 @@ public interface ICharacterDescriptor : ICloneDashModDescriptor, IContentSource
 	/// Changes the rules of a Muse Dash 1 level played with this character.
 	/// </summary>
 	public void ApplyQuirks(ref MuseDash1GameplayQuirks quirks);
+
+	/// <summary>The character on the victory screen, or null when it has none.</summary>
+	public ICharacterVictoryInstance? CreateVictory();
+
+	/// <summary>The character on the failure screen, or null when it has none.</summary>
+	public ICharacterFailureInstance? CreateFailure();
 }
 
 /// <summary>

@@ -38,6 +38,10 @@ public class MuseDash1CharacterDescriptor(CharacterConfigData configData, IClone
 
 	public Type GetRuntimeType() => typeof(MuseDash1CharacterInstance);
 
+	/// <summary>Muse Dash 1 characters have no victory figure here; the screen shows none.</summary>
+	public ICharacterVictoryInstance? CreateVictory() => null;
+	public ICharacterFailureInstance CreateFailure() => new MuseDashCharacterFailureInstance(this);
+
 	/// <summary>The figure of the failure screen, its scale and the animation it stands by with.</summary>
 	public ModelData GetFailModel(Level level) => PullModelDataFromGameObject(level, ConfigData.FailShow, true);
 	public float GetFailModelScale() => GetSkeletonScale(ConfigData.FailShow);

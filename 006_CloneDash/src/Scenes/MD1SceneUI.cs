@@ -2,17 +2,24 @@
  * The base scene HUD: score label and number, combo number with its in/standby/out motion and
  * grade, health and fever bars, the pause button, pop-up hit, health and score texts over the pathways, the battle
  * texts (ready-go, full combo, resume countdown), fever tips, the multi-hit counter, hurt flash and
- * warning, and the result shown when the song is cleared or failed (also printed to the console).
- * Variants override the asset loading and combo/score drawing hooks.
+ * warning, and the result when the song is cleared or failed (also printed to the console): the
+ * victory and failure screens on canvases of the install, imported with their behaviours and
+ * localization (a plain overlay where the install has none). Variants override the asset loading
+ * and combo/score drawing hooks.
  */
 using AssetStudio;
+using CloneDash.Characters;
 using CloneDash.Common.Game;
 using CloneDash.Common.Gamemodes.MuseDash;
+using CloneDash.Common.Settings;
+using CloneDash.Common.Songs;
 using CloneDash.Compatibility.MuseDash;
 using CloneDash.Compatibility.Unity;
 using CloneDash.Game;
 using CloneDash.Game.Statistics;
 using Nucleus;
+using Nucleus.Common;
+using Nucleus.Common.Audio;
 using Nucleus.Common.Graphics;
 using Nucleus.Common.Types;
 using Nucleus.Core;
@@ -29,6 +36,12 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 	private const float WARNING_LENGTH = 1.5f;
 	private static readonly string[] sharedTextures = ["GoldGreat", "GoldPerfect", "ScoreGreat", "ScorePerfect", "ScorePass", "score_English", "power_slider_white", "fever_button", "BtnFeverTipsStart"];
 	private static readonly Dictionary<string, Texture2D?> preloaded = [];
+	// The canvases' root objects, sounds and the fail panel's parts in the install.
+	private const string VICTORY_CANVAS = "PnlVictory", LIKE_CANVAS = "PnlVictoryLike", FAIL_CANVAS = "PnlFail", FAIL_TEXT_CANVAS = "PnlFailText";
+	private const string VICTORY_MUSIC = "bgm_victory", FAIL_MUSIC = "bgm_fail", CLICK_SOUND = "sfx_click";
+	private const string FAIL_CHARACTER = "GirlShow/Point", FAIL_RESTART = "Buttons/BtnRestart", FAIL_MENU = "Buttons/BtnMenu";
+	private const float FAIL_IN_SHOW_DELAY = 1;
+	private static readonly UnityCanvasSettings CanvasSettings = new(nameof(MD1SceneUI), false, 60, 100, new(1920, 1080), 0.5f);
 
 	protected readonly IMuseDash1SceneInstance Scene = scene;
 	protected readonly RhythmGameLevel Game = game;
@@ -54,6 +67,12 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 	private MuseDash1ComboTextState comboState;
 	private StatisticsData? victory;
 	private bool failed;
+	private StatisticsPanel? victoryPanel;
+	private ICharacterVictoryInstance? victoryCharacter;
+	private MuseDash1FailAssets? failAssets;
+	private UnityCanvasPanel? failPanel;
+	private ICharacterFailureInstance? failureCharacter;
+	private AudioPlaybackHandle failMusic;
 
 	protected virtual MuseDash1ComboTextClips ComboTextClips => MuseDash1HudAnimations.ComboText;
 	protected virtual Color ScoreLabelColor => new(255, 214, 120);
@@ -158,6 +177,17 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 		hurtTime = hpAddTime = warningTime = double.NegativeInfinity;
 		victory = null;
 		failed = false;
+		CloseScreens();
+	}
+
+	/// <summary>Removes the victory and failure screens, so a restarted or sought song plays on.</summary>
+	private void CloseScreens()
+	{
+		victoryPanel?.Remove();
+		failPanel?.Remove();
+		(victoryPanel, victoryCharacter, failAssets, failPanel, failureCharacter) = (null, null, null, null, null);
+		if (failMusic.IsValid())
+			CommonDependencies.audiosystem.DestroyPlayback(ref failMusic);
 	}
 
 	public void SetSeeking(bool seeking) => this.seeking = seeking;
@@ -172,6 +202,8 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 		feverTips.Think(dt);
 		multiHitTip.Think(dt);
 		multiHitCombo.Think(dt);
+		victoryCharacter?.Think();
+		FavoritesSystem.Think();
 	}
 
 	private static bool Dispose(TextImageRenderItem text)
@@ -233,7 +265,7 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 			Graphics2D.SetDrawColor(255, 40, 40, 220);
 			Graphics2D.DrawText(width * 0.75f, height * 0.3f, "WARNING", FONT, 80 * unit, TextAlignment.Center, TextAlignment.Center);
 		}
-		if (victory != null || failed)
+		if (victory != null && victoryPanel == null || failed && failAssets == null)
 			RenderResult(width, height, unit);
 	}
 
@@ -289,13 +321,8 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 		multiHitTip.Render();
 	}
 
-	public void RenderFailText()
-	{
-		if (!failed)
-			return;
-		Graphics2D.SetDrawColor(255, 80, 80);
-		Graphics2D.DrawText(EngineCore.GetWindowWidth() / 2, EngineCore.GetWindowHeight() * 0.2f, "FAILED", FONT, 96, TextAlignment.Center, TextAlignment.Center);
-	}
+	/// <summary>The fail text's canvas, over the stage and under the HUD; it sets its own projection.</summary>
+	public void RenderFailText() => failAssets?.Text.Render(EngineCore.GetWindowWidth(), EngineCore.GetWindowHeight());
 
 	public void UpdateAllPerfect(bool allPerfect = true) => this.allPerfect = allPerfect;
 	public void UpdateFullCombo(bool fullCombo = true) => this.fullCombo = fullCombo;
@@ -377,20 +404,147 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 	public void PlayResume321() => Resume321?.Play();
 	public void StartWarning() => warningTime = Time;
 
+	/// <summary>
+	/// Shows the clear on the victory screen with the chart's best before it; a played (not
+	/// autoplayed) clear is kept as a new high score. Continue goes to the main menu, Restart opens
+	/// the chart again.
+	/// </summary>
 	public void OpenVictory(StatisticsData stats)
 	{
 		victory = stats;
 		foreach (string line in ResultLines())
 			Logs.Print(line);
+		if (Game.RootPanel == null || ImportVictoryCanvas() is not { } assets)
+			return;
+
+		ISongChart chart = Game.GetSongChart();
+		ISong song = chart.GetSong();
+		bool autoplay = Game.GetParameters().Get<bool>("Autoplay");
+		int best = LocalHighScoreSystem.GetHighScore(chart);
+		if (!autoplay)
+			LocalHighScoreSystem.SetHighScore(chart, stats.Score);
+
+		victoryCharacter = Game.Component<MuseDash1CharacterComponent>().Character?.GetCharacter().CreateVictory();
+		victoryCharacter?.Initialize(Game);
+		victoryCharacter?.PlayAudio();
+		MuseDash1VictoryScreen screen = new(assets, stats, chart, best > 0 ? best : null, FavoritesSystem.IsSongFavorited(song), false,
+			liked => _ = liked ? FavoritesSystem.FavoriteSong(song) : FavoritesSystem.UnfavoriteSong(song),
+			autoplay, victoryCharacter, ReopenChart, LevelTransitions.LoadMainMenu);
+		victoryPanel = new(Game.RootPanel, assets, screen) { Size = new(1, 1), DynamicallySized = true };
 	}
 
-	/// <summary>The song stops with the failure, so the level fails rather than clears.</summary>
+	/// <summary>
+	/// The song stops with the failure, so the level fails rather than clears. The fail text shows
+	/// at once; the panel with the character's barrages and failure figure after a moment, and it
+	/// offers to restart or go to the main menu.
+	/// </summary>
 	public void OpenFailure()
 	{
 		failed = true;
 		Game.Component<MusicComponent>().Pause();
 		foreach (string line in ResultLines())
 			Logs.Print(line);
+		if (Game.RootPanel == null || ImportFailCanvas() is not { } assets)
+			return;
+
+		failAssets = assets;
+		ICharacterDescriptor? character = Game.Component<MuseDash1CharacterComponent>().Character?.GetCharacter();
+		failureCharacter = character?.CreateFailure();
+		failureCharacter?.Initialize(Game);
+		if (failureCharacter != null && assets.Canvas.Find(FAIL_CHARACTER) is { } point)
+			point.CustomRender = failureCharacter.Render;
+
+		// The barrages are the character's (by its place in the install's list), each line one.
+		int role = character is MuseDash1CharacterDescriptor md1 ? MuseDash1Compatibility.Characters.IndexOf(md1.ConfigData) : -1;
+		string[] barrages = FailBarrageConfigData.GetBarrages(role);
+		List<CanvasNode> lines = assets.Behaviours.BarrageLines;
+		for (int i = 0; i < lines.Count; i++)
+			if (lines[i].Text is { } text)
+				text.Text = barrages.Length > 0 ? barrages[i % barrages.Length] : "";
+		foreach (MuseDash1BarrageText line in assets.Behaviours.BarrageTexts)
+			line.Restart();
+
+		// The level stops thinking once it has failed, so the panel moves the text and the figure on.
+		UnityCanvasPanel panel = failPanel = new(Game.RootPanel, assets.Canvas) { Size = new(1, 1), DynamicallySized = true, Visible = false, Clicked = ClickFailure };
+		panel.Thinking += _ =>
+		{
+			assets.Text.Update(Math.Min(Game.RealtimeDeltaF, 0.1f));
+			failureCharacter?.Think();
+		};
+		Game.Timers.Simple(assets.FailInShowDelay, () =>
+		{
+			if (failPanel != panel)
+				return;
+			panel.Visible = true;
+			failureCharacter?.PlayAudio();
+			failMusic = MuseDash1VictoryScreen.Play(assets.Music);
+		});
+	}
+
+	private bool ClickFailure(float x, float y)
+	{
+		if (failAssets is not { } assets || failPanel is not { Visible: true })
+			return false;
+		bool restart = assets.Canvas.Find(FAIL_RESTART) is { } restartButton && assets.Canvas.HitTest(restartButton, x, y);
+		if (!restart && !(assets.Canvas.Find(FAIL_MENU) is { } menuButton && assets.Canvas.HitTest(menuButton, x, y)))
+			return false;
+		CloseScreens();
+		MuseDash1VictoryScreen.Play(assets.Click);
+		if (restart)
+			ReopenChart();
+		else
+			LevelTransitions.LoadMainMenu();
+		return true;
+	}
+
+	private void ReopenChart() =>
+		LevelTransitions.LoadSongChart($"Loading '{Game.GetSongChart().GetSong().FetchMetadata().Name}'...", Game.GetSongChart(), Game.GetParameters());
+
+	/// <summary>The victory canvas and its like button from the install, with their sounds; null without them.</summary>
+	public static MuseDash1VictoryAssets? ImportVictoryCanvas()
+	{
+		MuseDash1CanvasBehaviours behaviours = new(), likeBehaviours = new();
+		if (ImportCanvas(VICTORY_CANVAS, behaviours) is not { } canvas)
+			return null;
+		UnityCanvas? like = ImportCanvas(LIKE_CANVAS, likeBehaviours);
+		return new(canvas, behaviours, like, likeBehaviours.LikeButton, Sound(VICTORY_MUSIC), Sound(CLICK_SOUND),
+			Sound(MuseDash1VictoryScreen.LIKE_SOUND), Sound(MuseDash1VictoryScreen.UNLIKE_SOUND));
+	}
+
+	/// <summary>The fail panel (whose behaviours hold the barrage lines) and the fail text's canvas; null without them.</summary>
+	private static MuseDash1FailAssets? ImportFailCanvas()
+	{
+		MuseDash1CanvasBehaviours behaviours = new();
+		if (ImportCanvas(FAIL_CANVAS, behaviours) is not { } canvas || ImportCanvas(FAIL_TEXT_CANVAS, new()) is not { } text)
+			return null;
+		return new(canvas, behaviours, text, Sound(FAIL_MUSIC), Sound(CLICK_SOUND),
+			Sound(MuseDash1VictoryScreen.LIKE_SOUND), Sound(MuseDash1VictoryScreen.UNLIKE_SOUND), FAIL_IN_SHOW_DELAY);
+	}
+
+	private static IAudioClip? Sound(string name) => MuseDash1Compatibility.LoadSoundFromName(EngineCore.Level, name);
+
+	/// <summary>
+	/// A canvas of the install by its root object's name, or null: its behaviours are captured or
+	/// localized, its fonts follow the language, and ui_canvas_report logs it.
+	/// </summary>
+	private static UnityCanvas? ImportCanvas(string name, MuseDash1CanvasBehaviours behaviours)
+	{
+		if (MuseDash1Compatibility.StreamingAssets is not { } files || files.FindAssetByName<GameObject>(name) is not { } root)
+			return null;
+		HashSet<SerializedFile> pinned = [];
+		UnityCanvas canvas = UnityCanvas.Import(root, CanvasSettings,
+			// Imports again only when another file of the install could be pinned.
+			missing =>
+			{
+				int before = pinned.Count;
+				files.LoadDependenciesContaining(name, [.. missing], pinned);
+				return pinned.Count > before;
+			},
+			(canvas, node, behaviour, className, data) => behaviours.Capture(canvas, node, behaviour, className, data)
+				|| MuseDash1Localization.Apply(canvas, node, behaviour, className, data));
+		MuseDash1Localization.ApplyGlobalFonts(canvas, files.assetsFileList);
+		canvas.Report();
+		return canvas;
 	}
 
 	public bool ShowingVictoryScreen() => victory != null;
@@ -405,5 +559,6 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 		ScoreNumber?.Dispose();
 		multiHitCombo.Dispose();
 		pauseButton?.Remove();
+		CloseScreens();
 	}
 }

@@ -106,10 +106,16 @@ public class MuseDash1VictoryScreen {
         };
     }
 
-    static AudioPlaybackHandle Play(IAudioClip? clip) {
+    internal static AudioPlaybackHandle Play(IAudioClip? clip) {
         if (clip == null) return AudioPlaybackHandle.Null;
         clip.BindVolumeToConVar(AudioSettings.snd_hitvolume);
         return CommonDependencies.audiosystem.PlaySound(clip);
+    }
+
+    /// <summary>Ends the victory music, so only the click sound plays on Continue and Restart.</summary>
+    void StopMusic() {
+        var handle = music;
+        if (handle.IsValid()) CommonDependencies.audiosystem.DestroyPlayback(ref handle);
     }
 
     readonly MuseDash1VictoryAssets assets;
