@@ -27,6 +27,12 @@ public interface ICharacterDescriptor : ICloneDashModDescriptor, IContentSource
 	/// The character as the main menu shows it; null when it has none.
 	/// </summary>
 	public ICharacterMainMenuInstance? CreateMainMenu();
+
+	/// <summary>The character on the victory screen, or null when it has none.</summary>
+	public ICharacterVictoryInstance? CreateVictory();
+
+	/// <summary>The character on the failure screen, or null when it has none.</summary>
+	public ICharacterFailureInstance? CreateFailure();
 }
 
 /// <summary>

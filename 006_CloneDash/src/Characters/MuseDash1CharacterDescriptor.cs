@@ -40,6 +40,9 @@ public class MuseDash1CharacterDescriptor(CharacterConfigData configData, IClone
 
 	/// <summary>Muse Dash 1 characters have no main-menu instance.</summary>
 	public ICharacterMainMenuInstance? CreateMainMenu() => null;
+	/// <summary>Muse Dash 1 characters have no victory figure here; the screen shows none.</summary>
+	public ICharacterVictoryInstance? CreateVictory() => null;
+	public ICharacterFailureInstance CreateFailure() => new MuseDashCharacterFailureInstance(this);
 
 	/// <summary>The figure of the failure screen, its scale and the animation it stands by with.</summary>
 	public ModelData GetFailModel(Level level) => PullModelDataFromGameObject(level, ConfigData.FailShow, true);
