@@ -131,15 +131,43 @@ public class EditorBone : IEditorType, IConstraintBone
 			new("Slot", () => ModelEditor.Active.SelectObject(ModelEditor.Active.File.AddSlot(Model, this).ResultOrThrow)),
 			new("IK Constraint", () => PropertiesPanel.StartOperator(new UI.Operators.NewConstraintOperator { Kind = UI.Operators.NewConstraintKind.IK })),
 			new("Transform Constraint", () => PropertiesPanel.StartOperator(new UI.Operators.NewConstraintOperator { Kind = UI.Operators.NewConstraintKind.Transform })),
+			new("Path Constraint", () => PropertiesPanel.StartOperator(new UI.Operators.NewConstraintOperator { Kind = UI.Operators.NewConstraintKind.Path })),
 		]);
 		PropertiesPanel.OperatorButton<UI.Operators.SetParentOperator>(buttons, "Set Parent", "models/setparent.png");
 	}
 
+	/// <summary>The transform fields read and write through <see cref="TransformAxes"/> in the viewport's mode.</summary>
 	public void BuildProperties(Panel props, PreUIDeterminations determinations)
 	{
+		var translate = PropertiesPanel.NewRow(props, "Translate", "models/translate.png");
+		Pair(translate, () => TransformAxes.GetTranslation(this, TransformAxes.Mode), (axis, v) => TransformAxes.SetTranslation(this, axis, v, TransformAxes.Mode), KeyframeProperty.Bone_Translation);
+		var rotate = PropertiesPanel.NewRow(props, "Rotate", "models/rotate.png");
+		ConstraintProps.Offset(rotate, "", "°", () => TransformAxes.GetRotation(this, TransformAxes.Mode),
+			v => EditTransform(KeyframeProperty.Bone_Rotation, () => TransformAxes.SetRotation(this, v, TransformAxes.Mode)));
+		var scale = PropertiesPanel.NewRow(props, "Scale", "models/scale.png");
+		Pair(scale, () => TransformAxes.GetScale(this, TransformAxes.Mode), (axis, v) => TransformAxes.SetScale(this, axis, v, TransformAxes.Mode), KeyframeProperty.Bone_Scale);
+		var shear = PropertiesPanel.NewRow(props, "Shear", "models/shear.png");
+		Pair(shear, () => Shear, (axis, v) => { if (axis == 0) EditShearX(v); else EditShearY(v); }, KeyframeProperty.Bone_Shear);
 		var length = PropertiesPanel.NewRow(props, "Length");
 		PropertiesPanel.AddNumSlider(length, Length).OnValueChanged += (_, _, v) =>
 			ModelEditor.Active.File.SetProperty(this, "length", (float)v, () => Length, x => Length = x);
+	}
+
+	/// <summary>An X and a Y field side by side.</summary>
+	private void Pair(Panel row, Func<Vector2F> get, Action<int, float> set, KeyframeProperty property)
+	{
+		var x = ConstraintProps.Offset(row, "X ", "", () => get().X, v => EditTransform(property, () => set(0, v)));
+		(x.Dock, x.Size) = (Dock.Left, new(112, 0));
+		ConstraintProps.Offset(row, "Y ", "", () => get().Y, v => EditTransform(property, () => set(1, v)));
+	}
+
+	/// <summary>An undoable transform edit, keyed in animate mode.</summary>
+	private void EditTransform(KeyframeProperty property, Action edit)
+	{
+		ModelEditor.Active.Actions.TrackTransform(this);
+		edit();
+		ModelEditor.Active.File.NotifyTransformed(this);
+		ModelEditor.Active.File.PoseEdited(this, property);
 	}
 
 	public bool CanTranslate() => true;

@@ -302,7 +302,8 @@ public class EditorFile
 		double time = Timeline.GetPlayhead();
 		EditorTimeline? timeline = PoseKeys.Handles(property)
 			? PoseKeys.Insert(animation, item, property, time, out _)
-			: item is EditorBone bone ? KeyBone(animation, bone, property, time) : null;
+			: item is EditorBone bone ? KeyBone(animation, bone, property, time)
+			: item is EditorSlot slot ? KeySlot(animation, slot, property, time) : null;
 		if (timeline != null)
 			KeyframeCreated?.Invoke(animation, timeline, time);
 		NotifyAnimationEdited(animation);
@@ -328,6 +329,32 @@ public class EditorFile
 		}
 	}
 
+	/// <summary>Keys a slot's shown attachment, or its colour: light and dark with tint black, RGB and
+	/// alpha apart when the animation separates them, else as one colour.</summary>
+	private static EditorTimeline? KeySlot(EditorAnimation animation, EditorSlot slot, KeyframeProperty property, double time)
+	{
+		T Find<T>() where T : EditorTimeline, ISlotTimeline, new()
+		{
+			if (animation.Timelines.OfType<T>().FirstOrDefault(t => t.Slot == slot) is { } found)
+				return found;
+			T created = new() { Slot = slot };
+			animation.Timelines.Add(created);
+			return created;
+		}
+		switch (property)
+		{
+			case KeyframeProperty.Slot_Attachment: { var t = Find<ActiveAttachmentTimeline>(); t.InsertKeyframe(time, slot.ActiveAttachment!); return t; }
+			case KeyframeProperty.Slot_Color when slot.TintBlack: { var t = Find<SlotTwoColorTimeline>(); t.InsertKeyframe(time, slot.Color); return t; }
+			case KeyframeProperty.Slot_Color when animation.SeparatedColors.Contains(slot):
+				Find<SlotColorAlphaTimeline>().InsertKeyframe(time, slot.Color);
+				{ var t = Find<SlotColorRGBTimeline>(); t.InsertKeyframe(time, slot.Color); return t; }
+			case KeyframeProperty.Slot_Color: { var t = Find<SlotColorTimeline>(); t.InsertKeyframe(time, slot.Color); return t; }
+			default: return null;
+		}
+	}
+
+	public void NotifyKeyframeRemoved(EditorAnimation animation, EditorTimeline timeline, double time) => KeyframeRemoved?.Invoke(animation, timeline, time);
+
 	/// <summary>After an animation's keys changed: the pose is applied again.</summary>
 	public void NotifyAnimationEdited(EditorAnimation animation) => ModelEditor.Active?.QueueAnimationUpdate();
 	public void NotifySeparated(EditorBone bone, KeyframeProperty property, bool separated) => ModelEditor.Active?.QueueAnimationUpdate();
@@ -345,7 +372,9 @@ public class EditorFile
 	public void AddConstraint(EditorConstraint constraint)
 	{
 		IList list = ListOf(constraint);
-		Record("New constraint", () => list.Add(constraint), () => { list.Remove(constraint); ModelEditor.Active?.UnselectObject(constraint); });
+		Record("New constraint",
+			() => { list.Add(constraint); ModelEditor.Active?.QueueAnimationUpdate(); },
+			() => { list.Remove(constraint); ModelEditor.Active?.UnselectObject(constraint); ModelEditor.Active?.QueueAnimationUpdate(); });
 	}
 
 	public EditorResult RenameConstraint(EditorConstraint constraint, string name) => SetName(constraint, name, () => constraint.Name, x => constraint.Name = x);
@@ -372,6 +401,14 @@ public class EditorFile
 			() => { for (int i = 0; i < sorted.Count; i++) sorted[i].Order = i; },
 			() => { foreach (var (c, o) in before) c.Order = o; });
 		ModelEditor.Active?.QueueAnimationUpdate();
+	}
+
+	public EditorReturnResult<EditorEvent> AddEvent(EditorModel model)
+	{
+		EditorEvent e = new() { Model = model, Name = UniqueName("event", n => model.Events.Any(x => x.Name == n)) };
+		e.ResetToSetupPose();
+		Record("New event", () => model.Events.Add(e), () => { model.Events.Remove(e); ModelEditor.Active?.UnselectObject(e); });
+		return e;
 	}
 
 	public EditorResult RenameEvent(EditorEvent e, string name) => SetName(e, name, () => e.Name, x => e.Name = x);

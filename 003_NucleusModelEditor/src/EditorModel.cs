@@ -93,5 +93,6 @@ public class EditorModel : IEditorType
 	public void BuildOperators(Panel buttons, PreUIDeterminations determinations)
 		=> PropertiesPanel.NewMenu(buttons, [
 			new("Skin", () => PropertiesPanel.NewSkinDialog(ModelEditor.Active.File, this)),
+			new("Event", () => ModelEditor.Active.SelectObject(ModelEditor.Active.File.AddEvent(this).ResultOrThrow)),
 		]);
 }

@@ -144,6 +144,9 @@ public class EditorPanel : View
 
 	protected override bool MouseClick(FrameState state, ButtonCode button)
 	{
+		// A click that began on a child (a toolbar button, the options grid) stays with it.
+		if (!IsHovered())
+			return true;
 		ModelEditor editor = ModelEditor.Active;
 		pressAt = mouseNow = GetMousePos();
 		if (button != ButtonCode.MouseLeft)
@@ -154,9 +157,11 @@ public class EditorPanel : View
 		if (editor.File.ActiveOperator is { } op)
 		{
 			IEditorType? picked = HoverTest(pressAt);
-			op.Clicked(editor, ScreenToGrid(pressAt));
-			if (picked != null || op.AcceptsEmptyClick)
+			bool empty = picked == null && !Bones.Any(b => SegmentDistance(pressAt, GridToScreen(b.GetWorldPosition()), GridToScreen(Tip(b))) <= 9);
+			if (picked != null || empty && op.AcceptsEmptyClick)
 			{
+				// Only a click on empty canvas reaches Clicked, in screen coordinates.
+				if (empty) op.Clicked(editor, pressAt);
 				op.Selected(editor, picked);
 				op.Deactivate(true);
 				editor.File.ActiveOperator = null;

@@ -65,9 +65,31 @@ public class EditorSlot : IEditorType
 
 	public void BuildProperties(Panel props, PreUIDeterminations determinations)
 	{
+		// In animate mode the colour and the shown attachment are posed and keyed at the playhead.
+		EditorFile file = ModelEditor.Active.File;
+		bool animating = ModelEditor.Active.AnimationMode;
 		var color = PropertiesPanel.NewRow(props, "Color", "models/color.png");
-		PropertiesPanel.AddColorSelector(color, SetupColor).OnColorChanged += (_, ref c) =>
-			ModelEditor.Active.File.SetProperty(this, "color", c, () => SetupColor, x => { SetupColor = x; Color = x; });
+		PropertiesPanel.AddColorSelector(color, animating ? Color : SetupColor).OnColorChanged += (_, ref c) =>
+		{
+			if (!ModelEditor.Active.AnimationMode)
+				file.SetProperty(this, "color", c, () => SetupColor, x => { SetupColor = x; Color = x; });
+			else
+			{
+				Color = c;
+				file.PoseEdited(this, KeyframeProperty.Slot_Color);
+			}
+		};
+		var attachment = PropertiesPanel.NewRow(props, "Attachment", "models/paperclip.png");
+		PropertiesPanel.AddComboBox(attachment, animating ? ActiveAttachment : SetupActiveAttachment, Attachments, a => a?.Name ?? "(none)", a =>
+		{
+			if (!ModelEditor.Active.AnimationMode)
+				file.SetProperty(this, "attachment", a, () => SetupActiveAttachment, x => { SetupActiveAttachment = x; ActiveAttachment = x; });
+			else
+			{
+				ActiveAttachment = a;
+				file.PoseEdited(this, KeyframeProperty.Slot_Attachment);
+			}
+		});
 	}
 
 	public bool CanTranslate() => Bone.CanTranslate();

@@ -133,6 +133,7 @@ public class KeyEdit
 
     public void Remove(Key key)
     {
+        var time = key.Time;
         for (var curve = 0; curve < key.Curves.Length; ++curve)
         {
             key.Curves[curve].RemoveKeyframe(key.Keyframes[curve]);
@@ -141,6 +142,7 @@ public class KeyEdit
 
         keys.Remove(key);
         byPrimary.Remove(key.Primary);
+        ModelEditor.Active.File.NotifyKeyframeRemoved(Animation, key.Timeline, time);
     }
 
     public Clip Copy(IEnumerable<Key> copied)

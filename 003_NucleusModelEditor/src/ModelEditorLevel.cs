@@ -75,6 +75,7 @@ public class ModelEditor : Level
 	public void SetAnimationMode(bool animate)
 	{
 		AnimationMode = animate;
+		if (!animate) File.Timeline.PlayDirection = 0;
 		Host.SetMode(animate ? "animate" : "setup");
 		QueueAnimationUpdate();
 	}
@@ -144,7 +145,15 @@ public class ModelEditor : Level
 		if (!path.EndsWith(".nm4src", StringComparison.OrdinalIgnoreCase))
 			path += ".nm4src";
 		string? old = File.DiskPath;
-		File.Save(path);
+		try
+		{
+			File.Save(path);
+		}
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+		{
+			EditorDialogs.ConfirmAction("Save failed", e.Message, false);
+			return;
+		}
 		Actions.Flush();
 		savedVersion = Actions.Version;
 		Autosave.Delete(old);
@@ -258,6 +267,14 @@ public class ModelEditor : Level
 			else if (keys.ControlDown && keys.WasKeyPressed(ButtonCode.V)) rows.Paste();
 			else if (keys.ControlDown && keys.WasKeyPressed(ButtonCode.A)) { if (Dopesheet.Focused) Dopesheet.SelectAllKeys(); else Graph.SelectAllKeys(); }
 		}
+		// Alt and a view's key open the view, or close it when it is shown.
+		if (keys.AltDown && RootPanel.GetKeyboardFocusedElement() is not Textbox and not NumSlider)
+			foreach (ViewHost.ViewInfo info in Host.Infos.ToList())
+				if (info.Key is { } viewKey && keys.WasKeyPressed(viewKey))
+				{
+					if (Host.GroupOf(info.View) is { } group && !group.Minimized.Contains(info.View)) Host.Close(info.View);
+					else Host.Open(info.Id);
+				}
 		if (keys.WasKeyPressed(ButtonCode.Escape) && File.ActiveOperator is { } op)
 		{
 			op.Deactivate(false);
@@ -265,6 +282,8 @@ public class ModelEditor : Level
 		}
 
 		bool mouseHeld = frameState.Mouse.Held(ButtonCode.MouseLeft) || frameState.Mouse.Held(ButtonCode.MouseRight);
+		if (AnimationMode)
+			File.Timeline.Advance(RealtimeDelta, File.ActiveAnimation?.CalculateMaxTime() ?? 0);
 		Actions.Think(mouseHeld);
 		Autosave.Think(Realtime, mouseHeld);
 		if (animationUpdateQueued)

@@ -231,6 +231,7 @@ public class ShearSelectionOperator : DefaultOperator
 			if (axis == TranslateSelectionOperator.GizmoAxis.X) item.EditShearX(start.X + degrees);
 			else item.EditShearY(start.Y + degrees);
 			ModelEditor.Active.File.NotifyTransformed(item);
+			ModelEditor.Active.File.PoseEdited(item, KeyframeProperty.Bone_Shear);
 		}
 	}
 }

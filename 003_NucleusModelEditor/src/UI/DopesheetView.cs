@@ -286,6 +286,7 @@ public partial class DopesheetView : BaseTimelineView
 
         // The playhead and the loop.
         var playRow = ToolbarRow(TopButtonPanel, 0f);
+        ToggleButton(playRow, "Play", 60f, () => Timeline.PlayDirection != 0, v => Timeline.PlayDirection = v ? 1 : 0);
         ToggleButton(playRow, "Current", 90f, () => FollowPlayhead, v => FollowPlayhead = v);
 
         currentBox = FrameBox(playRow, 70f);
