@@ -16,7 +16,7 @@ public class EditorFile
 	[JsonIgnore] public string? DiskPath { get; set; }
 	[JsonIgnore] public Operator? ActiveOperator { get; set; }
 	public UI.ExportSettings Export { get; set; } = new();
-	[JsonIgnore] public TimelineManager Timeline { get; } = new();
+	[JsonIgnore] public TimelineManager Timeline { get; private set; } = new();
 	[JsonIgnore] public EditorAnimation? ActiveAnimation => Models.Select(x => x.ActiveAnimation).FirstOrDefault(x => x != null);
 
 	private static ActionStack? Actions => ModelEditor.Active?.Actions;
@@ -351,6 +351,14 @@ public class EditorFile
 			case KeyframeProperty.Slot_Color: { var t = Find<SlotColorTimeline>(); t.InsertKeyframe(time, slot.Color); return t; }
 			default: return null;
 		}
+	}
+
+	/// <summary>The views listen to the file's playhead and key events once: a file that replaces this one takes them over, stopped at frame 0.</summary>
+	public void HandListenersTo(EditorFile next)
+	{
+		(next.Timeline, next.KeyframeCreated, next.KeyframeRemoved) = (Timeline, KeyframeCreated, KeyframeRemoved);
+		(Timeline.PlayDirection, Timeline.LoopStart, Timeline.LoopEnd) = (0, null, null);
+		Timeline.SetFrame(0);
 	}
 
 	public void NotifyKeyframeRemoved(EditorAnimation animation, EditorTimeline timeline, double time) => KeyframeRemoved?.Invoke(animation, timeline, time);

@@ -87,6 +87,7 @@ public class ModelEditor : Level
 		File.ActiveOperator?.Deactivate(false);
 		UnselectAllObjects();
 		UnselectAllKeyframes();
+		File.HandListenersTo(file);
 		File = file;
 		Actions.Clear();
 		savedVersion = Actions.Version;
