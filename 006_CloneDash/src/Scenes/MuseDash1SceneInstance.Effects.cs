@@ -17,6 +17,8 @@ public partial class MuseDash1SceneInstance
 {
 	/// <summary>Map index of the Groove Coaster scene, whose HUD differs.</summary>
 	private const int GROOVE_COASTER_INDEX = 7;
+	/// <summary>Map index of the Arknights scene, the first after the ten scenes the custom-chart converter names.</summary>
+	private const int ARKNIGHTS_INDEX = 11;
 
 	/// <summary>Reads the scene's sounds before play, so the first of each doesn't wait on the install.</summary>
 	public void Prepare(MD1_GamemodeData data)
@@ -46,5 +48,12 @@ public partial class MuseDash1SceneInstance
 			CommonDependencies.audiosystem.PlaySound(clip);
 	}
 
-	public IMuseDash1SceneUI CreateUI() => Info.MapIdx == GROOVE_COASTER_INDEX ? new MD1SceneUIGrooveCoaster(this, level) : new MD1SceneUI(this, level);
+	/// <summary>The HUD factory of each scene whose HUD differs, by map index; the others use MD1SceneUI.</summary>
+	private static readonly Dictionary<int, UIFactoryFn> UIFactories = new()
+	{
+		[GROOVE_COASTER_INDEX] = (scene, game) => new MD1SceneUIGrooveCoaster(scene, game),
+		[ARKNIGHTS_INDEX] = (scene, game) => new CloneDashMD1SceneUIArknights(scene, game),
+	};
+
+	public IMuseDash1SceneUI CreateUI() => UIFactories.TryGetValue(Info.MapIdx, out UIFactoryFn? factory) ? factory(this, level) : new MD1SceneUI(this, level);
 }

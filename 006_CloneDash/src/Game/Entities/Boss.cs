@@ -4,6 +4,7 @@
  * tracks; a scene change starts the new scene's model afresh, and the boss component replays the
  * action on it.
  */
+using CloneDash.Characters;
 using CloneDash.Common.Game;
 using CloneDash.Scenes;
 using Nucleus.Models.Runtime;
@@ -24,8 +25,14 @@ public class Boss(RhythmGameLevel level, MuseDash1ScenesComponent scenes) : Nucl
 	public void BuildForScene(IMuseDash1SceneInstance scene)
 	{
 		if (scene.GetScene() is MuseDash1SceneDescriptor descriptor
-			&& DashEnemyVisuals.LoadModel(level, MuseDash1SceneEnemyInfo.GetBoss(descriptor.Info)) is ModelData data)
-			models[scene.GetSceneArrayIndex()] = data.Instantiate();
+			&& MuseDash1SceneEnemyInfo.GetBoss(descriptor.Info) is string name
+			&& DashEnemyVisuals.LoadModel(level, name) is ModelData data)
+		{
+			ModelInstance model = data.Instantiate();
+			float scale = MuseDash1CharacterDescriptor.GetSkeletonScale(name);
+			model.Scale = new(scale, scale);
+			models[scene.GetSceneArrayIndex()] = model;
+		}
 	}
 
 	/// <summary>Follows the active scene's model.</summary>

@@ -17,5 +17,6 @@ public class FlashbangEffect : ScreenspaceEffectEvent<FlashbangScreenEffect>
 {
     public readonly FlashbangParam Type;    
 
-    public FlashbangEffect(DashEventComponents components, FlashbangParam type) : base(components, (sbyte)type) => Type = type;
+    /// <summary>The intensity the flash goes to: full at its height, none at its start and end.</summary>
+    public FlashbangEffect(DashEventComponents components, FlashbangParam type) : base(components, type == FlashbangParam.High ? 1 : 0) => Type = type;
 }

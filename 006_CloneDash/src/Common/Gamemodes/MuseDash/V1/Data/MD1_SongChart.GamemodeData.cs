@@ -22,7 +22,9 @@ public partial class MD1_SongChart : ISongChart
 
 	public object GetGamemodeData() => data ??= BuildGamemodeData();
 
-	public IGamemodeDescriptor GetGamemode() => ModStores.Get<GamemodeMod>().GetDescriptorByUID(GAMEMODE_UID);
+	/// <summary>A Touhou chart plays in the Touhou mode, the others in the standard one.</summary>
+	public IGamemodeDescriptor GetGamemode() => ModStores.Get<GamemodeMod>().GetDescriptorByUID(
+		Difficulty == (int)MuseDashDifficulty.Touhou ? CloneDash.Game.MuseDash1TouhouGamemode.UUID : GAMEMODE_UID);
 
 	/// <summary>Seconds an enemy of note speed 1, 2 or 3 is on screen before its hit time.</summary>
 	private static double GetDt(int speed) => speed switch { 1 => 1.5, 3 => 0.75, _ => 1.0 };
@@ -65,7 +67,12 @@ public partial class MD1_SongChart : ISongChart
 					break;
 				default:
 					if (GetEntityType((NoteType)note.type) is not MuseDash1EntityType type)
+					{
+						// A note of no kind of its own may be a screen-effect event, named by its IBMS id.
+						if (ScreenEffectEvents.TryGetValue(note.ibms_id ?? "", out EventType effect))
+							result.Events.Add(new MD1_SongChartEvent { Type = effect, Time = time, Length = (double)record.length });
 						break;
+					}
 					MD1_SongChartEntity entity = CreateEntity(type, record, note);
 					result.Entities.Add(entity);
 					// A masher the boss holds is mashed on the boss.
@@ -76,6 +83,30 @@ public partial class MD1_SongChart : ISongChart
 		}
 		return result;
 	}
+
+	/// <summary>
+	/// The screen-effect events by the IBMS id of their note config: the custom-chart converter's
+	/// visual events (scroll, glitch, rgb, dark edge, no signal, flare, scene pause) and the others after them.
+	/// </summary>
+	private static readonly Dictionary<string, EventType> ScreenEffectEvents = new()
+	{
+		["27"] = EventType.ScreenScrollUp, ["28"] = EventType.ScreenScrollDown, ["29"] = EventType.ScreenScrollOff,
+		["2A"] = EventType.MosaicOn, ["2B"] = EventType.MosaicOff,
+		["2C"] = EventType.ChromaticAberrationOn, ["2D"] = EventType.ChromaticAberrationOff,
+		["2E"] = EventType.VignetteOn, ["2F"] = EventType.VignetteOff,
+		["2G"] = EventType.TVStaticOn, ["2H"] = EventType.TVStaticOff,
+		["2I"] = EventType.FlashbangStart, ["2J"] = EventType.FlashbangHigh, ["2K"] = EventType.FlashbangEnd,
+		["2N"] = EventType.BackgroundFreezeOn, ["2O"] = EventType.BackgroundFreezeOff,
+		["30"] = EventType.SepiaOn, ["31"] = EventType.SepiaOff,
+		["32"] = EventType.ScanlinesOn, ["33"] = EventType.ScanlinesOff,
+		["34"] = EventType.FilmGrainOn, ["35"] = EventType.FilmGrainOff,
+		["36"] = EventType.InvertedVignetteOn, ["37"] = EventType.InvertedVignetteOff,
+		["38"] = EventType.FocusLinesWhite, ["39"] = EventType.FocusLinesBlack, ["3A"] = EventType.FocusLinesOff,
+		["3B"] = EventType.NoteFreezeOn, ["3C"] = EventType.NoteFreezeOff,
+		["3D"] = EventType.FlashbangWhite, ["3E"] = EventType.FlashbangBlack, ["3F"] = EventType.FlashbangRed,
+		["3G"] = EventType.FlashbangGreen, ["3H"] = EventType.FlashbangBlue, ["3I"] = EventType.FlashbangCyan,
+		["3J"] = EventType.FlashbangMagenta, ["3K"] = EventType.FlashbangYellow,
+	};
 
 	private static MuseDash1EntityType? GetEntityType(NoteType type) => type switch
 	{

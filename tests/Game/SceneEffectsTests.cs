@@ -1,0 +1,59 @@
+/*
+ * A Muse Dash 1 level's screen effects, scene effects and sounds, audio visualisation, boss and
+ * Touhou mode, as md1level opens them on the stand-in install: the real gamemode builds the level
+ * and it plays under a driven clock.
+ */
+using CloneDash;
+using CloneDash.Common.Compatibility.Valve;
+using CloneDash.Common.Game;
+using CloneDash.Common.Gamemodes.MuseDash.V1;
+using CloneDash.Compatibility.MuseDash;
+using CloneDash.Game;
+using CloneDash.MD1_Compat.Game.Events;
+using Nucleus;
+using Nucleus.Commands;
+
+namespace Tests.Game;
+
+public class SceneEffectsTests
+{
+	private static RhythmGameLevel Open(string song, int difficulty, bool autoplay)
+	{
+		Steam.steam_library.SetValue(ContentTests.Library);
+		ConsoleSystem.Exec("character character/musedash1/bad_girl");
+		LevelTransitions.LoadSongChart("", MuseDash1Compatibility.FindSong(song)!.GetSheet(difficulty)!,
+			new RhythmGameLoadParameters().Set("Autoplay", autoplay));
+		return (RhythmGameLevel)EngineCore.Level!;
+	}
+
+	private static void PlayUntil(RhythmGameLevel level, double time)
+	{
+		while (level.Component<Conductor>().Time < time)
+			level.Frame(default, 0.05);
+	}
+
+	[Fact]
+	public void ChartEventsTriggerTheScreenEffects()
+	{
+		RhythmGameLevel level = Open("beta_bloom", 1, autoplay: true);
+		ScreenEffectsComponent effects = level.Component<ScreenEffectsComponent>();
+		// Sepia at 0.25 s eases in over 0.4 s; mosaic replaces it at 1 s.
+		PlayUntil(level, 0.8);
+		Assert.Equal((1d, 0d), (effects.Get<SepiaScreenEffect>().Value, effects.Get<MosaicScreenEffect>().Value));
+		PlayUntil(level, 1.2);
+		Assert.Equal(1d, effects.Get<MosaicScreenEffect>().Value);
+		Assert.True(effects.Get<SepiaScreenEffect>().Value < 1);
+		PlayUntil(level, 1.6);
+		Assert.Equal((0d, 1d), (effects.Get<MosaicScreenEffect>().Target, effects.Get<ChromaticAberrationScreenEffect>().Target));
+	}
+
+	[Fact]
+	public void TouhouChartPlaysInTheTouhouMode()
+	{
+		RhythmGameLevel level = Open("alpha_dawn", 5, autoplay: false);
+		Assert.Equal(MuseDash1TouhouGamemode.UUID, level.GetGamemode().GetUniqueID().ToString());
+		Assert.IsType<MuseDash1TouhouChartComponent>(level.Component<MuseDash1ChartComponent>());
+		Assert.All(level.Entities.OfType<DashEnemy>().Where(e => e.Type == MuseDash1EntityType.SINGLE),
+			e => Assert.Equal(EntityInteractivity.Avoid, e.Interactivity));
+	}
+}
