@@ -6,10 +6,13 @@
 using CloneDash;
 using CloneDash.Common.Compatibility.Valve;
 using CloneDash.Common.Game;
+using CloneDash.Common.Gamemodes.MuseDash;
 using CloneDash.Common.Gamemodes.MuseDash.V1;
 using CloneDash.Compatibility.MuseDash;
 using CloneDash.Game;
+using CloneDash.Game.Entities;
 using CloneDash.MD1_Compat.Game.Events;
+using CloneDash.Scenes;
 using Nucleus;
 using Nucleus.Commands;
 
@@ -55,5 +58,34 @@ public class SceneEffectsTests
 		Assert.IsType<MuseDash1TouhouChartComponent>(level.Component<MuseDash1ChartComponent>());
 		Assert.All(level.Entities.OfType<DashEnemy>().Where(e => e.Type == MuseDash1EntityType.SINGLE),
 			e => Assert.Equal(EntityInteractivity.Avoid, e.Interactivity));
+	}
+
+	[Fact]
+	public void StruckEnemiesPlayTheScenesHitSound()
+	{
+		RhythmGameLevel level = Open("beta_bloom", 1, autoplay: true);
+		StringWriter output = new();
+		TextWriter old = Console.Out;
+		Console.SetOut(output);
+		ConsoleSystem.Exec("gameevents_debug 1");
+		try { PlayUntil(level, 0.7); }
+		finally { Console.SetOut(old); ConsoleSystem.Exec("gameevents_debug 0"); }
+		// The enemy at 0.5 s is struck alone.
+		Assert.Contains("Scene sound Hit: hitsound_000", output.ToString());
+		Assert.DoesNotContain("(no clip)", output.ToString());
+	}
+
+	[Fact]
+	public void TheScenesHitAndPressEffectsComeFromTheInstall()
+	{
+		RhythmGameLevel level = Open("beta_bloom", 1, autoplay: true);
+		IMuseDash1SceneInstance scene = level.Component<MuseDash1ScenesComponent>().GetActiveScene()!;
+		MuseDash1ParticleEffect hit = scene.GetEnemyHitEffect(EntityVariant.Delayed, PathwayLayout.MuseDashBottom)!;
+		Assert.Equal(-3.88f, hit.Transform.M41);
+		Assert.NotNull(scene.GetPressEffect(PathwayLayout.MuseDashBottom, false));
+		Assert.Null(scene.GetPressEffect(PathwayLayout.MuseDashBottom, true));
+		// The enemy the boss throws at 2.75 s, whose strike plays that effect, is struck.
+		PlayUntil(level, 2.8);
+		Assert.Contains(level.Entities.OfType<DashEnemy>(), e => e.Type == MuseDash1EntityType.EnemyAttack && e.Dead);
 	}
 }

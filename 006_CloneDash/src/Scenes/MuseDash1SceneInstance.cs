@@ -148,11 +148,15 @@ public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, Path
 			renderer.Render(this);
 	}
 
-	/// <summary>Plays the scene's clip for a sound; a sound the install has no clip for stays silent.</summary>
+	/// <summary>
+	/// Plays the scene's clip for a sound; a sound the install has no clip for stays silent. A hit
+	/// plays the hit sound of the number of enemies struck at once (hitsound_000 for one).
+	/// </summary>
 	public void PlaySound(SceneSound sound, int hits = 0)
 	{
 		string? name = sound switch
 		{
+			SceneSound.Hit => Sounds.HitSounds[Math.Clamp(hits, 1, 16) - 1],
 			SceneSound.BeatmapStart => Sounds.Begin,
 			SceneSound.Fever => Sounds.Fever,
 			SceneSound.Unpause => Sounds.Unpause,
@@ -160,7 +164,10 @@ public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, Path
 			SceneSound.GetHpBonus => Sounds.Hp,
 			_ => Sounds.Score,
 		};
-		if (Clip(name) is IAudioClip clip)
+		IAudioClip? clip = Clip(name);
+		if (GameEventManager.gameevents_debug.GetBool())
+			Logs.Info($"Scene sound {sound}: {name ?? "none"}{(clip == null ? " (no clip)" : "")}");
+		if (clip != null)
 			CommonDependencies.audiosystem.PlaySound(clip);
 	}
 

@@ -171,10 +171,14 @@ public class MuseDash1ScenesComponent : IRhythmGameComponent
     {
         // Chart scenes are only preloaded when no scene mod is active; initialization then runs on
         // every registered scene either way.
+        int prepared = scenes.Count;
         if (SceneMod.Instance.GetActive() is null)
             foreach (var scene in data.SceneChanges)
                 AddOrGetScene(SceneMod.Instance.GetDescriptorByUID(scene.SceneUID));
 
+        // The scenes added here come after Prepare, so they are prepared now.
+        for (int i = prepared; i < scenes.Count; i++)
+            scenes[i].Prepare(data);
         foreach (var instance in GetAllScenes())
             instance.Initialize();
     }

@@ -11,4 +11,6 @@ public enum SceneSound
 	FullCombo,
 	GetHpBonus,
 	GetScoreBonus,
+	/// <summary>Enemies struck: the scene's hit sound of their number.</summary>
+	Hit,
 }
