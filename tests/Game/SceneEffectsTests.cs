@@ -9,6 +9,7 @@ using CloneDash.Common.Game;
 using CloneDash.Common.Gamemodes.MuseDash;
 using CloneDash.Common.Gamemodes.MuseDash.V1;
 using CloneDash.Compatibility.MuseDash;
+using CloneDash.Compatibility.Unity;
 using CloneDash.Game;
 using CloneDash.Game.Entities;
 using CloneDash.MD1_Compat.Game.Events;
@@ -87,5 +88,20 @@ public class SceneEffectsTests
 		// The enemy the boss throws at 2.75 s, whose strike plays that effect, is struck.
 		PlayUntil(level, 2.8);
 		Assert.Contains(level.Entities.OfType<DashEnemy>(), e => e.Type == MuseDash1EntityType.EnemyAttack && e.Dead);
+	}
+
+	[Fact]
+	public void TheEqualizerFollowsTheMusic()
+	{
+		RhythmGameLevel level = Open("alpha_dawn", 1, autoplay: true);
+		MuseDash1AudioVisualizationComponent visualization = level.Component<MuseDash1AudioVisualizationComponent>();
+		SceneObject bar = ((MuseDash1SceneInstance)level.Component<MuseDash1ScenesComponent>().GetActiveScene()!).Root!.Transform.Children
+			.First(c => c.Object.Name == "eq_bar").Object;
+		Assert.Equal((0f, 0.5f), (visualization.BandBuffer.ToArray().Max(), bar.GetComponent<SceneSpriteRenderer>()!.VerticalClip));
+		PlayUntil(level, 1);
+		Assert.True(visualization.BandBuffer.ToArray().Max() > 0);
+		// scene_01's bar is clipped to its band's share of the last band, which the stand-in beeps
+		// leave silent.
+		Assert.Equal(MuseDash1GCClip.MIN_SIZE, bar.GetComponent<SceneSpriteRenderer>()!.VerticalClip);
 	}
 }

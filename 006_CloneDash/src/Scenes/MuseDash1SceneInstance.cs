@@ -120,7 +120,10 @@ public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, Path
 			root.Active = false;
 	}
 
-	/// <summary>Advances the scene by the level's frame time; scrolling goes at scrollSpeed times its own speed.</summary>
+	/// <summary>
+	/// Advances the scene by the level's frame time; scrolling goes at scrollSpeed times its own
+	/// speed, and equalizer bars follow the level's audio visualisation.
+	/// </summary>
 	public void Think(double scrollSpeed) => Update((float)(EngineCore.Level?.CurtimeDelta ?? 0), (float)scrollSpeed);
 
 	public void Update(float dt, float scrollSpeed)
@@ -136,6 +139,9 @@ public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, Path
 						break;
 					case MuseDash1BossActionEffect effect:
 						effect.Update(dt);
+						break;
+					case MuseDash1GCClip clip when level?.Component<MuseDash1AudioVisualizationComponent>() is { } visualization:
+						clip.Update(dt, visualization.BandBuffer, visualization.Visualizing);
 						break;
 				}
 		foreach (SceneObject obj in allObjects)

@@ -2,7 +2,8 @@
  * Stand-in for the engine: plays audio clips through Raylib music streams once the engine has
  * opened the audio device. Without a device (headless runs, tests) a playback is a clock: its
  * playhead moves by the current level's frame time times its pitch at each update, so timing
- * behaves the same either way.
+ * behaves the same either way. A processor attached to a playback of WAV data is handed the clip's
+ * decoded samples (interleaved stereo) as the playhead passes them, with or without a device.
  */
 using Nucleus.Common.Audio;
 using Raylib_cs;
@@ -22,7 +23,16 @@ public class RaylibAudioSystem : IAudioSystem
 		public bool Playing;
 		public bool Paused;
 		public bool Complete;
+		public Action<Span<float>, object?>? Processor;
+		public object? ProcessorState;
+		public float[] Samples = [];
+		public int SampleRate;
+		/// <summary>Where the processor was last fed up to, in seconds.</summary>
+		public double Fed;
 	}
+
+	/// <summary>The most samples fed at once: after a jump only the stretch before the playhead is.</summary>
+	private const int MAX_FED = 8192;
 
 	private readonly Dictionary<int, Playback> playbacks = [];
 	private int nextID = 1;
@@ -133,8 +143,21 @@ public class RaylibAudioSystem : IAudioSystem
 				}
 			}
 		}
+		Feed(playback);
 		if (playback.Complete && !playback.Settings.DoNotAutoDestroy)
 			DestroyPlayback(ref handle);
+	}
+
+	/// <summary>Hands an attached processor the samples from where it was last fed up to the playhead.</summary>
+	private static void Feed(Playback playback)
+	{
+		if (playback.Processor is not { } processor)
+			return;
+		int from = (int)(playback.Fed * playback.SampleRate) * 2, to = Math.Min((int)(playback.Playhead * playback.SampleRate) * 2, playback.Samples.Length);
+		playback.Fed = playback.Playhead;
+		from = Math.Max(from, to - MAX_FED);
+		if (to > from)
+			processor(playback.Samples.AsSpan(from, to - from), playback.ProcessorState);
 	}
 
 	/// <summary>Updates the playbacks that their owners don't update themselves; once a frame.</summary>
@@ -198,9 +221,47 @@ public class RaylibAudioSystem : IAudioSystem
 		return 0;
 	}
 
-	/// <summary>
-	/// Raylib hands no per-stream samples to managed code here, so no processor is attached and
-	/// callers go on without one.
-	/// </summary>
-	public bool AttachProcessor(ref AudioPlaybackHandle handle, Action<Span<float>, object?> processor, object? state) => false;
+	/// <summary>Attaches a processor to a playback of PCM or float WAV data; false for others.</summary>
+	public bool AttachProcessor(ref AudioPlaybackHandle handle, Action<Span<float>, object?> processor, object? state)
+	{
+		if (Get(ref handle) is not { } playback || DecodeWav(playback.Clip.Data.Span, out int rate) is not { } samples)
+			return false;
+		(playback.Processor, playback.ProcessorState, playback.Samples, playback.SampleRate, playback.Fed) = (processor, state, samples, rate, playback.Playhead);
+		return true;
+	}
+
+	/// <summary>The samples of RIFF/WAVE data (8, 16 or 32-bit PCM, or 32-bit float) as interleaved stereo in -1..1; null for other data.</summary>
+	private static float[]? DecodeWav(ReadOnlySpan<byte> wav, out int rate)
+	{
+		rate = 0;
+		if (wav.Length < 12 || !wav[..4].SequenceEqual("RIFF"u8) || !wav[8..12].SequenceEqual("WAVE"u8))
+			return null;
+		int format = 0, channels = 0, bits = 0;
+		for (int at = 12; at + 8 <= wav.Length;)
+		{
+			ReadOnlySpan<byte> id = wav.Slice(at, 4);
+			int size = BitConverter.ToInt32(wav.Slice(at + 4, 4));
+			if (id.SequenceEqual("fmt "u8))
+				(format, channels, rate, bits) = (BitConverter.ToInt16(wav.Slice(at + 8, 2)), BitConverter.ToInt16(wav.Slice(at + 10, 2)),
+					BitConverter.ToInt32(wav.Slice(at + 12, 4)), BitConverter.ToInt16(wav.Slice(at + 22, 2)));
+			else if (id.SequenceEqual("data"u8) && channels > 0 && (format == 1 && bits is 8 or 16 or 32 || format == 3 && bits == 32))
+			{
+				ReadOnlySpan<byte> data = wav.Slice(at + 8, Math.Min(size, wav.Length - at - 8));
+				int width = bits / 8, frames = data.Length / (width * channels);
+				float[] samples = new float[frames * 2];
+				for (int i = 0; i < samples.Length; i++)
+				{
+					// A mono frame gives both sides its one sample.
+					ReadOnlySpan<byte> b = data.Slice((i / 2 * channels + Math.Min(i % 2, channels - 1)) * width, width);
+					samples[i] = format == 3 ? BitConverter.ToSingle(b)
+						: bits == 8 ? (b[0] - 128) / 128f
+						: bits == 16 ? BitConverter.ToInt16(b) / 32768f
+						: BitConverter.ToInt32(b) / 2147483648f;
+				}
+				return samples;
+			}
+			at += 8 + size + (size & 1);
+		}
+		return null;
+	}
 }
