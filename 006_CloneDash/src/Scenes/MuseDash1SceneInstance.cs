@@ -120,7 +120,10 @@ public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, Path
 			root.Active = false;
 	}
 
-	/// <summary>Advances the scene by the level's frame time; scrolling goes at scrollSpeed times its own speed.</summary>
+	/// <summary>
+	/// Advances the scene by the level's frame time; scrolling goes at scrollSpeed times its own
+	/// speed, and equalizer bars follow the level's audio visualisation.
+	/// </summary>
 	public void Think(double scrollSpeed) => Update((float)(EngineCore.Level?.CurtimeDelta ?? 0), (float)scrollSpeed);
 
 	public void Update(float dt, float scrollSpeed)
@@ -137,6 +140,9 @@ public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, Path
 					case MuseDash1BossActionEffect effect:
 						effect.Update(dt);
 						break;
+					case MuseDash1GCClip clip when level?.Component<MuseDash1AudioVisualizationComponent>() is { } visualization:
+						clip.Update(dt, visualization.BandBuffer, visualization.Visualizing);
+						break;
 				}
 		foreach (SceneObject obj in allObjects)
 			obj.GetComponent<MuseDash1OffsetGroup>()?.Update();
@@ -148,11 +154,15 @@ public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, Path
 			renderer.Render(this);
 	}
 
-	/// <summary>Plays the scene's clip for a sound; a sound the install has no clip for stays silent.</summary>
+	/// <summary>
+	/// Plays the scene's clip for a sound; a sound the install has no clip for stays silent. A hit
+	/// plays the hit sound of the number of enemies struck at once (hitsound_000 for one).
+	/// </summary>
 	public void PlaySound(SceneSound sound, int hits = 0)
 	{
 		string? name = sound switch
 		{
+			SceneSound.Hit => Sounds.HitSounds[Math.Clamp(hits, 1, 16) - 1],
 			SceneSound.BeatmapStart => Sounds.Begin,
 			SceneSound.Fever => Sounds.Fever,
 			SceneSound.Unpause => Sounds.Unpause,
@@ -160,7 +170,10 @@ public partial class MuseDash1SceneInstance(MuseDash1SceneDescriptor scene, Path
 			SceneSound.GetHpBonus => Sounds.Hp,
 			_ => Sounds.Score,
 		};
-		if (Clip(name) is IAudioClip clip)
+		IAudioClip? clip = Clip(name);
+		if (GameEventManager.gameevents_debug.GetBool())
+			Logs.Info($"Scene sound {sound}: {name ?? "none"}{(clip == null ? " (no clip)" : "")}");
+		if (clip != null)
 			CommonDependencies.audiosystem.PlaySound(clip);
 	}
 

@@ -12,4 +12,6 @@ public enum SceneSound
 	Skill = FullCombo,
 	GetHpBonus,
 	GetScoreBonus,
+	/// <summary>Enemies struck: the scene's hit sound of their number.</summary>
+	Hit,
 }
