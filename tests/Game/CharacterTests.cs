@@ -57,7 +57,7 @@ public class CharacterTests
 		egg.ApplyQuirks(ref quirks);
 		Assert.True(quirks.NeonEgg);
 		Assert.False(egg.SilencesCharacter());
-		Assert.Equal("#elfin_egg_Skill", egg.GetPerk().ToString());
+		Assert.Equal("None.", egg.GetPerk().ToString());
 
 		ConsoleSystem.Exec("elfin elfin/musedash1/elfin_robot");
 		quirks = default;

@@ -1,6 +1,7 @@
 /*
  * The settings panel: one row per archived ConVar (the settings kept between runs), with its
- * value. A setting that holds 0 or 1 toggles when its value is clicked.
+ * value in a text box. Enter sets the ConVar to the typed value (a ranged ConVar clamps a number
+ * and refuses other text), and the box shows the value it then holds.
  */
 using Nucleus.Commands;
 using Nucleus.UI;
@@ -17,11 +18,10 @@ public class SettingsEditor : Panel
 				continue;
 			Panel row = new(this) { Dock = Dock.Top, Size = new(0, 32), BorderSize = 0 };
 			new Label(row) { Dock = Dock.Left, Size = new(260, 0), Text = convar.Name, DockMargin = Nucleus.Types.RectangleF.TLRB(0, 8, 0, 0) };
-			Button value = new(row) { Dock = Dock.Fill, Text = convar.GetString().ToString() };
-			value.OnButtonClick += (_, _) => {
-				if (convar.GetString() is "0" or "1")
-					convar.SetValue(convar.GetBool() ? 0 : 1);
-				value.Text = convar.GetString().ToString();
+			Textbox value = new(row) { Dock = Dock.Fill, Text = convar.GetString().ToString() };
+			value.OnUserPressedEnter += (box, _, typed) => {
+				convar.SetValue(typed);
+				box.Text = convar.GetString().ToString();
 			};
 		}
 	}

@@ -1,9 +1,9 @@
 /*
- * Wraps one ElfinConfigData entry and answers the game's elfin queries from it. Text comes
- * straight from the config, the thumbnail is looked up among streaming assets, and models and
- * scales are delegated to MuseDash1CharacterDescriptor by the Prefab (battle) or MainShow (menu)
- * object name. It also builds the menu and battle runtime objects and adjusts gameplay quirks,
- * including a rule for one elfin paired with one character.
+ * Wraps one ElfinConfigData entry and answers the game's elfin queries from it. Text is the
+ * config's localisation key looked up in the current language, the thumbnail is looked up among
+ * streaming assets, and models and scales are delegated to MuseDash1CharacterDescriptor by the
+ * Prefab (battle) or MainShow (menu) object name. It also builds the menu and battle runtime
+ * objects and adjusts gameplay quirks, including a rule for one elfin paired with one character.
  */
 using CloneDash.Characters;
 using CloneDash.Common;
@@ -14,6 +14,7 @@ using CloneDash.Common.Gamemodes.MuseDash.V1;
 using CloneDash.Compatibility.MuseDash;
 using CloneDash.Compatibility.Unity;
 using Nucleus;
+using Nucleus.Common;
 using Nucleus.Common.Graphics;
 using Nucleus.Engine;
 using Nucleus.Models.Runtime;
@@ -41,16 +42,16 @@ namespace CloneDash.Elfins {
         internal readonly ElfinConfigData ConfigData;
 
         public override string GetName()
-            => ConfigData.Name;
+            => CommonDependencies.localize.Find(ConfigData.Name);
 
         public ReadOnlySpan<char> GetElfinName()
-            => ConfigData.Name.AsSpan();
+            => CommonDependencies.localize.Find(ConfigData.Name);
 
         public ReadOnlySpan<char> GetDescription()
-            => ConfigData.Description.AsSpan();
+            => CommonDependencies.localize.Find(ConfigData.Description);
 
         public ReadOnlySpan<char> GetPerk()
-            => ConfigData.Skill.AsSpan();
+            => CommonDependencies.localize.Find(ConfigData.Skill);
 
         /// <summary>
         /// Returns null when no Texture2D carries the config's Thumb name; otherwise converts it

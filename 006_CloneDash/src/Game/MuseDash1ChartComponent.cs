@@ -161,7 +161,7 @@ public class MuseDash1ChartComponent : IRhythmGameComponent, IRhythmGameThinker 
   public virtual DashEnemy? LoadEntity(MD1_SongChartEntity ChartEntity) {
     Interlude.Spin(null, "Loading entities...");
     // An unknown entity type is logged and skipped, and the caller gets null.
-    if (!DashEnemy.TryCreateFromType(this, level, ChartEntity.Type, out var dashEnemy)) {
+    if (!DashEnemy.TryCreateFromType(this, level, ChartEntity.Type, out var dashEnemy, ChartEntity.DoubleHit)) {
       Console.WriteLine("No load entity handler for type " + ChartEntity.Type);
       return null;
     }
@@ -325,6 +325,8 @@ public class MuseDash1ChartComponent : IRhythmGameComponent, IRhythmGameThinker 
           // directions.
           if (IsAirSide(note) == IsAirSide(other)) continue; // also skips self and clones
           note.SameTimeNotes.Add(other);
+          if (note is DoubleHitEnemy double_ && other is DoubleHitEnemy partner)
+            double_.Partner = partner;
         }
     }
   }

@@ -173,6 +173,11 @@ public partial class MuseDash1JudgeComponent : IRhythmGameThinker {
 
             var time = entity.GetJudgementTimeUntilHit();
 
+            // Autoplay presses a due note at its own hit time, however long the frame was.
+            if (time < 0 && (autoPlayer ??= level.Component<AutoPlayer>()).Enabled) {
+                time = 0;
+            }
+
             var earlyGreat = -entity.PreGreatRange;
             var lateGreat = entity.PostGreatRange;
 

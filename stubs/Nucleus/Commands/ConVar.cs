@@ -1,7 +1,8 @@
 /*
  * Stand-in for the engine: a console variable. Typing its name prints the value; typing its name
- * and a value sets it. A numeric value is clamped to the optional range, and every change runs the
- * change callback and the OnChange event with the old value.
+ * and a value sets it. A numeric value is clamped to the optional range (where text that is no
+ * number is refused), and every change runs the change callback and the OnChange event with the
+ * old value.
  */
 using System.Globalization;
 using Nucleus.Common.Commands;
@@ -42,8 +43,11 @@ public class ConVar : ConCommandBase
 		double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d
 		: bool.TryParse(text, out bool b) ? (b ? 1 : 0) : 0;
 
-	private void Store(string text)
+	/// <summary>A ConVar with a range holds a number: text that isn't one is refused.</summary>
+	private bool Store(string text)
 	{
+		if ((min.HasValue || max.HasValue) && !double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _) && !bool.TryParse(text, out _))
+			return false;
 		double parsed = Parse(text);
 		if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _) && (min.HasValue && parsed < min || max.HasValue && parsed > max))
 		{
@@ -52,6 +56,7 @@ public class ConVar : ConCommandBase
 		}
 		value = text;
 		number = parsed;
+		return true;
 	}
 
 	public ReadOnlySpan<char> GetString() => value;
@@ -64,7 +69,11 @@ public class ConVar : ConCommandBase
 	{
 		string oldValue = value;
 		double oldNumber = number;
-		Store(text);
+		if (!Store(text))
+		{
+			Logs.Print($"{Name}: \"{text}\" is not a number");
+			return;
+		}
 		if (oldValue == value)
 			return;
 		OnChange?.Invoke(this, oldValue, oldNumber);

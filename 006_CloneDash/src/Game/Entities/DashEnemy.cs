@@ -55,10 +55,13 @@ public partial class DashEnemy : RhythmNote, ITimeBasedChunkedEntry, IValidatabl
 
 	public double GetVisualHitTime() => HitTime + InputSettings.VisualOffset;
 
-	public static bool TryCreateFromType(MuseDash1ChartComponent chart, RhythmGameLevel level, MuseDash1EntityType type, out DashEnemy enemy)
+	/// <summary>doubleHit: the chart pairs this enemy with one on the other lane at the same time.</summary>
+	public static bool TryCreateFromType(MuseDash1ChartComponent chart, RhythmGameLevel level, MuseDash1EntityType type, out DashEnemy enemy, bool doubleHit = false)
 	{
 		DashEnemyComponents components = level.Component<DashEnemyComponents>();
 		DashEnemy? created = type switch {
+			MuseDash1EntityType.SINGLE or MuseDash1EntityType.NOTE or MuseDash1EntityType.EnemyAttack when doubleHit
+				=> new DoubleHitEnemy(components, type),
 			MuseDash1EntityType.SINGLE or MuseDash1EntityType.NOTE or MuseDash1EntityType.EnemyAttack or MuseDash1EntityType.Triple
 				=> new DashEnemy(components, type),
 			MuseDash1EntityType.Ground => new DashEnemy(components, type) { Interactivity = EntityInteractivity.Avoid },

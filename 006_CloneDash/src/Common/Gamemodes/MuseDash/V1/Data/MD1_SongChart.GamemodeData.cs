@@ -74,8 +74,14 @@ public partial class MD1_SongChart : ISongChart
 					break;
 			}
 		}
+		// Enemies hit once that meet one on the other lane at the same time make a double.
+		foreach (MD1_SongChartEntity entity in result.Entities)
+			entity.DoubleHit = IsHitOnce(entity) && result.Entities.Any(other => IsHitOnce(other) && other.HitTime == entity.HitTime && other.Pathway != entity.Pathway);
 		return result;
 	}
+
+	private static bool IsHitOnce(MD1_SongChartEntity entity)
+		=> entity.Type is MuseDash1EntityType.SINGLE or MuseDash1EntityType.NOTE or MuseDash1EntityType.EnemyAttack;
 
 	private static MuseDash1EntityType? GetEntityType(NoteType type) => type switch
 	{

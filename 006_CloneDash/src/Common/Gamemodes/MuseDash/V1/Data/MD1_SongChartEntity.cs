@@ -28,6 +28,8 @@ public class MD1_SongChartEntity
 
 	public int Fever, Damage, Score, Health;
 	public bool RelatedToBoss;
+	/// <summary>One of a same-time pair of enemies on both lanes, hit together.</summary>
+	public bool DoubleHit;
 	public string BossAction = "";
 	public string DebuggingInfo = "";
 }
