@@ -59,7 +59,6 @@ public sealed class Engine : IEngineAPI, IServiceProvider, IDisposable
 		Raylib.SetConfigFlags(ConfigFlags.ResizableWindow);
 		Raylib.InitWindow(1600, 900, startupInfo.AppName);
 		Raylib.SetExitKey(KeyboardKey.Null);
-		Raylib.SetTargetFPS(60);
 		EngineCore.WindowOpen = true;
 		Raylib.InitAudioDevice();
 		RaylibAudioSystem.DeviceOpen = Raylib.IsAudioDeviceReady();
@@ -71,6 +70,7 @@ public sealed class Engine : IEngineAPI, IServiceProvider, IDisposable
 
 		while (!Raylib.WindowShouldClose())
 		{
+			double frameStart = Raylib.GetTime();
 			MainThread.RunQueued();
 			ConsoleSystem.RunQueued();
 			(CommonDependencies.audiosystem as RaylibAudioSystem)?.UpdateAutomatic();
@@ -84,10 +84,19 @@ public sealed class Engine : IEngineAPI, IServiceProvider, IDisposable
 			if (PanicSystem.Interrupting is { } interrupt)
 			{
 				interrupt();
-				if (Raylib.GetKeyPressed() != 0)
+				if (frameState.Keyboard.Pressed.Count != 0)
 					PanicSystem.Dismiss();
 			}
 			Raylib.EndDrawing();
+			RaylibInput.Collect();
+			// The rest of the 60 Hz frame is waited out polling input every millisecond, so presses
+			// and clicks between two frames reach the next one.
+			while (Raylib.GetTime() - frameStart < 1.0 / 60)
+			{
+				Thread.Sleep(1);
+				Raylib.PollInputEvents();
+				RaylibInput.Collect();
+			}
 		}
 
 		EngineCore.Level?.OnUnload();
