@@ -21,10 +21,12 @@ internal static class RaylibInput
 	private static HashSet<ButtonCode> pressedKeys = [], pressedButtons = [];
 	private static List<char> typed = [];
 	private static Vector2F scroll, lastMousePos;
+	private static bool? rawClicks;
 
 	/// <summary>
 	/// Takes in what the last input poll brought. Raylib queues key presses, so a tap that is down
-	/// and up within one poll still counts; a click counts when a poll finds its button newly down.
+	/// and up within one poll still counts; so do the raw clicks of X11 over the window. Without
+	/// them a click counts when a poll finds its button newly down.
 	/// </summary>
 	public static void Collect()
 	{
@@ -32,8 +34,14 @@ internal static class RaylibInput
 			if (knownKeys.Contains((ButtonCode)key)) pressedKeys.Add((ButtonCode)key);
 		for (int c = Raylib.GetCharPressed(); c != 0; c = Raylib.GetCharPressed())
 			typed.Add((char)c);
-		foreach (var (code, button) in buttons)
-			if (Raylib.IsMouseButtonPressed(button)) pressedButtons.Add(code);
+		if (rawClicks ??= X11RawClicks.Open())
+		{
+			foreach (ButtonCode code in X11RawClicks.Read())
+				if (code != ButtonCode.None && Raylib.IsCursorOnScreen()) pressedButtons.Add(code);
+		}
+		else
+			foreach (var (code, button) in buttons)
+				if (Raylib.IsMouseButtonPressed(button)) pressedButtons.Add(code);
 		scroll += (Vector2F)Raylib.GetMouseWheelMoveV();
 	}
 
