@@ -13,8 +13,8 @@ public interface IInterludeProvider : ICloneDashModProvider<IInterludeDescriptor
 
 public interface IInterludeDescriptor : ICloneDashModDescriptor
 {
-    /// <summary>The interlude's art as a CPU image, or null where it has none.</summary>
-    public Image? LoadImage();
+	/// <summary>The interlude's art as a CPU image, or null where it has none.</summary>
+	public Image? LoadImage();
 
-    public ITexture CreateTexture(Image image);
+	public ITexture CreateTexture(Image image);
 }

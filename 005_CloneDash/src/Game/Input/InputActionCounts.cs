@@ -8,5 +8,5 @@ namespace CloneDash.Game.Input;
 [InlineArray(InputState.ACTION_SLOTS)]
 public struct InputActionCounts
 {
-	private int count;
+    private int count;
 }

@@ -5,11 +5,11 @@ namespace CloneDash.Game.Statistics;
 
 public enum StatisticsGrade
 {
-	SSS,
-	SS,
-	S,
-	A,
-	B,
-	C,
-	D,
+    SSS,
+    SS,
+    S,
+    A,
+    B,
+    C,
+    D,
 }

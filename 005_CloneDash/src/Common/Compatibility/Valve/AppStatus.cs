@@ -5,7 +5,7 @@ namespace CloneDash.Common.Compatibility.Valve;
 
 public enum AppStatus
 {
-	OK,
-	SteamNotInstalled,
-	AppNotInstalled,
+    OK,
+    SteamNotInstalled,
+    AppNotInstalled,
 }

@@ -8,12 +8,12 @@ namespace CloneDash.Common.Gamemodes.MuseDash.V1;
 
 public interface IMuseDash1CharacterIndividual
 {
-	/// <summary>How high the figure's animation has lifted it (0 ground, 1 lane), or null when it doesn't say.</summary>
-	float? GetAnimatedHeight();
-	double GetAnimationDuration();
-	double GetTimeToAnimationEnd();
-	bool IsInAir();
-	void PlayAnimation(CharacterAnimationType type);
-	void SetPos(Vector2F position);
-	void SetScale(Vector2F scale);
+    /// <summary>How high the figure's animation has lifted it (0 ground, 1 lane), or null when it doesn't say.</summary>
+    float? GetAnimatedHeight();
+    double GetAnimationDuration();
+    double GetTimeToAnimationEnd();
+    bool IsInAir();
+    void PlayAnimation(CharacterAnimationType type);
+    void SetPos(Vector2F position);
+    void SetScale(Vector2F scale);
 }
