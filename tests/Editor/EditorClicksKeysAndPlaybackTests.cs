@@ -24,6 +24,7 @@ public class EditorClicksKeysAndPlaybackTests
 	public EditorClicksKeysAndPlaybackTests()
 	{
 		EngineCore.RunStaticConstructors();
+		EditorTests.DefaultLayouts();
 		EngineCore.LoadLevel(editor);
 	}
 

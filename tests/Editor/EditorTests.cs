@@ -23,7 +23,15 @@ public class EditorTests
 	public EditorTests()
 	{
 		EngineCore.RunStaticConstructors();
+		DefaultLayouts();
 		EngineCore.LoadLevel(editor);
+	}
+
+	/// <summary>Each test's editor starts from the default layouts, not from one that another test stored.</summary>
+	internal static void DefaultLayouts()
+	{
+		foreach (string mode in new[] { "setup", "animate" })
+			Nucleus.Core.Host.SetDataStore<string?>("modeleditor_layout_" + mode, null);
 	}
 
 	private EditorBone NewBone(EditorBone parent)

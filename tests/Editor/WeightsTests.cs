@@ -16,6 +16,7 @@ public class WeightsTests
 	public WeightsTests()
 	{
 		EngineCore.RunStaticConstructors();
+		EditorTests.DefaultLayouts();
 		EngineCore.LoadLevel(editor);
 	}
 

@@ -454,8 +454,9 @@ public class MD1SceneUI(IMuseDash1SceneInstance scene, RhythmGameLevel game) : I
 		if (failureCharacter != null && assets.Canvas.Find(FAIL_CHARACTER) is { } point)
 			point.CustomRender = failureCharacter.Render;
 
-		// The barrages are the character's (by its place in the install's list), each line one.
-		int role = character is MuseDash1CharacterDescriptor md1 ? MuseDash1Compatibility.Characters.IndexOf(md1.ConfigData) : -1;
+		// The barrages are the character's (by its place in the install's list, found by its BGM, which
+		// names it even after the install is read again), each line one.
+		int role = character is MuseDash1CharacterDescriptor md1 ? MuseDash1Compatibility.Characters.FindIndex(c => c.BGM == md1.ConfigData.BGM) : -1;
 		string[] barrages = FailBarrageConfigData.GetBarrages(role);
 		List<CanvasNode> lines = assets.Behaviours.BarrageLines;
 		for (int i = 0; i < lines.Count; i++)
