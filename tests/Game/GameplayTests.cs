@@ -22,14 +22,7 @@ namespace Tests.Game;
 
 public class GameplayTests
 {
-	private static RhythmGameLevel Open(string song, int difficulty, bool autoplay)
-	{
-		Steam.steam_library.SetValue(ContentTests.Library);
-		ConsoleSystem.Exec("character character/musedash1/bad_girl");
-		LevelTransitions.LoadSongChart("", MuseDash1Compatibility.FindSong(song)!.GetSheet(difficulty)!,
-			new RhythmGameLoadParameters().Set("Autoplay", autoplay));
-		return (RhythmGameLevel)EngineCore.Level!;
-	}
+	private static RhythmGameLevel Open(string song, int difficulty, bool autoplay) => VictoryTests.Open(song, difficulty, autoplay);
 
 	private static FrameState Keys(params ButtonCode[] keys) => new() { Keyboard = new() { Down = [.. keys], Pressed = [.. keys] } };
 

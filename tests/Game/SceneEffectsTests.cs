@@ -21,14 +21,7 @@ namespace Tests.Game;
 
 public class SceneEffectsTests
 {
-	private static RhythmGameLevel Open(string song, int difficulty, bool autoplay)
-	{
-		Steam.steam_library.SetValue(ContentTests.Library);
-		ConsoleSystem.Exec("character character/musedash1/bad_girl");
-		LevelTransitions.LoadSongChart("", MuseDash1Compatibility.FindSong(song)!.GetSheet(difficulty)!,
-			new RhythmGameLoadParameters().Set("Autoplay", autoplay));
-		return (RhythmGameLevel)EngineCore.Level!;
-	}
+	private static RhythmGameLevel Open(string song, int difficulty, bool autoplay) => VictoryTests.Open(song, difficulty, autoplay);
 
 	private static void PlayUntil(RhythmGameLevel level, double time)
 	{

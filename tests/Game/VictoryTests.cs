@@ -23,7 +23,8 @@ public class VictoryTests
 {
 	private const string HIGH_SCORE = "PnlVictory_3D/TxtHighScore/TxtValue", NEW_BEST = "PnlVictory_3D/TxtScore/TxtValue/TxtNewBest";
 
-	private static RhythmGameLevel Open(string song, int difficulty, bool autoplay, string character = "bad_girl")
+	/// <summary>Opens a chart of the stand-in install as the game does, with a Muse Dash 1 character.</summary>
+	internal static RhythmGameLevel Open(string song, int difficulty, bool autoplay, string character = "bad_girl")
 	{
 		Steam.steam_library.SetValue(ContentTests.Library);
 		ConsoleSystem.Exec($"character character/musedash1/{character}");
