@@ -98,6 +98,72 @@ public class EditorFile
 		return slot;
 	}
 
+	/// <summary>Adds an attachment to a slot, named uniquely there, and shows it on the slot.</summary>
+	public EditorReturnResult<T> AddAttachment<T>(EditorSlot slot, T attachment) where T : EditorAttachment
+	{
+		attachment.Slot = slot;
+		attachment.Name = UniqueName(string.IsNullOrWhiteSpace(attachment.Name) ? attachment.SingleName : attachment.Name, n => slot.IsAttachmentNameTaken(n));
+		EditorAttachment? shown = slot.SetupActiveAttachment;
+		Record($"New {attachment.SingleName}",
+			() => { slot.Attachments.Add(attachment); slot.SetupActiveAttachment = slot.ActiveAttachment = attachment; },
+			() => { slot.Attachments.Remove(attachment); slot.SetupActiveAttachment = slot.ActiveAttachment = shown; ModelEditor.Active?.UnselectObject(attachment); });
+		return attachment;
+	}
+
+	/// <summary>A region showing a PNG image, kept by its full path.</summary>
+	public EditorReturnResult<EditorRegionAttachment> AddRegionAttachment(EditorSlot slot, string path)
+	{
+		if (!System.IO.File.Exists(path))
+			return new(null!, $"No image at '{path}'.");
+		return AddAttachment(slot, new EditorRegionAttachment { Name = System.IO.Path.GetFileNameWithoutExtension(path), Path = System.IO.Path.GetFullPath(path) });
+	}
+
+	/// <summary>A mesh showing an image, its outline traced around the image's opaque pixels, centred on the slot's bone.</summary>
+	public EditorReturnResult<EditorMeshAttachment> AddMeshAttachment(EditorSlot slot, string path)
+	{
+		if (!System.IO.File.Exists(path))
+			return new(null!, $"No image at '{path}'.");
+		var image = Nucleus.Common.Images.Image.LoadImage(path);
+		List<Vector2F>? outline;
+		try { outline = MeshTracer.Trace(image, 50, 50, 50, 10, 2, new Random(0)); }
+		finally { Nucleus.Common.Images.Image.UnloadImage(image); }
+		if (outline == null || outline.Count < 3)
+			return new(null!, $"The image '{path}' has nothing opaque to trace.");
+		EditorMeshAttachment mesh = new() { Name = System.IO.Path.GetFileNameWithoutExtension(path), Path = System.IO.Path.GetFullPath(path) };
+		foreach (Vector2F uv in outline)
+			mesh.ShapeEdges.Add(new EditorVertex { Attachment = mesh, X = (uv.X - 0.5f) * image.Width, Y = (uv.Y - 0.5f) * image.Height, U = uv.X, V = 1 - uv.Y });
+		return AddAttachment(slot, mesh);
+	}
+
+	/// <summary>An open path of two knots (handle, point, handle) across the slot's bone.</summary>
+	public EditorReturnResult<EditorPathAttachment> AddPathAttachment(EditorSlot slot)
+	{
+		EditorPathAttachment path = new() { Color = new(255, 150, 60) };
+		foreach (var (x, y) in new[] { (-150f, -50f), (-100f, 0f), (-50f, 50f), (50f, 50f), (100f, 0f), (150f, -50f) })
+			path.ShapeEdges.Add(new EditorVertex { Attachment = path, X = x, Y = y });
+		return AddAttachment(slot, path);
+	}
+
+	/// <summary>A square clipping polygon about the slot's bone, clipping up to the end of the draw order.</summary>
+	public EditorReturnResult<EditorClippingAttachment> AddClippingAttachment(EditorSlot slot)
+	{
+		EditorClippingAttachment clipping = new() { Color = new(210, 90, 255) };
+		foreach (var (x, y) in new[] { (-100f, -100f), (100f, -100f), (100f, 100f), (-100f, 100f) })
+			clipping.ShapeEdges.Add(new EditorVertex { Attachment = clipping, X = x, Y = y });
+		return AddAttachment(slot, clipping);
+	}
+
+	public EditorResult RemoveAttachment(EditorAttachment attachment)
+	{
+		EditorSlot slot = attachment.Slot;
+		int index = slot.Attachments.IndexOf(attachment);
+		EditorAttachment? shown = slot.SetupActiveAttachment;
+		Record("Delete attachment",
+			() => { slot.Attachments.Remove(attachment); if (shown == attachment) slot.SetupActiveAttachment = slot.ActiveAttachment = null; ModelEditor.Active?.UnselectObject(attachment); },
+			() => { slot.Attachments.Insert(index, attachment); slot.SetupActiveAttachment = slot.ActiveAttachment = shown; });
+		return EditorResult.OK;
+	}
+
 	public EditorReturnResult<EditorSkin> AddSkin(EditorModel model, string name)
 	{
 		if (model.Skins.Any(x => x.Name == name))
@@ -197,7 +263,7 @@ public class EditorFile
 		if (item.DeferTransformationsTo() is not { } target || !target.CanTranslate())
 			return;
 		Actions?.TrackTransform(target);
-		Vector2F local = target is EditorBone bone ? bone.ParentWorld.WorldToLocal(world) : world;
+		Vector2F local = target is EditorBone bone ? bone.ParentWorld.WorldToLocal(world) : target is EditorAttachment attachment ? attachment.Slot.Bone.WorldTransform.WorldToLocal(world) : world;
 		target.EditTranslationX(local.X);
 		target.EditTranslationY(local.Y);
 		NotifyTransformed(target);

@@ -27,6 +27,8 @@ public class EditorModel : IEditorType
 	/// <summary>The draw order an animation set, or null for the setup order.</summary>
 	[JsonIgnore] public List<EditorSlot>? AnimatedDrawOrder { get; set; }
 	[JsonIgnore] public List<EditorSlot> DrawOrder => AnimatedDrawOrder ?? Slots;
+	/// <summary>Clips the slots after a clipping attachment while the model is drawn.</summary>
+	[JsonIgnore] public EditorClipping Clipping { get; } = new();
 
 	[JsonIgnore] public bool Hovered { get; set; }
 	[JsonIgnore] public bool Selected { get; set; }

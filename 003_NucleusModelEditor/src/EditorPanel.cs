@@ -112,11 +112,19 @@ public class EditorPanel : View
 		return (p - (a + ab * t)).Length;
 	}
 
-	/// <summary>The bone under a screen point; the one drawn last wins.</summary>
+	/// <summary>The shown attachments in draw order, of the kinds shown (1 images, 2 others).</summary>
+	private IEnumerable<EditorAttachment> Attachments => ModelEditor.Active.File.Models.SelectMany(m => m.DrawOrder)
+		.Where(s => s.Bone.IsActive && !s.Hidden).Select(s => s.GetActiveAttachment()).OfType<EditorAttachment>().Where(a => !a.Hidden && ViewportOptions.Visible[Kind(a)]);
+	private static int Kind(EditorAttachment attachment) => attachment is EditorRegionAttachment or EditorMeshAttachment ? 1 : 2;
+
+	/// <summary>The bone or attachment under a screen point; the one drawn last wins, bones over attachments.</summary>
 	private IEditorType? HoverTest(Vector2F screen)
 	{
 		Operator? op = ModelEditor.Active.File.ActiveOperator;
 		IEditorType? found = null;
+		foreach (EditorAttachment attachment in Attachments)
+			if (attachment.HoverTest(ScreenToGrid(screen)) && (op != null ? op.HoverTest(attachment) : ViewportOptions.Selectable[Kind(attachment)] && tool.IsSelectable(attachment)))
+				found = attachment;
 		foreach (EditorBone bone in Bones)
 		{
 			Vector2F origin = GridToScreen(bone.GetWorldPosition());
@@ -127,11 +135,12 @@ public class EditorPanel : View
 		return found;
 	}
 
-	/// <summary>The bones whose origin lies in a screen box.</summary>
+	/// <summary>The bones and attachments whose origin lies in a screen box.</summary>
 	public IEnumerable<IEditorType> ItemsInBox(Vector2F start, Vector2F end)
 	{
 		RectangleF box = ScreenBox(start, end);
-		return [.. Bones.Where(b => box.ContainsPoint(GridToScreen(b.GetWorldPosition())) && tool.IsSelectable(b))];
+		return [.. Bones.Where(b => box.ContainsPoint(GridToScreen(b.GetWorldPosition())) && tool.IsSelectable(b)),
+			.. Attachments.Where(a => box.ContainsPoint(GridToScreen(a.GetWorldPosition())) && ViewportOptions.Selectable[Kind(a)] && tool.IsSelectable(a))];
 	}
 
 	protected override void OnThink()
@@ -234,6 +243,8 @@ public class EditorPanel : View
 		Graphics2D.DrawLine(0, origin.Y, width, origin.Y);
 		Graphics2D.DrawLine(origin.X, 0, origin.X, height);
 
+		RenderModels();
+
 		foreach (EditorBone bone in Bones)
 		{
 			Vector2F at = GridToScreen(bone.GetWorldPosition()), tip = GridToScreen(Tip(bone));
@@ -249,8 +260,6 @@ public class EditorPanel : View
 			if (bone.Selected || bone.Hovered || ViewportOptions.ShowNames[0])
 				Graphics2D.DrawText(at.X + 10, at.Y - 10, bone.Name, Font, 16, Anchor.BottomLeft);
 		}
-
-		RenderModels();
 
 		if (ModelEditor.Active.LastSelectedObject?.DeferTransformationsTo() is { } selected && press != Press.Box && ModelEditor.Active.File.ActiveOperator == null)
 			tool.GizmoRender(this, selected);
@@ -278,19 +287,27 @@ public class EditorPanel : View
 		Rlgl.PushMatrix();
 		Rlgl.Translatef(origin.X, origin.Y, 0);
 		Rlgl.Scalef(CameraZoom, -CameraZoom, 1);
+		Rlgl.DisableBackfaceCulling();
 		foreach (EditorModel model in ModelEditor.Active.File.Models)
 		{
 			foreach (EditorSlot slot in model.DrawOrder)
+			{
 				if (slot.Bone.IsActive && !slot.Hidden && slot.GetActiveAttachment() is { Hidden: false } attachment)
 				{
 					attachment.SetupWorldTransform();
 					attachment.Render();
 				}
+				model.Clipping.NextSlot(slot);
+			}
+			model.Clipping.End();
+			foreach (EditorAttachment attachment in Attachments.Where(a => a.GetModel() == model))
+				attachment.RenderOverlay();
 			foreach (EditorConstraint constraint in model.GetAllConstraints())
 				if (!constraint.Hidden)
 					constraint.RenderViewport();
 		}
 		Rlgl.DrawRenderBatchActive();
+		Rlgl.EnableBackfaceCulling();
 		Rlgl.PopMatrix();
 	}
 }

@@ -61,7 +61,27 @@ public class EditorSlot : IEditorType
 	}
 
 	public void BuildOperators(Panel buttons, PreUIDeterminations determinations)
-		=> PropertiesPanel.OperatorButton<UI.Operators.SetParentOperator>(buttons, "Set Parent", "models/setparent.png");
+	{
+		EditorFile file = ModelEditor.Active.File;
+		PropertiesPanel.NewMenu(buttons, [
+			new("Region...", () => ImageDialog("New Region", path => file.AddRegionAttachment(this, path))),
+			new("Mesh...", () => ImageDialog("New Mesh", path => file.AddMeshAttachment(this, path))),
+			new("Path", () => ModelEditor.Active.SelectObject(file.AddPathAttachment(this).ResultOrThrow)),
+			new("Clipping", () => ModelEditor.Active.SelectObject(file.AddClippingAttachment(this).ResultOrThrow)),
+		]);
+		PropertiesPanel.OperatorButton<UI.Operators.SetParentOperator>(buttons, "Set Parent", "models/setparent.png");
+	}
+
+	/// <summary>Asks for a PNG's path and makes an attachment of it; a failure says why and asks again.</summary>
+	private static void ImageDialog<T>(string title, Func<string, EditorReturnResult<T>> create) where T : EditorAttachment
+		=> EditorDialogs.TextInput(title, "Path of the PNG image.", "", true, path =>
+		{
+			var created = create(path.Trim());
+			if (created.Failed)
+				EditorDialogs.ConfirmAction(title, created.Reason, true, () => ImageDialog(title, create));
+			else
+				ModelEditor.Active.SelectObject(created.Result);
+		});
 
 	public void BuildProperties(Panel props, PreUIDeterminations determinations)
 	{

@@ -41,6 +41,9 @@ public abstract class EditorVertexAttachment : EditorAttachment
 	/// <summary>The colour a bone's weights are drawn in: hues spread by the bone's place in the list.</summary>
 	public Color WeightColor(EditorWeights weights) => new Color(230, 70, 70).Adjust(Weights.IndexOf(weights) * 137.5f % 360);
 
+	/// <summary>A vertex in the world as last placed: see <see cref="CalculateVertexWorldPosition"/>.</summary>
+	public Vector2F WorldOf(EditorVertex vertex) => CalculateVertexWorldPosition(WorldTransform, vertex);
+
 	/// <summary>Offsets an animation's deform keys add to unweighted vertices, and to weighted ones per bone.</summary>
 	[JsonIgnore] public Dictionary<EditorVertex, Vector2F>? CurrentDeform { get; set; }
 	[JsonIgnore] public Dictionary<(EditorVertex, EditorBone), Vector2F>? CurrentBoneDeform { get; set; }
@@ -79,6 +82,33 @@ public class EditorMeshAttachment : EditorVertexAttachment
 	public override string SingleName => "mesh";
 	public override string PluralName => "meshes";
 	public override IEnumerable<EditorVertex> GetVertices() => ShapeEdges.Concat(SteinerPoints);
+
+	public override void Render()
+	{
+		if (!ModelEditor.Active.Editor.ViewportOptions.Visible[1]) return;
+		SetupWorldTransform();
+		IList<EditorVertex> triangles = Triangles;
+		DrawTriangles(Path, [.. triangles.Select(WorldOf)], [.. triangles.Select(v => new Vector2F(v.U, v.V))]);
+	}
+
+	public override void RenderOverlay()
+	{
+		if (!Selected && !Hovered) return;
+		SetupWorldTransform();
+		Color color = Selected ? new(120, 190, 255) : Color.White;
+		IList<EditorVertex> triangles = Triangles;
+		for (int i = 0; i + 2 < triangles.Count; i += 3)
+			DrawOutline([WorldOf(triangles[i]), WorldOf(triangles[i + 1]), WorldOf(triangles[i + 2])], 1, color with { A = 90 });
+		DrawOutline([.. ShapeEdges.Select(WorldOf)], Selected ? 2 : 1, color);
+	}
+
+	public override bool HoverTest(Vector2F gridPos)
+	{
+		SetupWorldTransform();
+		return Inside([.. ShapeEdges.Select(WorldOf)], gridPos);
+	}
+
+	public override void BuildProperties(Panel props, PreUIDeterminations determinations) => BuildImageProperties(props, Path);
 }
 
 public class EditorVertex : IEditorType
@@ -154,4 +184,24 @@ public class EditorClippingAttachment : EditorVertexAttachment
 	public EditorSlot? EndSlot { get; set; }
 	public override string SingleName => "clipping";
 	public override string PluralName => "clippings";
+
+	public override void Render()
+	{
+		if (!ModelEditor.Active.Editor.ViewportOptions.Visible[2]) return;
+		SetupWorldTransform();
+		DrawOutline([.. ShapeEdges.Select(WorldOf)], Selected ? 2.5f : Hovered ? 2 : 1.5f, Selected ? new(120, 190, 255) : Color);
+	}
+
+	public override bool HoverTest(Vector2F gridPos)
+	{
+		SetupWorldTransform();
+		return Inside([.. ShapeEdges.Select(WorldOf)], gridPos);
+	}
+
+	public override void BuildProperties(Panel props, PreUIDeterminations determinations)
+	{
+		var end = PropertiesPanel.NewRow(props, "End slot");
+		PropertiesPanel.AddComboBox(end, EndSlot, GetModel().Slots, s => s?.Name ?? "(last)", s =>
+			ModelEditor.Active.File.SetProperty(this, "end slot", s, () => EndSlot, x => EndSlot = x));
+	}
 }

@@ -1,5 +1,5 @@
 /*
- * The outliner: each model's bone tree with the slots on each bone, its constraints and events,
+ * The outliner: each model's bone tree with the slots on each bone and their attachments, its constraints and events,
  * its skins and its animations (in their folders), as indented rows. A click selects the row's
  * object (ctrl adds it), or picks it for a running operator. Rebuilt when the file or its history
  * changes.
@@ -108,7 +108,13 @@ public class OutlinerPanel : Panel, IContainsOutlinerNodes
 		Add(bone);
 		depth++;
 		foreach (EditorSlot slot in bone.Slots)
+		{
 			Add(slot);
+			depth++;
+			foreach (EditorAttachment attachment in slot.Attachments)
+				Add(attachment, attachment == slot.SetupActiveAttachment ? attachment.Name + "  (shown)" : attachment.Name);
+			depth--;
+		}
 		foreach (EditorBone child in bone.Children)
 			AddBone(child);
 		depth--;

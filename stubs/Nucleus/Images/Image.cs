@@ -1,6 +1,7 @@
 /*
  * Stand-in for the engine: an image held in CPU memory (a Raylib image) before it is uploaded as a
- * texture. The default image is empty.
+ * texture. The default image is empty. PNG files are decoded in managed code (BigGustave), so an
+ * image can be read without a window or the native library.
  */
 namespace Nucleus.Common.Images;
 
@@ -10,11 +11,35 @@ public struct Image(Raylib_cs.Image handle)
 	public readonly int Width => Handle.Width;
 	public readonly int Height => Handle.Height;
 
+	/// <summary>Reads a PNG file as RGBA bytes; free it with <see cref="UnloadImage"/>.</summary>
+	public static unsafe Image LoadImage(string path)
+	{
+		BigGustave.Png png = BigGustave.Png.Open(File.ReadAllBytes(path));
+		byte* data = (byte*)System.Runtime.InteropServices.Marshal.AllocHGlobal(png.Width * png.Height * 4);
+		for (int y = 0; y < png.Height; y++)
+			for (int x = 0; x < png.Width; x++)
+			{
+				BigGustave.Pixel p = png.GetPixel(x, y);
+				byte* at = data + (y * png.Width + x) * 4;
+				(at[0], at[1], at[2], at[3]) = (p.R, p.G, p.B, p.A);
+			}
+		return new(new Raylib_cs.Image { Data = data, Width = png.Width, Height = png.Height, Mipmaps = 1, Format = Raylib_cs.PixelFormat.UncompressedR8G8B8A8 });
+	}
+
+	public static unsafe void UnloadImage(Image image) => System.Runtime.InteropServices.Marshal.FreeHGlobal((nint)image.Handle.Data);
+
 	/// <summary>The pixels as RGBA in 0..1, row by row; the caller frees them with Marshal.FreeHGlobal.</summary>
 	public static unsafe System.Numerics.Vector4* LoadImageDataNormalized(Image image)
 	{
 		int count = image.Width * image.Height;
 		var result = (System.Numerics.Vector4*)System.Runtime.InteropServices.Marshal.AllocHGlobal(count * sizeof(System.Numerics.Vector4));
+		if (image.Handle.Format == Raylib_cs.PixelFormat.UncompressedR8G8B8A8)
+		{
+			byte* bytes = (byte*)image.Handle.Data;
+			for (int i = 0; i < count; i++)
+				result[i] = new System.Numerics.Vector4(bytes[i * 4], bytes[i * 4 + 1], bytes[i * 4 + 2], bytes[i * 4 + 3]) / 255f;
+			return result;
+		}
 		Raylib_cs.Color* colors = Raylib_cs.Raylib.LoadImageColors(image.Handle);
 		for (int i = 0; i < count; i++)
 			result[i] = new System.Numerics.Vector4(colors[i].R, colors[i].G, colors[i].B, colors[i].A) / 255f;
