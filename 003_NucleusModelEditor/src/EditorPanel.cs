@@ -24,7 +24,10 @@ public class EditorPanel : View
 	/// <summary>Per kind (bones, images, others): selectable, visible, names shown.</summary>
 	public ViewportOptionsGrid ViewportOptions { get; }
 
-	private DefaultOperator tool = new TranslateSelectionOperator();
+	private DefaultOperator chosenTool = new TranslateSelectionOperator();
+	private readonly DeformTool deformTool = new();
+	/// <summary>The chosen tool, or the vertex tool while a single vertex attachment is selected in a transform mode.</summary>
+	private DefaultOperator tool => DeformTool.Target != null ? deformTool : chosenTool;
 	public EditorDefaultOperator Tool { get; private set; } = EditorDefaultOperator.TranslateSelection;
 	public bool InTranslateMode => Tool == EditorDefaultOperator.TranslateSelection;
 	public bool InRotateMode => Tool == EditorDefaultOperator.RotateSelection;
@@ -58,7 +61,7 @@ public class EditorPanel : View
 	public void SetEditorOperator(EditorDefaultOperator op)
 	{
 		Tool = op;
-		tool = op switch
+		chosenTool = op switch
 		{
 			EditorDefaultOperator.PoseBoneToTarget => new PoseBonesOperator(),
 			EditorDefaultOperator.RotateSelection => new RotateSelectionOperator(),
@@ -146,6 +149,8 @@ public class EditorPanel : View
 	protected override void OnThink()
 	{
 		ViewportOptions.Position = new(RenderBounds.W - ViewportOptions.Size.X - 4, RenderBounds.H - ViewportOptions.Size.Y - 4);
+		foreach (EditorAttachment attachment in Attachments)
+			attachment.SetupWorldTransform();
 		if (HoveredObject != null) HoveredObject.Hovered = false;
 		HoveredObject = IsHovered() && press == Press.None ? HoverTest(GetMousePos()) : press == Press.None ? null : HoveredObject;
 		if (HoveredObject != null) HoveredObject.Hovered = true;

@@ -39,6 +39,8 @@ public class EditorSlot : IEditorType
 		Color = SetupColor;
 		DarkColor = SetupDarkColor;
 		ActiveAttachment = SetupActiveAttachment;
+		foreach (EditorVertexAttachment attachment in Attachments.OfType<EditorVertexAttachment>())
+			(attachment.CurrentDeform, attachment.CurrentBoneDeform) = (null, null);
 	}
 
 	public string SingleName => "slot";

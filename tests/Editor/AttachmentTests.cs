@@ -5,6 +5,7 @@
  */
 using BigGustave;
 using Nucleus;
+using Nucleus.Common.Input;
 using Nucleus.Core;
 using Nucleus.ModelEditor;
 using Nucleus.Types;
@@ -71,5 +72,58 @@ public class AttachmentTests
 		Assert.Equal(region.Path, ((EditorRegionAttachment)read.Attachments[0]).Path);
 		Assert.Equal(mesh.ShapeEdges.Select(v => (v.X, v.Y, v.U, v.V)), ((EditorMeshAttachment)read.Attachments[1]).ShapeEdges.Select(v => (v.X, v.Y, v.U, v.V)));
 		Assert.Same(read, read.Attachments[2].Slot);
+	}
+
+	private void Frame(Vector2F mouse = default, bool down = false, bool pressed = false, Vector2F delta = default) =>
+		editor.Frame(new FrameState { WindowWidth = 1600, WindowHeight = 900, Mouse = new MouseState { MousePos = mouse, MouseDelta = delta, Down = down ? [ButtonCode.MouseLeft] : [], Pressed = pressed ? [ButtonCode.MouseLeft] : [] } }, 0.05);
+
+	private Vector2F Screen(Vector2F grid) => editor.Editor.GetGlobalPosition() + editor.Editor.GridToScreen(grid);
+
+	/// <summary>Presses at a grid point, drags by a screen offset in two moves, releases, and lets the history flush.</summary>
+	private void Drag(Vector2F grid, Vector2F by)
+	{
+		Vector2F from = Screen(grid);
+		Frame(from, true, true);
+		Frame(from + by / 2, true, false, by / 2);
+		Frame(from + by, true, false, by / 2);
+		Frame(from + by);
+		Frame(from + by);
+	}
+
+	[Fact]
+	public void AttachmentsArePickedUnderTheMouseAndInABox()
+	{
+		EditorBone arm = File.AddBone(Model, Model.Root).ResultOrThrow;
+		File.MoveItemWorldspace(arm, new(200, 0));
+		EditorRegionAttachment body = File.AddRegionAttachment(NewSlot(Model.Root), Png("red", 255, 0, 0)).ResultOrThrow;
+		EditorRegionAttachment hand = File.AddRegionAttachment(NewSlot(arm), Png("green", 0, 255, 0)).ResultOrThrow;
+		Frame();
+
+		Frame(Screen(new(220, 20)));
+		Assert.Same(hand, editor.Editor.HoveredObject);
+		Assert.Equal([Model.Root, body], editor.Editor.ItemsInBox(editor.Editor.GridToScreen(new(-10, -10)), editor.Editor.GridToScreen(new(10, 10))));
+	}
+
+	[Fact]
+	public void TheDeformToolMovesAVertexInSetupAndKeysADeformInAnimateMode()
+	{
+		EditorMeshAttachment mesh = File.AddMeshAttachment(NewSlot(Model.Root), Png("blue", 0, 0, 255, corners: true)).ResultOrThrow;
+		editor.Actions.Flush();
+		editor.SelectObject(mesh);
+		Frame();
+		EditorVertex vertex = mesh.ShapeEdges[0];
+		float x = vertex.X;
+		Drag(new(vertex.X, vertex.Y), new(20, 0));
+		Assert.Equal(x + 20, vertex.X, 3);
+
+		editor.SelectObject(File.AddAnimation(Model, "wobble").ResultOrThrow);
+		editor.SelectObject(mesh);
+		editor.SetAnimationMode(true);
+		Frame();
+		Drag(new(vertex.X, vertex.Y), new(0, -10));
+		Assert.Equal(x + 20, vertex.X, 3);
+		DeformTimeline deform = Assert.Single(File.ActiveAnimation!.Timelines.OfType<DeformTimeline>());
+		Assert.Equal(10f, deform.Offsets[0][deform.Vertices.IndexOf(vertex) * 2 + 1], 3);
+		Assert.Equal(vertex.Y + 10, mesh.WorldOf(vertex).Y, 3);
 	}
 }
