@@ -126,4 +126,36 @@ public class AttachmentTests
 		Assert.Equal(10f, deform.Offsets[0][deform.Vertices.IndexOf(vertex) * 2 + 1], 3);
 		Assert.Equal(vertex.Y + 10, mesh.WorldOf(vertex).Y, 3);
 	}
+
+	[Fact]
+	public void AMeshBoundToTwoBonesAndPaintedBendsWithTheBone()
+	{
+		EditorBone arm = File.AddBone(Model, Model.Root).ResultOrThrow;
+		EditorMeshAttachment mesh = File.AddMeshAttachment(NewSlot(Model.Root), Png("blue", 0, 0, 255, corners: true)).ResultOrThrow;
+		editor.Actions.Flush();
+		editor.Host.Open("weights");
+		editor.SelectObject(mesh);
+		Frame();
+		foreach (EditorBone bone in new[] { Model.Root, arm })
+		{
+			PropertiesPanel.StartOperator(new BindOperator());
+			File.ActiveOperator!.Selected(editor, bone);
+			File.ActiveOperator.Deactivate(true);
+			File.ActiveOperator = null;
+			editor.Actions.Flush();
+		}
+		editor.Weights.ClickBone(mesh.Weights[1], false);
+		WeightsPanel.weights_mode.SetValue((int)WeightsMode.Replace);
+		WeightsPanel.weights_strength.SetValue(100);
+		editor.Editor.SetEditorOperator(EditorDefaultOperator.ChangeMeshWeights);
+		Drag(new(20, 18), new(40, 0));
+		EditorVertex painted = mesh.ShapeEdges.Single(v => (v.X, v.Y) == (32, 18)), left = mesh.ShapeEdges.Single(v => (v.X, v.Y) == (-32, 18));
+		Assert.Equal(1f, mesh.Weights[1].TryGetVertexWeight(painted), 3);
+
+		File.RotateItem(arm, 90);
+		Frame();
+		Assert.Equal(-18f, mesh.WorldOf(painted).X, 2);
+		Assert.Equal(32f, mesh.WorldOf(painted).Y, 2);
+		Assert.Equal(new Vector2F(-32, 18), mesh.WorldOf(left));
+	}
 }
