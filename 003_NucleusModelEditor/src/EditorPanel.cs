@@ -295,6 +295,7 @@ public class EditorPanel : View
 		Rlgl.DisableBackfaceCulling();
 		foreach (EditorModel model in ModelEditor.Active.File.Models)
 		{
+			Ghosting.Draw(model, false, ViewportOptions.Visible[1]);
 			foreach (EditorSlot slot in model.DrawOrder)
 			{
 				if (slot.Bone.IsActive && !slot.Hidden && slot.GetActiveAttachment() is { Hidden: false } attachment)
@@ -305,6 +306,7 @@ public class EditorPanel : View
 				model.Clipping.NextSlot(slot);
 			}
 			model.Clipping.End();
+			Ghosting.Draw(model, true, ViewportOptions.Visible[1]);
 			foreach (EditorAttachment attachment in Attachments.Where(a => a.GetModel() == model))
 				attachment.RenderOverlay();
 			foreach (EditorConstraint constraint in model.GetAllConstraints())

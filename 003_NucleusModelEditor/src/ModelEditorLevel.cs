@@ -66,6 +66,7 @@ public class ModelEditor : Level
 		Dopesheet = Host.Register("dopesheet", new DopesheetView(Host), "models/dopesheet.png", ButtonCode.D, false, true, Dock.Bottom);
 		Graph = Host.Register("graph", new GraphView(Host), "models/graph.png", ButtonCode.G, false, true, Dock.Bottom);
 		Weights = Host.Register("weights", new WeightsPanel(Host), "models/weights.png", ButtonCode.W, true, true);
+		Host.Register("ghosting", new GhostingView(Host), "models/ghosting.png", null, false, true);
 		Host.AddMode("setup", "h0.7([viewport],[outliner*])");
 		Host.AddMode("animate", "v0.65(h0.7([viewport],[outliner*]),[dopesheet*,graph])");
 		Host.Load();

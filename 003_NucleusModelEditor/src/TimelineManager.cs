@@ -14,6 +14,8 @@ public class TimelineManager
 	/// <summary>-1, 0 or 1: playing backwards, stopped, playing forwards.</summary>
 	public int PlayDirection { get; set; }
 	public bool Repeat { get; set; }
+	/// <summary>Whether keys are shown held, without interpolation between them.</summary>
+	public bool Stepped { get; set; }
 	/// <summary>The loop's ends, in frames.</summary>
 	public double? LoopStart { get; set; }
 	public double? LoopEnd { get; set; }
