@@ -6,8 +6,12 @@
 using BigGustave;
 using Nucleus;
 using Nucleus.Common.Input;
+using Nucleus.Common.Types;
 using Nucleus.Core;
 using Nucleus.ModelEditor;
+using Nucleus.ModelEditor.UI;
+using Nucleus.Models;
+using Nucleus.Models.Runtime;
 using Nucleus.Types;
 
 namespace Tests.Editor;
@@ -122,7 +126,7 @@ public class AttachmentTests
 		Frame();
 		Drag(new(vertex.X, vertex.Y), new(0, -10));
 		Assert.Equal(x + 20, vertex.X, 3);
-		DeformTimeline deform = Assert.Single(File.ActiveAnimation!.Timelines.OfType<DeformTimeline>());
+		var deform = Assert.Single(File.ActiveAnimation!.Timelines.OfType<Nucleus.ModelEditor.DeformTimeline>());
 		Assert.Equal(10f, deform.Offsets[0][deform.Vertices.IndexOf(vertex) * 2 + 1], 3);
 		Assert.Equal(vertex.Y + 10, mesh.WorldOf(vertex).Y, 3);
 	}
@@ -157,5 +161,67 @@ public class AttachmentTests
 		Assert.Equal(-18f, mesh.WorldOf(painted).X, 2);
 		Assert.Equal(32f, mesh.WorldOf(painted).Y, 2);
 		Assert.Equal(new Vector2F(-32, 18), mesh.WorldOf(left));
+	}
+
+	[Fact]
+	public void TheExportHoldsConstraintsEventsEveryAttachmentKindAndTheirTimelinesAndReadsBack()
+	{
+		EditorBone arm = File.AddBone(Model, Model.Root).ResultOrThrow;
+		EditorSlot slot = NewSlot(arm);
+		EditorRegionAttachment region = File.AddRegionAttachment(slot, Png("red", 255, 0, 0)).ResultOrThrow;
+		EditorMeshAttachment mesh = File.AddMeshAttachment(slot, Png("blue", 0, 0, 255, corners: true)).ResultOrThrow;
+		File.AddPathAttachment(slot);
+		File.AddClippingAttachment(slot);
+		EditorIkConstraint ik = new() { Model = Model, Name = "reach", Bones = [arm], Target = Model.Root, Mix = 0.5f };
+		File.AddConstraint(ik);
+		EditorEvent step = new() { Model = Model, Name = "step", Int = 2 };
+		Model.Events.Add(step);
+		EditorAnimation walk = File.AddAnimation(Model, "walk").ResultOrThrow;
+		Nucleus.ModelEditor.SlotColorTimeline color = new() { Slot = slot };
+		color.InsertKeyframe(0, new Color(255, 0, 0));
+		color.InsertKeyframe(1, Color.White);
+		ActiveAttachmentTimeline shown = new() { Slot = slot };
+		shown.Curve.AddKeyframe(new Keyframe<EditorAttachment>(0.5, region));
+		walk.Timelines.AddRange([color, shown]);
+		mesh.CurrentDeform = new() { [mesh.ShapeEdges[0]] = new(0, 10) };
+		PoseKeys.Insert(walk, mesh, KeyframeProperty.Deform, 0.25, out _);
+		ik.CurrentMix = 0.25f;
+		PoseKeys.Insert(walk, ik, KeyframeProperty.Ik_Constraint, 0.75, out _);
+		step.CurrentInt = 7;
+		PoseKeys.Insert(walk, step, KeyframeProperty.Event, 1, out _);
+		File.Export.OutputFolder = folder;
+		File.Export.Pack = false;
+
+		Assert.Empty(ExportDialog.Run(File, File.Export));
+		ModelData data = ModelBinaryReader.Read(System.IO.File.ReadAllBytes(Path.Combine(folder, "model.nm4b")));
+		IkConstraintData reach = Assert.Single(data.IkConstraints);
+		Assert.Equal(("reach", "root", 0.5f, "bone"), (reach.Name, reach.Target.Name, reach.Mix, reach.Bones.Single().Name));
+		Assert.Equal(("step", 2), (data.Events.Single().Name, data.Events.Single().Int));
+		var attachments = data.DefaultSkin!.Attachments.Values.ToList();
+		Assert.Equal([typeof(RegionAttachment), typeof(MeshAttachment), typeof(PathAttachment), typeof(ClippingAttachment)], attachments.Select(a => a.GetType()));
+		Assert.Equal((64f, mesh.Triangles.Count), (((RegionAttachment)attachments[0]).Width, ((MeshAttachment)attachments[1]).Triangles.Length));
+		List<Timeline> timelines = data.FindAnimation("walk")!.Timelines;
+		Assert.Equal(["red", null], timelines.OfType<Nucleus.Models.Runtime.SlotColorTimeline>().Single().Colors.Select(c => c.G == 0 ? "red" : null));
+		Assert.Equal("red", timelines.OfType<AttachmentTimeline>().Single().Names.Single());
+		Assert.Equal(10f, timelines.OfType<Nucleus.Models.Runtime.DeformTimeline>().Single().Offsets[0][1]);
+		Assert.Equal(0.25f, timelines.OfType<ConstraintTimeline>().Single().Values[0]);
+		Assert.Equal(7, timelines.OfType<Nucleus.Models.Runtime.EventTimeline>().Single().Events.Single().Int);
+	}
+
+	[Fact]
+	public void APackedExportWritesBothImagesIntoAnAtlasAndWarnsOfAMissingOne()
+	{
+		EditorSlot slot = NewSlot(Model.Root);
+		File.AddRegionAttachment(slot, Png("red", 255, 0, 0));
+		File.AddRegionAttachment(NewSlot(Model.Root), Png("green", 0, 255, 0));
+		EditorRegionAttachment lost = File.AddRegionAttachment(slot, Png("lost", 0, 0, 0)).ResultOrThrow;
+		System.IO.File.Delete(lost.Path!);
+		File.Export.OutputFolder = Path.Combine(folder, "out");
+
+		Assert.Equal([$"Image not found: {lost.Path}"], ExportDialog.Run(File, File.Export));
+		BigGustave.Png atlas = BigGustave.Png.Open(System.IO.File.ReadAllBytes(Path.Combine(folder, "out", "model.png")));
+		var pixels = Enumerable.Range(0, atlas.Width * atlas.Height).Select(i => atlas.GetPixel(i % atlas.Width, i / atlas.Width)).ToList();
+		Assert.Equal(64 * 64, pixels.Count(p => (p.R, p.G, p.B, p.A) == (255, 0, 0, 255)));
+		Assert.Equal(64 * 64, pixels.Count(p => (p.R, p.G, p.B, p.A) == (0, 255, 0, 255)));
 	}
 }

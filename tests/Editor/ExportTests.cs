@@ -31,6 +31,7 @@ public class ExportTests
 		file.AddAnimation(model, "wave").ResultOrThrow.Timelines.Add(turn);
 		file.Export.OutputFolder = Path.Combine(Path.GetTempPath(), "export-" + Guid.NewGuid());
 		file.Export.ExcludedSkins.Add("hero/blue");
+		file.Export.Pack = false;
 
 		Assert.Empty(ExportDialog.Run(file, file.Export));
 		ModelData data = ModelBinaryReader.Read(File.ReadAllBytes(Path.Combine(file.Export.OutputFolder, "hero.nm4b")));

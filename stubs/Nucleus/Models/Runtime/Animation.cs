@@ -1,8 +1,10 @@
 /*
  * Stand-in for the engine's model runtime: animations as lists of keyed timelines. Bone timelines
  * (rotate, translate, scale, shear) key values relative to the setup pose; slot timelines switch
- * attachments and colours; draw order timelines reorder slots. Keys are eased linearly, stepped or
- * along a bezier curve.
+ * attachments and colours; draw order timelines reorder slots. Constraint, deform and event
+ * timelines carry their keys for a runtime that solves constraints, draws meshes and plays events;
+ * the stand-in instance does none of these, so they change nothing there. Keys are eased linearly,
+ * stepped or along a bezier curve.
  */
 using Nucleus.Common.Types;
 
@@ -131,6 +133,8 @@ public class SlotColorTimeline(int slotIndex, int frames) : Timeline(frames)
 {
 	public readonly int SlotIndex = slotIndex;
 	public readonly Color[] Colors = new Color[frames];
+	/// <summary>The dark (tint black) colour of each key, for two-colour timelines.</summary>
+	public Color[]? Darks;
 
 	public override void Apply(ModelInstance model, float time)
 	{
@@ -156,4 +160,54 @@ public class DrawOrderTimeline(int frames) : Timeline(frames)
 		for (int i = 0; i < model.DrawOrder.Length; i++)
 			model.DrawOrder[i] = model.Slots[order?[i] ?? i];
 	}
+}
+
+public enum ConstraintProperty { Ik, Transform, PathPosition, PathSpacing, PathMix }
+
+/// <summary>
+/// A constraint's values keyed over time, Values holding a row per key: IK mix, softness, bend
+/// direction, compress, stretch; transform rotate, translate, scale, shear mixes; path position;
+/// path spacing; path rotate, translate mixes.
+/// </summary>
+public class ConstraintTimeline(ConstraintProperty property, int constraintIndex, int frames) : Timeline(frames)
+{
+	public static int ValueCount(ConstraintProperty property) => property switch
+	{
+		ConstraintProperty.Ik => 5, ConstraintProperty.Transform => 4, ConstraintProperty.PathMix => 2, _ => 1,
+	};
+
+	public readonly ConstraintProperty Property = property;
+	public readonly int ConstraintIndex = constraintIndex;
+	public readonly float[] Values = new float[frames * ValueCount(property)];
+
+	public override void Apply(ModelInstance model, float time) { }
+}
+
+/// <summary>Offsets of a vertex attachment's vertices (an x, y pair per vertex, or per bone of a weighted one) per key.</summary>
+public class DeformTimeline(int slotIndex, string attachment, int frames) : Timeline(frames)
+{
+	public readonly int SlotIndex = slotIndex;
+	public readonly string Attachment = attachment;
+	public readonly float[][] Offsets = new float[frames][];
+
+	public override void Apply(ModelInstance model, float time) { }
+}
+
+/// <summary>One event fired by an animation, with its values.</summary>
+public class Event(float time, EventData data)
+{
+	public readonly float Time = time;
+	public readonly EventData Data = data;
+	public int Int;
+	public float Float;
+	public string? String;
+	public float Volume = 1, Balance;
+}
+
+/// <summary>The events an animation fires, one a key.</summary>
+public class EventTimeline(int frames) : Timeline(frames)
+{
+	public readonly Event[] Events = new Event[frames];
+
+	public override void Apply(ModelInstance model, float time) { }
 }

@@ -33,8 +33,10 @@ public interface IPathSource
 	void ComputeWorldVertices(int start, int count, float[] world, int offset);
 }
 
-public class TransformConstraintData
+public class TransformConstraintData(string name = "") : ConstraintData(name)
 {
+	public BoneData Target = null!;
+	public float RotateMix = 1, TranslateMix = 1, ScaleMix = 1, ShearMix = 1;
 	public bool Local, Relative;
 	public float OffsetRotation, OffsetX, OffsetY, OffsetScaleX, OffsetScaleY, OffsetShearY;
 }
@@ -43,8 +45,10 @@ public enum PositionMode { Fixed, Percent }
 public enum SpacingMode { Length, Fixed, Percent, LengthProportional }
 public enum RotateMode { Tangent, Chain, ChainScale }
 
-public class PathConstraintData
+public class PathConstraintData(string name = "") : ConstraintData(name)
 {
+	public SlotData Target = null!;
+	public float Position, Spacing, RotateMix = 1, TranslateMix = 1;
 	public PositionMode PositionMode;
 	public SpacingMode SpacingMode;
 	public RotateMode RotateMode;

@@ -1,9 +1,8 @@
 /*
  * Stand-in for the engine's model runtime: reads the binary skeleton layout (big-endian numbers,
  * varints, strings with a length plus one, a table of shared strings in the header) into a
- * ModelData. It reads bones, slots, skins of region attachments, and animations with bone, slot
- * and draw order timelines; events are read past. Constraints, other attachment kinds and other
- * timelines are refused.
+ * ModelData: bones, slots, constraints, skins of every attachment kind, events, and animations
+ * with bone, slot, constraint, deform, draw order and event timelines, as ModelBinary writes them.
  */
 using System.Buffers.Binary;
 using System.Text;
@@ -49,45 +48,68 @@ public static class ModelBinaryReader
 			r.Byte();
 			data.SlotDatas.Add(slot);
 		}
-		Refuse(r, 3, "constraints");
+		for (int i = r.VarInt(); i > 0; i--)
+		{
+			IkConstraintData ik = ReadConstraint(r, data, new IkConstraintData(r.String()!));
+			ik.Target = data.BoneDatas[r.VarInt()];
+			(ik.Mix, ik.Softness, ik.BendDirection) = (r.Float(), r.Float(), (sbyte)r.Byte());
+			(ik.Compress, ik.Stretch, ik.Uniform) = (r.Bool(), r.Bool(), r.Bool());
+			data.IkConstraints.Add(ik);
+		}
+		for (int i = r.VarInt(); i > 0; i--)
+		{
+			TransformConstraintData transform = ReadConstraint(r, data, new TransformConstraintData(r.String()!));
+			transform.Target = data.BoneDatas[r.VarInt()];
+			(transform.Local, transform.Relative) = (r.Bool(), r.Bool());
+			(transform.OffsetRotation, transform.OffsetX, transform.OffsetY) = (r.Float(), r.Float(), r.Float());
+			(transform.OffsetScaleX, transform.OffsetScaleY, transform.OffsetShearY) = (r.Float(), r.Float(), r.Float());
+			(transform.RotateMix, transform.TranslateMix, transform.ScaleMix, transform.ShearMix) = (r.Float(), r.Float(), r.Float(), r.Float());
+			data.TransformConstraints.Add(transform);
+		}
+		for (int i = r.VarInt(); i > 0; i--)
+		{
+			PathConstraintData path = ReadConstraint(r, data, new PathConstraintData(r.String()!));
+			path.Target = data.SlotDatas[r.VarInt()];
+			(path.PositionMode, path.SpacingMode, path.RotateMode) = ((PositionMode)r.Byte(), (SpacingMode)r.Byte(), (RotateMode)r.Byte());
+			(path.OffsetRotation, path.Position, path.Spacing, path.RotateMix, path.TranslateMix) = (r.Float(), r.Float(), r.Float(), r.Float(), r.Float());
+			data.PathConstraints.Add(path);
+		}
 
-		data.DefaultSkin = ReadSkin(r, new Skin("default"));
+		data.DefaultSkin = ReadSkin(r, new Skin("default"), data);
 		data.Skins.Add(data.DefaultSkin);
 		int skins = r.VarInt();
 		for (int i = 0; i < skins; i++)
 		{
 			Skin skin = new(r.Ref()!);
-			int members = r.VarInt();
-			for (int m = 0; m < members; m++)
-				r.VarInt();
-			Refuse(r, 3, "skin constraints");
-			data.Skins.Add(ReadSkin(r, skin));
+			skin.Bones.AddRange(r.Indices().Select(x => data.BoneDatas[x]));
+			skin.Constraints.AddRange(r.Indices().Select(x => data.IkConstraints[x]));
+			skin.Constraints.AddRange(r.Indices().Select(x => data.TransformConstraints[x]));
+			skin.Constraints.AddRange(r.Indices().Select(x => data.PathConstraints[x]));
+			data.Skins.Add(ReadSkin(r, skin, data));
 		}
 
 		int events = r.VarInt();
-		List<bool> eventAudio = [];
 		for (int i = 0; i < events; i++)
 		{
-			r.Ref(); r.VarInt(); r.Float(); r.String();
-			bool audio = r.String() != null;
-			if (audio) { r.Float(); r.Float(); }
-			eventAudio.Add(audio);
+			EventData e = new(r.Ref()!) { Int = r.VarInt(), Float = r.Float(), String = r.String(), AudioPath = r.String() };
+			if (e.AudioPath != null) (e.Volume, e.Balance) = (r.Float(), r.Float());
+			data.Events.Add(e);
 		}
 
 		int animations = r.VarInt();
 		for (int i = 0; i < animations; i++)
-			data.Animations.Add(ReadAnimation(r, slots, eventAudio));
+			data.Animations.Add(ReadAnimation(r, slots, data.Events));
 		return data;
 	}
 
-	private static void Refuse(Reader r, int sections, string what)
+	private static T ReadConstraint<T>(Reader r, ModelData data, T constraint) where T : ConstraintData
 	{
-		for (int i = 0; i < sections; i++)
-			if (r.VarInt() != 0)
-				throw new NotSupportedException($"Skeletons with {what} aren't supported.");
+		(constraint.Order, constraint.SkinRequired) = (r.VarInt(), r.Bool());
+		constraint.Bones.AddRange(r.Indices().Select(x => data.BoneDatas[x]));
+		return constraint;
 	}
 
-	private static Skin ReadSkin(Reader r, Skin skin)
+	private static Skin ReadSkin(Reader r, Skin skin, ModelData data)
 	{
 		int slots = r.VarInt();
 		for (int i = 0; i < slots; i++)
@@ -98,19 +120,32 @@ public static class ModelBinaryReader
 			{
 				string key = r.Ref()!;
 				string name = r.Ref() ?? key;
-				if (r.Byte() != 0)
-					throw new NotSupportedException("Only region attachments are supported.");
-				skin.Attachments[(slot, key)] = new RegionAttachment(name)
+				byte kind = r.Byte();
+				Attachment attachment = kind switch
 				{
-					Path = r.Ref() ?? name, Rotation = r.Float(), X = r.Float(), Y = r.Float(),
-					ScaleX = r.Float(), ScaleY = r.Float(), Width = r.Float(), Height = r.Float(), Color = r.Color(),
+					0 => new RegionAttachment(name)
+					{
+						Path = r.Ref() ?? name, Rotation = r.Float(), X = r.Float(), Y = r.Float(),
+						ScaleX = r.Float(), ScaleY = r.Float(), Width = r.Float(), Height = r.Float(), Color = r.Color(),
+					},
+					1 => new MeshAttachment(name) { Path = r.Ref() ?? name, Width = r.Float(), Height = r.Float(), UVs = r.Floats(), Triangles = r.Indices(), HullLength = r.VarInt() },
+					2 => new PathAttachment(name) { Closed = r.Bool(), ConstantSpeed = r.Bool(), Lengths = r.Floats() },
+					3 => new ClippingAttachment(name) { EndSlot = r.VarInt() is > 0 and var end ? data.SlotDatas[end - 1] : null },
+					_ => throw new NotSupportedException($"Attachment kind {kind} isn't supported."),
 				};
+				if (attachment is VertexAttachment vertices)
+				{
+					(vertices.Color, vertices.VertexCount) = (r.Color(), r.VarInt());
+					vertices.Bones = r.Bool() ? r.Indices() : null;
+					vertices.Vertices = r.Floats();
+				}
+				skin.Attachments[(slot, key)] = attachment;
 			}
 		}
 		return skin;
 	}
 
-	private static Animation ReadAnimation(Reader r, int slotCount, List<bool> eventAudio)
+	private static Animation ReadAnimation(Reader r, int slotCount, List<EventData> events)
 	{
 		Animation animation = new(r.String()!);
 		List<Timeline> timelines = animation.Timelines;
@@ -140,7 +175,7 @@ public static class ModelBinaryReader
 							colors.Times[f] = r.Float();
 							colors.Colors[f] = r.Color();
 							// The dark colour of two-colour keys isn't drawn.
-							if (type == 2) r.Int();
+							if (type == 2) (colors.Darks ??= new Color[keys])[f] = r.Color();
 							ReadCurve(r, colors, f);
 						}
 						timelines.Add(colors);
@@ -173,7 +208,34 @@ public static class ModelBinaryReader
 				timelines.Add(timeline);
 			}
 		}
-		Refuse(r, 4, "constraint or deform timelines");
+		// IK, transform and path constraint timelines, a section each.
+		for (int section = 0; section < 3; section++)
+			for (int i = r.VarInt(); i > 0; i--)
+			{
+				ConstraintProperty property = (ConstraintProperty)r.Byte();
+				int constraint = r.VarInt(), keys = r.VarInt(), count = ConstraintTimeline.ValueCount(property);
+				ConstraintTimeline timeline = new(property, constraint, keys);
+				for (int f = 0; f < keys; f++)
+				{
+					timeline.Times[f] = r.Float();
+					for (int v = 0; v < count; v++)
+						timeline.Values[f * count + v] = r.Float();
+					ReadCurve(r, timeline, f);
+				}
+				timelines.Add(timeline);
+			}
+		for (int i = r.VarInt(); i > 0; i--)
+		{
+			int slot = r.VarInt();
+			string attachment = r.Ref()!;
+			DeformTimeline timeline = new(slot, attachment, r.VarInt());
+			for (int f = 0; f < timeline.Times.Length; f++)
+			{
+				(timeline.Times[f], timeline.Offsets[f]) = (r.Float(), r.Floats());
+				ReadCurve(r, timeline, f);
+			}
+			timelines.Add(timeline);
+		}
 
 		int drawOrders = r.VarInt();
 		if (drawOrders > 0)
@@ -194,13 +256,18 @@ public static class ModelBinaryReader
 		}
 
 		int eventKeys = r.VarInt();
-		for (int i = 0; i < eventKeys; i++)
+		if (eventKeys > 0)
 		{
-			animation.Duration = MathF.Max(animation.Duration, r.Float());
-			int index = r.VarInt();
-			r.VarInt(); r.Float();
-			if (r.Bool()) r.String();
-			if (eventAudio[index]) { r.Float(); r.Float(); }
+			EventTimeline fired = new(eventKeys);
+			for (int i = 0; i < eventKeys; i++)
+			{
+				float time = r.Float();
+				Event e = new(time, events[r.VarInt()]) { Int = r.VarInt(), Float = r.Float() };
+				if (r.Bool()) e.String = r.String();
+				if (e.Data.AudioPath != null) (e.Volume, e.Balance) = (r.Float(), r.Float());
+				(fired.Times[i], fired.Events[i]) = (time, e);
+			}
+			timelines.Add(fired);
 		}
 
 		foreach (Timeline timeline in timelines)
@@ -286,6 +353,9 @@ public static class ModelBinaryReader
 			position += length - 1;
 			return text;
 		}
+
+		public int[] Indices() => [.. Enumerable.Range(0, VarInt()).Select(_ => VarInt())];
+		public float[] Floats() => [.. Enumerable.Range(0, VarInt()).Select(_ => Float())];
 
 		public string? Ref()
 		{
