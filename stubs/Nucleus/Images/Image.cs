@@ -14,16 +14,36 @@ public struct Image(Raylib_cs.Image handle)
 	/// <summary>Reads a PNG file as RGBA bytes; free it with <see cref="UnloadImage"/>.</summary>
 	public static unsafe Image LoadImage(string path)
 	{
-		BigGustave.Png png = BigGustave.Png.Open(File.ReadAllBytes(path));
+		byte[] bytes = File.ReadAllBytes(path);
+		BigGustave.Png png = BigGustave.Png.Open(bytes);
+		Dictionary<(byte, byte, byte), byte> paletteAlpha = PaletteAlpha(bytes);
 		byte* data = (byte*)System.Runtime.InteropServices.Marshal.AllocHGlobal(png.Width * png.Height * 4);
 		for (int y = 0; y < png.Height; y++)
 			for (int x = 0; x < png.Width; x++)
 			{
 				BigGustave.Pixel p = png.GetPixel(x, y);
 				byte* at = data + (y * png.Width + x) * 4;
-				(at[0], at[1], at[2], at[3]) = (p.R, p.G, p.B, p.A);
+				(at[0], at[1], at[2], at[3]) = (p.R, p.G, p.B, paletteAlpha.GetValueOrDefault((p.R, p.G, p.B), p.A));
 			}
 		return new(new Raylib_cs.Image { Data = data, Width = png.Width, Height = png.Height, Mipmaps = 1, Format = Raylib_cs.PixelFormat.UncompressedR8G8B8A8 });
+	}
+
+	/// <summary>A palette image's colours with the alpha its tRNS chunk gives them, which the decoder leaves out.</summary>
+	private static Dictionary<(byte, byte, byte), byte> PaletteAlpha(byte[] png)
+	{
+		Dictionary<(byte, byte, byte), byte> alpha = [];
+		byte[] palette = [];
+		for (int at = 8; at + 8 <= png.Length; )
+		{
+			int length = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(at));
+			string type = System.Text.Encoding.ASCII.GetString(png, at + 4, 4);
+			if (type == "PLTE") palette = png[(at + 8)..(at + 8 + length)];
+			if (type == "tRNS" && palette.Length > 0)
+				for (int i = 0; i < length && i * 3 + 2 < palette.Length; i++)
+					alpha.TryAdd((palette[i * 3], palette[i * 3 + 1], palette[i * 3 + 2]), png[at + 8 + i]);
+			at += length + 12;
+		}
+		return alpha;
 	}
 
 	public static unsafe void UnloadImage(Image image) => System.Runtime.InteropServices.Marshal.FreeHGlobal((nint)image.Handle.Data);

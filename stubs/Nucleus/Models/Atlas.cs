@@ -2,10 +2,12 @@
  * Stand-in for the engine's atlas packer: the settings an export packs its images with, and the
  * packer, which lays the PNG images of a model's region and mesh attachments on one page in
  * shelves (tallest first) and writes the page as a PNG with a JSON list of where each image is.
+ * Blank or oversized images are left out, and images not found warned of.
  */
 using BigGustave;
 using Newtonsoft.Json;
 using Nucleus.Common.Graphics;
+using Nucleus.Common.Images;
 using Nucleus.Models.Runtime;
 
 namespace Nucleus.Models;
@@ -35,18 +37,22 @@ public class PackedAtlas
 	public static PackedAtlas Pack(ModelData data, AtlasPackSettings settings, string imagePath)
 	{
 		PackedAtlas atlas = new();
-		List<(string Path, Png Png)> images = [];
+		List<(string Path, Image Png)> images = [];
 		var paths = data.Skins.SelectMany(s => s.Attachments.Values).Select(a => a switch { RegionAttachment r => r.Path, MeshAttachment m => m.Path, _ => null });
 		foreach (string path in paths.OfType<string>().Distinct())
 		{
 			if (!File.Exists(path)) { atlas.Warnings.Add($"Image not found: {path}"); continue; }
-			Png png = Png.Open(File.ReadAllBytes(path));
-			if (settings.IgnoreBlankImages && Enumerable.Range(0, png.Width * png.Height).All(i => png.GetPixel(i % png.Width, i / png.Width).A <= settings.AlphaThreshold))
+			Image png = Image.LoadImage(path);
+			if (settings.IgnoreBlankImages && Enumerable.Range(0, png.Width * png.Height).All(i => Pixel(png, i % png.Width, i / png.Width).A <= settings.AlphaThreshold))
 				atlas.Warnings.Add($"Blank image left out: {path}");
 			else if (png.Width + 2 * settings.PaddingX > settings.MaxWidth || png.Height + 2 * settings.PaddingY > settings.MaxHeight)
 				atlas.Warnings.Add($"Image larger than the atlas's maximum size: {path}");
 			else
+			{
 				images.Add((path, png));
+				continue;
+			}
+			Image.UnloadImage(png);
 		}
 		if (images.Count == 0)
 			return atlas;
@@ -75,14 +81,21 @@ public class PackedAtlas
 			for (int py = 0; py < png.Height; py++)
 				for (int px = 0; px < png.Width; px++)
 				{
-					Pixel p = png.GetPixel(px, py);
+					Pixel p = Pixel(png, px, py);
 					if (settings.PremultiplyAlpha)
 						p = new Pixel((byte)(p.R * p.A / 255), (byte)(p.G * p.A / 255), (byte)(p.B * p.A / 255), p.A, false);
 					page.SetPixel(p, atlas.Regions[path][0] + px, atlas.Regions[path][1] + py);
 				}
 		File.WriteAllBytes(imagePath, page.Save());
+		images.ForEach(i => Image.UnloadImage(i.Png));
 		File.WriteAllText(Path.ChangeExtension(imagePath, ".atlas.json"), JsonConvert.SerializeObject(new { Image = Path.GetFileName(imagePath), atlas.Width, atlas.Height, atlas.Regions }, Formatting.Indented));
 		return atlas;
+
+		static unsafe Pixel Pixel(Image image, int x, int y)
+		{
+			byte* at = (byte*)image.Handle.Data + (y * image.Width + x) * 4;
+			return new(at[0], at[1], at[2], at[3], false);
+		}
 
 		int Size(int used, int min)
 		{
