@@ -28,22 +28,24 @@ public struct Image(Raylib_cs.Image handle)
 		return new(new Raylib_cs.Image { Data = data, Width = png.Width, Height = png.Height, Mipmaps = 1, Format = Raylib_cs.PixelFormat.UncompressedR8G8B8A8 });
 	}
 
-	/// <summary>A palette image's colours with the alpha its tRNS chunk gives them, which the decoder leaves out.</summary>
+	/// <summary>
+	/// A palette image's colours with the alpha its tRNS chunk gives them, which the decoder leaves
+	/// out; a colour the palette holds with two alphas can't be told apart by colour and is left out.
+	/// </summary>
 	private static Dictionary<(byte, byte, byte), byte> PaletteAlpha(byte[] png)
 	{
-		Dictionary<(byte, byte, byte), byte> alpha = [];
-		byte[] palette = [];
+		byte[] palette = [], transparency = [];
 		for (int at = 8; at + 8 <= png.Length; )
 		{
 			int length = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(at));
 			string type = System.Text.Encoding.ASCII.GetString(png, at + 4, 4);
 			if (type == "PLTE") palette = png[(at + 8)..(at + 8 + length)];
-			if (type == "tRNS" && palette.Length > 0)
-				for (int i = 0; i < length && i * 3 + 2 < palette.Length; i++)
-					alpha.TryAdd((palette[i * 3], palette[i * 3 + 1], palette[i * 3 + 2]), png[at + 8 + i]);
+			if (type == "tRNS") transparency = png[(at + 8)..(at + 8 + length)];
 			at += length + 12;
 		}
-		return alpha;
+		if (transparency.Length == 0) return [];
+		var entries = Enumerable.Range(0, palette.Length / 3).Select(i => ((palette[i * 3], palette[i * 3 + 1], palette[i * 3 + 2]), i < transparency.Length ? transparency[i] : (byte)255));
+		return entries.GroupBy(e => e.Item1).Where(g => g.Select(e => e.Item2).Distinct().Count() == 1).ToDictionary(g => g.Key, g => g.First().Item2);
 	}
 
 	public static unsafe void UnloadImage(Image image) => System.Runtime.InteropServices.Marshal.FreeHGlobal((nint)image.Handle.Data);
