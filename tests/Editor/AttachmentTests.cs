@@ -26,6 +26,7 @@ public class AttachmentTests
 	public AttachmentTests()
 	{
 		EngineCore.RunStaticConstructors();
+		EditorTests.DefaultLayouts();
 		EngineCore.LoadLevel(editor);
 	}
 
