@@ -13,6 +13,7 @@ using CloneDash.Compatibility.Unity;
 using CloneDash.Game;
 using CloneDash.Game.Logic;
 using CloneDash.Scenes;
+using CloneDash.Scenes.Levels.MainMenu;
 using Nucleus;
 using Nucleus.Commands;
 using Nucleus.UI;
@@ -51,7 +52,8 @@ public class VictoryTests
 	[Fact]
 	public void AutoplayedClearShowsTheBestAndKeepsNoScore()
 	{
-		RhythmGameLevel level = Open("alpha_dawn", 2, autoplay: true);
+		// Chart 1 plays in scene_01, whose equaliser reads the level's services as the scene thinks.
+		RhythmGameLevel level = Open("alpha_dawn", 1, autoplay: true);
 		LocalHighScoreSystem.SetHighScore(level.GetSongChart(), 100);
 		Play(level, 121);
 
@@ -60,6 +62,11 @@ public class VictoryTests
 		Assert.False(canvas.Find(NEW_BEST).Active);
 		Assert.Equal(["ImgGradeGoldS"], canvas.Find("PnlVictory_3D/Grade").Children.Where(c => c.Active).Select(c => c.Name));
 		Assert.Equal(100, LocalHighScoreSystem.GetHighScore(level.GetSongChart()));
+
+		// Continue's handler, run as its click runs: in the panel's think, within the level's frame.
+		Panel<StatisticsPanel>(level.RootPanel).Thinking += _ => LevelTransitions.LoadMainMenu();
+		level.Frame(default, 0.05);
+		Assert.IsType<MainMenuLevel>(EngineCore.Level);
 	}
 
 	[Fact]

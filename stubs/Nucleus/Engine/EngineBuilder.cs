@@ -80,7 +80,9 @@ public sealed class Engine : IEngineAPI, IServiceProvider, IDisposable
 
 			Raylib.BeginDrawing();
 			Raylib.ClearBackground(Raylib_cs.Color.Black);
-			level?.RenderFrame(frameState);
+			// A level replaced during its frame is not drawn; the new one is from the next frame on.
+			if (level == EngineCore.Level)
+				level?.RenderFrame(frameState);
 			if (PanicSystem.Interrupting is { } interrupt)
 			{
 				interrupt();

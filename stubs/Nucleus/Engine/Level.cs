@@ -63,10 +63,14 @@ public partial class Level
 		CurtimeDelta = Paused ? 0 : delta;
 		Curtime += CurtimeDelta;
 		Timers.Run(Realtime);
+		// A level that a timer, a click or an entity replaces stops thinking at once.
+		if (EngineCore.Level != this) return;
 		RootPanel.ThinkRecursive(frameState);
+		if (EngineCore.Level != this) return;
 		Think(frameState);
 		foreach (Entity entity in Entities.ToArray())
-			entity.Think(frameState);
+			if (EngineCore.Level == this)
+				entity.Think(frameState);
 		Entities.RemoveAll(e => e.Removed);
 	}
 
