@@ -53,14 +53,61 @@ public class PropertiesPanel : Panel
 		item.BuildProperties(this, determinations);
 	}
 
-	/// <summary>A labelled row; controls go in the returned inner panel.</summary>
-	public class InnerRow(Panel row) : Panel(row);
+	/// <summary>
+	/// A labelled row; controls go in the returned inner panel. They sit side by side in the order added, a checkbox
+	/// with the label after it, and go on to a new line when the next doesn't fit; the filling ones share what the
+	/// others on their line leave, each at least as wide as it was made. The row is as tall as its lines; a control
+	/// wider than the room beside the caption puts the caption on a line of its own, above the controls.
+	/// </summary>
+	public class InnerRow(Panel row, Label caption) : Panel(row)
+	{
+		private const float LINE = 30;
+		private readonly Dictionary<Element, float> fills = [];
+
+		protected override void PerformLayout(float width, float height)
+		{
+			Element[] shown = [.. Children.Where(c => c.Visible && c.Dock != Dock.Right)];
+			foreach (Element c in shown.Where(c => c.Dock == Dock.Fill)) fills[c] = c.Size.X;
+			float Need(Element c) => fills.GetValueOrDefault(c, c.Size.X) + c.DockMargin.X + c.DockMargin.W;
+			List<List<Element>> units = [];
+			for (int i = 0; i < shown.Length; i++)
+				if (i > 0 && shown[i - 1] is Checkbox && shown[i] is Label) units[^1].Add(shown[i]);
+				else units.Add([shown[i]]);
+			float room = GetParent()!.GetRenderBounds().W - Children.Where(c => c.Visible && c.Dock == Dock.Right).Sum(c => c.Size.X + c.DockMargin.X + c.DockMargin.W);
+			bool above = units.Any(u => u.Sum(Need) > room - caption.Size.X);
+			caption.Dock = above ? Dock.Top : Dock.Left;
+			room -= above ? 0 : caption.Size.X;
+			List<List<Element>> lines = [[]];
+			float used = 0;
+			foreach (List<Element> unit in units)
+			{
+				if (used + unit.Sum(Need) > room && lines[^1].Count > 0)
+				{
+					lines.Add([]);
+					used = 0;
+				}
+				lines[^1].AddRange(unit);
+				used += unit.Sum(Need);
+			}
+			for (int l = 0; l < lines.Count; l++)
+			{
+				float share = (room - lines[l].Where(c => !fills.ContainsKey(c)).Sum(Need)) / Math.Max(1, lines[l].Count(fills.ContainsKey)), x = 0;
+				foreach (Element c in lines[l])
+				{
+					RectangleF m = c.DockMargin;
+					float w = fills.ContainsKey(c) ? share - m.X - m.W : c.Size.X;
+					(c.Dock, c.Position, c.Size) = (Dock.None, new(x + m.X, l * LINE + m.Y), new(w, LINE - m.Y - m.H));
+					x += w + m.X + m.W;
+				}
+			}
+			GetParent()!.Size = new(0, (lines.Count + (above ? 1 : 0)) * LINE);
+		}
+	}
 
 	public static InnerRow NewRow(Panel props, string text, string? icon = null)
 	{
 		var row = new Panel(props) { Dock = Dock.Top, Size = new(0, 30), PaintBorderEnabled = false, PaintBackgroundEnabled = false };
-		new Label(row, text) { Dock = Dock.Left, Size = new(110, 0) };
-		return new InnerRow(row) { Dock = Dock.Fill, PaintBorderEnabled = false, PaintBackgroundEnabled = false };
+		return new InnerRow(row, new Label(row, text) { Dock = Dock.Left, Size = new(110, 30) }) { Dock = Dock.Fill, PaintBorderEnabled = false, PaintBackgroundEnabled = false };
 	}
 
 	/// <summary>A panel filling the rest of a row, for a control of its own.</summary>
@@ -114,12 +161,12 @@ public class PropertiesPanel : Panel
 
 	public static NumSlider AddNumSlider(Panel row, float value)
 	{
-		var slider = new NumSlider(row) { Dock = Dock.Fill };
+		var slider = new NumSlider(row) { Dock = Dock.Fill, Size = new(48, 0) };
 		slider.SetValueNoUpdate(value);
 		return slider;
 	}
 
-	public static ColorSelector AddColorSelector(Panel row, Color color) => new(row, color) { Dock = Dock.Fill };
+	public static ColorSelector AddColorSelector(Panel row, Color color) => new(row, color) { Dock = Dock.Fill, Size = new(144, 0) };
 
 	public static Button OperatorButton<TOp>(Panel buttons, string text, string? icon) where TOp : Operator, new()
 	{

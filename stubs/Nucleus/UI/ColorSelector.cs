@@ -8,7 +8,7 @@ namespace Nucleus.UI.Elements;
 
 public delegate void ColorChangedFn(ColorSelector selector, ref Color color);
 
-public class ColorSelector : Panel
+public class ColorSelector : FlexPanel
 {
 	private Color color;
 	public event ColorChangedFn? OnColorChanged;
