@@ -2,7 +2,8 @@
  * The viewport: shows the models' bones on a grid with a camera (pan with the right or middle
  * button, zoom with the wheel, fit), hovers and selects them (click, ctrl-click, box), and hands
  * presses and drags to the current tool (its own tool handling first, then its gizmo on the
- * selection) or, while a modal operator runs, lets the user pick the operator's object.
+ * selection) or, while a modal operator runs, lets the user pick the operator's object. With the
+ * Weights tool it also draws the meshes' weights: a colour overlay and a pie on each vertex.
  */
 using Nucleus.Common.Input;
 using Nucleus.Core;
@@ -271,6 +272,28 @@ public class EditorPanel : View
 				Graphics2D.DrawText(at.X + 10, at.Y - 10, bone.Name, Font, 16, Anchor.BottomLeft);
 		}
 
+		if (Tool == EditorDefaultOperator.ChangeMeshWeights && WeightsPanel.weights_pies.GetBool() && VertexWeightOperator.Target is { } mesh)
+			foreach (EditorVertex vertex in mesh.GetVertices())
+			{
+				// A pie per vertex, its slices the bones' shares; a selected vertex is marked as the vertex tool marks it.
+				bool picked = mesh.SelectedVertices.Contains(vertex);
+				if (WeightsPanel.weights_selected.GetBool() && !picked) continue;
+				Vector2F at = GridToScreen(mesh.WorldOf(vertex));
+				Graphics2D.SetDrawColor(0, 0, 0, 200);
+				Graphics2D.DrawCircle(at, 9);
+				float angle = -90;
+				foreach (var (weights, share) in mesh.ShownWeights(vertex))
+				{
+					Graphics2D.SetDrawColor(mesh.WeightColor(weights));
+					Graphics2D.DrawRing(at, 0, 8, angle, angle += share * 360, 24);
+				}
+				if (!picked) continue;
+				Graphics2D.SetDrawColor(0, 0, 0, 200);
+				Graphics2D.DrawCircle(at, 5);
+				Graphics2D.SetDrawColor(255, 255, 255);
+				Graphics2D.DrawCircle(at, 3.5f);
+			}
+
 		if (ModelEditor.Active.LastSelectedObject?.DeferTransformationsTo() is { } selected && press != Press.Box && ModelEditor.Active.File.ActiveOperator == null)
 			tool.GizmoRender(this, selected);
 		tool.PaintOverlay(this, width, height);
@@ -312,6 +335,9 @@ public class EditorPanel : View
 			}
 			model.Clipping.End();
 			Ghosting.Draw(model, true, ViewportOptions.Visible[1]);
+			if (Tool == EditorDefaultOperator.ChangeMeshWeights && WeightsPanel.weights_overlay.GetBool())
+				foreach (EditorVertexAttachment attachment in Attachments.OfType<EditorVertexAttachment>().Where(a => a.GetModel() == model && WeightsPanel.CanHaveWeights(a)))
+					attachment.RenderWeights();
 			foreach (EditorAttachment attachment in Attachments.Where(a => a.GetModel() == model))
 				attachment.RenderOverlay();
 			foreach (EditorConstraint constraint in model.GetAllConstraints())

@@ -4,7 +4,10 @@
  * triangles, with inner points) and one vertex and one bone's weights.
  */
 using Newtonsoft.Json;
+using Nucleus.Core;
 using Nucleus.UI;
+using Raylib_cs;
+using Color = Nucleus.Common.Types.Color;
 
 namespace Nucleus.ModelEditor;
 
@@ -40,6 +43,42 @@ public abstract class EditorVertexAttachment : EditorAttachment
 
 	/// <summary>The colour a bone's weights are drawn in: hues spread by the bone's place in the list.</summary>
 	public Color WeightColor(EditorWeights weights) => new Color(230, 70, 70).Adjust(Weights.IndexOf(weights) * 137.5f % 360);
+
+	/// <summary>The bones' shares of a vertex that the Weights tool shows: with weights_selected,
+	/// only a selected vertex's, and only the selected bones'.</summary>
+	public IEnumerable<(EditorWeights Weights, float Share)> ShownWeights(EditorVertex vertex)
+	{
+		bool selectedOnly = WeightsPanel.weights_selected.GetBool();
+		if (selectedOnly && !SelectedVertices.Contains(vertex)) yield break;
+		foreach (EditorWeights weights in Weights)
+			if (weights.TryGetVertexWeight(vertex) is > 0 and float share
+				&& (!selectedOnly || ModelEditor.Active.Weights.SelectedBones.Any(b => b.Bone == weights.Bone)))
+				yield return (weights, share);
+	}
+
+	/// <summary>The Weights tool's overlay: each triangle filled with its vertices' bone colours,
+	/// mixed by their shares; the image shows through.</summary>
+	public void RenderWeights()
+	{
+		if (Weights.Count == 0 || !EngineCore.WindowOpen) return;
+		Rlgl.SetTexture(Rlgl.GetTextureIdDefault());
+		Rlgl.Begin(DrawMode.Triangles);
+		foreach (EditorVertex vertex in Triangles)
+		{
+			float r = 0, g = 0, b = 0, total = 0;
+			foreach (var (weights, share) in ShownWeights(vertex))
+			{
+				Color color = WeightColor(weights);
+				r += color.R * share; g += color.G * share; b += color.B * share; total += share;
+			}
+			total = MathF.Max(total, 1e-6f);
+			Rlgl.Color4ub((byte)(r / total), (byte)(g / total), (byte)(b / total), (byte)(170 * MathF.Min(total, 1)));
+			Vector2F at = WorldOf(vertex);
+			Rlgl.Vertex2f(at.X, at.Y);
+		}
+		Rlgl.End();
+		Rlgl.SetTexture(0);
+	}
 
 	/// <summary>A vertex in the world as last placed: see <see cref="CalculateVertexWorldPosition"/>.</summary>
 	public Vector2F WorldOf(EditorVertex vertex) => CalculateVertexWorldPosition(WorldTransform, vertex);
