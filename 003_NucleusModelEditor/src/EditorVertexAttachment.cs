@@ -4,7 +4,6 @@
  * triangles, with inner points) and one vertex and one bone's weights.
  */
 using Newtonsoft.Json;
-using Nucleus.Core;
 using Nucleus.UI;
 using Raylib_cs;
 using Color = Nucleus.Common.Types.Color;
