@@ -102,6 +102,9 @@ public class UnbeatableWhiteLabelCharacter {
         fadeTo = alpha;
         fadeDuration = duration;
         fadeElapsed = 0f;
+        if (duration <= 0f) {
+            Alpha = alpha;
+        }
     }
 
     public void Hold(PathwayId pathway, bool instant = false) {
