@@ -54,7 +54,7 @@ public class EditorPathAttachment : EditorVertexAttachment, IPathSource
 	void BuildCurve()
 	{
 		curvePoints.Clear();
-		if (!HasValidShape) return;
+		if (!HasValidShape) { worldVertices = []; return; }
 		SetupWorldTransform();
 		var local = WorldTransform;
 		var count = ShapeEdges.Count;
