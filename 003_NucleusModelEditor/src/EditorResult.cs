@@ -39,7 +39,7 @@ public struct EditorResult
     /// <param name="reason">If this exist, this result represents a failure.</param>
     public EditorResult(string? reason = null)
     {
-        this.Succeeded = false;
+        this.Succeeded = reason is null;
         this.Reason = reason;
     }
 
