@@ -58,10 +58,10 @@ public class IconButton : Button
         var text_size = Graphics2D.GetTextSize(localize.Find(this.Text),
             this.label.Font, this.label.GetRenderTextSize());
 
-        // Example: text 50.3 wide with an icon gives 51 + 2 + 10 + (24 + 4 + 6) = 97, and without
+        // Example: text 50.3 wide with an icon gives 51 + 2 + 10 + (4 + 32 + 6) = 105, and without
         // an icon 51 + 2 + 10 + 10 = 73.
         return MathF.Ceiling(text_size.W) + 2 // +2 - antialias padding
-            + END_PAD + (Icon == null ? END_PAD : ICON_SIZE + INSET + GAP);
+            + END_PAD + (Icon == null ? END_PAD : INSET + (ICON_SIZE + INSET * 2) + GAP);
     }
 
     public override void Paint(float width, float height)
