@@ -231,7 +231,7 @@ public class KeyEdit
             {
                 // Pasted vertices go to a new offsets entry and the key points at it; with none
                 // stored a zeroed array is used.
-                deform.Offsets.Add(item.Vertices ??
+                deform.Offsets.Add((float[]?)item.Vertices?.Clone() ??
                     new float[deform.Offsets.Count > 0 ? deform.Offsets[0].Length : 0]);
                 reference.Value = deform.Offsets.Count - 1;
             }
