@@ -30,9 +30,9 @@ public class RevolutionManager
         var angle = calculateAngle(__targetPos, gridPos);
         var delta = __lastAngle - angle;
         __lastAngle = angle;
-        // a jump over 330 means Atan2 wrapped at the half-turn: last 170, now -170 gives 340,
+        // a jump over 180 means Atan2 wrapped at the half-turn: last 170, now -170 gives 340,
         // corrected to -20.
-        delta += (MathF.Abs(delta) > 330 ? delta > 0f ? -1 : 1 : 0) * 360;
+        delta += (MathF.Abs(delta) > 180 ? delta > 0f ? -1 : 1 : 0) * 360;
         return delta;
     }
 }
