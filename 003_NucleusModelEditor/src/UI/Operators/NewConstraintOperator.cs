@@ -137,7 +137,7 @@ public class NewConstraintOperator : Operator
         // world position.
         EditorBone target = NewTarget(editor, editor.Editor.ScreenToGrid(mousePos));
         Create(editor, target);
-        Deactivate(completed: false);
+        Deactivate(completed: true);
     }
 
     /// <summary>Adds a target bone under the root at the given world position and
