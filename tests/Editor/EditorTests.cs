@@ -186,6 +186,18 @@ public class EditorTests
 	}
 
 	[Fact]
+	public void AStoredLayoutThatBreaksMidwayLeavesNoPanelBehind()
+	{
+		int children = editor.Host.GetChildren().Length;
+		// The outliner's group is built before the second viewport breaks the text.
+		Nucleus.Core.Host.SetDataStore("modeleditor_layout_setup", "h0.5([outliner],h0.5([viewport],[viewport]))");
+		var next = new ModelEditor();
+		EngineCore.LoadLevel(next);
+		try { Assert.Equal(children, next.Host.GetChildren().Length); }
+		finally { next.Host.ResetLayout(); }
+	}
+
+	[Fact]
 	public void RenamingAnAnimationFolderMovesItsAnimations()
 	{
 		Assert.True(File.AddAnimationFolder(Model, "walks").Succeeded);
