@@ -156,9 +156,8 @@ public class MdcpmfChart
 					break;
 			}
 		}
-		// With no maplayer block this gives 0 even though notes and timings were stored under
-		// layer 0.
-		chart.LayerCount = layer + 1;
+		// With no maplayer block, notes and timings stored under layer 0 still count as one layer.
+		chart.LayerCount = layer < 0 && (chart.Notes.Count > 0 || chart.Timings.Count > 0) ? 1 : layer + 1;
 		// List.Sort is not stable, so entries sharing a time may change their relative order.
 		chart.Notes.Sort((a, b) => a.Time.CompareTo(b.Time));
 		chart.Timings.Sort((a, b) => a.Time.CompareTo(b.Time));
