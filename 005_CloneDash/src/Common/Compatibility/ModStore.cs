@@ -428,7 +428,7 @@ public abstract class ModStore<TProvider, TDescriptor> : ICloneDashModStore
         if (uid.IsWhiteSpace())
             return null;
         if (descriptors.TryGetInstance(uid, out TDescriptor cached))
-            return cached;
+            return cached.GetProvider().IsEnabled() ? cached : null;
         if (!UniqueIDFactory.TryParse(uid, out Range storeRange, out Range providerRange, out Range descriptorRange))
             return null;
         {
