@@ -69,8 +69,11 @@ public class HitsoundComponent : IRhythmGameThinker {
 		// The offset where this enum's block starts, plus the value, gives the cue. With offset 5
 		// and value 2, that is cues[7]. Throws if TEnum was never registered or the value is past
 		// its block.
+		int value = ToInt(sound);
+		if (value < 0)
+			throw new ArgumentOutOfRangeException(nameof(sound));
 		Play(
-			cues[enumOffsets[HitsoundEnumType<TEnum>.Value] + ToInt(sound)],
+			cues[enumOffsets[HitsoundEnumType<TEnum>.Value] + value],
 			hits,
 			options
 		);
