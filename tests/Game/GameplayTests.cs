@@ -1,7 +1,8 @@
 /*
  * Playing stand-in charts through the Muse Dash 1 gamemode: a same-time pair hit on both lanes as
  * a double, autoplay on slow frames, fever filled by a chart and let loose on the Fever key, a
- * setting typed into Preferences, and a bad music speed refused.
+ * setting typed into Preferences, a bad music speed refused, and Escape pressed again during the
+ * unpause countdown.
  */
 using CloneDash;
 using CloneDash.Common.Compatibility.Valve;
@@ -44,6 +45,26 @@ public class GameplayTests
 		Assert.Equal((pair[1], pair[0]), (pair[0].Partner, pair[1].Partner));
 		Assert.All(pair, e => Assert.True(e.Dead && e.KilledPerfect));
 		Assert.Equal(2, level.Component<StatisticsData>().Perfects);
+	}
+
+	[Fact]
+	public void EscapeDuringTheUnpauseCountdownStartsNoSecondOne()
+	{
+		RhythmGameLevel level = Open("alpha_dawn", 2, autoplay: true);
+		PlayTo(level, 0.2);
+		level.Frame(Keys(ButtonCode.Escape), 0.01);
+		level.Frame(Keys(ButtonCode.Escape), 0.01);
+		for (int i = 0; i < 40; i++)
+			level.Frame(default, 0.05);
+		level.Frame(Keys(ButtonCode.Escape), 0.01);
+		for (int i = 0; i < 22; i++)
+			level.Frame(default, 0.05);
+		Assert.False(level.Paused);
+		// Paused again: a second countdown's timer would unpause it 3 s after the extra press.
+		level.Frame(Keys(ButtonCode.Escape), 0.01);
+		for (int i = 0; i < 50; i++)
+			level.Frame(default, 0.05);
+		Assert.True(level.Paused);
 	}
 
 	[Fact]

@@ -79,6 +79,8 @@ public partial class PauseComponent : IRhythmGameThinker {
 	}
 
 	public void StartUnpause () {
+		// A countdown is already running until FullUnpause resets UnpauseTime to 0.
+		if (UnpauseTime != 0) return;
 		// No pause request is fired here. The three-second countdown ends in FullUnpause, which
 		// does ask listeners.
 		events.Fire(new UnpauseStartGameEvent());
