@@ -419,10 +419,12 @@ public class SceneSpriteRenderer : SceneRenderer
 			// matching UVs and geometry.
 			float atlasVTop0 = texRectY / atlasH;
 			float atlasVBottom0 = (texRectY + texRectH) / atlasH;
-			// The band 0.5±clip/2 is intersected with the sprite's V range. Example: clip 0.5
-			// keeps 0.25..0.75.
-			float clipTop0 = MathF.Max(atlasVTop0, 0.5f - clip / 2f);
-			float clipBottom0 = MathF.Min(atlasVBottom0, 0.5f + clip / 2f);
+			float bandMid = (atlasVTop0 + atlasVBottom0) / 2f;
+			float bandHalf = (atlasVBottom0 - atlasVTop0) * clip / 2f;
+			// The band bandMid±bandHalf, centred on the sprite, is intersected with the sprite's
+			// V range. Example: clip 0.5 keeps the sprite's middle half.
+			float clipTop0 = MathF.Max(atlasVTop0, bandMid - bandHalf);
+			float clipBottom0 = MathF.Min(atlasVBottom0, bandMid + bandHalf);
 			// No overlap means nothing is drawn.
 			if (clipBottom0 <= clipTop0) return;
 
