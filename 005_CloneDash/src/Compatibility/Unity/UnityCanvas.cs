@@ -54,7 +54,7 @@ public class UnityCanvas
 	private static readonly Dictionary<string, float> fontEmScales = new();
 	private static readonly Regex RichTextTags = new("<[^>]+>");
 
-	private readonly Dictionary<long, ITexture> textures;
+	private readonly Dictionary<(string, long), ITexture> textures;
 	private readonly List<CanvasAnimator> animators = new();
 	private readonly List<(int Layer, int Order, List<(int, CanvasNode)> Draws)> layers = new();
 	private readonly List<(CanvasNode, MonoBehaviour, string, OrderedDictionary)> behaviours = new();
@@ -67,7 +67,7 @@ public class UnityCanvas
 	private int nextRandomSeed;
 	private double time;
 
-	private UnityCanvas(CanvasNode root, UnityCanvasSettings settings, Dictionary<long, ITexture> textures)
+	private UnityCanvas(CanvasNode root, UnityCanvasSettings settings, Dictionary<(string, long), ITexture> textures)
 	{
 		Root = root;
 		Settings = settings;
@@ -94,7 +94,7 @@ public class UnityCanvas
 	public static UnityCanvas Import(AssetStudio.GameObject root, UnityCanvasSettings settings,
 		Func<IReadOnlySet<string>, bool> loadMissingFiles = null, UnityCanvasBehaviourHandler behaviourHandler = null)
 	{
-		var textures = new Dictionary<long, ITexture>();
+		var textures = new Dictionary<(string, long), ITexture>();
 		UnityCanvas canvas;
 		do
 		{
@@ -1530,12 +1530,13 @@ public class UnityCanvas
 	/// </summary>
 	private ITexture LoadTexture(Texture2D texture)
 	{
-		if (!textures.TryGetValue(texture.m_PathID, out var result))
+		var key = (texture.assetsFile.fileName, texture.m_PathID);
+		if (!textures.TryGetValue(key, out var result))
 		{
-			// Cached by path ID and shared across import passes, so a re-run after loading missing
-			// files does not upload textures again. Conversion runs on the main thread, where GPU
-			// uploads happen.
-			textures[texture.m_PathID] = result = MainThread.Invoke(() => UnityAssetUtils.ConvertTexture(EngineCore.Level, texture));
+			// Cached by file name and path ID and shared across import passes, so a re-run after
+			// loading missing files does not upload textures again. Conversion runs on the main
+			// thread, where GPU uploads happen.
+			textures[key] = result = MainThread.Invoke(() => UnityAssetUtils.ConvertTexture(EngineCore.Level, texture));
 
 		}
 
