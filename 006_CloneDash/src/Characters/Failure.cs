@@ -106,7 +106,7 @@ public class MuseDash1GhostMotion
 				// Uses only the first node of the first blend tree; IDs past the clip list, and
 				// clips that fail to load, are skipped.
 				int clipID = (int)blend[0].m_NodeArray[0].m_ClipID;
-				if (clipID < controller.m_AnimationClips.Count
+				if (clipID >= 0 && clipID < controller.m_AnimationClips.Count
 					&& controller.m_AnimationClips[clipID].TryGet(out var source, null)) {
 					yield return (name, DecodedClip.Decode(source));
 				}
