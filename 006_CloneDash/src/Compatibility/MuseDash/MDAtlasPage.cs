@@ -97,7 +97,7 @@ public class MDAtlasPage : IModelAtlasPage
 
     public bool SetPreMultipliedAlpha(bool pma)
     {
-        StraightAlpha = pma;
+        StraightAlpha = !pma;
         return true;
     }
 
