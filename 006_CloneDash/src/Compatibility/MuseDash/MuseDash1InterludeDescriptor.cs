@@ -25,8 +25,8 @@ public class MuseDash1InterludeDescriptor(string id, string path, ICloneDashModP
         // The asset is looked up by the file name without its extension.
         var texture = UnityAssetUtils.InternalLoadAsset<Texture2D>
             (MuseDash1Compatibility.StreamingFiles, Path.GetFileNameWithoutExtension(assetPath)!, false);
-        // A texture stored as RGBA32 yields no image.
-        if (texture.m_TextureFormat == TextureFormat.RGBA32)
+        // A missing texture yields no image.
+        if (texture == null)
             return null;
         return texture.ToRaylib();
     }
