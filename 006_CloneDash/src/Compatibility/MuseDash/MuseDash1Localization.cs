@@ -26,7 +26,7 @@ public static class MuseDash1Localization
     /// Option names that Apply treats as a match for any requested language, so a "16:9" or "PC"
     /// entry ends the search just as an exact language match does.
     /// </summary>
-    public static readonly string[] ActiveOptions = ["English", "16:9", "Keyboard", "PC"];
+    public static readonly string[] ActiveOptions = ["16:9", "Keyboard", "PC"];
 
     /// <summary>
     /// Returns false only when the class is not "Localization", there is no serialization data or
