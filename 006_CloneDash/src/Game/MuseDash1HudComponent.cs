@@ -156,7 +156,7 @@ public class MuseDash1HudComponent : IRhythmGameComponent, IRhythmGameEntityPost
                 ui.UpdateInFever(Fever.TimeLeft, Fever.Duration);
             }
 
-            if (Mash.MashingEntity != null) {
+            if (!rules.IsDead() && Mash.MashingEntity != null) {
                 ui.UpdateMultiHitText(Mash.MashingEntity.Hits);
             }
 
