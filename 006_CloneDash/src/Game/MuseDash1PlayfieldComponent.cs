@@ -142,6 +142,9 @@ public class MuseDash1PlayfieldComponent(
 			}
 		}
 		
+		if(!ent.Dead)
+			Model4System.PushRenderBlend(new(255, 255, 255));
+
 		ent.Render(frameState);
 		Rlgl.DrawRenderBatchActive();
 		Model4System.PopRenderBlend();
