@@ -62,6 +62,8 @@ public class MuseDash1SeekComponent(
 					break;
 			}
 
+		Conductor.RemoveForcedTime();
+
 		foreach(var ent in level.Entities)
 			if(ent is DashEnemy enemy && enemy.GetJudgementHitTime() < time) {
 				Conductor.ForceTimeTo(enemy.GetJudgementHitTime());
