@@ -127,7 +127,7 @@ public static class UITextAnimationFns
                                     itemLife * 0.75, itemLife, 0.0, 1.0);
 
         var w = NMath.Ease.OutCirc(moveR);
-        var scaleX = (float)NMath.Lerp(w, 1.5,1);
+        var scaleX = (float)NMath.Lerp(1.5, 1, w);
         // relTime falls from 1 to 0 over the first 0.5 s and damps both oscillations below.
         var relTime = 1 - NMath.Remap(itemTime, 0.0,
                                     0.5, 0.0, 1.0);
