@@ -108,7 +108,7 @@ public class SceneAnimator : SceneComponent
 						|| state.m_BlendTreeConstantArray[0].m_NodeArray.Length == 0)
 						continue;
 					int clip = (int)state.m_BlendTreeConstantArray[0].m_NodeArray[0].m_ClipID;
-					if (clip < controller.m_AnimationClips.Count && controller.m_AnimationClips[clip].TryGet(out AnimationClip source))
+					if (clip >= 0 && clip < controller.m_AnimationClips.Count && controller.m_AnimationClips[clip].TryGet(out AnimationClip source))
 					{
 						states[name] = DecodedClip.Decode(source);
 						if (i == machine.m_DefaultState)
