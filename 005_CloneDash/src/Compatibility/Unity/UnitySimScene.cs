@@ -222,7 +222,7 @@ public abstract class UnitySimScene
     protected readonly List<SceneRenderer> sortedRenderers = [];
     protected readonly List<SceneAnimator> animators = [];
     protected readonly List<SceneParticleSystem> particleSystems = [];
-    protected readonly Dictionary<long, ITexture> textureCache = [];
+    protected readonly Dictionary<(string, long), ITexture> textureCache = [];
     /// <summary>
     /// Lets ImportGameObject return an object already imported instead of creating a duplicate.
     /// </summary>
@@ -494,10 +494,11 @@ public abstract class UnitySimScene
     
     protected internal ITexture LoadTexture(Texture2D texture2D)
     {
-        // Textures convert once per path ID and are shared after that.
-        if (textureCache.TryGetValue(texture2D.m_PathID, out var level))
+        // Textures convert once per file name and path ID and are shared after that.
+        var key = (texture2D.assetsFile.fileName, texture2D.m_PathID);
+        if (textureCache.TryGetValue(key, out var level))
             return level;
-        textureCache[texture2D.m_PathID] = level = UnityAssetUtils.ConvertTexture(Nucleus.EngineCore.Level, texture2D);
+        textureCache[key] = level = UnityAssetUtils.ConvertTexture(Nucleus.EngineCore.Level, texture2D);
         return level;
     }
 
