@@ -48,7 +48,7 @@ public class UnbeatableWhiteLabelCameraRig : ICameraRig {
         // about 1080 / 6.93 ≈ 156 pixels per unit.
         cam.Zoom = frameState.WindowHeight / (Distance * ViewHeightPerDistance);
         cam.Rotation = 0f;
-        cam.Offset = new Vector2((float) frameState.WindowWidth / 2, (float) frameState.WindowHeight / 2);
+        cam.Offset = new Vector2(frameState.WindowWidth / 2, frameState.WindowHeight / 2);
         // Y is negated because screen space grows downward while the rig's Y grows upward.
         cam.Target = new Vector2(X, -TARGET_Y);
     }

@@ -196,9 +196,9 @@ public class EditorPathAttachment : EditorVertexAttachment, IPathSource
 
 		var pathRow = PropertiesPanel.NewRow(props, "Path", "models/path.png");
 		PropertiesPanel.AddLabeledCheckbox(pathRow, "Closed", Closed).OnCheckedChanged += s =>
-			file.SetProperty(this, "closed", (bool)s.Checked, () => Closed, v => Closed = v);
+			file.SetProperty(this, "closed", s.Checked, () => Closed, v => Closed = v);
 		PropertiesPanel.AddLabeledCheckbox(pathRow, "Constant speed", ConstantSpeed).OnCheckedChanged += s =>
-			file.SetProperty(this, "constant speed", (bool)s.Checked, () => ConstantSpeed, v => ConstantSpeed = v);
+			file.SetProperty(this, "constant speed", s.Checked, () => ConstantSpeed, v => ConstantSpeed = v);
 		// The path checkboxes stop taking mouse input while the editor is in animation mode.
 		pathRow.Thinking += _ => pathRow.SetMouseInputEnabled(!ModelEditor.Active.AnimationMode);
 

@@ -34,9 +34,9 @@ namespace CloneDash.Scenes
         /// Shared by every instance and assigned to the score number's Glow in SetupScoreNumber.
         /// </summary>
         private static readonly MuseDash1TextGlow ScoreGlow = new MuseDash1TextGlow(
-            new Nucleus.Common.Types.Color((byte)16, (byte)186, (byte)255),
-            new Nucleus.Common.Types.Color((byte)181, (byte)247, (byte)255),
-            new Nucleus.Common.Types.Color((byte)138, (byte)240, (byte)255),
+            new Nucleus.Common.Types.Color(16, 186, 255),
+            new Nucleus.Common.Types.Color(181, 247, 255),
+            new Nucleus.Common.Types.Color(138, 240, 255),
             0.036f,
             0.204f,
             0.123f,

@@ -70,7 +70,7 @@ public class ScreenScrollScreenEffect : ScreenEffect
                 // loop takes about 0.18 s.
                 ScreenScrollProgress += ScreenScrollRate * delta * frameState.WindowHeight * 8 * RhythmGameLevel.musicspeed.GetDouble();
 
-                double overflowLimit = (double)frameState.WindowHeight;
+                double overflowLimit = frameState.WindowHeight;
                 if (ScreenScrollRate > 0 && ScreenScrollProgress >= overflowLimit)
                 {
                     ScreenScrollProgress = 0;
