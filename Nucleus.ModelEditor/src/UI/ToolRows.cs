@@ -37,8 +37,8 @@ public static class ToolRows
     {
         FlexPanel row = NewFlex(parent);
         row.Dock = Dock.Top;
-        // Width 0 is filled by the top dock; ROW_HEIGHT is the row height including nothing of the GAP,
-        // which is added as bottom margin.
+        // Width 0 is filled by the top dock; ROW_HEIGHT is the row height including nothing of the
+        // GAP, which is added as bottom margin.
         row.Size = new Vector2F(0, ROW_HEIGHT);
         row.DockMargin = RectangleF.TLRB(0, 0, 0, GAP);
         return row;

@@ -31,8 +31,8 @@ public class PauseMenuButton : Button {
 		Graphics2D.GetTextSize(Text, Font, TextSize);
 		Graphics2D.SetDrawColor(255, 255, 255);
 
-		// With an icon, the text's center shifts right by a quarter of the height, half the width of the square
-		// icon, so it centers in the space beside the icon.
+		// With an icon, the text's center shifts right by a quarter of the height, half the width of
+		// the square icon, so it centers in the space beside the icon.
 		Graphics2D.DrawText(new(width/2f + (iconImage is not null ? height/4f : 0f), height/2), Text, Font, TextSize, Anchor.Center);
 	}
 
