@@ -21,9 +21,6 @@ public class ViewHost : Panel
     private readonly Dictionary<string, string> defaults = new();
     private readonly Dictionary<string, Element> roots = new();
 
-    /// <summary>Nodes created by the current Build, so a failed parse can take them down again.</summary>
-    private readonly List<Element> built = new();
-
     /// <summary>Views hidden by "minimize all", per mode, so they can all be shown again together.</summary>
     private readonly Dictionary<string, List<View>> minimizedByAll = new();
 
@@ -337,20 +334,19 @@ public class ViewHost : Panel
         var at = 0;
         var used = new HashSet<string>();
         Element root;
-        built.Clear();
+        Element[] before = [.. GetChildren()];
         try
         {
             root = Parse(layout, ref at, mode, used);
         }
         catch (FormatException)
         {
-            foreach (var node in built)
-                if (node.GetParent() == this) DropTree(node);
-            built.Clear();
+            // Groups and splits built before the text broke still hang on the host; they are taken
+            // down again.
+            foreach (var node in GetChildren())
+                if (!before.Contains(node)) DropTree(node);
             return null;
         }
-
-        built.Clear();
 
         if (root == null || at != layout.Length || !used.Contains(VIEWPORT_ID))
         {
@@ -388,7 +384,6 @@ public class ViewHost : Panel
             // The ratio is clamped to 0.02–0.98 so a hand-edited or extreme value can't make a
             // half vanish entirely.
             var split = new ViewSplit(this, this, ch == 'v', Math.Clamp(ratio, 0.02f, 0.98f));
-            built.Add(split);
             split.Set(first, second);
             return split;
         }
@@ -429,9 +424,7 @@ public class ViewHost : Panel
                 if (entries.Count != 1 || !used.Add(VIEWPORT_ID) || Viewport == null) throw new FormatException();
                 // The viewport group is built fixed, so it can't be closed, minimized or emptied
                 // away, and Open always finds it as the anchor for new panels.
-                var viewportGroup = new ViewGroup(this, this, true) { Views = { Viewport } };
-                built.Add(viewportGroup);
-                return viewportGroup;
+                return new ViewGroup(this, this, true) { Views = { Viewport } };
             }
 
             ViewGroup group = null;
@@ -451,7 +444,6 @@ public class ViewHost : Panel
 
             // The active view is set quietly because the tree isn't attached or visible yet while
             // parsing.
-            if (group != null) built.Add(group);
             if (group != null && active2 != null) group.SetActiveQuiet(active2);
             return group;
         }
