@@ -27,7 +27,8 @@ public class SceneParticleTests
 		manager.Simulate(0.1f);
 		Assert.Equal(12, particles.Particles.Count);
 		Assert.Equal(6, particles.Hue);
-		// Locked to where they were born: y 2 from the transform, then up to 3 units/s for 0.1 s.
+		// World space, so locked to where they were born: y 2 from the transform, then up to
+		// 3 units/s for 0.1 s.
 		Assert.All(particles.Particles, p => Assert.InRange(p.Position.Y, 1.7f, 2.3f));
 		// Size curve 1 -> 0 over the life: at 0.2 of 0.5 s a half-unit radius is 0.448.
 		Assert.Equal(0.448f, particles.Particles[0].Radius, 3);

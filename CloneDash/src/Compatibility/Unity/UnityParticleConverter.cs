@@ -169,9 +169,9 @@ public static class UnityParticleConverter
 		definition.Duration = Float(data, "lengthInSec", 5);
 		definition.Looping = Bool(data, "looping");
 		definition.TimeScale = Float(data, "simulationSpeed", 1);
-		// A value of 0 means particles do not follow the emitter, so they are locked to where they
-		// spawned.
-		if (Int(data, "moveWithTransform") == 0)
+		// The simulation space: 0 is local, where particles follow the emitter; in world (or a
+		// custom) space they do not, so they are locked to where they spawned.
+		if (Int(data, "moveWithTransform") != 0)
 			definition.Operators.Add(new ControlPointLockOperator());
 
 		OrderedDictionary? initial = Dict(data, "InitialModule");
